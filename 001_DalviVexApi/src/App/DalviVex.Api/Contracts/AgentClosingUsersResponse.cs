@@ -1,0 +1,6 @@
+namespace DalviVex.Api.Contracts;
+
+public sealed record AgentClosingUser(
+    long UserNo,
+    string Name
+);

@@ -1,0 +1,3 @@
+namespace DalviVex.Api.Data {
+    public sealed record GoogleDriveRecoverRequest(long UserNo, string FileId);
+}

@@ -1,0 +1,26 @@
+namespace DalviVex.Api.Contracts;
+
+public sealed record CashMovementReport(
+    decimal CashSales,
+    decimal CreditSales,
+    decimal CashReturns,
+    decimal CreditReturns,
+    decimal CashSalesDiscount,
+    decimal CreditSalesDiscount,
+    decimal CashReturnDiscount,
+    decimal CreditReturnDiscount,
+    decimal CashSalesCost,
+    decimal CreditSalesCost,
+    decimal CashReturnCost,
+    decimal CreditReturnCost,
+    decimal Receipts,
+    decimal Payments,
+    decimal Replacement,
+    decimal PaidCash,
+    decimal Network,
+    decimal Charities,
+    decimal NetSales,
+    decimal NetSalesCost,
+    decimal CollectedTotal,
+    decimal EstimatedProfit,
+    decimal NetCash);

@@ -1,0 +1,42 @@
+namespace DalviVex.Api.Contracts;
+
+public sealed record CompanySettings(
+    string ArabicName,
+    string EnglishName,
+    string HeaderName,
+    string Branch,
+    long ActivityNo,
+    string InvoiceFooter,
+    string TaxNo,
+    string CommercialRegister,
+    string IdNo,
+    string BuildingNo,
+    string City,
+    string Zone,
+    string Street,
+    string Building,
+    string PostalCode,
+    string AdditionalNo,
+    string VatId,
+    bool ShowCashierLogo);
+
+public sealed record CompanySettingsSaveRequest(
+    long UserNo,
+    string ArabicName,
+    string EnglishName,
+    string HeaderName,
+    string Branch,
+    long? ActivityNo,
+    string InvoiceFooter,
+    string TaxNo,
+    string CommercialRegister,
+    string IdNo,
+    string BuildingNo,
+    string City,
+    string Zone,
+    string Street,
+    string Building,
+    string PostalCode,
+    string AdditionalNo,
+    string VatId,
+    bool ShowCashierLogo = false);

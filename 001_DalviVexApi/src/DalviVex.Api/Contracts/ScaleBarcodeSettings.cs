@@ -1,0 +1,3 @@
+namespace DalviVex.Api.Contracts;
+
+public sealed record ScaleBarcodeSettings(string Prefix, int BarcodeLength, int ReadingType);

@@ -1,0 +1,53 @@
+using Microsoft.AspNetCore.Http; using NpgsqlTypes; using Microsoft.Extensions.Configuration; using Npgsql; using DalviVex.Api.Contracts;
+namespace DalviVex.Api.Data;
+public sealed class WhatsAppCampaignService
+{
+    private readonly string connectionString; private readonly string outputRoot;
+    public WhatsAppCampaignService(IConfiguration configuration) { connectionString=configuration["PostgreSQL:ConnectionString"]??throw new InvalidOperationException("Oracle connection string is not configured."); outputRoot=Directory.GetParent(configuration["Reports:OutputDirectory"]??@"D:\dalvivex\BILLS\SALES")?.FullName??@"D:\dalvivex\BILLS"; }
+    private static string Normalize(string raw)=>WhatsAppPhoneNumberFormatter.NormalizeRecipient(raw);
+    private static async Task RequireAsync(NpgsqlConnection cn,long user,string action,CancellationToken ct)
+    {await using var c=cn.CreateCommand();c.CommandText="SELECT COUNT(*) FROM PR_USERS P JOIN APP_WINDOW W ON W.WIN_NO=P.WIN_NO AND W.AD_NO=P.AD_NO WHERE P.US_NO=:U AND UPPER(W.W_NAMEE)='WHATSAPP_CAMPAIGN' AND COALESCE(P.W_VIEW,0)=1 AND COALESCE(P.W_"+(action=="insert"?"INSERT":"QUERY")+",0)=1";c.Parameters.Add("U",NpgsqlDbType.Bigint).Value=user;if(Convert.ToInt32(await c.ExecuteScalarAsync(ct))==0)throw new UnauthorizedAccessException("WHATSAPP_CAMPAIGN_PERMISSION_DENIED");}
+    public async Task<WhatsAppCampaignSetup> GetSetupAsync(long user,CancellationToken ct)
+    {await using var cn=new NpgsqlConnection(connectionString);await cn.OpenAsync(ct);await RequireAsync(cn,user,"query",ct);await using var u=cn.CreateCommand();u.CommandText="SELECT CASE WHEN COALESCE(MANAGER,0)=1 OR COALESCE(STATE_JARD,0)=1 THEN 1 ELSE 0 END FROM USERS WHERE US_NO=:U";u.Parameters.Add("U",NpgsqlDbType.Bigint).Value=user;var manager=Convert.ToInt32(await u.ExecuteScalarAsync(ct))==1;
+      var regions=new List<WhatsAppCampaignLookup>();await using(var r0=cn.CreateCommand()){r0.CommandText="SELECT G.CG_NO,COALESCE(G.CG_NAME,TO_CHAR(G.CG_NO)) FROM CUTOMER_GROUP G WHERE :M=1 OR EXISTS(SELECT 1 FROM SALES_REP_GROUP S WHERE S.US_NO=:U AND S.CG_NO=G.CG_NO AND COALESCE(S.ACTIVE_STATE,0)=1 AND S.DATE_TO IS NULL) ORDER BY G.CG_NAME";r0.Parameters.Add("M",NpgsqlDbType.Integer).Value=manager?1:0;r0.Parameters.Add("U",NpgsqlDbType.Bigint).Value=user;await using var r=await r0.ExecuteReaderAsync(ct);while(await r.ReadAsync(ct))regions.Add(new(Convert.ToInt64(r.GetValue(0).ToString()),r.GetValue(1).ToString()));}
+      var reps=new List<WhatsAppCampaignLookup>();if(manager){await using var r0=cn.CreateCommand();r0.CommandText="SELECT US_NO,COALESCE(U_NAME,US_NAME) FROM USERS WHERE COALESCE(US_DELETE,0)=0 AND COALESCE(US_LOCK,0)=0 ORDER BY COALESCE(U_NAME,US_NAME)";await using var r=await r0.ExecuteReaderAsync(ct);while(await r.ReadAsync(ct))reps.Add(new(Convert.ToInt64(r.GetValue(0).ToString()),r.GetValue(1).ToString()));}else reps.Add(new(user,"عملائي"));
+      return new WhatsAppCampaignSetup(manager,user,regions,reps);
+    }
+    public async Task<IReadOnlyList<WhatsAppCampaignRecipient>> PreviewAsync(long user,string? segment,string? query,long? region,long? rep,DateTime? from,DateTime? to,CancellationToken ct)
+    {await using var cn=new NpgsqlConnection(connectionString);await cn.OpenAsync(ct);await RequireAsync(cn,user,"query",ct);segment=(segment??"all").ToLowerInvariant();var ucmd=cn.CreateCommand();bool mgr;
+     try{ucmd.CommandText="SELECT CASE WHEN COALESCE(MANAGER,0)=1 OR COALESCE(STATE_JARD,0)=1 THEN 1 ELSE 0 END FROM USERS WHERE US_NO=:U";ucmd.Parameters.Add("U",NpgsqlDbType.Bigint).Value=user;mgr=Convert.ToInt32(await ucmd.ExecuteScalarAsync(ct))==1;}finally{await ucmd.DisposeAsync();}
+     if(!mgr)rep=user;
+     await using var cmd=cn.CreateCommand();
+     cmd.CommandText="WITH C AS(\n  SELECT T.T_NO CUSTOMER_NO,COALESCE(T.T_NAME,TO_CHAR(T.T_NO)) NAME,COALESCE(T.JAWAL,COALESCE(T.PHONE,'')) PHONE,'بيانات العملاء' SRC,T.CG_NO,\n    MAX(CASE WHEN F.TYPE_OP IN(1,2) THEN F.FS_DATE END) LAST_SALE,\n    MAX(CASE WHEN F.TYPE_OP=2 THEN 1 ELSE 0 END) HAS_CREDIT,\n    MAX(CASE WHEN F.TYPE_OP=1 THEN 1 ELSE 0 END) HAS_CASH,\n    (ARRAY_AGG(COALESCE(F.US_NO,F.USER_NO) ORDER BY F.FS_DATE DESC NULLS LAST))[1] REP\n  FROM TYPE_ACCOUNT T LEFT JOIN FWATIR_SALE F ON F.T_NO=T.T_NO AND COALESCE(F.F_DELETE,1)=1 AND F.TYPE_OP IN(1,2)\n  WHERE T.TYPE_NO=3 GROUP BY T.T_NO,T.T_NAME,T.JAWAL,T.PHONE,T.CG_NO\n), I AS(\n  SELECT F.T_NO CUSTOMER_NO,COALESCE(F.CUST_NAME,'عميل نقدي') NAME,COALESCE(F.MOBILNO,'') PHONE,'فواتير المبيعات' SRC,\n    COALESCE(T.CG_NO,0) CG_NO,MAX(F.FS_DATE) LAST_SALE,MAX(CASE WHEN F.TYPE_OP=2 THEN 1 ELSE 0 END) HAS_CREDIT,MAX(CASE WHEN F.TYPE_OP=1 THEN 1 ELSE 0 END) HAS_CASH,\n    (ARRAY_AGG(COALESCE(F.US_NO,F.USER_NO) ORDER BY F.FS_DATE DESC NULLS LAST))[1] REP\n  FROM FWATIR_SALE F LEFT JOIN TYPE_ACCOUNT T ON T.T_NO=F.T_NO WHERE COALESCE(F.F_DELETE,1)=1 AND F.TYPE_OP IN(1,2) AND F.MOBILNO IS NOT NULL\n  GROUP BY F.T_NO,F.CUST_NAME,F.MOBILNO,T.CG_NO\n), X AS(SELECT * FROM C WHERE :SEG<>'invoice' UNION ALL SELECT * FROM I WHERE :SEG IN('all','invoice','retail'))\nSELECT CUSTOMER_NO,NAME,PHONE,SRC,CASE WHEN HAS_CREDIT=1 THEN 'جملة/آجل' WHEN HAS_CASH=1 THEN 'تجزئة/نقدي' ELSE 'عميل مسجل' END,LAST_SALE\nFROM X WHERE PHONE IS NOT NULL AND (:REG IS NULL OR CG_NO=:REG) AND (:REP IS NULL OR REP=:REP)\n  AND (:MGR=1 OR EXISTS(SELECT 1 FROM SALES_REP_GROUP S WHERE S.US_NO=:ACTOR AND S.CG_NO=X.CG_NO AND COALESCE(S.ACTIVE_STATE,0)=1 AND S.DATE_TO IS NULL))\n  AND (:D1 IS NULL OR LAST_SALE>=:D1) AND (:D2 IS NULL OR LAST_SALE<:D2+INTERVAL '1 day')\n  AND (:SEG='all' OR :SEG='customers' OR (:SEG='wholesale' AND HAS_CREDIT=1) OR (:SEG='retail' AND HAS_CASH=1) OR :SEG='invoice')\n  AND (:Q IS NULL OR UPPER(NAME) LIKE :L OR PHONE LIKE :L OR TO_CHAR(CUSTOMER_NO) LIKE :L)\nORDER BY NAME";
+     cmd.Parameters.Add("SEG",NpgsqlDbType.Varchar).Value=segment;cmd.Parameters.Add("REG",NpgsqlDbType.Bigint).Value=(object?)region??DBNull.Value;cmd.Parameters.Add("REP",NpgsqlDbType.Bigint).Value=(object?)rep??DBNull.Value;cmd.Parameters.Add("MGR",NpgsqlDbType.Integer).Value=mgr?1:0;cmd.Parameters.Add("ACTOR",NpgsqlDbType.Bigint).Value=user;cmd.Parameters.Add("D1",NpgsqlDbType.Timestamp).Value=from.HasValue?from.Value.Date:DBNull.Value;cmd.Parameters.Add("D2",NpgsqlDbType.Timestamp).Value=to.HasValue?to.Value.Date:DBNull.Value;cmd.Parameters.Add("Q",NpgsqlDbType.Varchar).Value=string.IsNullOrWhiteSpace(query)?DBNull.Value:query.Trim();cmd.Parameters.Add("L",NpgsqlDbType.Varchar).Value="%"+query?.Trim().ToUpperInvariant()+"%";
+     var seen=new Dictionary<string,WhatsAppCampaignRecipient>();await using var r=await cmd.ExecuteReaderAsync(ct);while(await r.ReadAsync(ct)){var phone=Normalize(r.GetValue(2).ToString());if(phone.Length==0)continue;long? id=r.IsDBNull(0)?null:Convert.ToInt64(r.GetValue(0).ToString());var rec=new WhatsAppCampaignRecipient(id,r.GetValue(1).ToString(),phone,r.GetValue(3).ToString(),r.GetValue(4).ToString(),r.IsDBNull(5)?null:Convert.ToDateTime(r.GetValue(5)));seen.TryAdd(phone,rec);}return seen.Values.ToList();
+    }
+    public async Task<string> SaveAttachmentAsync(long user,IFormFile file,CancellationToken ct)
+    {await using (var cn=new NpgsqlConnection(connectionString)){await cn.OpenAsync(ct);await RequireAsync(cn,user,"insert",ct);}
+     if(file.Length<=0||file.Length>20*1024*1024)throw new InvalidOperationException("ATTACHMENT_SIZE_NOT_ALLOWED");
+     var ext=Path.GetExtension(file.FileName).ToLowerInvariant();if(!new[]{".pdf",".png",".jpg",".jpeg"}.Contains(ext))throw new InvalidOperationException("ATTACHMENT_TYPE_NOT_ALLOWED");
+     string dir=Path.Combine(outputRoot,"WHATSAPP-CAMPAIGNS");Directory.CreateDirectory(dir);string token=$"{Guid.NewGuid():N}{ext}";string path=Path.Combine(dir,token);await using var s=File.Create(path);await file.CopyToAsync(s,ct);return token;
+    }
+    public async Task<WhatsAppCampaignResponse> SendAsync(WhatsAppCampaignRequest x,CancellationToken ct)
+    {var requested=x.Attachments??Array.Empty<WhatsAppCampaignAttachment>();
+     if(string.IsNullOrWhiteSpace(x.Message)&&string.IsNullOrWhiteSpace(x.AttachmentToken)&&requested.Count==0)throw new InvalidOperationException("CAMPAIGN_CONTENT_REQUIRED");
+     var permitted=(await PreviewAsync(x.UserNo,"all",null,x.RegionNo,x.SelectedUserNo,null,null,ct)).Select(v=>v.Phone).ToHashSet(StringComparer.Ordinal);
+     await using var cn=new NpgsqlConnection(connectionString);await cn.OpenAsync(ct);await RequireAsync(cn,x.UserNo,"insert",ct);
+     var blocks=new List<(string? Path,string Body)>();
+     if(requested.Count>0){if(!string.IsNullOrWhiteSpace(x.Message))blocks.Add((null,x.Message.Trim()));foreach(var item in requested)blocks.Add((ResolveAttachment(item.Token),(item.Caption??"").Trim()));}
+     else if(!string.IsNullOrWhiteSpace(x.AttachmentToken))blocks.Add((ResolveAttachment(x.AttachmentToken),(x.Message??"").Trim()));
+     else blocks.Add((null,x.Message.Trim()));
+     var normalized=x.Phones.Select(Normalize).Where(v=>v.Length>0).ToList();var unique=normalized.Distinct().ToList();
+     if(unique.Count==0)throw new InvalidOperationException("CAMPAIGN_RECIPIENTS_REQUIRED");
+     if(unique.Any(v=>!permitted.Contains(v)))throw new UnauthorizedAccessException("CAMPAIGN_RECIPIENT_SCOPE_VIOLATION");
+     if(unique.Count>5000)throw new InvalidOperationException("CAMPAIGN_RECIPIENT_LIMIT_EXCEEDED");
+     await using var tx=cn.BeginTransaction();int queued=0;
+     foreach(var p in unique){
+       foreach(var block in blocks){
+        await using var c=cn.CreateCommand();c.Transaction=tx;c.CommandText="INSERT INTO WA_OUTBOX(CFG_ID,PHONE_E164,MSG_TYPE,TEXT_BODY,MEDIA_URL,MEDIA_CAPTION,MEDIA_IS_LOCAL,STATUS,CREATED_AT) VALUES(1,:P,:T,:B,:M,:C,:L,'NEW',CURRENT_TIMESTAMP)";c.Parameters.Add("P",NpgsqlDbType.Varchar).Value=p;c.Parameters.Add("T",NpgsqlDbType.Varchar).Value=block.Path==null?"text":"media";c.Parameters.Add("B",NpgsqlDbType.Varchar).Value=block.Path==null?block.Body:DBNull.Value;c.Parameters.Add("M",NpgsqlDbType.Varchar).Value=block.Path!=null?block.Path:DBNull.Value;c.Parameters.Add("C",NpgsqlDbType.Varchar).Value=block.Path!=null?block.Body:DBNull.Value;c.Parameters.Add("L",NpgsqlDbType.Integer).Value=block.Path!=null?1:0;await c.ExecuteNonQueryAsync(ct);queued++;
+       }
+     }
+     await tx.CommitAsync(ct);return new WhatsAppCampaignResponse(x.Phones.Count,queued,x.Phones.Count-normalized.Count,normalized.Count-unique.Count);
+    }
+    private string ResolveAttachment(string token){string name=Path.GetFileName(token);string path=Path.Combine(outputRoot,"WHATSAPP-CAMPAIGNS",name);if(!File.Exists(path))throw new InvalidOperationException("CAMPAIGN_ATTACHMENT_NOT_FOUND");return path;}
+}

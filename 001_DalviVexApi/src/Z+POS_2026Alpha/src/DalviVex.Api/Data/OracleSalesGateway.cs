@@ -1,0 +1,5 @@
+namespace DalviVex.Api.Data;
+
+public sealed partial class OracleSalesGateway : IOracleSalesGateway
+{
+}

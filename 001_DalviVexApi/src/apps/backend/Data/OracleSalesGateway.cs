@@ -1,0 +1,36 @@
+using System.Data;
+using Microsoft.Extensions.Options;
+using Npgsql;
+using DalviVex.Api.Contracts;
+
+namespace DalviVex.Api.Data;
+
+public sealed partial class OracleSalesGateway : IOracleSalesGateway
+{
+    public async Task<PurchaseSetup> LoadPurchaseReferencesAsync(long userNo, CancellationToken ct)
+    {
+        await using var cn = new NpgsqlConnection(_connectionString);
+        await cn.OpenAsync(ct);
+        await RequireFormPermissionAsync(cn, userNo, "fwatir_in", "query", ct);
+
+        long user;
+        long cash;
+        {
+            await using var cmd = cn.CreateCommand();
+            cmd.CommandText = "SELECT COALESCE(F_POX,0),COALESCE(HISAB_NO,0) FROM USERS WHERE US_NO=:U";
+            cmd.Parameters.Add("U", NpgsqlTypes.NpgsqlDbType.Bigint).Value = userNo;
+            await using var rd = await cmd.ExecuteReaderAsync(CommandBehavior.SingleRow, ct);
+            if (!await rd.ReadAsync(ct)) throw new InvalidOperationException("USER_NOT_FOUND");
+            user = Convert.ToInt64(rd.GetValue(0).ToString());
+            cash = Convert.ToInt64(rd.GetValue(1).ToString());
+        }
+
+        var suppliers = await nge("SELECT P_NO,COALESCE(P_NAME,TO_CHAR(P_NO)) FROM POX WHERE COALESCE(MASTAR,1)=1 ORDER BY P_NO");
+        var banks = await nge("SELECT T_NO,COALESCE(T_NAME,TO_CHAR(T_NO)) FROM TYPE_ACCOUNT WHERE TYPE_NO=2 ORDER BY T_NAME");
+        var accounts = await nge("SELECT ACC_NO,COALESCE(ACC_NAME,TO_CHAR(ACC_NO)) FROM ACC_TREE WHERE PARENT_ACC IN(102001,102003) ORDER BY ACC_NO");
+        var activities = await nge("SELECT ACT_NO,COALESCE(ACT_NAME,TO_CHAR(ACT_NO)) FROM ACTIVITIES ORDER BY ACT_NO");
+        var chosen = accounts.Any(x => x.No == cash) ? cash : accounts.FirstOrDefault()?.No ?? 0;
+        var cb = activities.Count == 1 ? activities[0].No : (long?)null;
+        return new PurchaseSetup(suppliers, banks, accounts, user, chosen, activities, cb);
+    }
+}

@@ -1,0 +1,28 @@
+namespace DalviVex.Api.Contracts;
+
+public sealed record SaleLineRequest(
+    long ItemNo,
+    string Barcode,
+    decimal Quantity,
+    decimal? RequestedUnitPrice,
+    decimal RequestedDiscount,
+    long? TechnicianNo = null,
+    int? JewelryKarat = null,
+    int? JewelryPieces = null,
+    decimal? JewelryWeightGrams = null,
+    decimal? JewelryInclusiveTotal = null,
+    string? JewelryMetalType = null,
+    string? JewelryCondition = null,
+    string? JewelryMakerMark = null,
+    decimal? JewelryOtherWeightGrams = null,
+    string? JewelryStoneName = null,
+    string? JewelryStoneKind = null,
+    decimal? JewelryStoneWeightCarats = null,
+    decimal? JewelryStoneWeightGrams = null,
+    string? JewelryStoneColor = null,
+    string? JewelryStoneCut = null,
+    string? JewelryStoneClarity = null,
+    string? JewelryStoneDefects = null,
+    string? JewelryStoneCertificate = null,
+    TailoringLineDetails? Tailoring = null,
+    IReadOnlyList<string>? PharmacyScans = null);

@@ -1,0 +1,1378 @@
+using System.Collections.Concurrent;
+using DalviVex.Api.Contracts;
+using DalviVex.Api.Data;
+using DalviVex.Api.Zatca;
+
+internal partial class Program
+{
+    private static async Task Main(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        builder.WebHost.ConfigureKestrel(options =>
+        {
+            options.AddServerHeader = false;
+            options.Limits.MaxRequestBodySize = 5 * 1024 * 1024;
+            options.Limits.MaxRequestBufferSize = 256 * 1024;
+            options.Limits.MaxConcurrentConnections = 64;
+            options.Limits.MaxConcurrentUpgradedConnections = 16;
+            options.Limits.MinRequestBodyDataRate =
+                new Microsoft.AspNetCore.Server.Kestrel.Core.MinDataRate(bytesPerSecond: 128, gracePeriod: TimeSpan.FromSeconds(30));
+            options.Limits.MinResponseDataRate =
+                new Microsoft.AspNetCore.Server.Kestrel.Core.MinDataRate(bytesPerSecond: 128, gracePeriod: TimeSpan.FromSeconds(30));
+            options.Limits.RequestHeadersTimeout = TimeSpan.FromSeconds(15);
+            options.Limits.KeepAliveTimeout = TimeSpan.FromSeconds(30);
+        });
+        builder.Services.Configure<Microsoft.AspNetCore.Http.Features.FormOptions>(options =>
+        {
+            options.MultipartBodyLengthLimit = SystemUpdateRouteSecurity.MaximumMultipartBodyBytes;
+            options.ValueCountLimit = 16;
+            options.ValueLengthLimit = 16 * 1024;
+            options.MultipartHeadersCountLimit = 24;
+            options.MultipartHeadersLengthLimit = 8 * 1024;
+        });
+        builder.Logging.ClearProviders();
+        builder.Logging.AddConsole();
+        builder.Services.Configure<HostOptions>(options =>
+        {
+            options.ShutdownTimeout = TimeSpan.FromSeconds(10);
+        });
+        builder.Services.AddScoped<IOracleSalesGateway, OracleSalesGateway>();
+        builder.Services.AddSingleton<AccountSessionStore>();
+        builder.Services.AddSingleton<AccountSecurityHttp>();
+        builder.Services.AddScoped<AccountRecoveryService>();
+        builder.Services.AddScoped<HeldSalesService>();
+        builder.Services.AddScoped<RestaurantKitchenSettingsService>();
+        builder.Services.AddScoped<PharmacyService>();
+        builder.Services.AddHostedService<HeldSalesExpiryWorker>();
+        builder.Services.AddSingleton<PdfA3InvoiceService>();
+        builder.Services.AddSingleton<InvoicePdfService>();
+        builder.Services.AddScoped<QuotePdfService>();
+        builder.Services.AddSingleton<BarcodeLabelPdfService>();
+        builder.Services.AddSingleton<DeviceServiceLabelService>();
+        builder.Services.AddSingleton<ReservationPdfService>();
+        builder.Services.AddSingleton<ReceiptPdfService>();
+        builder.Services.AddSingleton<TabularExportService>();
+        builder.Services.AddSingleton<CashMovementPdfService>();
+        builder.Services.AddSingleton<AgentClosingPdfService>();
+        builder.Services.AddScoped<DashboardService>();
+        builder.Services.AddScoped<JewelrySaleOptionsService>();
+        builder.Services.AddScoped<JewelryInvoiceLayoutService>();
+        builder.Services.AddScoped<DocumentNavigationService>();
+        builder.Services.AddScoped<ControlCenterService>();
+        builder.Services.AddScoped<WhatsAppCampaignService>();
+        builder.Services.AddScoped<AccountStatementWhatsAppService>();
+        builder.Services.AddSingleton<WhatsAppWakeSignal>();
+        builder.Services.AddHostedService<WhatsAppSchemaBootstrap>();
+        builder.Services.AddSingleton<WhatsAppOperationNotifier>();
+        builder.Services.AddHostedService<WhatsAppOperationWorker>();
+        builder.Services.AddHttpClient("WhatsAppGateway", client => client.Timeout = TimeSpan.FromSeconds(12));
+        if (!builder.Configuration.GetValue<bool>("LocalPreview"))
+        {
+            builder.Services.AddHostedService<WhatsAppDispatcher>();
+        }
+        builder.Services.Configure<ZatcaOptions>(
+            builder.Configuration.GetSection("Zatca"));
+        builder.Services.AddSingleton<ZatcaRepository>();
+        builder.Services.AddSingleton<ZatcaDocumentBuilder>();
+        builder.Services.AddScoped<ZatcaAdministrationService>();
+        builder.Services.AddSingleton<ZatcaSupportAccessService>();
+        builder.Services.AddScoped<ZatcaOnboardingService>();
+        builder.Services.AddScoped<ZatcaComplianceTestService>();
+        builder.Services.AddScoped<ZatcaConnectionLifecycleService>();
+        builder.Services.AddScoped<ZatcaProductionSubmissionService>();
+        builder.Services.AddSingleton<ZatcaDatabaseVault>();
+        builder.Services.AddSingleton<DatabaseBackupService>();
+        builder.Services.AddSingleton<GoogleDriveBackupService>();
+        builder.Services.AddHttpClient("GoogleDriveBackup", client =>
+        {
+            client.Timeout = TimeSpan.FromSeconds(30);
+        });
+        // Durable Google token protection must survive hosted-worker and host
+        // restarts. Unlike antiforgery keys, losing these keys would force the
+        // administrator to reconnect Drive and is not an acceptable recovery path.
+        builder.Services.AddDataProtection()
+            .SetApplicationName("PRITEZO-ERP-GoogleDrive-Backup")
+            .PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(AppContext.BaseDirectory, "App_Data", "BackupKeys")))
+            .ProtectKeysWithDpapi();
+        builder.Services.AddSingleton<ReportStorageCleanupService>();
+        // Keep the background backup and cleanup workers out of LocalPreview.
+        // Administrators can still use on-demand registered endpoints there.
+        if (!builder.Configuration.GetValue<bool>("LocalPreview"))
+        {
+            builder.Services.AddHostedService<AutomaticReportStorageCleanupWorker>();
+        }
+        if (!builder.Configuration.GetValue<bool>("LocalPreview"))
+        {
+            builder.Services.AddHostedService<AutomaticDatabaseBackupWorker>();
+        }
+        if (!builder.Configuration.GetValue<bool>("LocalPreview"))
+        {
+            builder.Services.AddHostedService<GoogleDriveBackupWorker>();
+        }
+        builder.Services.AddHttpClient<PlatformIntegrationService>()
+            .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
+            {
+                MaxConnectionsPerServer = 4,
+                PooledConnectionLifetime = TimeSpan.FromMinutes(10),
+                AllowAutoRedirect = false
+            });
+        builder.Services.AddHttpClient("SystemUpdates", client =>
+            {
+                client.Timeout = TimeSpan.FromSeconds(15);
+                client.DefaultRequestHeaders.UserAgent.ParseAdd("PRITEZO-ERP-Updater/1.0");
+            })
+            .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
+            {
+                AllowAutoRedirect = false,
+                AutomaticDecompression = System.Net.DecompressionMethods.None,
+                Proxy = null,
+                UseProxy = false,
+                CookieContainer = new System.Net.CookieContainer(),
+                UseCookies = false
+            });
+        builder.Services.AddSingleton<SystemUpdateDiscoveryService>();
+        builder.Services.AddHttpClient("SystemUpdateDownload", client =>
+                client.Timeout = TimeSpan.FromMinutes(20))
+            .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
+            {
+                AllowAutoRedirect = false,
+                AutomaticDecompression = System.Net.DecompressionMethods.None,
+                Proxy = null,
+                UseProxy = false,
+                CookieContainer = new System.Net.CookieContainer(),
+                UseCookies = false
+            });
+        builder.Services.AddSingleton<SystemUpdateInstallerService>();
+        builder.Services.AddSingleton<DatabaseMigrationService>();
+        builder.Services.AddSingleton<CatalogTransferDatabase>();
+        builder.Services.AddSingleton<ItemCleanupDatabase>();
+        if (!builder.Configuration.GetValue<bool>("LocalPreview"))
+        {
+            builder.Services.AddHostedService<CatalogTransferWorker>();
+        }
+        if (!builder.Configuration.GetValue<bool>("LocalPreview"))
+        {
+            builder.Services.AddHostedService<ItemCleanupWorker>();
+        }
+        // The queue wake signal is deliberately independent from worker deployment
+        // details; the local preview mode keeps document generation read-only.
+        builder.Services.AddSingleton<ZatcaWakeSignal>();
+        builder.Services.AddHttpClient("ZATCA", client => client.Timeout = TimeSpan.FromSeconds(20));
+        if (!builder.Configuration.GetValue<bool>("LocalPreview"))
+        {
+            builder.Services.AddHostedService<ZatcaWorker>();
+        }
+        builder.Services.AddHostedService<ZatcaNavigationBootstrap>();
+        builder.Services.AddHostedService<DatabaseBackupNavigationBootstrap>();
+        builder.Services.AddHostedService<OptionalSalesScreensBootstrap>();
+        builder.Services.AddHostedService<SalonNavigationBootstrap>();
+        builder.Services.AddHostedService<AutoPartsNavigationBootstrap>();
+        builder.Services.AddHostedService<PharmacyNavigationBootstrap>();
+        builder.Services.AddProblemDetails();
+        builder.Services.ConfigureHttpJsonOptions(options =>
+        {
+            options.SerializerOptions.MaxDepth = 64;
+            options.SerializerOptions.ReferenceHandler =
+                System.Text.Json.Serialization.ReferenceHandler.IgnoreCycles;
+        });
+
+        builder.Services.AddCors(options =>
+        {
+            options.AddPolicy("Flutter", policy => policy
+                .WithOrigins("http://localhost:5080", "http://127.0.0.1:5080", "http://localhost:7056")
+                .AllowAnyHeader()
+                .AllowAnyMethod()
+                .AllowCredentials());
+        });
+
+        var app = builder.Build();
+        // The ERP application owns the database lifecycle. During process startup,
+        // ensure the live additive column exists before any request can query it;
+        // no manual SQL is required for an application upgrade.
+        await app.Services.GetRequiredService<DatabaseMigrationService>().MigrateAsync();
+        var documentSaveLocks = new ConcurrentDictionary<string, SemaphoreSlim>();
+
+        app.UseExceptionHandler(error => error.Run(async context =>
+        {
+            context.Response.StatusCode = StatusCodes.Status500InternalServerError;
+            context.Response.ContentType = "application/problem+json";
+            await context.Response.WriteAsJsonAsync(new
+            {
+                Message = "خطأ في النظام",
+                Detail = "تعذر إكمال الطلب. حاول مرة أخرى أو اطلب من الدعم مراجعة السجل."
+            });
+        }));
+
+        app.UseCors();
+        app.UseDefaultFiles();
+        app.Use(async (context, next) =>
+        {
+            // Ordinary browser routes are intentionally static. The System Updates
+            // artifact API is a signed power-action surface: a foreign Origin/Referer
+            // cannot submit it even when the same operator is logged into the UI.
+            if (SystemUpdateRouteSecurity.IsStateChanging(
+                    context.Request.Method, context.Request.Path)
+                && !SystemUpdateRouteSecurity.IsSameOriginBrowserRequest(
+                    context.Request.Method,
+                    context.Request.Path,
+                    context.Request.Headers.Authorization.FirstOrDefault(),
+                    context.Request.Headers.Origin.FirstOrDefault(),
+                    context.Request.Headers.Referer.FirstOrDefault(),
+                    context.Request.Host.Value,
+                    context.Request.Scheme,
+                    context.Request.IsHttps))
+            {
+                context.Response.Headers.CacheControl = "no-store, no-cache, max-age=0";
+                context.Response.Headers["X-Content-Type-Options"] = "nosniff";
+                context.Response.StatusCode = StatusCodes.Status403Forbidden;
+                context.Response.ContentType = "application/json; charset=utf-8";
+                await context.Response.WriteAsJsonAsync(SystemUpdateRouteSecurity.InvalidBrowserOriginProblem);
+                return;
+            }
+            await next();
+        });
+        app.UseStaticFiles();
+
+        app.MapPost("/api/auth/recovery/request", (RecoveryClientRequest request, AccountRecoveryService recovery, CancellationToken ct) =>
+            RecoveryEndpoints.RequestAsync(request, recovery, ct));
+        app.MapPost("/api/auth/recovery/status", (RecoveryClientRequest request, AccountRecoveryService recovery, CancellationToken ct) =>
+            RecoveryEndpoints.StatusAsync(request, recovery, ct));
+        app.MapPost("/api/auth/recovery/reset", (RecoveryResetRequest request, AccountRecoveryService recovery, CancellationToken ct) =>
+            RecoveryEndpoints.ResetAsync(request, recovery, ct));
+        // First-run is deliberately scoped to the earliest activation window and is
+        // unavailable after an administrator exists or after the operator defers it.
+        app.MapGet("/api/auth/first-run/status", (HttpContext context, AccountSessionStore sessions, CancellationToken ct) =>
+            FirstRunEndpoints.StatusAsync(context, sessions, ct));
+        app.MapPost("/api/auth/first-run/setup", (FirstRunSetupRequest request, HttpContext context, AccountSessionStore sessions, CancellationToken ct) =>
+            FirstRunEndpoints.SetupAsync(request, context, sessions, ct));
+        app.MapPost("/api/auth/first-run/skip", (HttpContext context, AccountSessionStore sessions, CancellationToken ct) =>
+            FirstRunEndpoints.SkipAsync(context, sessions, ct));
+        app.Use(async (context, next) =>
+        {
+            // Browser password fields cannot be reliably masked from a font cipher.
+            // A one-time POST keeps these provisioning commands out of operator saved-link
+            // URLs/history while polling the public status endpoint without secrets.
+            bool passwordSetup = context.Request.Method == HttpMethods.Post &&
+                (context.Request.Path.Equals("/api/auth/first-run/setup", StringComparison.OrdinalIgnoreCase) ||
+                 context.Request.Path.Equals("/api/auth/first-run/skip", StringComparison.OrdinalIgnoreCase));
+            // These are implicit-consent registrations, not credential proofs. Pair
+            // them with the verifier's request-and-source throttle so an unauthenticated
+            // replay cannot amplify database/notification fan-out.
+            bool recoveryRegistration = context.Request.Method == HttpMethods.Post &&
+                context.Request.Path.Equals("/api/auth/recovery/request", StringComparison.OrdinalIgnoreCase);
+            if (!(passwordSetup || recoveryRegistration))
+            {
+                await next();
+                return;
+            }
+
+            try
+            {
+                var gateway = context.RequestServices.GetRequiredService<IOracleSalesGateway>();
+                // Background schema repair shares enterprise command gates with
+                // first-run reads. Keep bootstrapping admission command-scoped so a
+                // recovery of a failed sequence cannot time out the login status path.
+                await DatabaseOperationGate.RunInDatabaseBootstrapAsync(
+                    context.RequestAborted,
+                    async operationCancellation =>
+                    {
+                        await gateway.EnsureNotificationsSchemaAsync(operationCancellation);
+                        await gateway.EnsureAccessControlSchemaAsync(operationCancellation);
+                    });
+            }
+            catch
+            {
+                context.Response.Headers.CacheControl = "no-store, no-cache, max-age=0";
+                context.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
+                context.Response.ContentType = "application/json; charset=utf-8";
+                await context.Response.WriteAsJsonAsync(new
+                {
+                    Message = "خدمة الاستعادة غير جاهزة",
+                    Detail = "تعذر تجهيز مكان آمن لإرسال طلب التأكيد حالياً؛ لم يتم تنفيذ أي تغيير."
+                });
+                return;
+            }
+
+            var buffer = new MemoryStream(4096);
+            var originalBody = context.Response.Body;
+            context.Response.Body = buffer;
+            await next();
+            buffer.Position = 0;
+            await buffer.CopyToAsync(originalBody);
+        });
+        app.MapGet("/api/auth/session", (HttpContext context) => SessionEndpoints.Status(context));
+        app.MapPost("/api/auth/session/activity", (HttpContext context, AccountSessionStore sessions, CancellationToken ct) =>
+            SessionEndpoints.ActivityAsync(context, sessions, ct));
+        app.MapGet("/api/system/database-migrations/status", (DatabaseMigrationService migrations) =>
+        {
+            var status = migrations.Status;
+            return Results.Ok(new
+            {
+                ready = status.Ready,
+                migrationId = status.MigrationId,
+                message = status.Message,
+                // Exceptions stay in the server log; this endpoint is pre-login.
+                error = (string?)null
+            });
+        });
+        app.MapPost("/api/auth/logout", (HttpContext context, AccountSessionStore sessions) =>
+            SessionEndpoints.LogoutAsync(context, sessions));
+        app.MapPost("/api/auth/download-ticket", (
+            DownloadTicketRequest request,
+            HttpContext context,
+            AccountSecurityHttp security) => security.CreateDownloadTicket(request, context));
+
+        app.MapGet("/api/sales/held", (long checkpointNo, HeldSalesService svc, CancellationToken ct) =>
+            svc.ListAsync(checkpointNo, ct));
+        app.MapPut("/api/sales/held/{id:guid}", (Guid id, HoldSaleRequest request, HeldSalesService svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeAccess(platform, request.Access, false, "Cashier.hold", ct, () => svc.HoldAsync(id, request)));
+        app.MapDelete("/api/sales/held/{id:guid}", (Guid id, long userNo, int revision, HeldSalesService svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeAccess(platform, new PlatformRequest(userNo, null, []), false, "Cashier.hold", ct, () => svc.RemoveAsync(id, revision)));
+
+        app.MapGet("/api/restaurant/tables", (long checkpointNo, HeldSalesService svc, CancellationToken ct) =>
+            svc.RestaurantTablesAsync(checkpointNo, ct));
+        app.MapPost("/api/restaurant/tables/{tableNo:int}", (int tableNo, long userNo, HeldSalesService svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeAccess(platform, new PlatformRequest(userNo, null, []), false, $"RestaurantTable.{tableNo}", ct, () => svc.RestaurantSetTableAsync(tableNo, userNo)));
+        app.MapDelete("/api/restaurant/tables/{tableNo:int}/{id:guid}", (int tableNo, Guid id, long userNo, int revision, HeldSalesService svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeAccess(platform, new PlatformRequest(userNo, null, []), false, $"RestaurantTable.{tableNo}", ct, () => svc.RestaurantClearTableAsync(tableNo, id, revision)));
+        // An occupied table may be edited by its cashier or, with the finite
+        // display-management grant, by the branch kitchen/display terminal.
+        app.MapPut("/api/restaurant/tables/{tableNo:int}/{id:guid}", (int tableNo, Guid id, HoldSaleRequest request, HeldSalesService svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeAccess(platform, request.Access, false, $"RestaurantTable.{tableNo}", ct, () => svc.RestaurantUpdateTableAsync(tableNo, id, request)));
+        app.MapPost("/api/restaurant/tables/{tableNo:int}/{id:guid}/cancel", (int tableNo, Guid id, CancelTableOrderRequest request, HeldSalesService svc, CancellationToken ct) =>
+            svc.RestaurantCancelTableAsync(tableNo, id, request));
+        app.MapGet("/api/restaurant/kitchen-settings", (long checkpointNo, string? scope, RestaurantKitchenSettingsService svc, CancellationToken ct) =>
+            svc.GetAsync(checkpointNo, scope, ct));
+        app.MapPut("/api/restaurant/kitchen-settings", (RestaurantKitchenSettingsRequest request, RestaurantKitchenSettingsService svc, CancellationToken ct) =>
+            svc.SaveAsync(request, ct));
+
+        app.MapGet("/health", () => Results.Ok(new { Status = "Healthy" }));
+
+        app.MapGet("/api/platform/status", (PlatformIntegrationService svc, CancellationToken ct) => svc.StatusAsync(ct));
+        // Manager-only patch service. The endpoint deliberately calls the restart
+        // dispatcher only after the user explicitly requests an installation.
+        app.MapGet("/api/system/updates/status", (bool? refresh, string? channel, SystemUpdateDiscoveryService svc, CancellationToken ct) =>
+            svc.GetStatusAsync(refresh == true, channel, ct));
+        app.MapGet("/api/system/updates/install-status", (SystemUpdateInstallerService svc) => svc.GetStatus());
+        app.MapPost("/api/system/updates/install", (HttpContext context, SystemUpdateInstallerService svc) =>
+        {
+            var outcome = context.Request.Query.TryGetValue("stableChannel", out _)
+                ? (context.Request.Query.TryGetValue("stable", out var stableQuery)
+                    ? svc.StartInstallForStableChannel(
+                        ZatcaRepository.TryParse(
+                            string.Concat(stableQuery)) is { } stableCandidate &&
+                        string.Equals(
+                            ZatcaRepository.Normalize(stableCandidate),
+                            ZatcaRepository.Normalize(
+                                BuildInfo.Current.DistributionChannel),
+                            StringComparison.Ordinal))
+                    : SystemUpdateInstallCheckOutcome.StableQueryMalformed)
+                : svc.StartInstall();
+            return outcome switch
+            {
+                SystemUpdateInstallCheckOutcome.Accepted => Results.Accepted(
+                    "/api/system/updates/install-status",
+                    svc.GetStatus()),
+                SystemUpdateInstallCheckOutcome.WrongChannel => Results.Problem(
+                    statusCode: StatusCodes.Status409Conflict,
+                    title: "قناة تحديث غير مطابقة",
+                    detail: "هذا البناء مثبت على قناة التطوير. تصفح قناة التطوير ليتم التحقق من قائمة البناء المثبت نفسه قبل تنزيل أي أثر برتبة أعلى."),
+                SystemUpdateInstallCheckOutcome.StableQueryMalformed => Results.BadRequest(
+                    new { Message = "قناة التحقق غير صالحة", Detail = "أعد تحميل قائمة التحديثات من المنتج المثبت قبل طلب التنزيل." }),
+                SystemUpdateInstallCheckOutcome.Unauthorized => Results.Json(
+                    new { Message = "إجراء غير مسموح", Detail = "طلب التنزيل مرفوض لعدم تحقق المصادقة." },
+                    statusCode: StatusCodes.Status401Unauthorized),
+                SystemUpdateInstallCheckOutcome.PayloadTooLarge => Results.Problem(
+                    statusCode: StatusCodes.Status413PayloadTooLarge,
+                    title: "طلب التنزيل كبير جداً",
+                    detail: "اترك صندوق طلب التنزيل خالياً واستخدم النموذج المعتمد من الإدارة."),
+                // Refuse power-action MIME families before Minimal API form
+                // deserialization; the fixed endpoint does not accept multipart.
+                SystemUpdateInstallCheckOutcome.UnsupportedMediaType => Results.Problem(
+                    statusCode: StatusCodes.Status415UnsupportedMediaType,
+                    title: "نوع الطلب غير مدعوم",
+                    detail: "هذا الإجراء يقبل طلباً فارغاً فقط. لم يتم تنفيذ أي تنزيل."),
+                // Any browser-navigation, cross-site, top-level, or state-less
+                // request is non-actionable; the public prelogin guard repeats
+                // this as a server-authoritative defense for every client.
+                _ => Results.Problem(
+                    statusCode: StatusCodes.Status409Conflict,
+                    title: "إجراء غير صالح",
+                    detail: "اضغط زر التنزيل داخل مركز التحديثات بعد تحميل بيانات التحقق."),
+            };
+        });
+        app.MapPost("/api/platform/activate", (PlatformActivationRequest request, PlatformIntegrationService svc, CancellationToken ct) => svc.ActivateAsync(request, ct));
+        app.MapPost("/api/platform/activation-request", (PlatformActivationRequestCreate request, PlatformIntegrationService svc, CancellationToken ct) => svc.RequestActivationAsync(request, ct));
+        app.MapPost("/api/platform/refresh", (PlatformIntegrationService svc, CancellationToken ct) => svc.RefreshAsync(ct));
+        app.MapGet("/api/platform/subscription", (PlatformIntegrationService svc, CancellationToken ct) => svc.SubscriptionAsync(ct));
+        app.MapGet("/api/platform/subscription/packages", (PlatformIntegrationService svc, CancellationToken ct) => svc.SubscriptionPackagesAsync(ct));
+        app.MapGet("/api/platform/subscription/add-ons", (PlatformIntegrationService svc, CancellationToken ct) => svc.SubscriptionAddOnsAsync(ct));
+        app.MapGet("/api/platform/subscription/requests", (PlatformIntegrationService svc, CancellationToken ct) => svc.SubscriptionRequestsAsync(ct));
+        app.MapPost("/api/platform/subscription/requests", (PlatformSubscriptionRequest request, PlatformIntegrationService svc, CancellationToken ct) => svc.RequestSubscriptionOrUpgradeAsync(request, ct));
+        app.MapPost("/api/platform/support/tickets", (PlatformSupportRequest request, PlatformIntegrationService svc, CancellationToken ct) => svc.CreateSupportTicketAsync(request, ct));
+        app.MapGet("/api/platform/support/conversations", (PlatformIntegrationService svc, CancellationToken ct) => svc.SupportConversationsAsync(ct));
+        app.MapGet("/api/platform/support/conversations/{id:long}/messages", (long id, PlatformIntegrationService svc, CancellationToken ct) => svc.SupportMessagesAsync(id, ct));
+        app.MapPost("/api/platform/support/conversations/{id:long}/messages", (long id, PlatformSupportMessage message, PlatformIntegrationService svc, CancellationToken ct) => svc.SendSupportMessageAsync(id, message, ct));
+        // Unsigned bootstrapper only: it downloads a release whose real executable is Authenticode-verified before launch.
+        app.MapGet("/api/local-print-agent/download", () =>
+        {
+            // The launcher has one exact beta owner in every shape. The real
+            // release-channel decision belongs to the downloaded signed Agent,
+            // whose updater cannot move a development install away from dev.
+            var launcher = LocalPrintAgentDistributionLauncher.FromOwningExecutable(
+                BuildInfo.DevelopmentExecutableName,
+                BuildInfo.DevelopmentProcessName,
+                BuildInfo.DevelopmentPairingPrincipalSid,
+                BuildInfo.DevelopmentPairingArtifactParentDirectory,
+                BuildInfo.DevelopmentStableAuthenticodeSha256,
+                BuildInfo.DevelopmentPairingFileName,
+                BuildInfo.DevelopmentSupportCliExecutableName);
+            return Results.File(
+                Convert.FromBase64String(launcher.Base64),
+                "application/octet-stream",
+                launcher.DownloadedExecutableName);
+        });
+
+        app.MapGet("/api/whatsapp-campaign/recipients", (
+            long checkpointNo,
+            string audience,
+            string category,
+            long? partyNo,
+            long? supplierTransferNo,
+            DateTime? fromDate,
+            DateTime? toDate,
+            WhatsAppCampaignService svc,
+            CancellationToken ct) =>
+            svc.RecipientsAsync(checkpointNo, audience, category, partyNo, supplierTransferNo, fromDate, toDate, ct));
+        app.MapGet("/api/whatsapp-campaign/setup", (long checkpointNo, WhatsAppCampaignService svc, CancellationToken ct) =>
+            svc.SetupAsync(checkpointNo, ct));
+        app.MapPost("/api/whatsapp-campaign/attachment", (
+            long checkpointNo,
+            IFormFile? file,
+            WhatsAppCampaignService svc,
+            PlatformIntegrationService platform,
+            CancellationToken ct) =>
+            AuthorizeWhatsAppCampaign(platform, checkpointNo, ct, () => svc.UploadAttachmentAsync(file)))
+            .DisableAntiforgery();
+        app.MapPost("/api/whatsapp-campaign/send", (
+            WhatsAppCampaignRequest request,
+            WhatsAppCampaignService svc,
+            PlatformIntegrationService platform,
+            CancellationToken ct) =>
+            AuthorizeWhatsAppCampaign(platform, request.CheckpointNo, ct, () => svc.SendAsync(request)));
+
+        app.MapPost("/api/auth/login", async (LoginRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
+        {
+            try
+            {
+                return Results.Ok(await svc.LoginAsync(request, ct));
+            }
+            catch (ArgumentException ex)
+            {
+                // Password-change completion is a safe resumable step; ordinary login
+                // validation stays generic so the exact audit reason cannot be probed.
+                if (ex.Message.StartsWith("تم إنشاء كلمة مرور جديدة"))
+                    return Results.Problem(
+                        statusCode: StatusCodes.Status428PreconditionRequired,
+                        title: "تم تغيير كلمة المرور",
+                        detail: ex.Message);
+                logger.LogWarning("فشل تسجيل الدخول: لم يُطابق اسم المستخدم القيمة المحفوظة أو كلمة المرور المدخلة.");
+                return Results.Json(
+                    new { Message = "بيانات الدخول غير صحيحة", Detail = "لم يتم منحك الوصول." },
+                    statusCode: StatusCodes.Status401Unauthorized);
+            }
+            catch (RestrictedUserBusyException ex)
+            {
+                logger.LogWarning("تأجيل تسجيل الدخول: حساب مسؤول تطوير يمتلك جلسة حيوية ({Message}).", ex.Message);
+                return Results.Problem(
+                    statusCode: StatusCodes.Status409Conflict,
+                    title: ex.Session.Title,
+                    detail: ex.Session.Detail);
+            }
+        });
+        app.MapGet("/api/catalog", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) => svc.GetCatalogAsync(checkpointNo, ct));
+        app.MapGet("/api/pharmacy/items", (long checkpointNo, string? query, PharmacyService svc, CancellationToken ct) =>
+            svc.ItemsAsync(checkpointNo, query, ct));
+        app.MapPost("/api/pharmacy/items", (PharmacyItemSave request, PharmacyService svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePharmacyItems(platform, request.CheckpointNo, true, ct, () => svc.SaveItemAsync(request)));
+        // Dispensing lookup is intentionally not an item-administration action:
+        // a cashier may scan a medication barcode without becoming able to edit
+        // regulatory master data. The handler still exposes only sale fields.
+        app.MapGet("/api/pharmacy/resolve", (long checkpointNo, string code, PharmacyService svc, CancellationToken ct) =>
+            svc.ResolveBarcodeAsync(checkpointNo, code, ct));
+        app.MapGet("/api/pharmacy/packages", (long checkpointNo, string itemBarcode, PharmacyService svc, CancellationToken ct) =>
+            svc.PackagesAsync(checkpointNo, itemBarcode, ct));
+        app.MapPost("/api/pharmacy/packages/receive", (PharmacyPackageReceive request, PharmacyService svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePharmacyItems(platform, request.CheckpointNo, true, ct, () => svc.ReceivePackageAsync(request)));
+        app.MapGet("/api/pharmacy/rsd/outbox", (long checkpointNo, PharmacyService svc, CancellationToken ct) =>
+            svc.RsdOutboxAsync(checkpointNo, ct));
+        app.MapGet("/api/pharmacy/rsd/settings", (long checkpointNo, long channelNo, PharmacyService svc, CancellationToken ct) =>
+            svc.RsdChannelSettingsAsync(checkpointNo, channelNo, ct));
+        app.MapPost("/api/pharmacy/rsd/settings", (PharmacySettingsSave request, PharmacyService svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePharmacyAccess(platform, request.CheckpointNo, true, "Pharmacy.rsdAdmin", ct, () => svc.SaveRsdChannelSettingsAsync(request)));
+        app.MapGet("/api/sales/network-methods", (IOracleSalesGateway svc, CancellationToken ct) => svc.GetNetworkMethodsAsync(ct));
+        app.MapGet("/api/navigation", (long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            platform.AuthorizeEndpointAsync(checkpointNo, false, "AccessMenu", utilityAction: true, endpointCode: "POST /api/erp/navigation/access", ct)
+                .ContinueWith(access => access.Result.IsAllowed ? svc.GetNavigationAsync(checkpointNo, access.Result.Delegation!, ct) : Task.FromResult<IResult>(access.Result.Failure!), ct)
+                .Unwrap());
+
+        app.MapGet("/api/salon/technicians", (long checkpointNo, bool? activeOnly, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SalonTechniciansAsync(checkpointNo, activeOnly, ct));
+        app.MapPost("/api/salon/technicians", (SalonTechnicianSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeSalon(platform, request.CheckpointNo, true, ct, () => svc.SaveSalonTechnicianAsync(request)));
+        app.MapDelete("/api/salon/technicians/{id:long}", (long id, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeSalon(platform, checkpointNo, true, ct, () => svc.DeleteSalonTechnicianAsync(id)));
+        app.MapGet("/api/salon/tasks", (long checkpointNo, long? technicianNo, string? status, DateTime? fromDate, DateTime? toDate, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SalonTasksAsync(checkpointNo, technicianNo, status, fromDate, toDate, ct));
+        app.MapPost("/api/salon/tasks/{id:long}/status", (long id, SalonTaskStatusRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeSalon(platform, request.CheckpointNo, false, ct, () =>
+                svc.UpdateSalonTaskStatusAsync(id, request.Status, request.TimerMinutes, request.ExpectedUpdatedAt,
+                request.Date, request.ExpectedUpdatedAt is not null, request.CheckpointNo)));
+        app.MapGet("/api/salon/reports/technicians", (long checkpointNo, DateTime fromDate, DateTime toDate, long? technicianNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SalonTechnicianReportAsync(checkpointNo, fromDate, toDate, technicianNo, ct));
+        app.MapGet("/api/salon/reports/technicians/export.{format}", (string format, long checkpointNo, DateTime fromDate, DateTime toDate, long? technicianNo, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
+            export.SalonTechnicianParticipationAsync(checkpointNo, fromDate, toDate, technicianNo, format, ct));
+        app.MapGet("/api/salon/sales/{saleNo:long}/technicians/{technicianNo:long}/ticket.pdf", (long saleNo, long technicianNo, long checkpointNo, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
+            export.SalonSaleTicketAsync(checkpointNo, saleNo, technicianNo, ct));
+
+        app.MapGet("/api/dashboard", (long checkpointNo, DateTime fromDate, DateTime toDate, long? userNo, long? customerNo, DashboardService svc, CancellationToken ct) =>
+            svc.GetAsync(checkpointNo, fromDate, toDate, userNo, customerNo, ct));
+
+        app.MapGet("/api/documents/navigation", (long checkpointNo, string kind, long? referenceNo, string direction, DocumentNavigationService svc, CancellationToken ct) =>
+            svc.GetAsync(checkpointNo, kind, referenceNo, direction, ct));
+
+        app.MapPost("/api/dashboard/monthly-target", (
+            MonthlyTargetRequest request,
+            DashboardService svc,
+            PlatformIntegrationService platform,
+            CancellationToken ct) =>
+            AuthorizeDashboardTargetAsync(
+                platform,
+                request.CheckpointNo,
+                ct,
+                () => svc.SaveMonthlyTargetAsync(request)));
+
+        app.MapGet("/api/control/{formName}", (string formName, long checkpointNo, DateTime fromDate, DateTime toDate, long? userNo, long? customerNo, long? accountNo, string? documentKind, ControlCenterService svc, CancellationToken ct) =>
+            svc.GetRowsAsync(formName, checkpointNo, fromDate, toDate, userNo, customerNo, accountNo, documentKind, ct));
+        app.MapGet("/api/control/setup", (long checkpointNo, ControlCenterService svc, CancellationToken ct) => svc.SetupAsync(checkpointNo, ct));
+        app.MapGet("/api/control/{formName}/export.{format}", (string formName, string format, long checkpointNo, DateTime fromDate, DateTime toDate, long? userNo, long? customerNo, long? accountNo, string? documentKind, ControlCenterService control, TabularExportService export, CancellationToken ct) =>
+            export.ControlAsync(formName, checkpointNo, fromDate, toDate, userNo, customerNo, accountNo, documentKind, format, control, ct));
+
+        app.MapGet("/api/erp/parties/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.PartiesSetupAsync(checkpointNo, ct));
+        app.MapGet("/api/erp/parties", (long checkpointNo, int kind, string? statuses, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.PartiesAsync(checkpointNo, kind, statuses, ct));
+        app.MapPost("/api/erp/parties", (PartySaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, request, request.Kind == 1 ? "Suppliers" : "Customers", true, ct, () => svc.SavePartyAsync(request)));
+        app.MapDelete("/api/erp/parties/{partyNo:long}", (long partyNo, long checkpointNo, int kind, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, new PlatformRequest(checkpointNo, null, []), kind == 1 ? "Suppliers" : "Customers",
+                false, ct, () => svc.DeletePartyAsync(partyNo, kind)));
+        app.MapGet("/api/erp/party-balances/setup", (long checkpointNo, int kind, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.PartyBalancesSetupAsync(checkpointNo, kind, ct));
+        app.MapGet("/api/erp/party-balances", (long checkpointNo, int kind, string? statuses,
+            long? partyNo, long? userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.PartyBalancesAsync(checkpointNo, kind, statuses, partyNo, userNo, ct));
+        app.MapGet("/api/erp/party-balances/export.{format}", (string format, long checkpointNo, int kind, string? statuses,
+            long? partyNo, long? userNo, IOracleSalesGateway svc,
+            TabularExportService export, CancellationToken ct) =>
+            export.PartyBalancesAsync(checkpointNo, kind, statuses, partyNo, userNo, format, ct));
+
+        app.MapGet("/api/erp/master/{formName}", (string formName, long checkpointNo, string? statuses, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SimpleMasterRowsAsync(formName, checkpointNo, statuses, ct));
+        app.MapPost("/api/erp/master/{formName}", (string formName, SimpleMasterSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, request, formName, true, ct, () => svc.SaveSimpleMasterRowAsync(formName, request)));
+        app.MapDelete("/api/erp/master/{formName}/{no:long}", (string formName, long no, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, new PlatformRequest(checkpointNo, null, []), formName, false, ct, () => svc.DeleteSimpleMasterRowAsync(formName, no)));
+        app.MapGet("/api/erp/system/company", (IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetCompanySettingsAsync(ct));
+        app.MapPost("/api/erp/system/company", (CompanySettingsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, request, "Company", true, ct, () => svc.SaveCompanySettingsAsync(request)));
+        app.MapGet("/api/erp/system/vat-operations", (IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetVatOperationsAsync(ct));
+        app.MapPost("/api/erp/system/vat-operations", (VatOperationsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, request, "VatOperations", true, ct, () => svc.SaveVatOperationsAsync(request)));
+        app.MapGet("/api/erp/system/vat-settings", (IOracleSalesGateway svc, CancellationToken ct) => svc.GetVatSettingsAsync(ct));
+        app.MapPost("/api/erp/system/vat-settings", (VatSettingsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePrivilegedErp(platform, request, "VatSettings", ct, () => svc.SaveVatSettingsAsync(request)));
+        app.MapPost("/api/erp/system/zatca/support/login", (
+            ZatcaSupportLoginRequest request,
+            HttpContext context,
+            ZatcaSupportAccessService support,
+            CancellationToken ct) => support.LoginAsync(request, context, ct));
+        app.MapPost("/api/erp/system/zatca/support/logout", (HttpRequest request, ZatcaSupportAccessService support) =>
+            support.LogoutAsync(request));
+        app.MapPost("/api/erp/system/zatca/support/access-request", (
+            ZatcaPlatformAccessRequest request,
+            PlatformIntegrationService platform,
+            CancellationToken ct) => platform.CreateZatcaSupportRequestAsync(request, ct));
+        app.MapGet("/api/erp/system/zatca/support/access-status", (
+            long checkpointNo,
+            PlatformIntegrationService platform,
+            ZatcaSupportAccessService support,
+            CancellationToken ct) => platform.ActiveZatcaSupportStatusAsync(
+                checkpointNo,
+                () => support.CurrentSession(),
+                DateTime.UtcNow,
+                BuildInfo.Current.InductionPublicKeyBase64,
+                ct));
+        app.MapGet("/api/erp/system/zatca-sending", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetZatcaSendingSettingsAsync(checkpointNo, ct));
+        app.MapPost("/api/erp/system/zatca-sending", (ZatcaSendingSaveRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SaveZatcaSendingSettingsAsync(request, ct));
+        app.MapGet("/api/erp/system/zatca/setup", (long checkpointNo, HttpRequest request, ZatcaAdministrationService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
+            svc.SetupAsync(checkpointNo, request.AllowsZatcaAdministrationPermission(support), ct));
+        app.MapPut("/api/erp/system/zatca/setup", (ZatcaSetupSaveRequest request, HttpRequest http, ZatcaAdministrationService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
+            svc.SaveSettingsAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
+        app.MapPost("/api/erp/system/zatca/reinitialize", (ZatcaReinitializeRequest request, HttpRequest http, ZatcaAdministrationService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
+            svc.ReinitializeAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
+        app.MapGet("/api/erp/system/zatca/vault", (HttpRequest request, ZatcaDatabaseVault surface, ZatcaSupportAccessService support, CancellationToken ct) =>
+            surface.GetReadinessAsync(request.AllowsZatcaAdministrationPermission(support), ct));
+        app.MapPost("/api/erp/system/zatca/vault/self-test", (HttpRequest request, ZatcaDatabaseVault surface, ZatcaSupportAccessService support, CancellationToken ct) =>
+            surface.SelfTestAsync(request.AllowsZatcaAdministrationPermission(support), ct));
+        app.MapPost("/api/erp/system/zatca/csr", (ZatcaCsrRequest request, HttpRequest http, ZatcaOnboardingService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
+            svc.CreateCsrAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
+        app.MapPost("/api/erp/system/zatca/compliance-csid", (ZatcaComplianceCsidRequest request, HttpRequest http, ZatcaOnboardingService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
+            svc.RequestComplianceCsidAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
+        app.MapPost("/api/erp/system/zatca/production-csid", (ZatcaProductionCsidRequest request, HttpRequest http, ZatcaOnboardingService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
+            svc.RequestProductionCsidAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
+        app.MapGet("/api/erp/system/zatca/compliance-tests", (long checkpointNo, HttpRequest http, ZatcaComplianceTestService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
+            svc.GetRunAsync(checkpointNo, http.AllowsZatcaComplianceReadPermission(support), ct));
+        app.MapPost("/api/erp/system/zatca/compliance-tests/generate", (ZatcaComplianceRunRequest request, HttpRequest http, ZatcaComplianceTestService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
+            svc.GenerateAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
+        app.MapPost("/api/erp/system/zatca/compliance-tests/submit", (ZatcaComplianceSubmitRequest request, HttpRequest http, ZatcaComplianceTestService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
+            svc.SubmitAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
+        app.MapGet("/api/erp/system/zatca/lifecycle", (long checkpointNo, HttpRequest http, ZatcaConnectionLifecycleService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
+            svc.GetAsync(checkpointNo, http.AllowsZatcaAdministrationPermission(support), ct));
+        app.MapPost("/api/erp/system/zatca/lifecycle/pause", (ZatcaLifecycleActionRequest request, HttpRequest http, ZatcaConnectionLifecycleService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
+            svc.AccountSuspensionAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
+        app.MapPost("/api/erp/system/zatca/lifecycle/resume", (ZatcaLifecycleActionRequest request, HttpRequest http, ZatcaConnectionLifecycleService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
+            svc.AccountResumeAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
+        app.MapPost("/api/erp/system/zatca/lifecycle/retire", (ZatcaLifecycleActionRequest request, HttpRequest http, ZatcaConnectionLifecycleService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
+            svc.RetireConnectionAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
+        app.MapPost("/api/erp/system/zatca/lifecycle/transfer", (ZatcaTransferRequest request, HttpRequest http, ZatcaConnectionLifecycleService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
+            svc.TransferConnectionAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
+        app.MapGet("/api/erp/system/whatsapp-settings", (IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetNotificationSettingsAsync(ct));
+        app.MapPost("/api/erp/system/whatsapp-settings", (WhatsAppSettingsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePrivilegedErp(platform, request, "WhatsAppSettings", ct,
+                () => svc.SaveNotificationSettingsAsync(request)));
+        app.MapGet("/api/erp/system/zatca-invoices", (long checkpointNo, DateTime? fromDate, DateTime? toDate, string? status, long? invoiceNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetZatcaInvoiceMonitorAsync(checkpointNo, fromDate, toDate, status, invoiceNo, ct));
+        app.MapPost("/api/erp/system/zatca-invoices/{invoiceNo:long}/repair", (long invoiceNo, ZatcaInvoiceActionRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.RepairZatcaInvoiceAsync(invoiceNo, request, ct));
+        app.MapPost("/api/erp/system/zatca-invoices/{invoiceNo:long}/retry", (long invoiceNo, ZatcaInvoiceActionRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.RetryZatcaInvoiceAsync(invoiceNo, request, ct));
+        app.MapPost("/api/erp/system/zatca-invoices/{invoiceNo:long}/pause", (long invoiceNo, ZatcaInvoiceActionRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.PauseZatcaInvoiceAsync(invoiceNo, request, ct));
+        app.MapPost("/api/erp/system/zatca-invoices/{invoiceNo:long}/resume", (long invoiceNo, ZatcaInvoiceActionRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.ResumeZatcaInvoiceAsync(invoiceNo, request, ct));
+        app.MapGet("/api/erp/system/zatca-invoices/{invoiceNo:long}/attempts", (long invoiceNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetZatcaInvoiceAttemptsAsync(invoiceNo, checkpointNo, ct));
+        app.MapPost("/api/erp/system/zatca-invoices/batch", (ZatcaInvoiceBatchActionRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.ProcessZatcaInvoicesBatchAsync(request, ct));
+        app.MapGet("/api/erp/system/database-backups", (long checkpointNo, DatabaseBackupService backups, CancellationToken ct) =>
+            backups.ListAsync(checkpointNo, ct));
+        app.MapGet("/api/erp/system/report-storage", (long checkpointNo, DatabaseBackupService backups, ReportStorageCleanupService cleanup, CancellationToken ct) =>
+            backups.GetReportStorageAsync(checkpointNo, cleanup, ct));
+        app.MapPost("/api/erp/system/report-storage/cleanup", (long checkpointNo, DatabaseBackupService backups, ReportStorageCleanupService cleanup, CancellationToken ct) =>
+            backups.CleanupReportStorageAsync(checkpointNo, cleanup, ct));
+        app.MapGet("/api/erp/system/database-backups/settings", (long checkpointNo, DatabaseBackupService backups, CancellationToken ct) =>
+            backups.GetAutomaticBackupSettingsAsync(checkpointNo, ct));
+        app.MapPut("/api/erp/system/database-backups/settings", (DatabaseBackupSettings request, DatabaseBackupService backups, CancellationToken ct) =>
+            backups.SaveAutomaticBackupSettingsAsync(request, ct));
+        app.MapGet("/api/erp/system/database-backups/google-drive", (
+            HttpContext context,
+            long checkpointNo,
+            DatabaseBackupService backups,
+            GoogleDriveBackupService drive,
+            CancellationToken ct) => AuthorizeBackupRestoreAsync(backups, context, checkpointNo, ct,
+                () => drive.GetSettingsAsync(checkpointNo, ct)));
+        app.MapPost("/api/erp/system/database-backups/google-drive/connect", (
+            HttpContext context,
+            GoogleDriveConnectRequest request,
+            DatabaseBackupService backups,
+            GoogleDriveBackupService drive,
+            CancellationToken ct) => AuthorizeBackupRestoreAsync(backups, context, request.CheckpointNo, ct,
+                () => drive.CreateConnectionUrlAsync(request, context, ct)));
+        app.MapGet("/api/erp/system/database-backups/google-drive/callback", (
+            HttpContext context,
+            GoogleDriveBackupService drive,
+            CancellationToken ct) => drive.CompleteConnectionResultAsync(context, ct));
+        app.MapPost("/api/erp/system/database-backups/google-drive/upload", (
+            HttpContext context,
+            DatabaseBackupRequest request,
+            DatabaseBackupService backups,
+            GoogleDriveBackupService drive,
+            CancellationToken ct) => AuthorizeBackupRestoreAsync(backups, context, request.CheckpointNo, ct,
+                () => drive.UploadAsync(request, context, ct)));
+        app.MapGet("/api/erp/system/database-backups/google-drive/files", (
+            HttpContext context,
+            long checkpointNo,
+            DatabaseBackupService backups,
+            GoogleDriveBackupService drive,
+            CancellationToken ct) => AuthorizeBackupRestoreAsync(backups, context, checkpointNo, ct,
+                () => drive.ListRemoteFilesAsync(checkpointNo, context, ct)));
+        app.MapPost("/api/erp/system/database-backups/google-drive/recover", (
+            HttpContext context,
+            GoogleDriveRecoverRequest request,
+            DatabaseBackupService backups,
+            GoogleDriveBackupService drive,
+            CancellationToken ct) => AuthorizeBackupRestoreAsync(backups, context, request.CheckpointNo, ct,
+                () => drive.RecoverToLocalAsync(request, context, ct)));
+        app.MapPost("/api/erp/system/database-backups/google-drive/disconnect", (
+            HttpContext context,
+            DatabaseBackupRequest request,
+            DatabaseBackupService backups,
+            GoogleDriveBackupService drive,
+            CancellationToken ct) => AuthorizeBackupRestoreAsync(backups, context, request.CheckpointNo, ct,
+                () => drive.DisconnectAsync(request, context, ct)));
+        app.MapPost("/api/erp/system/database-backups", (DatabaseBackupRequest request, DatabaseBackupService backups, CancellationToken ct) =>
+            backups.CreateAsync(request, ct));
+        app.MapPost("/api/erp/system/database-backups/restore-request", (
+            HttpRequest request,
+            DatabaseBackupService backups,
+            CancellationToken ct) =>
+        {
+            if (!SystemUpdateRouteSecurity.IsApplicationMultipart(request.ContentType))
+            {
+                return Task.FromResult(Results.Problem(
+                    statusCode: StatusCodes.Status415UnsupportedMediaType,
+                    title: "نوع الملف المرفق غير مدعوم",
+                    detail: "ارفع ملف نسخة احتياطية بصيغة cdb. لم يتم قبول الطلب."));
+            }
+            if (!SystemUpdateRouteSecurity.ContentLengthIsAllowed(
+                    request.Headers.ContentLength))
+            {
+                return Task.FromResult(PayloadTooLarge());
+            }
+            return AuthorizeBackupRestoreAsync(backups, request.HttpContext, null, ct, () =>
+                backups.CreateEncryptedDatabaseRestoreAsync(request, ct));
+        })
+            .DisableAntiforgery();
+        app.MapPost("/api/erp/system/database-backups/restore", (
+            HttpRequest request,
+            DatabaseBackupService backups,
+            CancellationToken ct) =>
+        {
+            if (!SystemUpdateRouteSecurity.IsApplicationMultipart(request.ContentType))
+            {
+                return Task.FromResult(Results.Problem(
+                    statusCode: StatusCodes.Status415UnsupportedMediaType,
+                    title: "نوع الملف المرفق غير مدعوم",
+                    detail: "ارفع ملف نسخة احتياطية بصيغة cdb. لم يتم قبول الطلب."));
+            }
+            if (!SystemUpdateRouteSecurity.ContentLengthIsAllowed(
+                    request.Headers.ContentLength))
+            {
+                return Task.FromResult(PayloadTooLarge());
+            }
+            return AuthorizeBackupRestoreAsync(backups, request.HttpContext, null, ct, () =>
+                backups.RestoreEncryptedDatabaseAsync(request, ct));
+        })
+            .DisableAntiforgery();
+        app.MapPost("/api/erp/system/database-backups/rescue/inspect", (
+            PostgreSqlRescueDirectoryRequest request,
+            DatabaseBackupService backups,
+            CancellationToken ct) => backups.InspectPostgreSqlRescueDirectoryAsync(request.DataDirectory, ct));
+        app.MapPost("/api/erp/system/database-backups/rescue/create", (
+            PostgreSqlRescueDirectoryRequest request,
+            DatabaseBackupService backups,
+            CancellationToken ct) => backups.CreateEncryptedPostgreSqlRescueBackupAsync(request.DataDirectory, ct));
+        app.MapGet("/api/erp/system/database-backups/{fileName}", (string fileName, long checkpointNo, DatabaseBackupService backups, CancellationToken ct) =>
+            backups.DownloadAsync(fileName, checkpointNo, ct));
+        app.MapGet("/api/erp/system/invoice-report", (IOracleSalesGateway svc, CancellationToken ct) => svc.GetInvoiceReportSettingsAsync(ct));
+        app.MapGet("/api/erp/jewelry-sale/options", (JewelrySaleOptionsService svc, CancellationToken ct) => svc.GetAsync(ct));
+        app.MapPost("/api/erp/jewelry-sale/options", (JewelrySaleOptionsSaveRequest request, JewelrySaleOptionsService svc, CancellationToken ct) =>
+            svc.SaveAsync(request, ct));
+        app.MapGet("/api/erp/jewelry-sale/invoice-layout", (JewelryInvoiceLayoutService svc, CancellationToken ct) => svc.GetAsync(ct));
+        app.MapPost("/api/erp/jewelry-sale/invoice-layout", (JewelryInvoiceLayoutSaveRequest request, JewelryInvoiceLayoutService svc, CancellationToken ct) =>
+            svc.SaveAsync(request, ct));
+        app.MapGet("/api/erp/system/invoice-report/options", (IOracleSalesGateway svc, CancellationToken ct) => svc.GetInvoiceReportOptionsAsync(ct));
+        app.MapPost("/api/erp/system/invoice-report", (InvoiceReportSettingsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, request, "InvoiceReport", true, ct,
+                () => svc.SaveInvoiceReportSettingsAsync(request)));
+        app.MapGet("/api/erp/system/zatca-errors", (string? language, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetZatcaErrorCatalogAsync(language, ct));
+        app.MapGet("/api/erp/system/company/logo", (IOracleSalesGateway svc, CancellationToken ct) => svc.GetCompanyLogoAsync(ct));
+        app.MapPost("/api/erp/system/company/logo", (HttpRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SaveCompanyLogoAsync(request, ct));
+        app.MapGet("/api/erp/system/invoice-watermark", (IOracleSalesGateway svc, CancellationToken ct) => svc.GetInvoiceWatermarkAsync(ct));
+        app.MapPost("/api/erp/system/invoice-watermark", (HttpRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SaveInvoiceWatermarkAsync(request, ct)).DisableAntiforgery();
+        app.MapDelete("/api/erp/system/invoice-watermark", (IOracleSalesGateway svc, CancellationToken ct) => svc.DeleteInvoiceWatermarkAsync(ct));
+
+        app.MapGet("/api/erp/users", (long checkpointNo, string? statuses, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.UsersAsync(checkpointNo, statuses, ct));
+        // Expose only the user form's small filter catalog. Opening the user
+        // editor must not require the administrator to have broad branch or
+        // cashier-register administration permissions first.
+        app.MapGet("/api/erp/users/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.UserAdministrationSetupAsync(checkpointNo, ct));
+        app.MapPost("/api/erp/users", (UserAdminSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePrivilegedErp(platform, request, "Users", ct, () => svc.SaveUserAsync(request)));
+        app.MapPost("/api/erp/users/change-password", (PasswordChangeRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.ChangePasswordAsync(request, ct));
+        app.MapGet("/api/erp/users/{userNo:long}/permissions", (long userNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetUserPermissionsAsync(userNo, checkpointNo, ct));
+        app.MapPost("/api/erp/users/{userNo:long}/permissions", (long userNo, UserPermissionsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePrivilegedErp(platform, request, "UserPermissions", ct, () => svc.SaveUserPermissionsAsync(userNo, request)));
+        app.MapGet("/api/erp/sales-rep-groups", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) => svc.GetSalesRepGroupsAsync(checkpointNo, ct));
+        app.MapPost("/api/erp/sales-rep-groups", (SalesRepGroupsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePrivilegedErp(platform, request, "SalesRepGroups", ct, () => svc.SaveSalesRepGroupsAsync(request)));
+
+        app.MapGet("/api/shisha/tobacco-sales", (long checkpointNo, DateTime fromDate, DateTime toDate, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetTobaccoSalesAsync(checkpointNo, fromDate, toDate, ct));
+        app.MapGet("/api/shisha/tobacco-sales/export.{format}", (string format, long checkpointNo, DateTime fromDate, DateTime toDate, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
+            export.TobaccoSalesAsync(checkpointNo, fromDate, toDate, format, svc, ct));
+
+        app.MapGet("/api/erp/invoice-register/{direction}", (
+            string direction,
+            long checkpointNo,
+            string? documentType,
+            DateTime? fromDate,
+            DateTime? toDate,
+            int? status,
+            long? userNo,
+            long? accountNo,
+            long? productNo,
+            IOracleSalesGateway svc,
+            CancellationToken ct) =>
+            svc.GetInvoiceRegistersAsync(checkpointNo, direction, documentType, fromDate, toDate, status, userNo, accountNo, productNo, ct));
+        app.MapGet("/api/erp/invoice-register/{direction}/setup", (string direction, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetInvoiceRegisterSetupAsync(checkpointNo, direction, ct));
+        app.MapGet("/api/erp/invoice-register/{direction}/details", (
+            string direction,
+            long checkpointNo,
+            string? documentType,
+            DateTime? fromDate,
+            DateTime? toDate,
+            int? status,
+            long? userNo,
+            long? accountNo,
+            long? productNo,
+            IOracleSalesGateway svc,
+            CancellationToken ct) =>
+            svc.GetInvoiceRegisterDetailsAsync(checkpointNo, direction, documentType, fromDate, toDate, status, userNo, accountNo, productNo, ct));
+        app.MapGet("/api/erp/invoice-register/{direction}/export.{format}", (
+            string direction,
+            string format,
+            string section,
+            string filterMode,
+            long checkpointNo,
+            string? documentType,
+            DateTime? fromDate,
+            DateTime? toDate,
+            int? status,
+            long? userNo,
+            long? accountNo,
+            long? productNo,
+            IOracleSalesGateway svc,
+            TabularExportService export,
+            CancellationToken ct) =>
+            export.InvoiceRegisterAsync(checkpointNo, direction, documentType, fromDate, toDate, status,
+                userNo, accountNo, productNo, format, section ?? string.Empty, filterMode ?? string.Empty, svc, ct));
+
+        app.MapPost("/api/purchases", (PurchaseRequest request, IOracleSalesGateway svc, InvoicePdfService pdf, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePurchaseMutationAsync(platform, request, false, ct, () => svc.CreatePurchaseAsync(request)));
+        app.MapPut("/api/purchases/{purchaseNo:long}/status", (long purchaseNo, PurchaseStatusRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePurchaseMutationAuthorizationAsync(platform, request.Authorization, ct,
+                () => svc.UpdatePurchaseStatusAsync(purchaseNo, request.Status, request.ExpectedUpdatedAt)));
+        app.MapGet("/api/purchases/{purchaseNo:long}", (long purchaseNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetPurchaseDetailAsync(purchaseNo, checkpointNo, ct));
+        app.MapPut("/api/purchases/{purchaseNo:long}", (long purchaseNo, PurchaseRequest request, IOracleSalesGateway svc, InvoicePdfService pdf, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePurchaseMutationAsync(platform, request, true, ct, () => svc.UpdatePurchaseAsync(purchaseNo, request)));
+        app.MapDelete("/api/purchases/{purchaseNo:long}", (long purchaseNo, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePurchaseAccessAsync(platform, checkpointNo, true, ct, () => svc.DeletePurchaseAsync(purchaseNo)));
+        app.MapGet("/api/purchases/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) => svc.GetPurchaseSetupAsync(checkpointNo, ct));
+        app.MapGet("/api/tax-expenses/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetDirectTaxExpenseSetupAsync(checkpointNo, ct));
+        app.MapPost("/api/tax-expenses", (TaxExpenseRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePurchaseMutationAsync(platform, request, false, ct, () => svc.CreateDirectTaxExpenseAsync(request)));
+        app.MapGet("/api/tax-expenses/{documentNo:long}", (long documentNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetDirectTaxExpenseDetailAsync(documentNo, checkpointNo, ct));
+        app.MapPut("/api/tax-expenses/{documentNo:long}", (long documentNo, TaxExpenseRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePurchaseMutationAsync(platform, request, true, ct, () => svc.UpdateDirectTaxExpenseAsync(documentNo, request)));
+        app.MapDelete("/api/tax-expenses/{documentNo:long}", (long documentNo, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePurchaseAccessAsync(platform, checkpointNo, true, ct, () => svc.DeleteDirectTaxExpenseAsync(documentNo)));
+        app.MapGet("/api/tax-expenses/search", (long checkpointNo, DateTime? fromDate, DateTime? toDate, long? userNo, long? supplierNo, int? status, string? search, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetDirectTaxExpensesAsync(checkpointNo, fromDate, toDate, userNo, supplierNo, status, search, ct));
+        app.MapGet("/api/tax-expenses/search/export.{format}", (string format, string language, long checkpointNo, DateTime? fromDate, DateTime? toDate, long? userNo, long? supplierNo, int? status, string? search, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
+            export.DirectTaxExpensesAsync(checkpointNo, fromDate, toDate, userNo, supplierNo, status, search, format, language, svc, ct));
+        app.MapGet("/api/tax-expenses/{documentNo:long}/export.{format}", (long documentNo, string format, long checkpointNo, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
+            export.DirectTaxExpenseDocumentAsync(checkpointNo, documentNo, format, svc, ct));
+        app.MapGet("/api/purchases/search", (long checkpointNo, long? userNo, DateTime? fromDate, DateTime? toDate, string? q, int? status, int? payment, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetPurchasesAsync(checkpointNo, userNo, fromDate, toDate, q, status, payment, ct));
+        app.MapGet("/api/purchases/search/export.{format}", (string format, long checkpointNo, long? userNo, DateTime? fromDate, DateTime? toDate, string? q, int? status, int? payment, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
+            export.PurchasesAsync(checkpointNo, userNo, fromDate, toDate, q, status, payment, format, svc, ct));
+        app.MapPost("/api/purchases/{purchaseNo:long}/generate-pdf", (long purchaseNo, bool? includeItemBarcode, InvoicePdfService pdf, IOracleSalesGateway svc, CancellationToken ct) =>
+            pdf.GeneratePurchaseAsync(purchaseNo, includeItemBarcode, svc, ct));
+        app.MapGet("/api/purchases/{purchaseNo:long}/invoice.pdf", (long purchaseNo, InvoicePdfService pdf, CancellationToken ct) =>
+            pdf.DownloadPurchaseAsync(purchaseNo, ct));
+        app.MapGet("/api/purchases/source/{purchaseNo:long}", (long purchaseNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetPurchaseReturnSourceAsync(purchaseNo, checkpointNo, ct));
+        app.MapGet("/api/purchases/returns/item", (long checkpointNo, long supplierNo, long referenceNo, long warehouseNo, string? barcode, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetPurchaseReturnItemAsync(checkpointNo, supplierNo, referenceNo, warehouseNo, barcode, ct));
+        app.MapPost("/api/purchases/returns", (PurchaseReturnRequest request, IOracleSalesGateway svc, InvoicePdfService pdf, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePurchaseMutationAsync(platform, request, false, ct, () => svc.CreatePurchaseReturnAsync(request)));
+        app.MapGet("/api/purchases/returns/search", (long checkpointNo, long? userNo, DateTime? fromDate, DateTime? toDate, string? q, int? status, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetPurchaseReturnsAsync(checkpointNo, userNo, fromDate, toDate, q, status, ct));
+        app.MapGet("/api/purchases/returns/{returnNo:long}", (long returnNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetPurchaseReturnDetailAsync(returnNo, checkpointNo, ct));
+        app.MapPut("/api/purchases/returns/{returnNo:long}", (long returnNo, PurchaseReturnRequest request, IOracleSalesGateway svc, InvoicePdfService pdf, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePurchaseMutationAsync(platform, request, true, ct, () => svc.UpdatePurchaseReturnAsync(returnNo, request)));
+        app.MapPut("/api/purchases/returns/{returnNo:long}/status", (long returnNo, PurchaseStatusRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePurchaseMutationAuthorizationAsync(platform, request.Authorization, ct,
+                () => svc.UpdatePurchaseReturnStatusAsync(returnNo, request.Status, request.ExpectedUpdatedAt)));
+        app.MapDelete("/api/purchases/returns/{returnNo:long}", (long returnNo, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePurchaseAccessAsync(platform, checkpointNo, true, ct, () => svc.DeletePurchaseReturnAsync(returnNo)));
+        app.MapPost("/api/purchases/returns/{returnNo:long}/generate-pdf", (long returnNo, InvoicePdfService pdf, CancellationToken ct) =>
+            pdf.GeneratePurchaseReturnAsync(returnNo, ct));
+        app.MapGet("/api/purchases/returns/{returnNo:long}/invoice.pdf", (long returnNo, InvoicePdfService pdf, CancellationToken ct) =>
+            pdf.DownloadPurchaseReturnAsync(returnNo, ct));
+        app.MapGet("/api/erp/items/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) => svc.GetInventoryFormSetupAsync(checkpointNo, 6, ct));
+        app.MapGet("/api/auto-parts/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.AutoPartsSetupAsync(checkpointNo, ct));
+        app.MapPost("/api/auto-parts/lookups", (AutoPartsLookupSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, request, "AutoParts", true, ct, () => svc.SaveAutoPartsLookupAsync(request)));
+        app.MapDelete("/api/auto-parts/lookups/{kind}/{no:long}", (string kind, long no, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, new PlatformRequest(checkpointNo, null, []), "AutoParts", false, ct,
+                () => svc.DeleteAutoPartsLookupAsync(kind, no)));
+        app.MapGet("/api/auto-parts/items/{itemNo:long}", (long itemNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetAutoPartsItemDetailAsync(checkpointNo, itemNo, ct));
+        app.MapPost("/api/auto-parts/items", (AutoPartsItemSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, request, "AutoParts", true, ct, () => svc.SaveAutoPartItemAsync(request)));
+        app.MapGet("/api/auto-parts/catalog", (long checkpointNo, string? query, long? brandNo, long? vehicleType,
+            long? modelNo, long? year, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetAutoPartsCatalogAsync(checkpointNo, query, brandNo, vehicleType, modelNo, year, ct));
+        app.MapGet("/api/erp/items", (long checkpointNo, string? statuses, IOracleSalesGateway svc, CancellationToken ct) => svc.GetInventoryFormRowsAsync(checkpointNo, 6, statuses, ct));
+        app.MapPost("/api/erp/items", (ItemAdminSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeItemAsync(platform, request, true, ct, () => svc.SaveItemAsync(request)));
+        app.MapGet("/api/erp/items/{itemNo:long}/image", (long itemNo, IOracleSalesGateway svc, HttpResponse response, CancellationToken ct) =>
+            svc.DownloadItemImageAsync(itemNo, response, ct));
+        app.MapPost("/api/erp/items/{itemNo:long}/image", (long itemNo, long checkpointNo, HttpRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SaveItemImageAsync(itemNo, checkpointNo, request, ct)).DisableAntiforgery();
+        app.MapDelete("/api/erp/items/{itemNo:long}/image", (long itemNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.DeleteItemImageAsync(itemNo, checkpointNo, ct));
+        app.MapGet("/api/erp/items/import/template.xlsx", (string? language, TabularExportService export) =>
+            export.ItemImportTemplateAsync(language));
+        app.MapPost("/api/erp/items/import", (HttpRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeItemImportAsync(platform, request, ct, () => svc.ImportItemsExcelAsync(request)))
+            .DisableAntiforgery();
+        // Bulk price updates enter through a strict endpoint; this CRUD update
+        // command deliberately has no free-form sale-price or item-balance write.
+        app.MapPut("/api/erp/items/{itemNo:long}/sale-prices", (long itemNo, ItemSalePriceUpdateRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeItemSalePriceUpdateAsync(platform, request, ct, () => svc.UpdateItemSalePricesAsync(itemNo, request)));
+        app.MapDelete("/api/erp/items/{itemNo:long}", (long itemNo, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeItemAsync(platform, new PlatformRequest(checkpointNo, null, []), false, ct, () => svc.DeleteItemAsync(itemNo)));
+        app.MapGet("/api/erp/inventory/{formName}", (string formName, long checkpointNo, string? statuses, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.InventoryReferenceRowsAsync(formName, checkpointNo, statuses, ct));
+        app.MapPost("/api/erp/inventory/{formName}", (string formName, InventoryReferenceSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, request, formName, true, ct, () => svc.SaveInventoryReferenceAsync(formName, request)));
+        app.MapDelete("/api/erp/inventory/{formName}/{no:long}", (string formName, long no, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, new PlatformRequest(checkpointNo, null, []), formName, false, ct, () => svc.DeleteInventoryReferenceAsync(formName, no)));
+
+        app.MapGet("/api/erp/inventory-inquiries/{formName}/setup", (string formName, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.InventoryInquirySetupAsync(formName, checkpointNo, ct));
+        app.MapGet("/api/erp/inventory-inquiries/{formName}", (string formName, long checkpointNo, long? itemNo, long? itemGroupNo, long? warehouseNo,
+            string? supplier, DateTime? fromDate, DateTime? toDate, string? search, int? status, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.InventoryInquiryAsync(formName, checkpointNo, ValueOrDefault(itemNo), itemGroupNo, warehouseNo, ValueOrDefault(supplier), fromDate, toDate, ValueOrDefault(search), status ?? 0, ct));
+        app.MapGet("/api/erp/item-movements", (long checkpointNo, long itemNo, long warehouseNo, DateTime fromDate, DateTime toDate, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.ItemMovementAsync(checkpointNo, itemNo, warehouseNo, fromDate, toDate, ct));
+        app.MapGet("/api/erp/warehouse-flow/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.WarehouseFlowSetupAsync(checkpointNo, ct));
+        app.MapGet("/api/erp/warehouse-flow", (long checkpointNo, long warehouseNo, DateTime fromDate, DateTime toDate,
+            string? types, string? direction, string? search, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.WarehouseFlowAsync(checkpointNo, warehouseNo, fromDate, toDate, ValueOrDefault(direction), ValueOrDefault(types), ValueOrDefault(search), ct));
+
+        app.MapGet("/api/erp/warehouse-flow/export.{format}", (string format, long checkpointNo, long warehouseNo,
+            DateTime fromDate, DateTime toDate, string? types, string? direction, string? search, string? language,
+            IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
+            export.WarehouseFlowAsync(checkpointNo, warehouseNo, fromDate, toDate, ValueOrDefault(direction), ValueOrDefault(types), ValueOrDefault(search), format, ValueOrDefault(language), svc, ct));
+        app.MapGet("/api/erp/items/export.{format}", (string format, long checkpointNo, string? language,
+            IOracleSalesGateway svc, CatalogTransferDatabase transfers, TabularExportService export, CancellationToken ct) =>
+            export.ItemCatalogAsync(checkpointNo, format, ValueOrDefault(language), transfers, svc, ct));
+        app.MapGet("/api/erp/inventory-inquiries/{formName}/export.{format}", (string formName, string format, long checkpointNo, long? itemNo, long? itemGroupNo, long? warehouseNo,
+            string? supplier, DateTime? fromDate, DateTime? toDate, string? search, int? status, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
+            export.InventoryInquiryAsync(formName, checkpointNo, ValueOrDefault(itemNo), itemGroupNo, warehouseNo, ValueOrDefault(supplier), fromDate, toDate, ValueOrDefault(search), status ?? 0, format, svc, ct));
+        app.MapGet("/api/erp/item-movements/export.{format}", (string format, long checkpointNo, long itemNo, long warehouseNo, DateTime fromDate, DateTime toDate, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
+            export.ItemMovementAsync(checkpointNo, itemNo, warehouseNo, fromDate, toDate, format, svc, ct));
+        app.MapGet("/api/sales/items/{itemNo:long}/warehouse-stock", (long itemNo, string language, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetItemWarehouseStockAsync(itemNo, ValueOrDefault(language), checkpointNo, ct));
+        app.MapPost("/api/erp/stock-orders/{kind}", (string kind, StockOrderRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SaveStockOrderAsync(kind, request, ct));
+        app.MapGet("/api/erp/stock-orders/{kind}/search", (string kind, long checkpointNo, string? q, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetStockOrdersAsync(kind, checkpointNo, q, ct));
+        app.MapGet("/api/erp/stock-orders/{kind}/{documentNo:long}", (string kind, long documentNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetStockOrderAsync(kind, documentNo, checkpointNo, ct));
+        app.MapPost("/api/erp/warehouse-transfers", (WarehouseTransferRequest request, IOracleSalesGateway svc, ReservationPdfService documents, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeWarehouseTransferAsync(platform, request, ct, () => svc.CreateWarehouseTransferAsync(request, documents)));
+        app.MapGet("/api/erp/warehouse-transfers/search", (long checkpointNo, string? q, DateTime? fromDate, DateTime? toDate, long? sourceWarehouseNo, long? destinationWarehouseNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetWarehouseTransfersAsync(checkpointNo, q, fromDate, toDate, sourceWarehouseNo, destinationWarehouseNo, ct));
+        app.MapGet("/api/erp/warehouse-transfers/{documentNo:long}", (long documentNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetWarehouseTransferDetailAsync(documentNo, checkpointNo, ct));
+        app.MapGet("/api/erp/warehouse-transfers/{documentNo:long}/document.pdf", (long documentNo, ReservationPdfService documents) =>
+            documents.DownloadStockOrderAsync("warehouse-transfer", documentNo));
+        app.MapPost("/api/erp/warehouse-transfers/{documentNo:long}/generate-pdf", (long documentNo, long checkpointNo, ReservationPdfService documents, IOracleSalesGateway svc, CancellationToken ct) =>
+            EnsureDocumentCheckpointAsync<ReservationPdfResult>(documents, svc, checkpointNo, "warehouse-transfer", documentNo, () =>
+                documents.GenerateStockOrderAsync("erp/system/company", "warehouse-transfer", documentNo, ct)));
+        app.MapPost("/api/erp/warehouse-transfers/{documentNo:long}/whatsapp", (long documentNo, long checkpointNo, ReservationPdfService documents, IOracleSalesGateway svc, CancellationToken ct) =>
+            EnsureDocumentCheckpointAsync<ReservationWhatsAppResult>(documents, svc, checkpointNo, "warehouse-transfer", documentNo, () =>
+                documents.SendStockOrderWhatsAppAsync("erp/system/company", "warehouse-transfer", documentNo, ct)));
+        app.MapPost("/api/erp/stock-counts", (StockCountRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, request, "StockCount", true, ct, () => svc.RecordStockCountAsync(request)));
+        app.MapPut("/api/erp/stock-counts/{countNo:long}", (long countNo, StockCountRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, request, "StockCount", true, ct, () => svc.UpdateStockCountAsync(countNo, request)));
+        app.MapGet("/api/erp/stock-counts/search", (long checkpointNo, long? itemNo, string? statuses, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SearchStockCountsAsync(checkpointNo, itemNo, statuses, ct));
+        app.MapGet("/api/erp/stock-counts/{countNo:long}", (long countNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetStockCountAsync(countNo, checkpointNo, ct));
+        app.MapGet("/api/erp/stock-counts/pending", (long checkpointNo, long supervisorNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetPendingStockCountsAsync(checkpointNo, supervisorNo, ct));
+        app.MapPost("/api/erp/stock-counts/approve", (ApproveStockBalanceRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePrivilegedErp(platform, request, "StockCount", ct, () => svc.ApproveStockCountsAsync(request)));
+        app.MapGet("/api/erp/stock-counts/{countNo:long}/export.{format}", (long countNo, string format, long checkpointNo, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
+            export.StockCountAsync(checkpointNo, countNo, format, svc, ct));
+        app.MapGet("/api/erp/stock-counts/pending/export.{format}", (string format, long checkpointNo, long supervisorNo, string language, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
+            export.PendingStockCountsAsync(checkpointNo, supervisorNo, format, language, svc, ct));
+        app.MapPost("/api/erp/opening-inventory", (OpeningInventoryRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePrivilegedErp(platform, request, "OpeningInventory", ct, () => svc.SaveOpeningInventoryAsync(request)));
+        app.MapPost("/api/erp/barcode-labels", (BarcodeLabelRequest request, BarcodeLabelPdfService labels, CancellationToken ct) =>
+            labels.CreateAsync(request, ct));
+        app.MapGet("/api/erp/barcode-labels/printers", (BarcodeLabelPdfService labels, CancellationToken ct) =>
+            labels.GetPrintersAsync(ct));
+        app.MapGet("/api/erp/barcode-labels/{fileName}", (string fileName, BarcodeLabelPdfService labels) => labels.Download(fileName));
+        app.MapPost("/api/sales/device-service", (DeviceServiceRequest request, DeviceServiceLabelService labels, CancellationToken ct) =>
+            labels.CreateAsync(request, ct));
+        app.MapGet("/api/sales/device-service/labels/{fileName}", (string fileName, DeviceServiceLabelService labels) => labels.Download(fileName));
+        app.MapGet("/api/customers/{customerNo:long}/balance", (long customerNo, long checkpointNo, decimal totalPayment, decimal paidAmount, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetCustomerBalanceAsync(customerNo, checkpointNo, totalPayment, paidAmount, ct));
+        app.MapPost("/api/sales", async (
+            SaleDraftRequest request,
+            IOracleSalesGateway svc,
+            ZatcaWakeSignal zatcaWakeSignal,
+            ZatcaRepository zatcaRepository,
+            ZatcaDocumentBuilder zatcaDocuments,
+            ZatcaProductionSubmissionService zatcaProduction,
+            WhatsAppOperationNotifier whatsAppWake,
+            PlatformIntegrationService platform,
+            CancellationToken ct) =>
+        {
+            var platformAccess = await platform.AuthorizeOperationMutationAsync(new PlatformDocumentRequest(
+                request.CheckpointNo,
+                request.UserNo,
+                request.Access,
+                new PlatformFinancialIntent(
+                    request.SeedRequested == true
+                        || request.Items.Any(item => item.BatchNo is not null && item.ExpiryDate is null)
+                        || request.CustomerNo is not > 0
+                        || Math.Abs(request.PaidAmount) > 0),
+                SaleMutationEndpointCode(request)), ct);
+            if (!platformAccess.IsAllowed) return platformAccess.Failure!;
+            ApprovalReferences.ValidateQuote(request.SourceQuoteNo, request.QuoteNo);
+            JewelryMetalAccounting.Validate(request.JewelryMetalLines ?? []);
+            if ((request.SeedRequested == true || request.Items.Any(item => item.BatchNo is not null && item.ExpiryDate is null) || request.CustomerNo is not > 0 || Math.Abs(request.PaidAmount) > 0) && (request.Approval is null || request.Authorization is null))
+                return Results.Problem(statusCode: StatusCodes.Status409Conflict, title: "Sales authorization required", detail: "Backdated/back-seeded sales, an expiring stock allocation, a non-cash sale and generic cash-register sale payments require concrete current approval and mutation scope.");
+            var offerResult = ShoppingOfferRules.Validate(request.Offers ?? [], request.Items);
+            if (offerResult is not null)
+                return Results.Json(new { Message = "Invalid shopping offer legs", Detail = offerResult.Error }, statusCode: StatusCodes.Status400BadRequest);
+            // ZATCA is an outbound compliance enhancement, never a POS write
+            // prerequisite. Resolve the invoice status first so missing/partial
+            // ZATCA data remains visible without invalidating cash or card sales.
+            var document = await zatcaDocuments.ResolveSaleAsync(request.CheckpointNo, null, false, ct);
+            var zatcaStatus = document.Outcome == ZatcaDocumentOutcome.ZatcaPending ? "Pending" : "Skipped";
+
+            // Prepare local network metadata outside the update transaction; this
+            // adapter performs only outbound HTTPS when something is staged. The
+            // fiscal path is selected before the POS transaction begins, exactly once.
+            var productionSubmission = await zatcaProduction.PrepareAsync(document, ct);
+            if (productionSubmission.Outcome == ZatcaOutboundOutcome.RetryableFailure)
+            {
+                return Results.Json(new
+                {
+                    Message = "Fiscal transmission is temporarily unavailable",
+                    Detail = productionSubmission.Detail
+                }, statusCode: StatusCodes.Status503ServiceUnavailable);
+            }
+
+            // The checkout bridge is deliberately independent of chart posting:
+            // an opening-only fiscal organization still receives exact settings.
+            var internalCredential = await zatcaRepository
+                .ReadActiveInternalEndpointCredentialAsync(request.CheckpointNo, ct);
+
+            var response = await svc.SaveSaleAsync(request with
+            {
+                ZatcaStatus = zatcaStatus,
+                ZatcaProductionPackage = productionSubmission.Outcome == ZatcaOutboundOutcome.Staged
+                    ? productionSubmission.SerializedPackage : null,
+                ZatcaProductionMaxAttempts = productionSubmission.Outcome == ZatcaOutboundOutcome.Staged
+                    ? productionSubmission.MaxAttempts : null,
+                InternalPosCredential = internalCredential,
+                // PlatformIntegrationService owns final activation/grace. Suppress
+                // the legacy gateway's raw trial guard and fail closed on a missing
+                // activation, invalid period or exhausted expiration grace.
+                TrialEndsAt = null,
+                PlatformDecisionRequired = true,
+                ValidationContext = SaleInventoryValidationContext.VerifiedSeed }, ct);
+            if (response is SaleSaveResponse { Success: true })
+            {
+                whatsAppWake.NotifyNaturalOperations("Sale", "Insert");
+                zatcaWakeSignal.Signal();
+            }
+            return Results.Ok(response);
+        });
+        app.MapGet("/api/sales/{saleNo:long}/details", (long saleNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetSaleDetailsAsync(saleNo, checkpointNo, ct));
+        app.MapGet("/api/tailoring/customers/{customerNo:long}/people", (long customerNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.TailoringPeopleAsync(customerNo, checkpointNo, ct));
+        app.MapPost("/api/tailoring/people", (TailoringPersonSaveRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SaveTailoringPersonAsync(request, ct));
+        app.MapGet("/api/tailoring/fields", (long checkpointNo, bool? activeOnly, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.TailoringFieldsAsync(checkpointNo, activeOnly, ct));
+        app.MapPost("/api/tailoring/fields", (TailoringFieldSaveRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SaveTailoringFieldAsync(request, ct));
+        app.MapGet("/api/returns/source/{saleNo:long}", (long saleNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetReturnSourceAsync(saleNo, checkpointNo, ct));
+        app.MapPost("/api/returns", (SaleReturnRequest request, IOracleSalesGateway svc, ZatcaWakeSignal wakeSignal, WhatsAppOperationNotifier whatsAppNotifier, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeOperationMutationAsync(platform, request.Access, null, SaleReturnMutationEndpointCode(),
+                ct, () => svc.SaveSaleReturnAsync(request),
+                response => whatsAppNotifier.NotifyNaturalOperations("Sale return", "Insert")));
+        app.MapPost("/api/reservations", (ReservationDraftRequest request, IOracleSalesGateway svc, ReservationPdfService documents, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeOperationMutationAsync(platform, request.Access, request.FinancialIntent,
+                request.ReservationNo is > 0 ? "PUT /api/reservations/{reservationNo}" : "POST /api/reservations",
+                ct, () => svc.SaveReservationAsync(request, documents)));
+        app.MapGet("/api/reservations/search", (long checkpointNo, string? q, string? statuses, DateTime? fromDate, DateTime? toDate, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetReservationsAsync(checkpointNo, q, statuses, fromDate, toDate, ct));
+        app.MapDelete("/api/reservations/{reservationNo:long}", (long reservationNo, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeOperationDeleteAsync(platform, new PlatformDocumentRequest(checkpointNo, null, []),
+                $"DELETE /api/reservations/{reservationNo}", ct, () => svc.DeleteReservationAsync(reservationNo)));
+        app.MapGet("/api/reservations/{reservationNo:long}", (long reservationNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetReservationDetailAsync(reservationNo, checkpointNo, ct));
+        app.MapPut("/api/reservations/{reservationNo:long}", (long reservationNo, ReservationDraftRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeOperationMutationAsync(platform, request.Access, request.FinancialIntent,
+                $"PUT /api/reservations/{reservationNo}", ct, () => svc.UpdateReservationAsync(reservationNo, request)));
+        app.MapGet("/api/reservations/{reservationNo:long}/document.pdf", (long reservationNo, ReservationPdfService documents) =>
+            documents.DownloadAsync(reservationNo));
+        app.MapPost("/api/reservations/{reservationNo:long}/generate-pdf", (long reservationNo, long? checkpointNo, ReservationPdfService documents, IOracleSalesGateway svc, CancellationToken ct) =>
+            EnsureDocumentCheckpointAsync(documents, svc, checkpointNo, "reservation", reservationNo, () =>
+                documents.GenerateAsync("erp/system/company", reservationNo, ct)));
+        app.MapPost("/api/reservations/{reservationNo:long}/whatsapp", (long reservationNo, long? checkpointNo, ReservationPdfService documents, IOracleSalesGateway svc, CancellationToken ct) =>
+            EnsureDocumentCheckpointAsync(documents, svc, checkpointNo, "reservation", reservationNo, () =>
+                documents.SendWhatsAppAsync("erp/system/company", reservationNo, ct)));
+        app.MapGet("/api/receipts/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetReceiptSetupAsync(checkpointNo, ct));
+        app.MapPost("/api/receipts", (ReceiptRequest request, IOracleSalesGateway svc, ReceiptPdfService documents, WhatsAppOperationNotifier whatsAppNotifier, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeOperationMutationAsync(platform, request.Access, null, "POST /api/receipts",
+                ct, () => svc.SaveReceiptAsync(request, documents),
+                response => whatsAppNotifier.NotifyNaturalOperations("Receipt voucher", "Insert")));
+        app.MapGet("/api/receipts/{receiptNo:long}/document.pdf", (long receiptNo, ReceiptPdfService documents) => documents.Download(receiptNo));
+        app.MapPost("/api/receipts/{receiptNo:long}/generate-pdf", (long receiptNo, ReceiptPdfService documents, CancellationToken ct) => documents.GenerateAsync(receiptNo, ct));
+        app.MapGet("/api/accounting/vouchers/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetVoucherSetupAsync(checkpointNo, ct));
+        app.MapGet("/api/accounting/accounts", (long checkpointNo, string? q, int kind, bool activeOnly, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.AccountsAsync(checkpointNo, q, kind, activeOnly, ct));
+        app.MapGet("/api/accounting/vouchers/account-roots", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetVoucherAccountRootsAsync(checkpointNo, ct));
+        app.MapGet("/api/accounting/vouchers/account-root-options", (long checkpointNo, string scope, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetVoucherAccountRootOptionsAsync(checkpointNo, scope, ct));
+        app.MapPut("/api/accounting/vouchers/account-roots", (VoucherAccountRootRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SaveVoucherAccountRootsAsync(request, ct));
+        app.MapGet("/api/accounting/vouchers", (long checkpointNo, string? q, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetAccountingVouchersAsync(checkpointNo, q, ct));
+        app.MapGet("/api/accounting/vouchers/{voucherNo:long}/document.pdf",
+            (long voucherNo, long checkpointNo, IOracleSalesGateway svc, ReceiptPdfService documents, CancellationToken ct) =>
+            documents.DownloadAccountingVoucherAsync("erp/system/company", voucherNo, checkpointNo, svc, ct));
+        app.MapPost("/api/accounting/vouchers/{voucherNo:long}/prepare-pdf",
+            (long voucherNo, long checkpointNo, IOracleSalesGateway svc, ReceiptPdfService documents, CancellationToken ct) =>
+            documents.PrepareAccountingVoucherPdfAsync(voucherNo, checkpointNo, svc, ct));
+        app.MapPost("/api/accounting/vouchers/{voucherNo:long}/whatsapp",
+            (long voucherNo, long checkpointNo, IOracleSalesGateway svc, ReceiptPdfService documents, AccountStatementWhatsAppService whatsApp, CancellationToken ct) =>
+            whatsApp.SendVoucherPdfAsync(checkpointNo, svc, documents, voucherNo, ct));
+        app.MapPost("/api/accounting/vouchers", (AccountingVoucherRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, request, request.VoucherNo > 0 ? "AccountingVouchers" : "IncomingPayment",
+                true, ct, () => svc.SaveAccountingVoucherAsync(request)));
+        app.MapPut("/api/accounting/vouchers/{voucherNo:long}", (long voucherNo, AccountingVoucherRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, request, request.VoucherNo > 0 ? "AccountingVouchers" : "IncomingPayment",
+                true, ct, () => svc.UpdateAccountingVoucherAsync(voucherNo, request)));
+        app.MapDelete("/api/accounting/vouchers/{voucherNo:long}", (long voucherNo, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, new PlatformRequest(checkpointNo, null, []), "IncomingPayment",
+                false, ct, () => svc.DeleteAccountingVoucherAsync(voucherNo)));
+        app.MapGet("/api/reports/vouchers", (long checkpointNo, DateTime fromDate, DateTime toDate, int? kind, long? userNo, long? bankAccountNo, long? partyNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetReceiptAccountingReportAsync(checkpointNo, fromDate, toDate, kind, userNo, bankAccountNo, partyNo, ct));
+        app.MapGet("/api/reports/tax-declaration", (long checkpointNo, DateTime fromDate, DateTime toDate, long? accountNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetTaxDeclarationAsync(checkpointNo, fromDate, toDate, accountNo, ct));
+        app.MapGet("/api/reports/unbalanced-journals", (long checkpointNo, DateTime? fromDate, DateTime? toDate, long? userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetUnbalancedJournalReportAsync(checkpointNo, fromDate, toDate, userNo, ct));
+        app.MapGet("/api/reports/agent-movement", (long checkpointNo, DateTime fromDate, DateTime toDate, long? jobNo, long? partyNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetAgentMovementAsync(checkpointNo, fromDate, toDate, jobNo, partyNo, ct));
+        app.MapGet("/api/reports/agent-period", (long checkpointNo, DateTime fromDate, DateTime toDate, long? agentNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetAgentPeriodStatementAsync(checkpointNo, fromDate, toDate, agentNo, ct));
+        app.MapGet("/api/reports/operations/{kind}/export.{format}", (string kind, string format, long checkpointNo, DateTime fromDate, DateTime toDate, int? jobKind, long? agentNo, long? jobNo, long? partyNo, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
+            export.OperationalReportAsync(checkpointNo, kind, format, fromDate, toDate, jobKind, agentNo, jobNo, partyNo, svc, ct));
+        app.MapGet("/api/accounting/journals", (long checkpointNo, long? journalRefNo, long? referenceNo, long? entryNo, DateTime? fromDate, DateTime? toDate, string? search, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetJournalEntriesAsync(checkpointNo, journalRefNo, referenceNo, entryNo, fromDate, toDate, search, ct));
+        app.MapGet("/api/accounting/journals/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetAccountingVoucherSetupAsync(checkpointNo, ct));
+        app.MapGet("/api/accounting/journals/accounts", (long checkpointNo, string? q, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.JournalAccountsAsync(checkpointNo, q, ct));
+        app.MapGet("/api/accounting/journals/{entryNo:long}", (long entryNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetJournalEntryAsync(entryNo, checkpointNo, ct));
+        app.MapGet("/api/accounting/invoices/{invoiceNo:long}/journals", (long invoiceNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetInvoiceJournalEntriesAsync(invoiceNo, checkpointNo, ct));
+        app.MapPost("/api/accounting/journals", (JournalEntrySaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, request, "JournalVouchers", true, ct, () => svc.SaveJournalEntryAsync(request)));
+        app.MapPut("/api/accounting/journals/{entryNo:long}", (long entryNo, JournalEntrySaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, request, "JournalVouchers", true, ct, () => svc.UpdateJournalEntryAsync(entryNo, request)));
+        app.MapDelete("/api/accounting/journals/{entryNo:long}", (long entryNo, long checkpointNo, long? userNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, new PlatformRequest(checkpointNo, userNo, []), "JournalVouchers", false, ct,
+                () => svc.DeleteJournalEntryAsync(entryNo, userNo)));
+        app.MapGet("/api/accounting/journals/{entryNo:long}/print.pdf", (long entryNo, long checkpointNo, IOracleSalesGateway svc, TabularExportService documents, CancellationToken ct) =>
+            documents.DownloadJournalEntryAsync(checkpointNo, entryNo, svc, ct));
+        app.MapGet("/api/accounting/account-tree", (long checkpointNo, string scope, long? parentNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.AccountTreeAsync(checkpointNo, scope, parentNo, ct));
+        app.MapPost("/api/accounting/account-tree", (AccountTreeSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, request, request.ParentNo is null ? "AccountTree" : "Accounts", request.AccountNo is null, ct,
+                () => svc.SaveAccountTreeNodeAsync(request)));
+        app.MapPut("/api/accounting/account-tree/{accountNo:long}", (long accountNo, AccountTreeSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, request, "Accounts", true, ct, () => svc.SaveAccountTreeNodeAsync(request with { AccountNo = accountNo })));
+        app.MapDelete("/api/accounting/account-tree/{accountNo:long}", (long accountNo, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, new PlatformRequest(checkpointNo, null, []), "Accounts", false, ct,
+                () => svc.DeleteAccountTreeNodeAsync(accountNo)));
+        app.MapGet("/api/accounting/account-tree/print.pdf", (long checkpointNo, IOracleSalesGateway svc, TabularExportService documents, CancellationToken ct) =>
+            documents.AccountTreeAsync(checkpointNo, svc, ct));
+        app.MapGet("/api/accounting/reports/{formName}/setup", (string formName, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.AccountingReportSetupAsync(formName, checkpointNo, ct));
+        app.MapGet("/api/accounting/reports/{formName}/accounts", (string formName, long checkpointNo, string? q, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.AccountingReportAccountsAsync(formName, checkpointNo, q, ct));
+        app.MapGet("/api/accounting/account-statement", (long checkpointNo, long accountNo, DateTime fromDate, DateTime toDate, long? currencyNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetAccountStatementAsync(checkpointNo, accountNo, fromDate, toDate, currencyNo, ct));
+        app.MapGet("/api/accounting/account-statement/whatsapp-recipient", (long checkpointNo, long accountNo, DateTime fromDate, DateTime toDate, long? currencyNo, IOracleSalesGateway svc, AccountStatementWhatsAppService whatsApp, CancellationToken ct) =>
+            whatsApp.GetRecipientAsync(svc, checkpointNo, accountNo, fromDate, toDate, currencyNo, ct));
+        app.MapPost("/api/accounting/account-statement/whatsapp", (AccountStatementWhatsAppRequest request, IOracleSalesGateway svc, AccountStatementWhatsAppService whatsApp, TabularExportService export, IConfiguration configuration, CancellationToken ct) =>
+            whatsApp.SendAsync(svc, export, configuration, request, ct));
+        app.MapGet("/api/accounting/trial-balance", (long checkpointNo, DateTime fromDate, DateTime toDate, long? accountNo, long? currencyNo, int? level, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetTrialBalanceAsync(checkpointNo, fromDate, toDate, accountNo, currencyNo, level, ct));
+        app.MapGet("/api/accounting/profit-loss", (long checkpointNo, DateTime fromDate, DateTime toDate, long? currencyNo, int? level, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetProfitAndLossAsync(checkpointNo, fromDate, toDate, currencyNo, level, ct));
+        app.MapGet("/api/accounting/balance-sheet", (long checkpointNo, string type, DateTime fromDate, DateTime toDate, long? currencyNo, int? level, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetBalanceSheetAsync(checkpointNo, type, fromDate, toDate, currencyNo, level, ct));
+        app.MapGet("/api/accounting/cash-movement", (long checkpointNo, DateTime fromDate, DateTime toDate, long? accountNo, long? userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetCashMovementAsync(checkpointNo, fromDate, toDate, accountNo, userNo, ct));
+        app.MapGet("/api/accounting/reports/{kind}/export.{format}", (string kind, string format, long checkpointNo, DateTime fromDate, DateTime toDate, long? accountNo, long? currencyNo, long? userNo, int? level, long? bankAccountNo, long? partyNo, string? balanceType, string? section, string? loginFolio, string? logoutFolio, IOracleSalesGateway svc, TabularExportService export, CashMovementPdfService cashMovementPdf, CancellationToken ct) =>
+            export.AccountingReportAsync(checkpointNo, kind, format, fromDate, toDate, accountNo, currencyNo, userNo, level, bankAccountNo, partyNo, balanceType, section, loginFolio, logoutFolio, svc, cashMovementPdf, ct));
+        app.MapPost("/api/accounting/cash-movement/whatsapp", (CashMovementWhatsAppRequest request, IOracleSalesGateway svc, AccountStatementWhatsAppService whatsApp, CashMovementPdfService documents, IConfiguration configuration, CancellationToken ct) =>
+            whatsApp.SendCashMovementAsync(svc, documents, configuration, request, ct));
+
+        app.MapGet("/api/agent-closing", (long checkpointNo, long? reportNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetAgentClosingAsync(checkpointNo, reportNo, ct));
+        app.MapGet("/api/agent-closing/{closingNo:long}", (long closingNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetAgentClosingDetailAsync(closingNo, checkpointNo, ct));
+        app.MapGet("/api/agent-closing/{closingNo:long}/report.pdf",
+            (long closingNo, long checkpointNo, string language, IOracleSalesGateway svc, AgentClosingPdfService documents, CancellationToken ct) =>
+            documents.DownloadAsync(checkpointNo, svc, language, closingNo, ct));
+        app.MapPost("/api/agent-closing/{closingNo:long}/whatsapp",
+            (long closingNo, long checkpointNo, IOracleSalesGateway svc, AgentClosingPdfService documents, IConfiguration configuration, CancellationToken ct) =>
+            documents.SendWhatsAppAsync(checkpointNo, svc, closingNo, configuration, ct));
+        app.MapPost("/api/agent-closing/close", (AgentClosingRequest request, IOracleSalesGateway svc, AgentClosingPdfService documents, IConfiguration configuration, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeOperationMutationAsync(platform, request.Access, null, "POST /api/agent-closing/close",
+                ct, () => svc.CloseAgentFinancialPeriodAsync(request, documents, configuration)));
+
+        app.MapGet("/api/quotes", (long checkpointNo, string? q, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetQuotesAsync(checkpointNo, q, ct));
+        app.MapGet("/api/quotes/{quoteNo:long}", (long quoteNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetQuoteDetailAsync(quoteNo, checkpointNo, ct));
+        app.MapPost("/api/quotes", (QuoteDraftRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeOperationMutationAsync(platform, request.Access, null,
+                request.QuoteNo is > 0 ? "PUT /api/quotes/{quoteNo}" : "POST /api/quotes",
+                ct, () => svc.SaveQuoteAsync(request)));
+        app.MapGet("/api/quotes/{quoteNo:long}/report.pdf", (long quoteNo, long checkpointNo, QuotePdfService pdf, CancellationToken ct) =>
+            pdf.GenerateAsync(quoteNo, checkpointNo, ct));
+        app.MapPost("/api/quotes/{quoteNo:long}/print", (long quoteNo, long checkpointNo, CashierPrintRequest? request, QuotePdfService quotePdf, InvoicePdfService invoicePdf, CancellationToken ct) =>
+            quotePdf.PrintAsync(quoteNo, checkpointNo, invoicePdf, request, ct));
+        app.MapPost("/api/quotes/{quoteNo:long}/send-whatsapp", (long quoteNo, long checkpointNo, QuotePdfService pdf, IOracleSalesGateway svc, CancellationToken ct) =>
+            pdf.SendWhatsAppAsync(quoteNo, checkpointNo, svc, ct));
+        app.MapGet("/api/sales/search", (long checkpointNo, string? q, DateTime? fromDate, DateTime? toDate, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetSalesAsync(checkpointNo, q, fromDate, toDate, ct));
+        app.MapGet("/api/sales/last", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) => svc.GetLastSaleAsync(checkpointNo, ct));
+        app.MapGet("/api/sales/insights/product", (long checkpointNo, long itemNo, string filter, long? customerNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetProductSalesInsightAsync(checkpointNo, itemNo, filter, customerNo, ct));
+        app.MapGet("/api/sales/barcode/resolve", (long checkpointNo, string barcode, bool sold, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.ResolveRegisteredBarcodeAsync(checkpointNo, barcode, sold, ct));
+        app.MapGet("/api/erp/system/scale-barcode", (IOracleSalesGateway svc, CancellationToken ct) => svc.GetScaleBarcodeSettingsAsync(ct));
+        app.MapPost("/api/erp/system/scale-barcode", (ScaleBarcodeSettingsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, request, "ScaleBarcode", true, ct, () => svc.SaveScaleBarcodeSettingsAsync(request)));
+        app.MapGet("/api/sales/insights/customer/{customerNo:long}", (long customerNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetCustomerPurchaseInsightAsync(customerNo, checkpointNo, ct));
+        app.MapGet("/api/sales/{saleNo:long}/invoice.pdf", (long saleNo, InvoicePdfService pdf, CancellationToken ct) => pdf.DownloadAsync(saleNo, ct));
+        app.MapGet("/api/sales/{saleNo:long}/print-copy.pdf", (long saleNo, HttpRequest request, InvoicePdfService pdf, CancellationToken ct) =>
+            pdf.DownloadCashierPrintCopyAsync(saleNo, HasInvoiceReprintConfirmation(request), ct));
+        app.MapPost("/api/sales/{saleNo:long}/print-copy", (long saleNo, InvoicePdfService pdf, CancellationToken ct) =>
+            pdf.RecordPrintCopyAttemptAsync(saleNo, ct));
+        app.MapGet("/api/sales/{saleNo:long}/invoice-status", (long saleNo, InvoicePdfService pdf) =>
+            pdf.GetArtifactStatus(saleNo));
+        app.MapGet("/api/sales/{saleNo:long}/invoice.xml", (long saleNo, PdfA3InvoiceService pdfA3, CancellationToken ct) => pdfA3.DownloadAsync(saleNo, ct));
+        app.MapPost("/api/sales/{saleNo:long}/generate-pdf", (long saleNo, InvoicePdfService invoicePdf, CancellationToken ct) =>
+            invoicePdf.GenerateSaleAsync(saleNo, ct));
+        app.MapPost("/api/sales/{saleNo:long}/invoice.pdf", (long saleNo, InvoicePdfService invoicePdf, CancellationToken ct) =>
+            invoicePdf.DownloadOrGenerateSaleAsync(saleNo, ct));
+        app.MapPost("/api/sales/{saleNo:long}/invoice-print", (long saleNo, CashierPrintRequest? request, InvoicePdfService pdf, CancellationToken ct) =>
+            pdf.PrintAsync(saleNo, request, ct));
+        app.MapPost("/api/sales/{saleNo:long}/resend-whatsapp", (long saleNo, long checkpointNo, InvoicePdfService pdf, IOracleSalesGateway svc, CancellationToken ct) =>
+            pdf.ResendSaleWhatsAppAsync(saleNo, checkpointNo, svc, ct));
+        app.MapGet("/api/sales/cashier/printers", (BarcodeLabelPdfService labels, CancellationToken ct) => labels.GetCompactPrintersAsync(ct));
+        app.MapGet("/api/printing/server-printers", (BarcodeLabelPdfService labels, CancellationToken ct) =>
+            labels.GetServerPrintersAsync(ct));
+        app.MapPost("/api/printing/kitchen-ticket", (System.Text.Json.JsonElement request, IHttpClientFactory http, CancellationToken ct) =>
+            KitchenTicketPrinter.PrintAsync(request, http, ct));
+        app.MapGet("/api/sales/{saleNo:long}/cashier.pdf", (long saleNo, HttpRequest request, InvoicePdfService pdf, ZatcaWakeSignal wake, CancellationToken ct) =>
+            pdf.DownloadCashierAsync(saleNo, HasReplacementConfirmation(request), ct, wake));
+        app.MapGet("/api/sales/{saleNo:long}/cashier-data", async (long saleNo, HttpRequest request, InvoicePdfService pdf, PlatformIntegrationService platform, IOracleSalesGateway gateway, ZatcaWakeSignal wake, CancellationToken ct) =>
+        {
+            var summary = await AuthorizeReceiptInvoiceAccessAsync(gateway, platform, saleNo,
+                "cashier receipt data", PlatformDeliveryIntent.CashierPrint, ct);
+            if (summary.Failure is { } denied) return denied;
+            var transaction = await pdf.GetCashierTransactionAsync(saleNo,
+                HasReplacementConfirmation(request), ct, wake);
+            return CloseOpenedTransaction(transaction, () => Results.Ok(transaction.Payload!));
+        });
+        app.MapGet("/api/sales/{saleNo:long}/cashier-raw", async (long saleNo, InvoicePdfService pdf, PlatformIntegrationService platform, IOracleSalesGateway gateway, IHttpClientFactory http, ZatcaWakeSignal wake, CancellationToken ct) =>
+        {
+            var summary = await AuthorizeReceiptInvoiceAccessAsync(gateway, platform, saleNo,
+                "raw cashier", PlatformDeliveryIntent.CashierPrint, ct);
+            if (summary.Failure is { } denied) return denied;
+            var allowed = await gateway.GetCompactRawCashierBackfillAllowedAsync(http.CreateClient("ZATCA"), ct);
+            var transaction = await pdf.GetCashierRawTransactionAsync(saleNo, ct, wake, allowed);
+            return CloseOpenedTransaction(transaction, () => Results.Ok(transaction.Payload!));
+        });
+        // User-confirmed replacement remains a server-side administrative
+        // artifact action. Normal reuse is read-only; do not dispatch Code 39,
+        // which old thermals may fail silently through OpenPOSPrintPDF().
+        app.MapPost("/api/sales/{saleNo:long}/cashier-print", (long saleNo, CashierPrintRequest? request, InvoicePdfService pdf, PlatformIntegrationService platform, IOracleSalesGateway gateway, IHttpClientFactory http, ZatcaWakeSignal wake, CancellationToken ct) =>
+            pdf.PrintCashierAsync(saleNo, HasReplacementConfirmation(HasCashierPrintConfirmation(request)), ct, wake,
+                async keyNo =>
+                {
+                    // A server-path failure must not close or transition before,
+                    // during or after the single remote print attempt.
+                    var summary = await AuthorizeReceiptInvoiceAccessAsync(gateway, platform,
+                        keyNo, "cashier artifact", PlatformDeliveryIntent.CashierPrint, ct);
+                    if (summary.Failure is { } denied) return (denied, (IReadOnlyList<InvoicePrintCandidate>)[]);
+                    var candidates = (await gateway.GetInvoicePrintCandidatesAsync(keyNo, ct))
+                        .Select(candidate => new InvoicePrintCandidate(candidate.Id, candidate.PrinterName,
+                            summary.Delegation is null
+                                ? candidate.Binding
+                                : candidate.Binding with
+                                {
+                                    UserNo = summary.Delegation.Identity.UserNo,
+                                    TriggeredBy = summary.Delegation.Identity.UserName
+                                }))
+                        .ToList();
+                    return (null, (IReadOnlyList<InvoicePrintCandidate>)candidates);
+                },
+                () => gateway.AllowsCompactRawBackfillAsync(http.CreateClient("ZATCA"), ct),
+                ingestingReceipt: null,
+                consumedRawAttempt: (keyNo, operationBy, culture, requestId, platformDecisionRequired, ct) =>
+                    gateway.RecordConsumedInvoicePrintAttemptAsync(keyNo, operationBy, culture, requestId,
+                        platformDecisionRequired, ct)));
+        app.MapFallbackToFile("index.html");
+        app.Run();
+    }
+}
