@@ -15,3 +15,26 @@ internal record ReceiptTailoringLine(
     Dictionary<string, decimal>? Measurements,
     Dictionary<string, string>? Specifications,
     List<ReceiptTailoringField>? Fields);
+internal record DirectReceiptRequest(
+    string PrinterName,
+    Models.ReceiptInvoice Invoice,
+    int Copies = 1,
+    string? ReportName = null);
+internal record KitchenTicketLine(
+    string? Name,
+    decimal Quantity,
+    string? Note = null);
+internal record KitchenTicketRequest(
+    string PrinterName,
+    List<KitchenTicketLine> Lines,
+    int Copies = 1,
+    long SaleNo = 0,
+    string? StationName = null,
+    long? DailyOrderNo = null,
+    string? OrderType = null,
+    bool IsCancellation = false,
+    string? InvoiceNo = null);
+internal record ClosingPrintRequest(
+    string PrinterName,
+    System.Text.Json.JsonElement Closing,
+    int Copies = 1);

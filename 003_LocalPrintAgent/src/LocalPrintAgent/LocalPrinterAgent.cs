@@ -195,57 +195,59 @@ internal static class LabelPrinter
             }
             return bitmap;
         }
-        var textAreaHeight = Math.Max(20, barcodeTop - 2);
-        var company = request.ShowCompanyName && !string.IsNullOrWhiteSpace(request.CompanyName)
-            ? request.CompanyName.Trim() : null;
-        var item = request.ShowItemName && !string.IsNullOrWhiteSpace(request.ItemName)
-            ? request.ItemName.Trim() : null;
-        if (company is not null && item is not null)
         {
-            var companyTextHeight = textAreaHeight * 0.40f;
-            var itemTextHeight = textAreaHeight - companyTextHeight;
-            using var companyFont = new Font("Arial", Math.Clamp(companyTextHeight * .62f, 9, 18), FontStyle.Bold, GraphicsUnit.Pixel);
-            using var itemFont = new Font("Arial", Math.Clamp(itemTextHeight * .86f, 14, 28), FontStyle.Bold, GraphicsUnit.Pixel);
-            graphics.DrawString(company, companyFont, Brushes.Black,
-                new RectangleF(2, 0, width - 4, companyTextHeight), format);
-            graphics.DrawString(item, itemFont, Brushes.Black,
-                new RectangleF(2, companyTextHeight, width - 4, itemTextHeight), format);
-        }
-        else if (item is not null)
-        {
-            using var font = new Font("Arial", Math.Clamp(textAreaHeight * .78f, 15, 30), FontStyle.Bold, GraphicsUnit.Pixel);
-            graphics.DrawString(item, font, Brushes.Black, new RectangleF(2, 0, width - 4, textAreaHeight), format);
-        }
-        else if (company is not null)
-        {
-            using var font = new Font("Arial", Math.Clamp(textAreaHeight * .62f, 11, 22), FontStyle.Bold, GraphicsUnit.Pixel);
-            graphics.DrawString(company, font, Brushes.Black, new RectangleF(2, 0, width - 4, textAreaHeight), format);
-        }
-        var priceStart = barcodeTop + codeHeight;
-        var textTop = Math.Min(height - 28, priceStart + 2);
-        var showDates = !string.IsNullOrWhiteSpace(request.ProductionDate)
-                        || !string.IsNullOrWhiteSpace(request.ExpiryDate);
-        var priceHeight = Math.Max(14f, (height - textTop) / (showDates ? 2f : 1f));
-        var priceText = request.ShowPrice ? "SR " + request.Price.ToString("0.00") : string.Empty;
-        using var priceCenter = new StringFormat
-        {
-            Alignment = StringAlignment.Center,
-            LineAlignment = StringAlignment.Center
-        };
-        using var priceFont = new Font("Arial", Math.Clamp(priceHeight * .55f, 10, 20), FontStyle.Bold, GraphicsUnit.Pixel);
-        graphics.DrawString(priceText, priceFont, Brushes.Black,
-            new RectangleF(2, textTop, width / 2f - 2, priceHeight), priceCenter);
-        graphics.DrawString(request.Barcode.Trim(), priceFont, Brushes.Black,
-            new RectangleF(width / 2f, textTop, width / 2f - 2, priceHeight), priceCenter);
-        if (showDates)
-        {
-            var dateLine = string.Join("     ", new[] {
-                string.IsNullOrWhiteSpace(request.ProductionDate) ? "" : "إنتاج " + request.ProductionDate,
-                string.IsNullOrWhiteSpace(request.ExpiryDate) ? "" : "انتهاء " + request.ExpiryDate
-            }.Where(value => value.Length > 0));
-            using var dateFont = new Font("Arial", Math.Clamp(priceHeight * .48f, 9, 17), FontStyle.Regular, GraphicsUnit.Pixel);
-            graphics.DrawString(dateLine, dateFont, Brushes.Black,
-                new RectangleF(2, textTop + priceHeight, width - 4, priceHeight), format);
+            var textAreaHeight = Math.Max(20, barcodeTop - 2);
+            var company = request.ShowCompanyName && !string.IsNullOrWhiteSpace(request.CompanyName)
+                ? request.CompanyName.Trim() : null;
+            var item = request.ShowItemName && !string.IsNullOrWhiteSpace(request.ItemName)
+                ? request.ItemName.Trim() : null;
+            if (company is not null && item is not null)
+            {
+                var companyTextHeight = textAreaHeight * 0.40f;
+                var itemTextHeight = textAreaHeight - companyTextHeight;
+                using var companyFont = new Font("Arial", Math.Clamp(companyTextHeight * .62f, 9, 18), FontStyle.Bold, GraphicsUnit.Pixel);
+                using var itemFont = new Font("Arial", Math.Clamp(itemTextHeight * .86f, 14, 28), FontStyle.Bold, GraphicsUnit.Pixel);
+                graphics.DrawString(company, companyFont, Brushes.Black,
+                    new RectangleF(2, 0, width - 4, companyTextHeight), format);
+                graphics.DrawString(item, itemFont, Brushes.Black,
+                    new RectangleF(2, companyTextHeight, width - 4, itemTextHeight), format);
+            }
+            else if (item is not null)
+            {
+                using var font = new Font("Arial", Math.Clamp(textAreaHeight * .78f, 15, 30), FontStyle.Bold, GraphicsUnit.Pixel);
+                graphics.DrawString(item, font, Brushes.Black, new RectangleF(2, 0, width - 4, textAreaHeight), format);
+            }
+            else if (company is not null)
+            {
+                using var font = new Font("Arial", Math.Clamp(textAreaHeight * .62f, 11, 22), FontStyle.Bold, GraphicsUnit.Pixel);
+                graphics.DrawString(company, font, Brushes.Black, new RectangleF(2, 0, width - 4, textAreaHeight), format);
+            }
+            var priceStart = barcodeTop + codeHeight;
+            var textTop = Math.Min(height - 28, priceStart + 2);
+            var showDates = !string.IsNullOrWhiteSpace(request.ProductionDate)
+                            || !string.IsNullOrWhiteSpace(request.ExpiryDate);
+            var priceHeight = Math.Max(14f, (height - textTop) / (showDates ? 2f : 1f));
+            var priceText = request.ShowPrice ? "SR " + request.Price.ToString("0.00") : string.Empty;
+            using var priceCenter = new StringFormat
+            {
+                Alignment = StringAlignment.Center,
+                LineAlignment = StringAlignment.Center
+            };
+            using var priceFont = new Font("Arial", Math.Clamp(priceHeight * .55f, 10, 20), FontStyle.Bold, GraphicsUnit.Pixel);
+            graphics.DrawString(priceText, priceFont, Brushes.Black,
+                new RectangleF(2, textTop, width / 2f - 2, priceHeight), priceCenter);
+            graphics.DrawString(request.Barcode.Trim(), priceFont, Brushes.Black,
+                new RectangleF(width / 2f, textTop, width / 2f - 2, priceHeight), priceCenter);
+            if (showDates)
+            {
+                var dateLine = string.Join("     ", new[] {
+                    string.IsNullOrWhiteSpace(request.ProductionDate) ? "" : "إنتاج " + request.ProductionDate,
+                    string.IsNullOrWhiteSpace(request.ExpiryDate) ? "" : "انتهاء " + request.ExpiryDate
+                }.Where(value => value.Length > 0));
+                using var dateFont = new Font("Arial", Math.Clamp(priceHeight * .48f, 9, 17), FontStyle.Regular, GraphicsUnit.Pixel);
+                graphics.DrawString(dateLine, dateFont, Brushes.Black,
+                    new RectangleF(2, textTop + priceHeight, width - 4, priceHeight), format);
+            }
         }
         return bitmap;
     }

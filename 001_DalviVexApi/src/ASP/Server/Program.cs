@@ -18,9 +18,6 @@ using PdfSharp.Pdf.IO;
 using QRCoder;
 using DalviVex.Api.Contracts;
 using DalviVex.Api.Data;
-using Zatca.EInvoice.SDK;
-using Zatca.EInvoice.SDK.Contracts;
-using Zatca.EInvoice.SDK.Contracts.Models;
 
 DalviVex.Api.Data.DesktopMigrationService.BootstrapDesktopRuntimeIfConfigured();
 AppContext.SetSwitch("System.Net.Http.SocketsHttpHandler.Http2UnencryptedSupport", true);

@@ -3,7 +3,6 @@ using System.Data.Common;
 using Npgsql;
 using NpgsqlTypes;
 using DalviVex.Api.Contracts;
-using DalviVex.Api.Infrastructure;
 
 namespace DalviVex.Api.Data;
 

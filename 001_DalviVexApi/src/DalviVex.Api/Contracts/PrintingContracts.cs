@@ -1,5 +1,3 @@
-using DalviVex.Api.Infrastructure;
-
 namespace DalviVex.Api.Contracts;
 
 public sealed record CashMovementWhatsAppRequest(

@@ -1,5 +1,3 @@
-using DalviVex.Api.Features.Sale.Models;
-
 namespace DalviVex.Api.Contracts;
 
 public sealed record QuoteLineRequest(long ItemNo, string Barcode, decimal Quantity, decimal UnitPrice);

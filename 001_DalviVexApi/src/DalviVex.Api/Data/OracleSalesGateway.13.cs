@@ -1,7 +1,5 @@
 using Npgsql;
 using DalviVex.Api.Contracts;
-using Zatca.EInvoice.SDK;
-using Zatca.EInvoice.SDK.Contracts;
 
 namespace DalviVex.Api.Data;
 

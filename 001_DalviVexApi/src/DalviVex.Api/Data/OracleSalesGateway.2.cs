@@ -6,9 +6,6 @@ using System.Security.Cryptography;
 using Npgsql;
 using NpgsqlTypes;
 using DalviVex.Api.Contracts;
-using DalviVex.Api.Security;
-using Zatca.EInvoice.SDK;
-using Zatca.EInvoice.SDK.Contracts.Models;
 
 namespace DalviVex.Api.Data;
 

@@ -1,9 +1,7 @@
 using System.Data;
 using Npgsql;
 using NpgsqlTypes;
-using DalviVex.Api.Configuration;
 using DalviVex.Api.Contracts;
-using DalviVex.Api.Security;
 
 namespace DalviVex.Api.Data;
 

@@ -2,7 +2,6 @@ using Npgsql;
 using DalviVex.Api.Contracts;
 using System.Data.Common;
 using System.Globalization;
-using DalviVex.Api.Security;
 using System.Text;
 using System.Collections.Concurrent;
 

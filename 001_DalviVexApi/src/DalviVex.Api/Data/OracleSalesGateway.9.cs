@@ -4,7 +4,6 @@ using System.Net.Http.Json;
 using Npgsql;
 using NpgsqlTypes;
 using DalviVex.Api.Contracts;
-using DalviVex.Api.Domain;
 namespace DalviVex.Api.Data
 {
     public sealed partial class OracleSalesGateway : IOracleSalesGateway

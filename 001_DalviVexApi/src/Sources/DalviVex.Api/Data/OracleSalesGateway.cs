@@ -4,8 +4,6 @@ using NpgsqlTypes;
 using DalviVex.Api.Contracts;
 using System.Text.Json;
 using QRCoder;
-using Zatca.EInvoice.SDK;
-using Zatca.EInvoice.SDK.Contracts.Models.Statuses;
 using System.Security.Cryptography;
 
 namespace DalviVex.Api.Data;

@@ -2,9 +2,6 @@ using System.Data;
 using Npgsql;
 using NpgsqlTypes;
 using DalviVex.Api.Contracts;
-using Zatca.EInvoice.SDK;
-using Zatca.EInvoice.SDK.Contracts;
-using Zatca.EInvoice.SDK.Contracts.Models;
 
 namespace DalviVex.Api.Data;
 

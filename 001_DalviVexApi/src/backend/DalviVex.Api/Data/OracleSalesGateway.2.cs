@@ -4,8 +4,6 @@ using System.Text;
 using System.Text.Json;
 using NpgsqlTypes;
 using DalviVex.Api.Contracts;
-using DalviVex.Api.Localization;
-using DalviVex.Api.Security;
 
 using NpgsqlConnection = Npgsql.NpgsqlConnection;
 using NpgsqlCommand    = Npgsql.NpgsqlCommand;

@@ -1,7 +1,6 @@
 using Npgsql;
 using NpgsqlTypes;
 using DalviVex.Api.Contracts;
-using DalviVex.Api.Infrastructure;
 
 namespace DalviVex.Api.Data;
 

@@ -35,3 +35,11 @@ internal record ReceiptInvoice(
     List<ReceiptTailoringLine>? TailoringLines = null,
     bool IncludeTailoringMeasurements = true,
     string? BusinessActivity = null);
+
+internal record ReceiptLine(
+    string? Name,
+    decimal Quantity,
+    decimal InclusivePrice,
+    decimal Discount = 0,
+    decimal TaxPercent = 0,
+    decimal TobaccoFee = 0);

@@ -2,7 +2,6 @@ using System.Data;
 using Npgsql;
 using NpgsqlTypes;
 using DalviVex.Api.Contracts;
-using DalviVex.Api.Internal;
 
 namespace DalviVex.Api.Data;
 
