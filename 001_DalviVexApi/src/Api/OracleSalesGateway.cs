@@ -7,7 +7,7 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
-    public async Task<IReadOnlyList<ItemAdminRow>> GetItemAdminListAsync(long userNo, string? query, CancellationToken ct)
+    public async Task<IReadOnlyList<ItemAdminRow>> SearchAdminItemsAsync(long userNo, string? query, CancellationToken ct)
     {
         await using var conn = new NpgsqlConnection(_connectionString);
         await conn.OpenAsync(ct); await EnsureItemImageSchemaAsync(conn, ct);

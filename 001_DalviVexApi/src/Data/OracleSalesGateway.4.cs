@@ -7,7 +7,7 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
-    public async Task<StockCountResponse> CreateStockCountTransactionAsync(long countNo, StockCountRequest x, CancellationToken ct)
+    public async Task<StockCountResponse> UpdateStockCountAsync(long countNo, StockCountRequest x, CancellationToken ct)
     {
         if (x.WarehouseNo <= 0 || x.Lines.Count == 0 || x.Lines.Any(l => l.UnitQuantity < 0)) throw new InvalidOperationException("STOCK_COUNT_LINES_REQUIRED");
         await using var cn = new NpgsqlConnection(_connectionString);

@@ -7,9 +7,9 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
-    public async Task<IReadOnlyList<InventoryReferenceRow>> QueryInventoryReferencesAsync(
-        string formName,
+    public async Task<IReadOnlyList<InventoryReferenceRow>> GetInventoryReferencesAsync(
         long userNo,
+        string formName,
         string query,
         CancellationToken ct)
     {

@@ -8,7 +8,7 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
-    public async Task<OpeningInventoryResponse> CreateOpeningInventoryAsync(OpeningInventoryRequest x, CancellationToken ct)
+    public async Task<OpeningInventoryResponse> PostOpeningInventoryAsync(OpeningInventoryRequest x, CancellationToken ct)
     {
         if (x.WarehouseNo <= 0 || x.PaymentType is not (5 or 6) || x.Lines.Count == 0 || x.Lines.Any(v => v.Quantity <= 0 || v.CostBeforeTax < 0 || v.TaxPercent < 0)) throw new InvalidOperationException("OPENING_INVENTORY_FIELDS_REQUIRED");
         await using var cn = new NpgsqlConnection(_connectionString);

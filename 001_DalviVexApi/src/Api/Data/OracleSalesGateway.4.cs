@@ -7,7 +7,7 @@ using DalviVex.Api.Contracts;
 namespace DalviVex.Api.Data;
 public sealed partial class OracleSalesGateway:IOracleSalesGateway
 {
-private async Task<QuotePostResponse>PostQuoteLockedAsync(QuotePostRequest request,CancellationToken cancellationToken)
+private async Task<QuotePostResponse>PostQuoteLockedAsync(QuoteDraftRequest request,CancellationToken cancellationToken)
 {
 if(request.Lines.Count==0)throw new InvalidOperationException("QUOTE_LINES_REQUIRED");
 await using var connection=new NpgsqlConnection(this._connectionString);

@@ -7,9 +7,9 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
-    public async Task<ReservationPostResponse> PostReservationAsync(
-        int reservationNo,
-        ReservationPostRequest request,
+    public async Task<ReservationPostResponse> UpdateReservationAsync(
+        long reservationNo,
+        ReservationDraftRequest request,
         CancellationToken cancellationToken)
     {
         if (request.Lines.Count == 0 || request.Lines.Any(x => x.Quantity <= 0))

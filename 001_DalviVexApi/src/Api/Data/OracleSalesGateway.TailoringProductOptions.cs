@@ -30,7 +30,7 @@ public sealed partial class OracleSalesGateway
             throw new InvalidOperationException("TAILORING_FIELD_INVALID");
         await using var conn = new NpgsqlConnection(_connectionString);
         await conn.OpenAsync(ct);
-        await RequireTailoringActivityAsync(conn, request.UserNo, manageField: true, ct);
+        await RequireTailoringActivityAsync(conn, request.UserNo, manager: true, ct);
         var key = !string.IsNullOrWhiteSpace(request.FieldKey)
             ? request.FieldKey.Trim()
             : "custom_" + Guid.NewGuid().ToString("N")[..16];

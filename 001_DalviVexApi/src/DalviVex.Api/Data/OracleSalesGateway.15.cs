@@ -7,7 +7,7 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
-public async Task<ApproveStockBalanceResponse> ApproveStockCountAsync(ApproveStockBalanceRequest request, CancellationToken ct)
+public async Task<ApproveStockBalanceResponse> ApproveStockBalanceAsync(ApproveStockBalanceRequest request, CancellationToken ct)
 {
     await using var connection = new NpgsqlConnection(_connectionString);
     await connection.OpenAsync(ct);

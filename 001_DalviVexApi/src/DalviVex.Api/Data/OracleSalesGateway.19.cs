@@ -7,7 +7,7 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
-    public async Task<IReadOnlyList<InventoryInquiryRow>> GetInventoryInquiryAsync(int userNo, string formName, DateTime? asOfDate, DateTime? fromDate, long? warehouseNo, long? activityNo, long? categoryNo, string? query, string? mode, int? limit, CancellationToken ct)
+    public async Task<IReadOnlyList<InventoryInquiryRow>> GetInventoryInquiryAsync(long userNo, string formName, long? warehouseNo, long? activityNo, long? categoryNo, string? query, DateTime? fromDate, DateTime? asOfDate, string? mode, int? limit, CancellationToken ct)
     {
         formName = formName.ToLowerInvariant();
         var supportedForms = new HashSet<string> { "gard", "item_no_quantity", "had_order", "expire_items", "search_items", "test_item", "report_makhzone" };

@@ -7,7 +7,7 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
-    public async Task<IReadOnlyList<InvoiceRegisterRow>> GetInvoiceRegisterAsync(long userNo, string direction, DateTime? from, DateTime? to, int? operationType, string? query, long? activityNo, long? selectedUserNo, long? partyNo, CancellationToken ct)
+    public async Task<IReadOnlyList<InvoiceRegisterRow>> GetInvoiceRegisterAsync(long userNo, string direction, string? query, DateTime? from, DateTime? to, int? operationType, long? partyNo, long? selectedUserNo, long? activityNo, CancellationToken ct)
     {
         var incoming = direction.Equals("incoming", StringComparison.OrdinalIgnoreCase);
         await using var con = new NpgsqlConnection(_connectionString);

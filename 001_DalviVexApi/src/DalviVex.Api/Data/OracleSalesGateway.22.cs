@@ -9,7 +9,7 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
-    public async Task<PendingStockCount> GetPendingStockCountAsync(long warehouseNo, long userNo, CancellationToken ct)
+    public async Task<PendingStockCount> GetPendingStockCountAsync(long userNo, long warehouseNo, CancellationToken ct)
     {
         await using var con = new NpgsqlConnection(_connectionString);
         await con.OpenAsync(ct);

@@ -9,7 +9,7 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
-    public async Task<ZatcaInvoiceMonitorResponse> GetInvoiceMonitorAsync(long userNo, DateTime? from, DateTime? to, long? invoiceNo, string? status, CancellationToken ct)
+    public async Task<ZatcaInvoiceMonitorResponse> GetZatcaInvoiceMonitorAsync(long userNo, DateTime? from, DateTime? to, string? status, long? invoiceNo, CancellationToken ct)
     {
         await using var conn = new NpgsqlConnection(_connectionString);
         await conn.OpenAsync(ct);

@@ -8,7 +8,7 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
-    public async Task<ReservationPostResponse> PostReservationAsync(ReservationPostRequest request, CancellationToken cancellationToken)
+    public async Task<ReservationPostResponse> PostReservationAsync(ReservationDraftRequest request, CancellationToken cancellationToken)
     {
         await using var connection = new NpgsqlConnection(_connectionString);
         await connection.OpenAsync(cancellationToken);

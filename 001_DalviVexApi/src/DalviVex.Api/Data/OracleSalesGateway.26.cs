@@ -6,7 +6,7 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
-    public async Task<StockOrderResponse> CreateStockOrderAsync(
+    public async Task<StockOrderResponse> PostStockOrderAsync(
         string kind, StockOrderRequest request, CancellationToken ct)
     {
         var (operationType, formKey, _) = StockOrderKind(kind);

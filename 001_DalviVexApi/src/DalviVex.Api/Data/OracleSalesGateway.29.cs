@@ -8,7 +8,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
     private const string GovernorFunction = "fwatir_in";
 
-    public async Task<IReadOnlyList<PurchaseSearchRow>> SearchPurchaseInvoicesAsync(long userNo, long? supplierNo, DateTime? from, DateTime? to, int? paymentType, int? confirmed, string? itemQuery, CancellationToken ct)
+    public async Task<IReadOnlyList<PurchaseSearchRow>> SearchPurchasesAsync(long userNo, long? supplierNo, DateTime? from, DateTime? to, string? itemQuery, int? paymentType, int? confirmed, CancellationToken ct)
     {
         await using var conn=new NpgsqlConnection(_connectionString); await conn.OpenAsync(ct); await RequireFormPermissionAsync(conn,userNo,GovernorFunction,"query",ct);
         long scope; bool manager;

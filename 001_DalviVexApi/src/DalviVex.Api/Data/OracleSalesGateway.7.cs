@@ -228,7 +228,7 @@ LIMIT 1
         }
     }
 
-    public async Task<(byte[] Image,string ContentType)?> GetItemImageAsync(long itemNo,CancellationToken ct)
+    public async Task<(byte[] Bytes,string ContentType)?> GetItemImageAsync(long itemNo,CancellationToken ct)
     {await using var cn=new NpgsqlConnection(_connectionString);await cn.OpenAsync(ct);await EnsureItemImageSchemaAsync(cn,ct);await using var c=cn.CreateCommand();c.CommandText="SELECT ITEM_IMAGE,ITEM_IMAGE_TYPE FROM ITEMS WHERE IT_NO=:I";c.Parameters.Add("I",NpgsqlDbType.Bigint).Value=itemNo;await using var r=await c.ExecuteReaderAsync(ct);if(!await r.ReadAsync(ct)||r.IsDBNull(0))return null;var type=r.IsDBNull(1)?"image/jpeg":r.GetString(1);return((byte[])r[0],type);}
 
     public async Task SaveItemImageAsync(long userNo,long itemNo,byte[] bytes,string contentType,CancellationToken ct)

@@ -8,7 +8,6 @@ namespace DalviVex.Api.Data
 {
     public sealed partial class OracleSalesGateway : IOracleSalesGateway
     {
-        private readonly string _connectionString;
         public async Task<ZatcaInvoiceActionResult> RepairZatcaInvoiceAsync(long invoiceNo,ZatcaInvoiceActionRequest x,CancellationToken ct)
         {
             await using var cn=new NpgsqlConnection(_connectionString);await cn.OpenAsync(ct);

@@ -7,7 +7,7 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
-    public async Task<PurchaseReturnDocument> GetPurchaseReturnAsync(long userNo, long returnNo, CancellationToken ct)
+    public async Task<PurchaseReturnDocument> GetPurchaseReturnAsync(long returnNo, long userNo, CancellationToken ct)
     {
         await using var conn = new NpgsqlConnection(_connectionString);
         await conn.OpenAsync(ct);
@@ -39,22 +39,5 @@ FROM FWATIR_SALE F LEFT JOIN TYPE_ACCOUNT T ON T.T_NO=F.T_NO WHERE F.FS_NO=:F AN
         while (await lr.ReadAsync(ct))
             lines.Add(new PurchaseDocumentLine(Convert.ToInt64(lr.GetValue(0).ToString()), lr.GetValue(1).ToString(), lr.GetValue(2).ToString(), Convert.ToDecimal(lr.GetValue(3).ToString()), Convert.ToDecimal(lr.GetValue(4).ToString()), Convert.ToDecimal(lr.GetValue(5).ToString()), Convert.ToDecimal(lr.GetValue(6).ToString()), lr.IsDBNull(7) ? null : lr.GetDateTime(7)));
         return new PurchaseReturnDocument(returnNo, sourceInvoiceNo, invoiceNo, invoiceDate, operationType, typeNo, typeName, publicPrice, commited, notes, lines, accountNo);
-    }
-    public async Task<PurchaseSetup> GetPurchaseSetupAsync(long userNo, CancellationToken ct)
-    {
-        var radiometer = GetRadiometerStatus();
-        await using var conn = new NpgsqlConnection(_connectionString);
-        await conn.OpenAsync(ct);
-        await RequireFormPermissionAsync(conn, userNo, "fwatir_mt", "query", ct);
-        await using var scales = conn.CreateCommand();
-        scales.CommandText = "SELECT TYPE_NO,TYPE_NAME FROM SCALES_TBL ORDER BY TYPE_NAME NULLS LAST,TYPE_NO";
-        await using var scaleReader = await scales.ExecuteReaderAsync(ct);
-        var scaleItems = new List<MasterLookup>();
-        while (await scaleReader.ReadAsync(ct))
-            scaleItems.Add(new MasterLookup(Convert.ToInt64(scaleReader.GetValue(0).ToString()), scaleReader.GetValue(1).ToString()));
-        await scaleReader.DisposeAsync();
-        var regionItems = await ReadLookupItemsAsync(conn, "SELECT REGN_NO,REGN_NAME FROM REGIONS_TBL ORDER BY REGN_NAME NULLS LAST,REGN_NO", ct);
-        var regionsAvailable = true;
-        return new PurchaseSetup(radiometer.Usb, radiometer.Url, "raw", scaleItems, regionItems, regionsAvailable);
     }
 }

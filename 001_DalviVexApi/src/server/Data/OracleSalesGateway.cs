@@ -6,7 +6,7 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
-    public async Task<IReadOnlyList<InvoiceRegisterDetailRow>> GetInvoiceRegisterDetailRowsAsync(string direction, long userNo, int? operationType, DateTime? from, DateTime? to, long? activityNo, long? selectedUserNo, long? partyNo, string? query, CancellationToken ct)
+    public async Task<IReadOnlyList<InvoiceRegisterDetailRow>> GetInvoiceRegisterDetailsAsync(long userNo, string direction, string? query, DateTime? from, DateTime? to, int? operationType, long? partyNo, long? selectedUserNo, long? activityNo, CancellationToken ct)
     {
         var incoming = direction.Equals("incoming", StringComparison.OrdinalIgnoreCase);
         await using var conn = new NpgsqlConnection(_connectionString); await conn.OpenAsync(ct);

@@ -7,7 +7,7 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway:IOracleSalesGateway
 {
-    public async Task<SavedSale?> TryGetSaleForReturnAsync(long userNo,long saleNo,
+    public async Task<SavedSale?> GetSavedSaleAsync(long userNo,long saleNo,
         CancellationToken cancellationToken)
     {
         await using var c=new NpgsqlConnection(_connectionString);

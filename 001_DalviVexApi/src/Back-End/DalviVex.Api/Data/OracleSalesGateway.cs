@@ -7,7 +7,7 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
-    public async Task<StockCountResponse> StockCountAsync(StockCountRequest x, CancellationToken ct = default)
+    public async Task<StockCountResponse> PostStockCountAsync(StockCountRequest x, CancellationToken ct = default)
     {
         if (x.WarehouseNo <= 0 || x.Lines.Count == 0 || x.Lines.Any(l => l.UnitQuantity < 0)) throw new InvalidOperationException("STOCK_COUNT_LINES_REQUIRED");
         await using var c = new NpgsqlConnection(_connectionString);

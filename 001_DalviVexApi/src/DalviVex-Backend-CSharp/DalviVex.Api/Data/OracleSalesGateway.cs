@@ -7,7 +7,7 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
-    public async Task<WarehouseTransferResponse> DoWarehouseTransferAsync(WarehouseTransferRequest r, CancellationToken ct)
+    public async Task<WarehouseTransferResponse> PostWarehouseTransferAsync(WarehouseTransferRequest r, CancellationToken ct)
     {
         if (r.FromWarehouseNo == r.ToWarehouseNo) throw new InvalidOperationException("TRANSFER_WAREHOUSES_MUST_DIFFER");
         if (r.Lines.Count == 0 || r.Lines.Any(a => a.Quantity <= 0)) throw new InvalidOperationException("TRANSFER_LINES_REQUIRED");

@@ -7,7 +7,7 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
-    public async Task<PurchaseSetup> LoadPurchaseReferencesAsync(long userNo, CancellationToken ct)
+    public async Task<PurchaseSetup> GetPurchaseSetupAsync(long userNo, CancellationToken ct)
     {
         await using var cn = new NpgsqlConnection(_connectionString);
         await cn.OpenAsync(ct);

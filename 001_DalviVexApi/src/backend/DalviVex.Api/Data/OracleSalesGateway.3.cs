@@ -7,7 +7,7 @@ namespace DalviVex.Api.Data;
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
     // Single purchase invoice (FWATIR_SALE TYPE_OP 5 or 6) and its details.
-    public async Task<PurchaseDocument?> GetPurchaseDocumentAsync(long userNo, long purchaseNo, CancellationToken ct = default)
+    public async Task<PurchaseDocument?> GetPurchaseAsync(long purchaseNo, long userNo, CancellationToken ct = default)
     {
         await using var conn = new NpgsqlConnection(_connectionString);
         await conn.OpenAsync(ct);

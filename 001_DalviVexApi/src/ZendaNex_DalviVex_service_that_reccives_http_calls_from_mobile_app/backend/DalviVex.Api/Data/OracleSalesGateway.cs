@@ -10,7 +10,7 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
-    public async Task<ReturnableSale?> FindReturnableSaleAsync(long userNo, long saleNo, CancellationToken cancellationToken)
+    public async Task<ReturnableSale?> GetReturnableSaleAsync(long userNo, long saleNo, CancellationToken cancellationToken)
     {
         await using var connection = new NpgsqlConnection(_connectionString);
         await connection.OpenAsync(cancellationToken);

@@ -7,7 +7,7 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
- public async Task<IReadOnlyList<ReservationSearchRow>> SearchReservationsAsync(long userNo,DateTime? from,DateTime? to,string? userName,string? query,CancellationToken cancellationToken)
+ public async Task<IReadOnlyList<ReservationSearchRow>> SearchReservationsAsync(long userNo,string? query,string? userName,DateTime? from,DateTime? to,CancellationToken cancellationToken)
  {
   await using var connection=new NpgsqlConnection(_connectionString);await connection.OpenAsync(cancellationToken);await RequireReservationReadPermissionAsync(connection,userNo,cancellationToken);
   bool canSeeAll;await using(var state=connection.CreateCommand()){state.CommandText="SELECT COALESCE(STATE_JARD,0) FROM USERS WHERE US_NO=:U AND COALESCE(US_LOCK,0)=0 AND COALESCE(US_DELETE,0)=0";state.Parameters.Add("U",NpgsqlDbType.Bigint).Value=userNo;var activeState=await state.ExecuteScalarAsync(cancellationToken)??throw new InvalidOperationException("ACTIVE_USER_NOT_FOUND");canSeeAll=Convert.ToInt64(activeState.ToString())==1;}

@@ -7,7 +7,7 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
-    public async Task<QuoteDetails?> GetQuoteAsync(long quoteNo, long userNo, CancellationToken cancellationToken)
+    public async Task<QuoteDetails?> GetQuoteAsync(long userNo, long quoteNo, CancellationToken cancellationToken)
     {
         await using var connection = new NpgsqlConnection(_connectionString);
         await connection.OpenAsync(cancellationToken);

@@ -7,7 +7,7 @@ namespace DalviVex.Api.Data;
 
 public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
-    public async Task<int> QueueSalePdfWhatsAppAsync(string mediaPath, long userNo, long saleNo, bool automatic, string? captionOverride, CancellationToken ct)
+    public async Task<int> QueueSaleWhatsAppAsync(long userNo, long saleNo, string mediaPath, CancellationToken ct, bool automatic, string? captionOverride)
     {
         if (string.IsNullOrWhiteSpace(mediaPath) || !File.Exists(mediaPath) || new FileInfo(mediaPath).Length == 0) throw new InvalidOperationException("SALE_PDF_NOT_FOUND");
         await using var cn = new NpgsqlConnection(_connectionString);
