@@ -71,7 +71,7 @@ IOracleSalesGateway
 
  static decimal?ReadImportNumber(int index,string field,
   NpgsqlDataReader reader,
-  List<ImportValidationIssue> issues,
+  List<string> issues,
   bool money=false)
  =>InvoiceRegisterNumeric.Read(reader,index,
   field,issues,money);

@@ -20,8 +20,8 @@ public sealed partial class OracleSalesGateway:IOracleSalesGateway
    await using var permission=cn.CreateCommand();permission.CommandText="SELECT COALESCE(STATE_JARD,0) FROM USERS WHERE US_NO=:U";permission.Parameters.Add("U",NpgsqlDbType.Numeric).Value=userNo;
    var restricted=Convert.ToInt32((await permission.ExecuteScalarAsync(ct))?.ToString())!=1;if(restricted)usersSql=$"SELECT US_NO,COALESCE(U_NAME,COALESCE(US_NAME,TO_CHAR(US_NO))) FROM USERS WHERE US_NO={userNo}";
   }
-  var acts=await L(cn,"SELECT ACT_NO,COALESCE(ACT_NAME,TO_CHAR(ACT_NO)) FROM ACTIVITIES ORDER BY ACT_NO",ct);
-  var pox=await L(cn,"SELECT P_NO,COALESCE(P_NAME,TO_CHAR(P_NO)) FROM POX ORDER BY P_NO",ct); var users=await L(cn,usersSql,ct);
+  var acts=await ReadLookupsAsync(cn,"SELECT ACT_NO,COALESCE(ACT_NAME,TO_CHAR(ACT_NO)) FROM ACTIVITIES ORDER BY ACT_NO",ct);
+  var pox=await ReadLookupsAsync(cn,"SELECT P_NO,COALESCE(P_NAME,TO_CHAR(P_NO)) FROM POX ORDER BY P_NO",ct); var users=await ReadLookupsAsync(cn,usersSql,ct);
   return new(acts,pox,users);
  }
  public async Task<IReadOnlyList<AccountingAccountLookup>> SearchReportAccountsAsync(long userNo,string form,string? query,CancellationToken ct)

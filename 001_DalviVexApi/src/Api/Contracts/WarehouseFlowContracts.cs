@@ -14,3 +14,8 @@ public sealed record WarehouseFlowReport(
     IReadOnlyList<WarehouseFlowRow> Rows,
     IReadOnlyList<WarehouseFlowItemSummary> Items,
     IReadOnlyList<string> Suggestions);
+
+public sealed record WarehouseFlowSetup(
+    IReadOnlyList<MasterLookup> Warehouses,
+    long WarehouseNo,
+    bool AllWarehouses);

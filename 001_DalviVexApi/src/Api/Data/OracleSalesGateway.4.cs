@@ -60,7 +60,7 @@ header.CommandText=request.QuoteNo is>0
 header.Parameters.Add("F",NpgsqlDbType.Bigint).Value=quoteNo;
 header.Parameters.Add("T",NpgsqlDbType.Bigint).Value=(object?)request.CustomerNo??DBNull.Value;
 header.Parameters.Add("N",NpgsqlDbType.Varchar).Value=request.CustomerName??"";
-header.Parameters.Add("OP",NpgsqlDbType.Integer).Value=request.Mode==QuoteMode.CorporateInvoice?1:2;
+header.Parameters.Add("OP",NpgsqlDbType.Integer).Value=request.Mode==SaleMode.Retail?1:2;
 if(request.QuoteNo is not>0){header.Parameters.Add("U",NpgsqlDbType.Bigint).Value=request.UserNo;header.Parameters.Add("P",NpgsqlDbType.Varchar).Value=quoteNumber;}
 header.Parameters.Add("ACT",NpgsqlDbType.Bigint).Value=actNo;
 header.Parameters.Add("M",NpgsqlDbType.Varchar).Value=request.MobileNo??"";

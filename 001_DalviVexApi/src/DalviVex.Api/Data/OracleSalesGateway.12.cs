@@ -28,8 +28,8 @@ WHERE F.TYPE_OP=9 AND COALESCE(F.F_DELETE,1)=1
     OR UPPER(COALESCE(PF.P_NAME,' ')) LIKE '%'||UPPER(:Q)||'%' OR UPPER(COALESCE(PT.P_NAME,' ')) LIKE '%'||UPPER(:Q)||'%'
     OR EXISTS(SELECT 1 FROM TAFASIL_SALE D LEFT JOIN ITEMS I ON I.IT_NO=D.IT_NO WHERE D.FS_NO=F.FS_NO AND (TO_CHAR(D.IT_NO) LIKE '%'||:Q||'%' OR UPPER(COALESCE(D.BARCODE,' ')) LIKE '%'||UPPER(:Q)||'%' OR UPPER(COALESCE(D.IT_NAME,I.IT_NAME)) LIKE '%'||UPPER(:Q)||'%')))
 ORDER BY F.FS_DATE DESC,F.FS_NO DESC LIMIT 200";
-        cmd.Parameters.Add("ALL", NpgsqlTypes.NpgsqlDbType.Integer).Value = scope.AllAccess ? 1 : 0;
-        cmd.Parameters.Add("UW", NpgsqlTypes.NpgsqlDbType.Bigint).Value = scope.CashierNo;
+        cmd.Parameters.Add("ALL", NpgsqlTypes.NpgsqlDbType.Integer).Value = scope.AllWarehouses ? 1 : 0;
+        cmd.Parameters.Add("UW", NpgsqlTypes.NpgsqlDbType.Bigint).Value = scope.WarehouseNo;
         cmd.Parameters.Add("D1", NpgsqlTypes.NpgsqlDbType.Timestamp).Value = from is null ? DBNull.Value : from.Value.Date;
         cmd.Parameters.Add("D2", NpgsqlTypes.NpgsqlDbType.Timestamp).Value = to is null ? DBNull.Value : to.Value.Date;
         cmd.Parameters.Add("FP", NpgsqlTypes.NpgsqlDbType.Bigint).Value = fromWarehouseNo is null ? DBNull.Value : fromWarehouseNo.Value;
@@ -58,8 +58,8 @@ ORDER BY F.FS_DATE DESC,F.FS_NO DESC LIMIT 200";
         {
             cmd.CommandText = "SELECT F.TW_NO,F.FS_DATE,F.F_POX,COALESCE(PF.P_NAME,TO_CHAR(F.F_POX)),F.T_POX,COALESCE(PT.P_NAME,TO_CHAR(F.T_POX)),F.NOTES FROM FWATIR_SALE F LEFT JOIN POX PF ON PF.P_NO=F.F_POX LEFT JOIN POX PT ON PT.P_NO=F.T_POX WHERE F.FS_NO=:F AND F.TYPE_OP=9 AND COALESCE(F.F_DELETE,1)=1 AND (:ALL=1 OR F.F_POX=:UW OR F.T_POX=:UW)";
             cmd.Parameters.Add("F", NpgsqlTypes.NpgsqlDbType.Bigint).Value = documentNo;
-            cmd.Parameters.Add("ALL", NpgsqlTypes.NpgsqlDbType.Integer).Value = scope.AllAccess ? 1 : 0;
-            cmd.Parameters.Add("UW", NpgsqlTypes.NpgsqlDbType.Bigint).Value = scope.CashierNo;
+            cmd.Parameters.Add("ALL", NpgsqlTypes.NpgsqlDbType.Integer).Value = scope.AllWarehouses ? 1 : 0;
+            cmd.Parameters.Add("UW", NpgsqlTypes.NpgsqlDbType.Bigint).Value = scope.WarehouseNo;
             await using var r = await cmd.ExecuteReaderAsync(CommandBehavior.SingleRow, ct);
             if (!await r.ReadAsync(ct)) throw new InvalidOperationException("WAREHOUSE_TRANSFER_NOT_FOUND");
             transferNo = Convert.ToInt64(r.GetValue(0).ToString()); date = Convert.ToDateTime(r.GetValue(1));

@@ -22,7 +22,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             await using var reader = await rightsCommand.ExecuteReaderAsync(System.Data.CommandBehavior.SingleRow, ct);
             if (!await reader.ReadAsync(ct)) throw new InvalidOperationException("USER_NOT_FOUND");
             activity = Convert.ToInt64(reader.GetValue(0).ToString());
-            manager = ReadFlag(reader, 1);
+            manager = B(reader, 1);
         }
         var rows = new List<InvoiceRegisterRow>();
         string typeList;
@@ -53,7 +53,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             {
                 var invoiceNo = reader.GetInt64(0);
                 var issues = new List<string>();
-                rows.Add(new InvoiceRegisterRow(invoiceNo, reader.GetValue(1).ToString()!, reader.GetDateTime(2), Convert.ToInt32(reader.GetValue(3).ToString()), reader.GetValue(4).ToString()!, reader.IsDBNull(5) ? null : Convert.ToInt64(reader.GetValue(5).ToString()), reader.GetValue(6).ToString()!, reader.GetValue(7).ToString()!, InvoiceRegisterNumeric.Read(reader, 8, "الكمية / quantity", issues, required: false), reader.IsDBNull(9) ? null : Convert.ToInt64(reader.GetValue(9).ToString()), reader.GetValue(10).ToString()!, InvoiceRegisterNumeric.Read(reader, 11, "المبلغ / amount", issues), InvoiceRegisterNumeric.Read(reader, 12, "الضريبة / tax", issues), InvoiceRegisterNumeric.Read(reader, 13, "الإجمالي / total", issues), reader.GetValue(14).ToString()!, reader.GetValue(15).ToString()!, InvoiceRegisterNumeric.Issue(issues, invoiceNo)));
+                rows.Add(new InvoiceRegisterRow(invoiceNo, reader.GetValue(1).ToString()!, reader.GetDateTime(2), Convert.ToInt32(reader.GetValue(3).ToString()), reader.GetValue(4).ToString()!, reader.IsDBNull(5) ? null : Convert.ToInt64(reader.GetValue(5).ToString()), reader.GetValue(6).ToString()!, reader.GetValue(7).ToString()!, InvoiceRegisterNumeric.Read(reader, 8, "الكمية / quantity", issues, money: false), reader.IsDBNull(9) ? null : Convert.ToInt64(reader.GetValue(9).ToString()), reader.GetValue(10).ToString()!, InvoiceRegisterNumeric.Read(reader, 11, "المبلغ / amount", issues), InvoiceRegisterNumeric.Read(reader, 12, "الضريبة / tax", issues), InvoiceRegisterNumeric.Read(reader, 13, "الإجمالي / total", issues), reader.GetValue(14).ToString()!, reader.GetValue(15).ToString()!, InvoiceRegisterNumeric.Issue(issues, invoiceNo)));
             }
         }
         var adjacentValues = new Dictionary<long, (decimal? Sales, decimal? Tax, decimal? Discount, decimal? Quantity)>();
@@ -75,7 +75,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
                 var sales = InvoiceRegisterNumeric.Read(reader, 1, "المبلغ / amount", issues);
                 var tax = InvoiceRegisterNumeric.Read(reader, 2, "الضريبة / tax", issues);
                 var discount = InvoiceRegisterNumeric.Read(reader, 3, "الخصم / discount", issues);
-                var quantity = InvoiceRegisterNumeric.Read(reader, 4, "الكمية / quantity", issues, required: false);
+                var quantity = InvoiceRegisterNumeric.Read(reader, 4, "الكمية / quantity", issues, money: false);
                 adjacentValues[invoiceNo] = (sales, tax, discount, quantity);
                 if (issues.Count > 0)
                 {

@@ -64,7 +64,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             var row = new ZatcaInvoiceMonitorRow(job, serial, r.GetString(2), r.GetDateTime(3), Convert.ToInt32(r.GetValue(4)), r.GetString(5), r.GetString(6), r.GetDecimal(7),
                 attempts, nextAttempt, zatcaHttp, zatcaStatus, r.GetString(12), zatcaBody, code, message,
                 failed, failed || r.GetString(14) == "FAILED", r.IsDBNull(15) ? null : r.GetInt32(15), r.GetString(16), r.GetString(17), r.IsDBNull(18) ? null : r.GetDateTime(18), r.GetInt32(19),
-                semantic.kind, semantic.msg, semantic.next, cancelled, !clearedOrReported && !cancelled, cancelled);
+                semantic.Code, semantic.Reason, semantic.Action, cancelled, !clearedOrReported && !cancelled, cancelled);
             if (string.IsNullOrWhiteSpace(status) || status.Equals("all", StringComparison.OrdinalIgnoreCase) || (status.Equals("sent", StringComparison.OrdinalIgnoreCase) && clearedOrReported) || (status.Equals("failed", StringComparison.OrdinalIgnoreCase) && failed) || (status.Equals("pending", StringComparison.OrdinalIgnoreCase) && !clearedOrReported && !failed)) rows.Add(row);
         }
         var sent = rows.LongCount(x => x.DiagnosticCode.StartsWith("SENT")); var failedCount = rows.LongCount(x => x.DiagnosticCode.StartsWith("FAILED"));

@@ -57,11 +57,11 @@ SELECT f.fs_no,COALESCE(f.p_no,f.fs_no::text),f.fs_date,
         await using var rd = await command.ExecuteReaderAsync(ct);
         while (await rd.ReadAsync(ct))
         {
-            var quantity = ReadDecimal(rd, 7);
-            var unitPrice = ReadDecimal(rd, 8);
-            var lineDiscount = ReadDecimal(rd, 9);
-            var fee = ReadDecimal(rd, 10);
-            var taxRate = ReadDecimal(rd, 11);
+            var quantity = ParseInvariantDecimal(rd, 7);
+            var unitPrice = ParseInvariantDecimal(rd, 8);
+            var lineDiscount = ParseInvariantDecimal(rd, 9);
+            var fee = ParseInvariantDecimal(rd, 10);
+            var taxRate = ParseInvariantDecimal(rd, 11);
             var tax = Math.Round(quantity * unitPrice - lineDiscount, 2, MidpointRounding.AwayFromZero);
             var net = Math.Round(quantity * fee, 2, MidpointRounding.AwayFromZero);
             var value = taxRate <= 0 ? 0 : Math.Round(tax - tax * 100 / (100 + taxRate), 2, MidpointRounding.AwayFromZero);

@@ -29,7 +29,7 @@ public sealed partial class OracleSalesGateway:IOracleSalesGateway{
     }
     public async Task<PartySetup>GetPartySetupAsync(long userNo,CancellationToken ct){await using var cn=new NpgsqlConnection(_connectionString);await cn.OpenAsync(ct);
         long defaultActivity=1;await using(var dc=cn.CreateCommand()){dc.CommandText="SELECT COALESCE(ACT_NO,1) FROM USERS WHERE US_NO=:U";dc.Parameters.Add("U",NpgsqlDbType.Bigint).Value=userNo;var dObj=await dc.ExecuteScalarAsync(ct);defaultActivity=Convert.ToInt64(dObj?.ToString()??"1");}
-        var acts=await Look("SELECT ACT_NO,COALESCE(ACT_NAME,TO_CHAR(ACT_NO)) FROM ACTIVITIES ORDER BY ACT_NO");var groups=await Look("SELECT CG_NO,COALESCE(CG_NAME,TO_CHAR(CG_NO)) FROM CUTOMER_GROUP ORDER BY CG_NAME");return new(acts,groups,defaultActivity);}
+        var acts=await ReadLookupsAsync(cn,"SELECT ACT_NO,COALESCE(ACT_NAME,TO_CHAR(ACT_NO)) FROM ACTIVITIES ORDER BY ACT_NO",ct);var groups=await ReadLookupsAsync(cn,"SELECT CG_NO,COALESCE(CG_NAME,TO_CHAR(CG_NO)) FROM CUTOMER_GROUP ORDER BY CG_NAME",ct);return new(acts,groups,defaultActivity);}
     public async Task<IReadOnlyList<PartyRow>>SearchPartiesAsync(long userNo,int partyType,string query,CancellationToken ct){if(partyType is not 2 and not 3)throw new InvalidOperationException("INVALID_PARTY_TYPE");
         await using var cn=new NpgsqlConnection(_connectionString);await cn.OpenAsync(ct);var rows=new List<PartyRow>();
         await using var c=cn.CreateCommand();

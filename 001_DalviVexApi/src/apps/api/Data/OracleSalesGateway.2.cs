@@ -224,7 +224,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
                 if ((x.CashAccountNo ?? 0) <= 0) throw new InvalidOperationException("RETURN_CASH_ACCOUNT_REQUIRED");
                 await ValidatePaymentAccount(cn, tx, x.CashAccountNo!.Value, ct);
             }
-            var (fs, seq) = await NextPurchaseNumbers(cn, tx, type, context.Center, ct);
+            var (fs, seq) = await NextPurchaseNumbers(cn, tx, type, context.Activity, ct);
             await using (var c = cn.CreateCommand())
             {
                 c.Transaction = tx;
@@ -240,7 +240,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
                 c.Parameters.Add("TW", NpgsqlDbType.Bigint).Value = seq;
                 c.Parameters.Add("U", NpgsqlDbType.Bigint).Value = x.UserNo;
                 c.Parameters.Add("P", NpgsqlDbType.Bigint).Value = source.WarehouseNo;
-                c.Parameters.Add("A", NpgsqlDbType.Bigint).Value = context.Center;
+                c.Parameters.Add("A", NpgsqlDbType.Bigint).Value = context.Activity;
                 c.Parameters.Add("CASH", NpgsqlDbType.Numeric).Value = type == 7 ? net + tax : 0m;
                 c.Parameters.Add("AM", NpgsqlDbType.Numeric).Value = net;
                 c.Parameters.Add("TX", NpgsqlDbType.Numeric).Value = tax;
@@ -251,8 +251,8 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
                 c.Parameters.Add("NOTE", NpgsqlDbType.Varchar).Value = (object?)x.Notes ?? DBNull.Value;
                 await c.ExecuteNonQueryAsync(ct);
             }
-            await InsertPurchaseDetails(cn, tx, fs, selected, context.Center, ct);
-            if (x.Confirmed) await PostPurchaseEntry(cn, tx, fs, seq, context.Center, type, source.SupplierNo, source.PaymentType == 5 ? x.CashAccountNo!.Value : context.Credit, net, tax, true, ct);
+            await InsertPurchaseDetails(cn, tx, fs, selected, context.Activity, ct);
+            if (x.Confirmed) await PostPurchaseEntry(cn, tx, fs, seq, context.Activity, type, source.SupplierNo, source.PaymentType == 5 ? x.CashAccountNo!.Value : context.Cash, net, tax, true, ct);
             await tx.CommitAsync(ct);
             return new PurchaseResponse(fs, seq, x.ReturnDate.Value.Date, net, tax, net + tax);
         }

@@ -25,10 +25,10 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             cash = Convert.ToInt64(rd.GetValue(1).ToString());
         }
 
-        var suppliers = await nge("SELECT P_NO,COALESCE(P_NAME,TO_CHAR(P_NO)) FROM POX WHERE COALESCE(MASTAR,1)=1 ORDER BY P_NO");
-        var banks = await nge("SELECT T_NO,COALESCE(T_NAME,TO_CHAR(T_NO)) FROM TYPE_ACCOUNT WHERE TYPE_NO=2 ORDER BY T_NAME");
-        var accounts = await nge("SELECT ACC_NO,COALESCE(ACC_NAME,TO_CHAR(ACC_NO)) FROM ACC_TREE WHERE PARENT_ACC IN(102001,102003) ORDER BY ACC_NO");
-        var activities = await nge("SELECT ACT_NO,COALESCE(ACT_NAME,TO_CHAR(ACT_NO)) FROM ACTIVITIES ORDER BY ACT_NO");
+        var suppliers = await ReadLookupsAsync(cn, "SELECT P_NO,COALESCE(P_NAME,TO_CHAR(P_NO)) FROM POX WHERE COALESCE(MASTAR,1)=1 ORDER BY P_NO", ct);
+        var banks = await ReadLookupsAsync(cn, "SELECT T_NO,COALESCE(T_NAME,TO_CHAR(T_NO)) FROM TYPE_ACCOUNT WHERE TYPE_NO=2 ORDER BY T_NAME", ct);
+        var accounts = await ReadLookupsAsync(cn, "SELECT ACC_NO,COALESCE(ACC_NAME,TO_CHAR(ACC_NO)) FROM ACC_TREE WHERE PARENT_ACC IN(102001,102003) ORDER BY ACC_NO", ct);
+        var activities = await ReadLookupsAsync(cn, "SELECT ACT_NO,COALESCE(ACT_NAME,TO_CHAR(ACT_NO)) FROM ACTIVITIES ORDER BY ACT_NO", ct);
         var chosen = accounts.Any(x => x.No == cash) ? cash : accounts.FirstOrDefault()?.No ?? 0;
         var cb = activities.Count == 1 ? activities[0].No : (long?)null;
         return new PurchaseSetup(suppliers, banks, accounts, user, chosen, activities, cb);

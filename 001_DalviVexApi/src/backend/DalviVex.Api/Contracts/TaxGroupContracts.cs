@@ -33,3 +33,20 @@ public sealed record TaxExpenseSearchRow(
     decimal NetAmount,
     decimal TaxAmount,
     decimal TotalAmount);
+
+public sealed record TaxExpenseDetailRow(
+    long DocumentNo,
+    long SequenceNo,
+    DateTime Date,
+    string? PaymentName,
+    string? SupplierName,
+    string? InvoiceNo,
+    long ExpenseAccountNo,
+    string? ExpenseAccountName,
+    long ItemNo,
+    string? Barcode,
+    string? Description,
+    decimal AmountBeforeTax,
+    decimal TaxPercent,
+    decimal TaxAmount,
+    decimal TotalAmount);

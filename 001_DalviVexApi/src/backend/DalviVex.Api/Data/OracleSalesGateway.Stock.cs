@@ -31,8 +31,8 @@ GROUP BY F.FS_NO,F.FS_DATE,F.F_POX,F.T_POX,P.P_NAME,F.NOTES
 ORDER BY F.FS_NO DESC LIMIT 100
 """;
         command.Parameters.Add("T", NpgsqlDbType.Integer).Value = type;
-        command.Parameters.Add("ALL", NpgsqlDbType.Integer).Value = scope.all ? 1 : 0;
-        command.Parameters.Add("UW", NpgsqlDbType.Bigint).Value = scope.warehouseNo;
+        command.Parameters.Add("ALL", NpgsqlDbType.Integer).Value = scope.AllWarehouses ? 1 : 0;
+        command.Parameters.Add("UW", NpgsqlDbType.Bigint).Value = scope.WarehouseNo;
         command.Parameters.Add("Q", NpgsqlDbType.Varchar).Value = string.IsNullOrWhiteSpace(query) ? DBNull.Value : query.Trim();
         var result = new List<StockOrderSearchRow>();
         await using var reader = await command.ExecuteReaderAsync(ct);
@@ -58,8 +58,8 @@ WHERE F.FS_NO=:F AND F.TYPE_OP=:T AND COALESCE(F.F_DELETE,1)=1
 """;
         header.Parameters.Add("F", NpgsqlDbType.Bigint).Value = documentNo;
         header.Parameters.Add("T", NpgsqlDbType.Integer).Value = type;
-        header.Parameters.Add("ALL", NpgsqlDbType.Integer).Value = scope.all ? 1 : 0;
-        header.Parameters.Add("UW", NpgsqlDbType.Bigint).Value = scope.warehouseNo;
+        header.Parameters.Add("ALL", NpgsqlDbType.Integer).Value = scope.AllWarehouses ? 1 : 0;
+        header.Parameters.Add("UW", NpgsqlDbType.Bigint).Value = scope.WarehouseNo;
         await using var reader = await header.ExecuteReaderAsync(CommandBehavior.SingleRow, ct);
         if (!await reader.ReadAsync(ct)) throw new InvalidOperationException("STOCK_ORDER_NOT_FOUND");
         var date = reader.GetDateTime(0); var warehouseNo = Convert.ToInt64(reader.GetValue(1));

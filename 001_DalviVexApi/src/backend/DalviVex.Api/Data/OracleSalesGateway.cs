@@ -73,8 +73,8 @@ WHERE F.TYPE_OP IN(1,2) AND COALESCE(F.F_DELETE,1)=1 AND D.IT_NO=:ITEM
             account.Parameters.Add("C", NpgsqlDbType.Bigint).Value = customerNo;
             await using var ar = await account.ExecuteReaderAsync(CommandBehavior.SingleRow, cancellationToken);
             if (!await ar.ReadAsync(cancellationToken)) throw new InvalidOperationException("CUSTOMER_NOT_FOUND");
-            currentBalance = Num(ar.GetValue(0));
-            creditLimit = Num(ar.GetValue(1));
+            currentBalance = ToDecimalOrZero(ar.GetValue(0));
+            creditLimit = ToDecimalOrZero(ar.GetValue(1));
         }
         decimal b0 = 0, b30 = 0, b60 = 0, b90 = 0, lastAmount = 0, average = 0;
         var oldest = 0; var sales = 0; var returns = 0; DateTime? lastSale = null, lastReceipt = null;
@@ -85,7 +85,7 @@ WHERE F.TYPE_OP IN(1,2) AND COALESCE(F.F_DELETE,1)=1 AND D.IT_NO=:ITEM
             account.Parameters.Add("C", NpgsqlDbType.Bigint).Value = customerNo;
             await using var ar = await account.ExecuteReaderAsync(cancellationToken);
             while (await ar.ReadAsync(cancellationToken))
-                movements.Add((ar.IsDBNull(0)?DateTime.Today:Convert.ToDateTime(ar.GetValue(0),System.Globalization.CultureInfo.InvariantCulture), Convert.ToInt64(ar.GetValue(1).ToString(), System.Globalization.CultureInfo.InvariantCulture), Convert.ToInt32(ar.GetValue(2).ToString(), System.Globalization.CultureInfo.InvariantCulture), Num(ar.GetValue(3))));
+                movements.Add((ar.IsDBNull(0)?DateTime.Today:Convert.ToDateTime(ar.GetValue(0),System.Globalization.CultureInfo.InvariantCulture), Convert.ToInt64(ar.GetValue(1).ToString(), System.Globalization.CultureInfo.InvariantCulture), Convert.ToInt32(ar.GetValue(2).ToString(), System.Globalization.CultureInfo.InvariantCulture), ToDecimalOrZero(ar.GetValue(3))));
         }
         var sales_rows = movements.Where(m => m.Type is 1 or 2).ToList();
         var return_rows = movements.Where(m => m.Type is 3 or 4).ToList();

@@ -22,9 +22,9 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             act = Convert.ToInt64(dr.GetValue(0).ToString());
             mgr = Convert.ToInt32(dr.GetValue(1).ToString()) == 1;
         }
-        var g1 = await NekList("SELECT ACT_NO,COALESCE(ACT_NAME,TO_CHAR(ACT_NO)) FROM ACTIVITIES ORDER BY ACT_NAME");
-        var g2 = await NekList("SELECT TA_NO,COALESCE(TA_NAME,TO_CHAR(TA_NO)) FROM TASNIF ORDER BY TA_NAME");
-        var g3 = await NekList("SELECT AL_NO,COALESCE(AL_NAME,TO_CHAR(AL_NO)) FROM ALWAHDA ORDER BY AL_NO");
+        var g1 = await ReadItemLookupsAsync(cn, "SELECT ACT_NO,COALESCE(ACT_NAME,TO_CHAR(ACT_NO)) FROM ACTIVITIES ORDER BY ACT_NAME", ct);
+        var g2 = await ReadItemLookupsAsync(cn, "SELECT TA_NO,COALESCE(TA_NAME,TO_CHAR(TA_NO)) FROM TASNIF ORDER BY TA_NAME", ct);
+        var g3 = await ReadItemLookupsAsync(cn, "SELECT AL_NO,COALESCE(AL_NAME,TO_CHAR(AL_NO)) FROM ALWAHDA ORDER BY AL_NO", ct);
         var vc = cn.CreateCommand();
         await using (vc)
         {

@@ -30,9 +30,9 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             manager = Convert.ToInt32(r.GetValue(1).ToString()) == 1;
             f_pox = Convert.ToInt64(r.GetValue(2).ToString());
         }
-        var masterPox = await QueryIdReferenceRowsAsync("SELECT P_NO,COALESCE(P_NAME,TO_CHAR(P_NO)) FROM POX WHERE COALESCE(MASTAR,1)=1 ORDER BY P_NO", ct);
-        var activities = await QueryIdReferenceRowsAsync(manager ? "SELECT ACT_NO,COALESCE(ACT_NAME,TO_CHAR(ACT_NO)) FROM ACTIVITIES ORDER BY ACT_NAME" : $"SELECT ACT_NO,COALESCE(ACT_NAME,TO_CHAR(ACT_NO)) FROM ACTIVITIES WHERE ACT_NO={user}", ct);
-        var sanaf = await QueryIdReferenceRowsAsync("SELECT TA_NO,COALESCE(TA_NAME,TO_CHAR(TA_NO)) FROM TASNIF ORDER BY TA_NAME", ct);
+        var masterPox = await ReadItemLookupsAsync(cn, "SELECT P_NO,COALESCE(P_NAME,TO_CHAR(P_NO)) FROM POX WHERE COALESCE(MASTAR,1)=1 ORDER BY P_NO", ct);
+        var activities = await ReadItemLookupsAsync(cn, manager ? "SELECT ACT_NO,COALESCE(ACT_NAME,TO_CHAR(ACT_NO)) FROM ACTIVITIES ORDER BY ACT_NAME" : $"SELECT ACT_NO,COALESCE(ACT_NAME,TO_CHAR(ACT_NO)) FROM ACTIVITIES WHERE ACT_NO={user}", ct);
+        var sanaf = await ReadItemLookupsAsync(cn, "SELECT TA_NO,COALESCE(TA_NAME,TO_CHAR(TA_NO)) FROM TASNIF ORDER BY TA_NAME", ct);
         var today = DateTime.Today;
         return new InventoryInquirySetup(masterPox, activities, sanaf, f_pox > 0 ? f_pox : masterPox.FirstOrDefault()?.No ?? 0, user, manager, today);
     }

@@ -1,0 +1,23 @@
+namespace DalviVex.Api.Contracts;
+
+public sealed record TobaccoSaleRow(
+    long InvoiceNo,
+    string ReferenceNo,
+    DateTime Date,
+    string CustomerName,
+    long ItemNo,
+    string ItemName,
+    string Barcode,
+    decimal Quantity,
+    decimal UnitPriceWithTax,
+    decimal SaleTotalWithTax,
+    decimal TobaccoFeePerUnit,
+    decimal TobaccoFeeTotal,
+    decimal VatPercent,
+    decimal VatAmount,
+    string UserName);
+
+public static class InventoryFormNames
+{
+    public const string InventoryQuery = "gard";
+}
