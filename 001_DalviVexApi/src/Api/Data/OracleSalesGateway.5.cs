@@ -143,8 +143,8 @@ WHERE I.IT_NO=:I AND UPPER(B.BAR_NO)=UPPER(:B) AND COALESCE(I.STATEADDED,1)=1";
                 }
             }
 
-            var amount = Math.Round(resolved.Sum(ReservationLineAmount), 2);
-            var amountVat = Math.Round(resolved.Sum(ReservationLineAmountVat), 4);
+            var amount = Math.Round(resolved.Sum(ReservationLineGross), 2);
+            var amountVat = Math.Round(resolved.Sum(ReservationLineNet), 4);
             var tax = Math.Round(amount - amountVat, 4);
             var total = Math.Round(resolved.Sum(x => x.ItemCost * Math.Round(x.Line.Quantity, 2) * x.BarcodeQuantity), 4);
 

@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace DalviVex.Api.Contracts;
 
 public sealed record TobaccoSaleRow(
@@ -21,3 +23,7 @@ public static class InventoryFormNames
 {
     public const string InventoryQuery = "gard";
 }
+
+public sealed record HoldSaleRequest(long UserNo, int Revision, JsonElement Draft);
+
+public sealed record CancelTableOrderRequest(long UserNo, int Revision, string? Reason, int[] LineIndexes, bool CancelAll);

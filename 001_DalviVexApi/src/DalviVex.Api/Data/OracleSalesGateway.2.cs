@@ -29,7 +29,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
                 if (!await r.ReadAsync(ct)) throw new InvalidOperationException("VOUCHER_NOT_FOUND");
                 serial = Convert.ToInt64(r.GetValue(0).ToString()); originalType = Convert.ToInt32(r.GetValue(1).ToString()); }
             if (originalType != x.VoucherType) throw new InvalidOperationException("VOUCHER_TYPE_CANNOT_CHANGE");
-            var debitName = await ReadAccountNameAsync(x.DebitAccountNo); var creditName = await ReadAccountNameAsync(x.CreditAccountNo);
+            var debitName = await ReadAccountNameAsync(cn, tx, x.DebitAccountNo, ct); var creditName = await ReadAccountNameAsync(cn, tx, x.CreditAccountNo, ct);
             await ValidateVoucherRestrictedAccountAsync(cn, tx, x.VoucherType, x.VoucherType == 1 ? x.DebitAccountNo : x.CreditAccountNo, ct);
             var date = (x.Date == default ? DateTime.Today : x.Date).Date;
             var activity = await ResolveVoucherActivityAsync(cn, tx, x.ActivityNo, ct);

@@ -135,6 +135,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             a.CommandText = $"SELECT COALESCE(ACC_NO,0) FROM INIT_TEX WHERE ID_NO={(reverse ? 7 : 5)}";
             taxAcc = Convert.ToInt64((await a.ExecuteScalarAsync(ct))?.ToString());
         }
+        Task nds(long account, decimal debit, decimal credit) => WriteJournalLineAsync(cn, tx, k, account, debit, credit, null, ct);
         if (!reverse)
         {
             await nds(10200200003L, net, 0);

@@ -26,6 +26,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             settlementAccount=Convert.ToInt64((await c.ExecuteScalarAsync(ct))?.ToString()??"0");
             if(settlementAccount<=0)throw new InvalidOperationException("USER_CASH_ACCOUNT_MISSING");
         }
+        Task Ned(long account,decimal debit,decimal credit,int order)=>WriteJournalLineAsync(cn,tx,key,account,debit,credit,order,ct);
         await Ned(settlementAccount,0,total,1);
         await Ned(returnAccount,net,0,2);
         if(tax>0)

@@ -198,7 +198,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             long? discountManagerNo = null;
             if (requestedDiscount > allowedDiscount)
             {
-                discountManagerNo = await _catalogService.ValidateActiveManagerCredentialsAsync(
+                discountManagerNo = await cat.ValidateActiveManagerCredentialsAsync(
                     request.DiscountApprovalLogin,
                     request.DiscountApprovalPassword,
                     cancellationToken);

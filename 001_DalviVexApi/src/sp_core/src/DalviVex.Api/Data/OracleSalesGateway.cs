@@ -84,8 +84,8 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             }
 
             var activity = await ResolveVoucherActivityAsync(cn, tx, x.ActivityNo, ct);
-            var debitName = await Name(x.DebitAccountNo);
-            var creditName = await Name(x.CreditAccountNo);
+            var debitName = await ReadAccountNameAsync(cn, tx, x.DebitAccountNo, ct);
+            var creditName = await ReadAccountNameAsync(cn, tx, x.CreditAccountNo, ct);
             await ValidateVoucherRestrictedAccountAsync(
                 cn,
                 tx,
