@@ -175,7 +175,7 @@ SELECT COALESCE(MIN(FS_NO),0),COALESCE(MAX(FS_NO),0),
       FROM FWATIR_SALE F
      WHERE COALESCE(F.US_NO,F.USER_NO)=:U AND F.TYPE_OP IN(1,2,3,4,9)
        AND COALESCE(F.F_DELETE,1)=1 AND F.FS_NO>:LAST
-  )
+  ) X
 """;
         command.Parameters.Add("LAST",NpgsqlDbType.Bigint).Value=lastSale;
         command.Parameters.Add("U",NpgsqlDbType.Bigint).Value=userNo;
