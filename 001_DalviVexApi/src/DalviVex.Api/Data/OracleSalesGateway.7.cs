@@ -249,7 +249,7 @@ LIMIT 1
             await using (var item = cn.CreateCommand())
             {
                 item.Transaction = tx;
-                item.CommandText = "SELECT COUNT(*) FROM ITEMS WHERE IT_NO=:I FOR UPDATE";
+                item.CommandText = "SELECT COUNT(*) FROM (SELECT 1 FROM ITEMS WHERE IT_NO=:I FOR UPDATE) X";
                 item.Parameters.Add("I", NpgsqlDbType.Bigint).Value = itemNo;
                 var exists = await item.ExecuteScalarAsync(ct);
                 if (Convert.ToInt64(exists) == 0L) throw new InvalidOperationException("ITEM_NOT_FOUND");
