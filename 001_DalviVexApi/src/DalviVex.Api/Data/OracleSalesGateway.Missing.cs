@@ -247,8 +247,6 @@ UPDATE FWATIR_SALE SET F_DELETE=0 WHERE FS_NO=:F AND TYPE_OP=9
         try
         {
             await RequireFormPermissionAsync(cn, x.UserNo, "fwatir_out", "insert", ct, tx);
-            var existing = await ExistingPurchase(cn, tx, x.RequestId, ct);
-            if (existing is not null) { await tx.CommitAsync(ct); return existing; }
             var (act, supplierName, cash) = await PurchaseContext(cn, tx, x.UserNo, supplier, warehouse, ct, x.ActivityNo);
             if (type == 7) { if (x.CashAccountNo is not > 0) throw new InvalidOperationException("RETURN_CASH_ACCOUNT_REQUIRED"); await ValidatePaymentAccount(cn, tx, x.CashAccountNo.Value, ct); }
             var manager = await IsPurchaseReturnManagerAsync(cn, tx, x.UserNo, ct);
