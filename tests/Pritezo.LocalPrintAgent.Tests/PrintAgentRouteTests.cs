@@ -188,10 +188,14 @@ public sealed class PrintAgentRouteTests : IClassFixture<WebApplicationFactory<P
     {
         var before = Directory.GetFiles(folder, pattern).ToHashSet();
         await act();
+        var sizes = "";
         for (var wait = 0; wait < 150; wait++)
         {
             var added = Directory.GetFiles(folder, pattern).Where(file => !before.Contains(file)).Order().ToArray();
-            if (added.Length >= count) return added;
+            // cups-pdf writes its file in place: take it once its size holds still.
+            var now = string.Join(",", added.Select(file => new FileInfo(file).Length));
+            if (added.Length >= count && now == sizes && !now.Split(',').Contains("0")) return added;
+            sizes = now;
             await Task.Delay(200);
         }
         throw new TimeoutException($"No new {pattern} in {folder}");
