@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using DalviVex.Api.Contracts;
 using DalviVex.Api.Data;
+using DalviVex.Api.Services;
 using DalviVex.Api.Zatca;
 
 internal partial class Program
@@ -109,6 +110,7 @@ internal partial class Program
         {
             builder.Services.AddHostedService<GoogleDriveBackupWorker>();
         }
+        builder.Services.AddHttpClient<IPlatformPaymentClient, PlatformPaymentClient>();
         builder.Services.AddHttpClient<PlatformIntegrationService>()
             .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
             {
