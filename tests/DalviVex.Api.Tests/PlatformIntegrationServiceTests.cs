@@ -16,17 +16,7 @@ public sealed class PlatformStub : IDisposable
     private readonly Process process;
     public string Url { get; } = $"http://127.0.0.1:{PlatformIntegrationServiceTests.FreePort()}";
 
-    public PlatformStub()
-    {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "stubs", "platform_server.py"))) root = Path.GetDirectoryName(root)!;
-        process = Process.Start("python3", [Path.Combine(root, "stubs", "platform_server.py"), new Uri(Url).Port.ToString()]);
-        for (var tries = 0; ; tries++)
-        {
-            try { using var probe = new TcpClient("127.0.0.1", new Uri(Url).Port); return; }
-            catch (SocketException) when (tries < 100) { Thread.Sleep(100); }
-        }
-    }
+    public PlatformStub() => process = StubProcess.Start("platform_server.py", new Uri(Url).Port);
 
     public void Dispose()
     {
