@@ -60,12 +60,12 @@ public sealed class SystemUpdateInstallerService(
     // Starts staging in the background unless a download is running, and answers the status it starts from.
     public UpdateInstallStatus Start()
     {
+        UpdateInstallStatus started;
         lock (gate)
         {
             if (status.State == "downloading") return status;
-            status = new UpdateInstallStatus("downloading", null, 0, null);
+            status = started = new UpdateInstallStatus("downloading", null, 0, null);
         }
-        var started = status;
         _ = Task.Run(StageAsync);
         return started;
     }
