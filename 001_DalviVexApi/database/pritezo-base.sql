@@ -22,7 +22,7 @@ CREATE TABLE users (
   us_no bigint PRIMARY KEY, us_name text, u_name text, us_pass1 text, us_pass2 text,
   phone text, act_no bigint, f_pox bigint, hisab_no bigint, inv_type integer,
   us_lock integer, us_delete integer, manager integer, state_jard integer,
-  allowchangeprice integer, allow_all_customers integer
+  allowchangeprice integer, allow_all_customers integer, whatsapp_opt_in smallint DEFAULT 1
 );
 CREATE TABLE ad_form (ad_no bigint PRIMARY KEY, ad_name text, ad_name_e text);
 CREATE TABLE app_window (win_no bigint PRIMARY KEY, ad_no bigint, w_no integer, w_namea text, w_namee text);
@@ -226,6 +226,8 @@ SELECT upper(table_name::text) AS table_name, upper(column_name::text) AS column
   FROM information_schema.columns WHERE table_schema = 'pritezo';
 
 -- Project functions (table names qualified: they run under the caller's search_path)
+-- Oracle's TO_CHAR(char) returns its argument; orafce has no to_char(text) (the code calls TO_CHAR on text columns such as P_NO, PHONE).
+CREATE FUNCTION to_char(p_value text) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT p_value $$;
 -- ZATCA phase-1 QR: TLV (1 seller name, 2 VAT number, 3 timestamp, 4 total with VAT, 5 VAT total) in base64.
 CREATE FUNCTION get_inv_qr_base64(p_seller text, p_vat_no text, p_time text, p_total numeric, p_vat numeric)
 RETURNS text LANGUAGE sql AS $$

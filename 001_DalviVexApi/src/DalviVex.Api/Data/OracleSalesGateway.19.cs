@@ -78,7 +78,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             var order = reportMode switch { "least_active" => "ABS(COALESCE(S.SOLD,0)) ASC", "most_active" => "ABS(COALESCE(S.SOLD,0)) DESC", "last_sale" => "S.LAST_DATE DESC NULLS LAST", "sales_report" => "I.IT_NAME", _ => "I.IT_NAME" };
             var soldValue = salesReport ? "COALESCE(S.NET_SOLD,0)" : "COALESCE(S.SOLD,0)";
             var saleValue = salesReport ? "COALESCE(S.NET_VALUE,0)" : "COALESCE(S.SALE_VALUE,0)";
-            var note = reportMode switch { "last_sale" => "CASE WHEN S.LAST_DATE IS NULL THEN 'بدون مبيعات' ELSE TO_CHAR(ROUND(:D2-TRUNC(S.LAST_DATE)))||' يوم ركود' END", "sales_report" => "'صافي حركة مبيعات ومرتجعات'", "stagnant" => "'راكد خلال الفترة'", _ => "'مبيعات الفترة'" };
+            var note = reportMode switch { "last_sale" => "CASE WHEN S.LAST_DATE IS NULL THEN 'بدون مبيعات' ELSE TO_CHAR(EXTRACT(DAY FROM :D2-TRUNC(S.LAST_DATE)))||' يوم ركود' END", "sales_report" => "'صافي حركة مبيعات ومرتجعات'", "stagnant" => "'راكد خلال الفترة'", _ => "'مبيعات الفترة'" };
             await using var command = connection.CreateCommand();
             command.CommandText = $"""
                 WITH LAST_COUNT AS (

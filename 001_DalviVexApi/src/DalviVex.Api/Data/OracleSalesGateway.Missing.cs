@@ -280,6 +280,10 @@ UPDATE FWATIR_SALE SET F_DELETE=0 WHERE FS_NO=:F AND TYPE_OP=9
         catch { await tx.RollbackAsync(ct); throw; }
     }
 
+    // The sales entry: debit the cashier's cash account (cash) or the customer (credit) with the total including VAT, credit the
+    // sales account with the net and the VAT account with the tax. A reservation (its request carries no sale lines) passes its
+    // cost of goods as the fourth amount: cost of sales debited, stock credited, as the sale return reverses them. The sale passes
+    // its line discount there, which its prices already include: no line for it. With entryNo the entry's header already exists.
     private static async Task InsertAccountingEntryAsync(NpgsqlConnection cn, NpgsqlTransaction tx, long documentNo, long activityNo, SaleDraftRequest request, decimal net, decimal tax, decimal total, decimal cost,
         CancellationToken ct, string? note = null, long? entryNo = null, long? entryYearNo = null)
     {
@@ -289,11 +293,14 @@ UPDATE FWATIR_SALE SET F_DELETE=0 WHERE FS_NO=:F AND TYPE_OP=9
         await using (var c = cn.CreateCommand())
         {
             c.Transaction = tx;
-            c.CommandText = "INSERT INTO PARENT_KAID(K_NO,DT,NOTES,K_M,STATE_TRANFER,TYPE_KAID,K_NO_YEAR,REF_KAID_NO,REF_NO,ACT_NO) VALUES(:K,TRUNC(CURRENT_TIMESTAMP),:N,1,1,2,:Y,2,:R,:A)";
-            c.Parameters.Add("K", NpgsqlDbType.Bigint).Value = key; c.Parameters.Add("N", NpgsqlDbType.Varchar).Value = note ?? "المبيعات " + (cash ? "النقدية" : "الآجلة") + " برقم : " + documentNo;
-            c.Parameters.Add("Y", NpgsqlDbType.Bigint).Value = year; c.Parameters.Add("R", NpgsqlDbType.Bigint).Value = documentNo; c.Parameters.Add("A", NpgsqlDbType.Bigint).Value = activityNo;
-            await c.ExecuteNonQueryAsync(ct);
-            c.Parameters.Clear();
+            if (entryNo is null)
+            {
+                c.CommandText = "INSERT INTO PARENT_KAID(K_NO,DT,NOTES,K_M,STATE_TRANFER,TYPE_KAID,K_NO_YEAR,REF_KAID_NO,REF_NO,ACT_NO) VALUES(:K,TRUNC(CURRENT_TIMESTAMP),:N,1,1,2,:Y,2,:R,:A)";
+                c.Parameters.Add("K", NpgsqlDbType.Bigint).Value = key; c.Parameters.Add("N", NpgsqlDbType.Varchar).Value = note ?? "المبيعات " + (cash ? "النقدية" : "الآجلة") + " برقم : " + documentNo;
+                c.Parameters.Add("Y", NpgsqlDbType.Bigint).Value = year; c.Parameters.Add("R", NpgsqlDbType.Bigint).Value = documentNo; c.Parameters.Add("A", NpgsqlDbType.Bigint).Value = activityNo;
+                await c.ExecuteNonQueryAsync(ct);
+                c.Parameters.Clear();
+            }
             c.CommandText = "SELECT (SELECT COALESCE(HISAB_NO,0) FROM USERS WHERE US_NO=:U),(SELECT COALESCE(MAX(DAIN),0) FROM INIT_FWATIR_SALE_BUY WHERE F_NO=1 AND CASH_STATE=:S),(SELECT COALESCE(MAX(ACC_NO),0) FROM INIT_TEX WHERE ID_NO=:S) FROM DUAL";
             c.Parameters.Add("U", NpgsqlDbType.Bigint).Value = request.UserNo; c.Parameters.Add("S", NpgsqlDbType.Integer).Value = cash ? 1 : 2;
             await using var r = await c.ExecuteReaderAsync(CommandBehavior.SingleRow, ct);
@@ -306,7 +313,7 @@ UPDATE FWATIR_SALE SET F_DELETE=0 WHERE FS_NO=:F AND TYPE_OP=9
         await WriteJournalLineAsync(cn, tx, key, settlement, total, 0, 1, ct);
         await WriteJournalLineAsync(cn, tx, key, saleAccount, 0, net, 2, ct);
         if (tax > 0) await WriteJournalLineAsync(cn, tx, key, taxAccount, 0, tax, 3, ct);
-        if (cost > 0)
+        if (cost > 0 && request.Lines.Count == 0)
         {
             await WriteJournalLineAsync(cn, tx, key, 40300100001, cost, 0, 4, ct);
             await WriteJournalLineAsync(cn, tx, key, 10200200003, 0, cost, 5, ct);

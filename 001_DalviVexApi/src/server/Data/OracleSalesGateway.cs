@@ -17,7 +17,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
         if (operationType.HasValue && operationType is not (9 or 10) && !types.Contains(operationType.Value)) throw new InvalidOperationException("INVALID_OPERATION_TYPE");
         var typeText = operationType switch { 9 => incoming ? "5,6" : "1,2", 10 => incoming ? "7,8" : "3,4", { } value => value.ToString(), _ => incoming ? "5,6" : "1,2" };
         await using var cmd = conn.CreateCommand(); cmd.CommandText = @"SELECT F.FS_NO,COALESCE(F.P_NO,TO_CHAR(F.FS_NO)),F.FS_DATE,F.TYPE_OP,
-       DECODE(F.TYPE_OP,1,'مبيعات نقدية',2,'مبيعات آجلة',3,'مرتجع مبيعات نقدي',4,'مرتجع مبيعات آجل',5,'مشتريات نقدية',6,'مشتريات آجلة',7,'مرتجع مشتريات نقدي',8,'مرتجع مشتريات آجل','فاتورة'),
+       CASE F.TYPE_OP WHEN 1 THEN 'مبيعات نقدية' WHEN 2 THEN 'مبيعات آجلة' WHEN 3 THEN 'مرتجع مبيعات نقدي' WHEN 4 THEN 'مرتجع مبيعات آجل' WHEN 5 THEN 'مشتريات نقدية' WHEN 6 THEN 'مشتريات آجلة' WHEN 7 THEN 'مرتجع مشتريات نقدي' WHEN 8 THEN 'مرتجع مشتريات آجل' ELSE 'فاتورة' END,
        F.T_NO,COALESCE(F.CUST_NAME,COALESCE(A.T_NAME,'')),COALESCE(T.BARCODE,TO_CHAR(T.IT_NO)),COALESCE(T.IT_NAME,''),
        COALESCE(T.TOTAL,0)::text,COALESCE(T.COST_BEFOR,0)::text,(COALESCE(T.COST_BEFOR,0)*COALESCE(T.TOTAL,0))::text,COALESCE(T.T_COST,0)::text,(COALESCE(T.T_COST,0)*COALESCE(T.TOTAL,0))::text,COALESCE(T.TEXPERCENT,0)::text,
        (COALESCE(T.COST_BEFOR,0)*COALESCE(T.TOTAL,0)*(COALESCE(T.TEXPERCENT,0)/100.0))::text,

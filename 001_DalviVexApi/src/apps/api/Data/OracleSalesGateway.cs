@@ -213,7 +213,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
 	{
 		await using NpgsqlCommand c = cn.CreateCommand();
 		c.Transaction = tx;
-		c.CommandText = "UPDATE SALES_REP_GROUP SET DATE_TO=TRUNC(CURRENT_TIMESTAMP)-1,ACTIVE_STATE=0 WHERE CG_NO=:G AND ACTIVE_STATE=1 AND DATE_TO IS NULL" + (userNo is null ? "" : " AND US_NO=:U");
+		c.CommandText = "UPDATE SALES_REP_GROUP SET DATE_TO=CURRENT_DATE-1,ACTIVE_STATE=0 WHERE CG_NO=:G AND ACTIVE_STATE=1 AND DATE_TO IS NULL" + (userNo is null ? "" : " AND US_NO=:U");
 		c.Parameters.Add("G", NpgsqlDbType.Bigint).Value = groupNo;
 		if (userNo is not null)
 			c.Parameters.Add("U", NpgsqlDbType.Bigint).Value = userNo.Value;
