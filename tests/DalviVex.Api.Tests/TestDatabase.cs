@@ -47,7 +47,12 @@ public sealed class TestDatabase : IAsyncDisposable
         await using var cn = await OpenMaintenanceAsync();
         var name = new NpgsqlConnectionStringBuilder(ConnectionString).Database;
         await using var drop = new NpgsqlCommand($"DROP DATABASE IF EXISTS {name} WITH (FORCE)", cn);
-        await drop.ExecuteNonQueryAsync();
+        // An autovacuum worker on the copy belongs to the superuser and cannot be ended by the test role: wait for it.
+        for (var attempt = 0; ; attempt++)
+        {
+            try { await drop.ExecuteNonQueryAsync(); return; }
+            catch (PostgresException) when (attempt < 20) { await Task.Delay(250); }
+        }
     }
 
     private async Task<NpgsqlConnection> OpenMaintenanceAsync()
