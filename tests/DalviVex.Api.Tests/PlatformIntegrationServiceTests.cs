@@ -16,14 +16,17 @@ public sealed class PlatformStub : IDisposable
     private readonly Process process;
     public string Url { get; } = $"http://127.0.0.1:{PlatformIntegrationServiceTests.FreePort()}";
 
-    public PlatformStub()
+    public PlatformStub() => process = Start("platform_server.py", new Uri(Url).Port);
+
+    // Starts stubs/<script> with the port (and any other arguments) and waits until it listens.
+    internal static Process Start(string script, int port, params string[] arguments)
     {
         var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "stubs", "platform_server.py"))) root = Path.GetDirectoryName(root)!;
-        process = Process.Start("python3", [Path.Combine(root, "stubs", "platform_server.py"), new Uri(Url).Port.ToString()]);
+        while (!File.Exists(Path.Combine(root, "stubs", script))) root = Path.GetDirectoryName(root)!;
+        var process = Process.Start("python3", [Path.Combine(root, "stubs", script), port.ToString(), .. arguments]);
         for (var tries = 0; ; tries++)
         {
-            try { using var probe = new TcpClient("127.0.0.1", new Uri(Url).Port); return; }
+            try { using var probe = new TcpClient("127.0.0.1", port); return process; }
             catch (SocketException) when (tries < 100) { Thread.Sleep(100); }
         }
     }
@@ -49,7 +52,7 @@ public sealed class PlatformIntegrationServiceTests(PlatformStub stub) : IClassF
     }
 
     // Built as the start registers it: typed HttpClients over Platform:BaseUrl.
-    private static PlatformIntegrationService Service(string baseUrl)
+    internal static PlatformIntegrationService Service(string baseUrl)
     {
         var services = new ServiceCollection().AddSingleton<IConfiguration>(new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string?> { ["Platform:BaseUrl"] = baseUrl }).Build());
