@@ -674,12 +674,18 @@ internal partial class Program
             backups.ListAsync(checkpointNo, ct));
         app.MapGet("/api/erp/system/report-storage", (long checkpointNo, DatabaseBackupService backups, ReportStorageCleanupService cleanup, CancellationToken ct) =>
             backups.GetReportStorageAsync(checkpointNo, cleanup, ct));
-        app.MapPost("/api/erp/system/report-storage/cleanup", (long checkpointNo, DatabaseBackupService backups, ReportStorageCleanupService cleanup, CancellationToken ct) =>
-            backups.CleanupReportStorageAsync(checkpointNo, cleanup, ct));
-        app.MapGet("/api/erp/system/database-backups/settings", (long checkpointNo, DatabaseBackupService backups, CancellationToken ct) =>
-            backups.GetAutomaticBackupSettingsAsync(checkpointNo, ct));
+        app.MapPost("/api/erp/system/report-storage/cleanup", async (long checkpointNo, DatabaseBackupService backups, ReportStorageCleanupService cleanup, CancellationToken ct) =>
+        {
+            await backups.EnsureOwnerAsync(checkpointNo, ct);
+            return await cleanup.CleanupAsync(ct);
+        });
+        app.MapGet("/api/erp/system/database-backups/settings", async (long checkpointNo, DatabaseBackupService backups, CancellationToken ct) =>
+        {
+            await backups.EnsureOwnerAsync(checkpointNo, ct);
+            return backups.LoadSettings();
+        });
         app.MapPut("/api/erp/system/database-backups/settings", (DatabaseBackupSettings request, DatabaseBackupService backups, CancellationToken ct) =>
-            backups.SaveAutomaticBackupSettingsAsync(request, ct));
+            backups.SaveSettingsAsync(request, ct));
         app.MapGet("/api/erp/system/database-backups/google-drive", (
             HttpContext context,
             long checkpointNo,
@@ -692,7 +698,7 @@ internal partial class Program
             GoogleDriveConnectRequest request,
             DatabaseBackupService backups,
             GoogleDriveBackupService drive,
-            CancellationToken ct) => AuthorizeBackupRestoreAsync(backups, context, request.CheckpointNo, ct,
+            CancellationToken ct) => AuthorizeBackupRestoreAsync(backups, context, request.UserNo, ct,
                 () => drive.CreateConnectionUrlAsync(request, context, ct)));
         app.MapGet("/api/erp/system/database-backups/google-drive/callback", (
             HttpContext context,
@@ -703,7 +709,7 @@ internal partial class Program
             DatabaseBackupRequest request,
             DatabaseBackupService backups,
             GoogleDriveBackupService drive,
-            CancellationToken ct) => AuthorizeBackupRestoreAsync(backups, context, request.CheckpointNo, ct,
+            CancellationToken ct) => AuthorizeBackupRestoreAsync(backups, context, request.UserNo, ct,
                 () => drive.UploadAsync(request, context, ct)));
         app.MapGet("/api/erp/system/database-backups/google-drive/files", (
             HttpContext context,
@@ -717,14 +723,14 @@ internal partial class Program
             GoogleDriveRecoverRequest request,
             DatabaseBackupService backups,
             GoogleDriveBackupService drive,
-            CancellationToken ct) => AuthorizeBackupRestoreAsync(backups, context, request.CheckpointNo, ct,
+            CancellationToken ct) => AuthorizeBackupRestoreAsync(backups, context, request.UserNo, ct,
                 () => drive.RecoverToLocalAsync(request, context, ct)));
         app.MapPost("/api/erp/system/database-backups/google-drive/disconnect", (
             HttpContext context,
             DatabaseBackupRequest request,
             DatabaseBackupService backups,
             GoogleDriveBackupService drive,
-            CancellationToken ct) => AuthorizeBackupRestoreAsync(backups, context, request.CheckpointNo, ct,
+            CancellationToken ct) => AuthorizeBackupRestoreAsync(backups, context, request.UserNo, ct,
                 () => drive.DisconnectAsync(request, context, ct)));
         app.MapPost("/api/erp/system/database-backups", (DatabaseBackupRequest request, DatabaseBackupService backups, CancellationToken ct) =>
             backups.CreateAsync(request, ct));
@@ -745,8 +751,14 @@ internal partial class Program
             {
                 return Task.FromResult(PayloadTooLarge());
             }
-            return AuthorizeBackupRestoreAsync(backups, request.HttpContext, null, ct, () =>
-                backups.CreateEncryptedDatabaseRestoreAsync(request, ct));
+            return AuthorizeBackupRestoreAsync(backups, request.HttpContext, null, ct, async () =>
+            {
+                var form = await request.ReadFormAsync(ct);
+                long.TryParse(form["userNo"], out var userNo);
+                var file = form.Files.GetFile("file")!;
+                await using var upload = file.OpenReadStream();
+                return await backups.RequestRestoreAsync(userNo, file.FileName, upload, ct);
+            });
         })
             .DisableAntiforgery();
         app.MapPost("/api/erp/system/database-backups/restore", (
@@ -766,20 +778,29 @@ internal partial class Program
             {
                 return Task.FromResult(PayloadTooLarge());
             }
-            return AuthorizeBackupRestoreAsync(backups, request.HttpContext, null, ct, () =>
-                backups.RestoreEncryptedDatabaseAsync(request, ct));
+            return AuthorizeBackupRestoreAsync(backups, request.HttpContext, null, ct, async () =>
+            {
+                var form = await request.ReadFormAsync(ct);
+                long.TryParse(form["userNo"], out var userNo);
+                var file = form.Files.GetFile("file")!;
+                await using var upload = file.OpenReadStream();
+                return await backups.RestoreAsync(userNo, form["requestCode"].ToString(), form["unlockCode"].ToString(), file.FileName, upload, ct);
+            });
         })
             .DisableAntiforgery();
         app.MapPost("/api/erp/system/database-backups/rescue/inspect", (
             PostgreSqlRescueDirectoryRequest request,
             DatabaseBackupService backups,
-            CancellationToken ct) => backups.InspectPostgreSqlRescueDirectoryAsync(request.DataDirectory, ct));
+            CancellationToken ct) => backups.InspectRescueDirectoryAsync(request.UserNo, request.Directory, ct));
         app.MapPost("/api/erp/system/database-backups/rescue/create", (
             PostgreSqlRescueDirectoryRequest request,
             DatabaseBackupService backups,
-            CancellationToken ct) => backups.CreateEncryptedPostgreSqlRescueBackupAsync(request.DataDirectory, ct));
-        app.MapGet("/api/erp/system/database-backups/{fileName}", (string fileName, long checkpointNo, DatabaseBackupService backups, CancellationToken ct) =>
-            backups.DownloadAsync(fileName, checkpointNo, ct));
+            CancellationToken ct) => backups.CreateRescueBackupAsync(request.UserNo, request.Directory, request.Fingerprint ?? string.Empty, ct));
+        app.MapGet("/api/erp/system/database-backups/{fileName}", async (string fileName, long checkpointNo, DatabaseBackupService backups, CancellationToken ct) =>
+        {
+            await backups.EnsureOwnerAsync(checkpointNo, ct);
+            return Results.File(backups.ResolveDownload(fileName), "application/octet-stream", fileName);
+        });
         app.MapGet("/api/erp/system/invoice-report", (IOracleSalesGateway svc, CancellationToken ct) => svc.GetInvoiceReportSettingsAsync(ct));
         app.MapGet("/api/erp/jewelry-sale/options", (JewelrySaleOptionsService svc, CancellationToken ct) => svc.GetAsync(ct));
         app.MapPost("/api/erp/jewelry-sale/options", (JewelrySaleOptionsSaveRequest request, JewelrySaleOptionsService svc, CancellationToken ct) =>
