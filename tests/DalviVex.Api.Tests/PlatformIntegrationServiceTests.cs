@@ -39,7 +39,7 @@ public sealed class PlatformIntegrationServiceTests(PlatformStub stub) : IClassF
     }
 
     // Built as the start registers it: typed HttpClients over Platform:BaseUrl.
-    private static PlatformIntegrationService Service(string baseUrl)
+    internal static PlatformIntegrationService Service(string baseUrl)
     {
         var services = new ServiceCollection().AddSingleton<IConfiguration>(new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string?> { ["Platform:BaseUrl"] = baseUrl }).Build());
