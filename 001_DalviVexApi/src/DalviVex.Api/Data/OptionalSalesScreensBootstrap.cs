@@ -168,7 +168,7 @@ UPDATE APP_WINDOW
         permission.Transaction = tx;
         permission.CommandText = """
 UPDATE PR_USERS P
-   SET P.W_QUERY=1
+   SET W_QUERY=1
  WHERE COALESCE(P.W_VIEW,0)=1 AND COALESCE(P.W_INSERT,0)=1
    AND EXISTS (
        SELECT 1 FROM APP_WINDOW W
@@ -187,7 +187,7 @@ UPDATE PR_USERS P
         update.Transaction = tx;
         update.CommandText = """
 UPDATE PR_USERS P
-   SET P.W_DELETE=1
+   SET W_DELETE=1
  WHERE EXISTS (
        SELECT 1 FROM APP_WINDOW W
         WHERE W.WIN_NO=P.WIN_NO

@@ -42,7 +42,7 @@ public sealed class PurchaseCostBootstrap : BackgroundService
                          AND COALESCE(F.F_DELETE,1)=1
                          AND F.BOXIN IS NULL
                        GROUP BY D.IT_NO
-                    )
+                    ) C
                    WHERE COST_QUANTITY > 0
                 ) X
                 WHERE X.IT_NO=I.IT_NO

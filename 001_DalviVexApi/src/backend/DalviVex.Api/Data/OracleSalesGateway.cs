@@ -158,7 +158,7 @@ WHERE P.US_NO=:U AND UPPER(W.W_NAMEE)='ITEM'
             throw new UnauthorizedAccessException("ITEM_PERMISSION_DENIED");
     }
 
-    private static async Task RequireFormPermissionAsync(
+    internal static async Task RequireFormPermissionAsync(
         NpgsqlConnection cn,
         long userNo,
         string form,
