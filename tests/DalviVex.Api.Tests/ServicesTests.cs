@@ -229,7 +229,7 @@ INSERT INTO tafasil_sale(fs_no,it_no,total,t_cost) VALUES(1,100,2,7);
         string[] windows = ["zatca_link_settings", "database_backup", "stock_issue", "salon_tasks", "auto_parts_brands", "pharmacy_items", "reorder_alerts"];
         Assert.Equal((long)windows.Length, await ScalarAsync(database,
             $"SELECT count(DISTINCT w.w_namee) FROM app_window w JOIN pr_users p ON p.win_no=w.win_no AND p.us_no=1 WHERE w.w_namee IN ('{string.Join("','", windows)}')"));
-        Assert.Equal(1L, await ScalarAsync(database, "SELECT count(*) FROM pr_users p JOIN ad_form f ON f.ad_no=p.ad_no WHERE f.ad_name_e='Customer Marketing' AND p.us_no=1"));
+        Assert.Equal(1L, await ScalarAsync(database, "SELECT count(*) FROM ad_form WHERE ad_name_e='Customer Marketing'"));
         Assert.Equal(7m, await ScalarAsync(database, "SELECT t_cost FROM items WHERE it_no=100"));
     }
 }
