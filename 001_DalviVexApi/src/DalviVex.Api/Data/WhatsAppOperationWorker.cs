@@ -54,7 +54,7 @@ RETURNING E.ID,E.SOURCE_TYPE,E.SOURCE_ID,E.ACTOR_USER_NO,COALESCE(E.IS_CREDIT,0)
             if(e.Type=="SALE")
             {
                 using var scope=_scopes.CreateScope(); var gateway=scope.ServiceProvider.GetRequiredService<IOracleSalesGateway>();
-                var outboxId=await gateway.QueueSaleWhatsAppAsync(e.Actor,e.SourceId,file,ct,print:true,mediaCaption:caption); if(outboxId==0) throw new InvalidOperationException("WHATSAPP_CUSTOMER_RECIPIENT_NOT_READY");
+                var outboxId=await gateway.QueueSaleWhatsAppAsync(e.Actor,e.SourceId,file,ct,automatic:true,captionOverride:caption); if(outboxId==0) throw new InvalidOperationException("WHATSAPP_CUSTOMER_RECIPIENT_NOT_READY");
                 await QueueRecipientsAsync(e,data,file,caption,ct,false);
             }
             else await QueueRecipientsAsync(e,data,file,caption,ct);

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Net;
 using System.Text;
 using DalviVex.Api.Contracts;
+using DalviVex.Api.Data;
 
 namespace DalviVex.Api.Services;
 

@@ -9,8 +9,6 @@ namespace DalviVex.Api;
 
 internal partial class Program
 {
-    private static void Main(string[] args) => RunApiAsync(args).GetAwaiter().GetResult();
-
     internal static bool IsLoopback(HttpContext context) => context.Connection.RemoteIpAddress is not null && IPAddress.IsLoopback(context.Connection.RemoteIpAddress);
 
     internal static async Task<object?> BuildCashierPrintModelAsync(long saleNo, InvoicePdfService pdfService, PlatformIntegrationService platform, IOracleSalesGateway gateway, bool includeTailoringMeasurements, CancellationToken cancellationToken)

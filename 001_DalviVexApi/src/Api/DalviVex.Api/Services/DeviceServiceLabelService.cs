@@ -26,7 +26,7 @@ public sealed class DeviceServiceLabelService
         _connectionString = configuration["PostgreSQL:ConnectionString"]
             ?? throw new InvalidOperationException("Oracle connection string is missing.");
         _outputDirectory = configuration["Reports:DeviceServiceLabelDirectory"]
-            ?? @"D:\dalvivex\barcode\service";
+            ?? Path.Combine(environment.ContentRootPath, "reports", "service");
         _browserPath = configuration["Reports:BrowserExecutable"]
             ?? @"C:\Program Files\Google\Chrome\Application\chrome.exe";
         _silentPrinterPath = ResolveSilentPrinterPath(

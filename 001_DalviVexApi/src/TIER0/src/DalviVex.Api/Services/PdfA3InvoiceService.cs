@@ -107,9 +107,9 @@ SELECT f.zatca_xml
         document.Internals.Catalog.Elements["/Metadata"] = stream.Reference;
     }
 
-    private static void AddSrgbOutputIntent(PdfDocument document)
+    private void AddSrgbOutputIntent(PdfDocument document)
     {
-        var profilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "spool\\drivers\\color\\sRGB Color Space Profile.icm");
+        var profilePath = configuration["Reports:SrgbIccProfile"] ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "spool\\drivers\\color\\sRGB Color Space Profile.icm");
         if (!File.Exists(profilePath)) return;
         var profile = new PdfDictionary(document);
         profile.Elements.SetInteger("/N", 3);
