@@ -87,7 +87,7 @@ public sealed class BarcodeLabelPdfService(IConfiguration configuration, IHostEn
         var height = x.LabelHeightMm ?? 25m;
         var columns = Math.Max(1, x.Columns ?? 1);
         var pageWidth = x.PageWidthMm ?? width * columns;
-        var barcodeHeight = x.BarcodeHeightMm ?? height * 0.45m;
+        var barcodeHeight = x.BarcodeHeightMm ?? height * 0.35m;
         var code = string.Equals(x.CodeType, "QR", StringComparison.OrdinalIgnoreCase)
             ? new SvgQRCode(new QRCodeGenerator().CreateQrCode(x.Barcode, QRCodeGenerator.ECCLevel.M)).GetGraphic(4)
             : Code128Svg(x.Barcode);
@@ -103,7 +103,7 @@ public sealed class BarcodeLabelPdfService(IConfiguration configuration, IHostEn
         return "<!doctype html><html lang=\"ar\" dir=\"rtl\"><head><meta charset=\"utf-8\"><style>" +
             $"@page{{size:{page};margin:0}}*{{box-sizing:border-box}}html,body{{margin:0;padding:0}}body{{font-family:Tahoma,Arial,sans-serif;color:#000}}" +
             $".sheet{{display:grid;grid-template-columns:repeat({columns},{N(width)}mm);column-gap:{N(x.GapMm ?? 0)}mm}}" +
-            $".label{{width:{N(width)}mm;height:{N(height)}mm;padding:1mm;overflow:hidden;text-align:center;break-inside:avoid;display:flex;flex-direction:column;justify-content:center}}" +
+            $".label{{width:{N(width)}mm;height:{N(height)}mm;padding:1mm;overflow:hidden;text-align:center;break-inside:avoid;display:flex;flex-direction:column;justify-content:flex-start}}" +
             ".company{font-size:7pt;font-weight:700}.name{font-size:7.5pt;font-weight:700;white-space:nowrap;overflow:hidden}" +
             $".code svg{{width:100%;height:{N(barcodeHeight)}mm}}.digits{{font-size:7pt;direction:ltr;letter-spacing:.5px}}.price{{font-size:9pt;font-weight:900}}.date{{font-size:6pt}}" +
             "</style></head><body><div class=\"sheet\">" + string.Concat(Enumerable.Repeat(label.ToString(), Math.Max(1, x.Count))) + "</div></body></html>";

@@ -1,0 +1,214 @@
+using System.Diagnostics;
+using DalviVex.Api.Contracts;
+using DalviVex.Api.Data;
+using DalviVex.Api.Services;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.HttpResults;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting.Internal;
+using Microsoft.Extensions.Logging.Abstractions;
+using Npgsql;
+
+namespace DalviVex.Api.Tests;
+
+// The documents, rendered by Debian's chromium and read back with pdftotext; the sale, reservation and label
+// documents run against a fresh database (TestDatabase) where the gateway posts the source document.
+public sealed class DocumentTests : IDisposable
+{
+    private readonly string output = Directory.CreateTempSubdirectory("pritezo-docs-").FullName;
+
+    public void Dispose() => Directory.Delete(output, true);
+
+    private ServiceProvider Services(string connectionString, string browser = "/usr/bin/chromium")
+    {
+        var services = new ServiceCollection();
+        services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["PostgreSQL:ConnectionString"] = connectionString,
+            ["Reports:BrowserExecutable"] = browser,
+            ["Reports:OutputDirectory"] = output,
+        }).Build());
+        services.AddSingleton<Microsoft.Extensions.Hosting.IHostEnvironment>(new HostingEnvironment { ContentRootPath = output });
+        services.AddLogging();
+        services.AddSingleton<AccountSessionStore>();
+        services.AddScoped<IOracleSalesGateway, OracleSalesGateway>();
+        services.AddSingleton<TabularExportService>();
+        services.AddSingleton<PdfA3InvoiceService>();
+        services.AddSingleton<InvoicePdfService>();
+        services.AddSingleton<ReservationPdfService>();
+        services.AddSingleton<BarcodeLabelPdfService>();
+        return services.BuildServiceProvider();
+    }
+
+    private static string PdfText(string path)
+    {
+        using var process = Process.Start(new ProcessStartInfo("pdftotext", ["-layout", path, "-"]) { RedirectStandardOutput = true })!;
+        var text = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return text;
+    }
+
+    private static string PdfText(byte[] pdf, string folder)
+    {
+        var path = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".pdf");
+        File.WriteAllBytes(path, pdf);
+        return PdfText(path);
+    }
+
+    // A migrated database with a company and one item (12.50 before 15 % VAT) that the gateway can sell.
+    private static async Task<TestDatabase> SeededDatabaseAsync()
+    {
+        var database = await TestDatabase.CreateAsync();
+        var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["PostgreSQL:ConnectionString"] = database.ConnectionString,
+            ["Updates:CurrentVersion"] = "130.231",
+        }).Build();
+        await new DatabaseMigrationService(settings, NullLogger<DatabaseMigrationService>.Instance).MigrateAsync();
+        await using var cn = new NpgsqlConnection(database.ConnectionString);
+        await cn.OpenAsync();
+        await using var seed = new NpgsqlCommand("""
+            INSERT INTO ad_report(act_no,re_arabic,vat_no,sejel_co,city) VALUES(1,'مؤسسة النور','300000000000003','1010101010','الرياض');
+            INSERT INTO items(it_no,it_name,act_no,t_cost,cost_avr,texpercent) VALUES(501,'قهوة عربية',1,5,5,15);
+            INSERT INTO bar_items(it_no,bar_no,units,total,price_1,price_low,def_state) VALUES(501,'6281000000501','1',1,14.375,14.375,1);
+            -- The reservation window the gateway's reservation read checks (the base seed has no such row yet).
+            INSERT INTO app_window(win_no,ad_no,w_no,w_namea,w_namee) VALUES(90,1,90,'حجز كميات','reservation_management');
+            INSERT INTO pr_users(us_no,ad_no,win_no,w_view,w_query,w_insert,w_update,w_delete) VALUES(1,1,90,1,1,1,1,1);
+            """, cn);
+        await seed.ExecuteNonQueryAsync();
+        return database;
+    }
+
+    private static async Task<SalePostResponse> PostSaleAsync(IServiceProvider provider) =>
+        await provider.CreateScope().ServiceProvider.GetRequiredService<IOracleSalesGateway>().PostSaleAsync(
+            new SaleDraftRequest(Guid.NewGuid().ToString("N"), "test", 1, null, SaleMode.Retail, SalePaymentType.Cash, 100m, null, null,
+                [new SaleLineRequest(501, "6281000000501", 2, null, 0)], CashReceivedAmount: 100m), CancellationToken.None);
+
+    [Fact]
+    public async Task Sale_invoice_pdf_shows_the_posted_sale_number_lines_and_totals()
+    {
+        await using var database = await SeededDatabaseAsync();
+        using var provider = Services(database.ConnectionString);
+        var sale = await PostSaleAsync(provider);
+        var pdf = provider.GetRequiredService<InvoicePdfService>();
+
+        Assert.True(await pdf.GenerateAsync(sale.SaleNo, CancellationToken.None));
+
+        var text = PdfText(pdf.GetExistingPath(sale.SaleNo)!);
+        Assert.Contains(sale.InvoiceNo, text);
+        Assert.Contains("قهوة عربية", text);
+        Assert.Contains("6281000000501", text);
+        Assert.Contains(sale.NetAmount.ToString("N2", System.Globalization.CultureInfo.InvariantCulture), text);
+        Assert.Contains(sale.TaxAmount.ToString("N2", System.Globalization.CultureInfo.InvariantCulture), text);
+        Assert.Contains(sale.GrandTotal.ToString("N2", System.Globalization.CultureInfo.InvariantCulture), text);
+        Assert.Contains("مؤسسة النور", text);
+    }
+
+    [Fact]
+    public async Task Cashier_receipt_pdf_shows_the_sale_lines_and_total()
+    {
+        await using var database = await SeededDatabaseAsync();
+        using var provider = Services(database.ConnectionString);
+        var sale = await PostSaleAsync(provider);
+
+        var result = await provider.GetRequiredService<InvoicePdfService>().DownloadCashierAsync(sale.SaleNo, false, CancellationToken.None);
+
+        var text = PdfText(Assert.IsType<PhysicalFileHttpResult>(result).FileName);
+        Assert.Contains(sale.InvoiceNo, text);
+        Assert.Contains("قهوة عربية", text);
+        Assert.Contains(sale.GrandTotal.ToString("N2", System.Globalization.CultureInfo.InvariantCulture), text);
+    }
+
+    [Fact]
+    public async Task Reservation_pdf_lists_the_reserved_items()
+    {
+        await using var database = await SeededDatabaseAsync();
+        using var provider = Services(database.ConnectionString);
+        var reservation = await provider.CreateScope().ServiceProvider.GetRequiredService<IOracleSalesGateway>().PostReservationAsync(
+            new ReservationDraftRequest(Guid.NewGuid().ToString("N"), "test", 1, [new ReservationLineRequest(501, "6281000000501", 3, null)]),
+            CancellationToken.None);
+        var documents = provider.GetRequiredService<ReservationPdfService>();
+
+        var created = await documents.GenerateAsync("erp/system/company", reservation.ReservationNo, CancellationToken.None);
+
+        Assert.True(created.Created);
+        var text = PdfText(Assert.IsType<PhysicalFileHttpResult>(await documents.DownloadAsync(reservation.ReservationNo)).FileName);
+        Assert.Contains("حجز كميات", text);
+        Assert.Contains(reservation.TransferNo.ToString(), text);
+        Assert.Contains("قهوة عربية", text);
+    }
+
+    [Fact]
+    public async Task Barcode_label_pdf_carries_the_item_and_its_barcode()
+    {
+        await using var database = await SeededDatabaseAsync();
+        using var provider = Services(database.ConnectionString);
+        var labels = provider.GetRequiredService<BarcodeLabelPdfService>();
+
+        var label = await labels.CreateAsync(new BarcodeLabelRequest(1, 501, "6281000000501", 2, 14.38m, null, null, 40, 25, null, null, null, 1,
+            "CODE128", true, true, true, false, null), CancellationToken.None);
+
+        var text = PdfText(Assert.IsType<PhysicalFileHttpResult>(labels.Download(label.FileName)).FileName);
+        Assert.Equal(2, text.Split("6281000000501").Length - 1);
+        Assert.Contains("قهوة عربية", text);
+        Assert.Contains("14.38", text);
+    }
+
+    [Fact]
+    public void Excel_export_opens_as_a_workbook_whose_first_sheet_holds_the_rows()
+    {
+        var export = new TabularExportService(new ConfigurationBuilder().Build());
+
+        var bytes = export.Excel("أرصدة العملاء", ["الرقم", "الاسم", "الرصيد"], [[1L, "عميل أول", 150.5m], [2L, "عميل ثان", -20m]]);
+
+        using var document = SpreadsheetDocument.Open(new MemoryStream(bytes), false);
+        var workbook = document.WorkbookPart!;
+        var sheet = workbook.Workbook.Sheets!.Elements<Sheet>().First();
+        var rows = ((WorksheetPart)workbook.GetPartById(sheet.Id!)).Worksheet.Descendants<Row>()
+            .Select(r => r.Elements<Cell>().Select(c => c.DataType?.Value == CellValues.InlineString ? c.InlineString!.Text!.Text : c.CellValue!.Text).ToArray())
+            .ToList();
+        Assert.Equal(["أرصدة العملاء"], rows[0]);
+        Assert.Equal(["الرقم", "الاسم", "الرصيد"], rows[1]);
+        Assert.Equal(["1", "عميل أول", "150.5"], rows[2]);
+        Assert.Equal(["2", "عميل ثان", "-20"], rows[3]);
+    }
+
+    [Fact]
+    public async Task Table_pdf_export_holds_the_title_and_rows()
+    {
+        var export = new TabularExportService(new ConfigurationBuilder().AddInMemoryCollection(
+            new Dictionary<string, string?> { ["Reports:BrowserExecutable"] = "/usr/bin/chromium" }).Build());
+
+        var text = PdfText(await export.PdfAsync("تقرير المصروفات", ["الرقم", "البيان"], [[7L, "إيجار المحل"]], CancellationToken.None), output);
+
+        Assert.Contains("تقرير المصروفات", text);
+        Assert.Contains("إيجار المحل", text);
+    }
+
+    [Fact]
+    public async Task Unknown_sale_number_makes_no_document()
+    {
+        await using var database = await SeededDatabaseAsync();
+        using var provider = Services(database.ConnectionString);
+        await PostSaleAsync(provider);
+        var pdf = provider.GetRequiredService<InvoicePdfService>();
+
+        Assert.Equal(404, Assert.IsAssignableFrom<IStatusCodeHttpResult>(await pdf.GenerateSaleAsync(987654, CancellationToken.None)).StatusCode);
+        Assert.Null(pdf.GetExistingPath(987654));
+        Assert.Equal(404, Assert.IsAssignableFrom<IStatusCodeHttpResult>(await pdf.DownloadAsync(987654, CancellationToken.None)).StatusCode);
+    }
+
+    [Fact]
+    public async Task Pdf_export_without_a_browser_is_refused()
+    {
+        var export = new TabularExportService(new ConfigurationBuilder().AddInMemoryCollection(
+            new Dictionary<string, string?> { ["Reports:BrowserExecutable"] = "/nonexistent/chromium" }).Build());
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => export.HtmlPdfAsync("<p>x</p>", CancellationToken.None));
+
+        Assert.StartsWith("PDF_BROWSER_NOT_FOUND", refused.Message);
+    }
+}
