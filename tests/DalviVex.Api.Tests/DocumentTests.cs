@@ -177,6 +177,41 @@ public sealed class DocumentTests : IDisposable
     }
 
     [Fact]
+    public async Task Item_import_template_has_the_columns_the_importer_reads()
+    {
+        var export = new TabularExportService(new ConfigurationBuilder().Build());
+
+        var template = Assert.IsType<FileContentHttpResult>(await export.ItemImportTemplateAsync("ar"));
+
+        // The importer finds its name column in the template and stops only because no item row follows.
+        var refused = Assert.Throws<InvalidOperationException>(() => ItemImportFileParser.Parse("template.xlsx", template.FileContents.ToArray()));
+        Assert.Equal("IMPORT_NO_DATA_ROWS", refused.Message);
+    }
+
+    [Fact]
+    public async Task Account_tree_pdf_lists_the_accounts()
+    {
+        await using var database = await SeededDatabaseAsync();
+        await using (var cn = new NpgsqlConnection(database.ConnectionString))
+        {
+            await cn.OpenAsync();
+            await using var seed = new NpgsqlCommand("""
+                INSERT INTO acc_tree(acc_no,acc_name,parent_acc,level_no,type_acc,type_madin_dain,act_no) VALUES(1,'الموجودات',NULL,1,1,1,1),(101,'النقدية في الصندوق',1,3,1,1,1);
+                """, cn);
+            await seed.ExecuteNonQueryAsync();
+        }
+        using var provider = Services(database.ConnectionString);
+
+        var result = await provider.GetRequiredService<TabularExportService>().AccountTreeAsync(1,
+            provider.CreateScope().ServiceProvider.GetRequiredService<IOracleSalesGateway>(), CancellationToken.None);
+
+        var text = PdfText(Assert.IsType<FileContentHttpResult>(result).FileContents.ToArray(), output);
+        Assert.Contains("دليل الحسابات", text);
+        Assert.Contains("النقدية في الصندوق", text);
+        Assert.Contains("101", text);
+    }
+
+    [Fact]
     public async Task Table_pdf_export_holds_the_title_and_rows()
     {
         var export = new TabularExportService(new ConfigurationBuilder().AddInMemoryCollection(

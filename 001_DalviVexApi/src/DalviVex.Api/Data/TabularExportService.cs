@@ -89,6 +89,51 @@ public sealed class TabularExportService(IConfiguration configuration)
         finally { try { Directory.Delete(root, true); } catch { } }
     }
 
+    // The columns ItemImportFileParser reads back.
+    public Task<IResult> ItemImportTemplateAsync(string? language)
+    {
+        string[] headers = string.Equals(language, "en", StringComparison.OrdinalIgnoreCase)
+            ? ["Item No", "Item Name", "Barcode", "Category", "Unit", "Factor", "Cost", "Retail Inclusive", "Wholesale Inclusive", "Tax Percent"]
+            : ["رقم الصنف", "اسم الصنف", "الباركود", "المجموعة", "الوحدة", "المعامل", "التكلفة قبل الضريبة", "سعر التجزئة شامل الضريبة", "سعر الجملة شامل الضريبة", "نسبة الضريبة %"];
+        var sheet = Excel(string.Equals(language, "en", StringComparison.OrdinalIgnoreCase) ? "Items import" : "استيراد الأصناف", headers, []);
+        return Task.FromResult(Results.File(sheet, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "items-import-template.xlsx"));
+    }
+
+    public async Task<IResult> DirectTaxExpenseDocumentAsync(long userNo, long documentNo, string format, IOracleSalesGateway gateway, CancellationToken ct)
+    {
+        var document = await gateway.GetTaxExpenseAsync(documentNo, userNo, ct);
+        if (document is null) return Results.NotFound();
+        var rows = document.Lines.Select(x => (IReadOnlyList<object?>)new object?[]
+        {
+            x.ItemNo, x.Barcode, x.Description, x.AmountBeforeTax, x.TaxPercent, Math.Round(x.AmountBeforeTax * x.TaxPercent / 100, 2),
+            Math.Round(x.AmountBeforeTax * (100 + x.TaxPercent) / 100, 2)
+        }).ToList();
+        return await Program.DownloadTableAsync(format, $"مصروف ضريبي رقم {document.SequenceNo} - {document.SupplierName} - {document.Date.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture)}",
+            ["رقم الصنف", "الباركود", "البيان", "قبل الضريبة", "نسبة الضريبة", "الضريبة", "الإجمالي"], rows, $"tax-expense-{documentNo}", this, ct);
+    }
+
+    public async Task<IResult> DownloadJournalEntryAsync(long userNo, long entryNo, IOracleSalesGateway gateway, CancellationToken ct)
+    {
+        var entry = await gateway.GetJournalEntryAsync(userNo, entryNo, ct);
+        if (entry is null) return Results.NotFound();
+        var rows = entry.Lines.Select(x => (IReadOnlyList<object?>)new object?[] { x.AccountNo, x.AccountName, x.Debit, x.Credit, x.Notes })
+            .Append(["", "الإجمالي", entry.TotalDebit, entry.TotalCredit, ""]).ToList();
+        var pdf = await PdfAsync($"قيد يومية رقم {entry.EntryNo} - {entry.Date.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture)} - {entry.Notes}",
+            ["رقم الحساب", "اسم الحساب", "مدين", "دائن", "البيان"], rows, ct);
+        return Results.File(pdf, "application/pdf", $"journal-{entryNo}.pdf");
+    }
+
+    public async Task<IResult> AccountTreeAsync(long userNo, IOracleSalesGateway gateway, CancellationToken ct)
+    {
+        var accounts = await gateway.GetAccountTreeAsync(userNo, null, -1, ct);
+        var rows = accounts.Select(x => (IReadOnlyList<object?>)new object?[]
+        {
+            x.AccountNo, x.AccountName, x.ParentAccountNo, x.LevelNo, x.DebitCreditType switch { 1 => "مدين", 2 => "دائن", _ => "مدين / دائن" }
+        }).ToList();
+        var pdf = await PdfAsync("دليل الحسابات", ["رقم الحساب", "اسم الحساب", "الحساب الأب", "المستوى", "الطبيعة"], rows, ct);
+        return Results.File(pdf, "application/pdf", "account-tree.pdf");
+    }
+
     private static void AppendRow(StringBuilder sheet, int rowNo, IReadOnlyList<object?> values, int style)
     {
         sheet.Append($"<row r=\"{rowNo}\">");
