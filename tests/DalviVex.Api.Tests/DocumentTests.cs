@@ -30,6 +30,7 @@ public sealed class DocumentTests : IDisposable
             ["PostgreSQL:ConnectionString"] = connectionString,
             ["Reports:BrowserExecutable"] = browser,
             ["Reports:OutputDirectory"] = output,
+            ["Reports:SrgbIccProfile"] = "/usr/share/color/icc/colord/sRGB.icc",
         }).Build());
         services.AddSingleton<Microsoft.Extensions.Hosting.IHostEnvironment>(new HostingEnvironment { ContentRootPath = output });
         services.AddLogging();
@@ -105,6 +106,30 @@ public sealed class DocumentTests : IDisposable
         Assert.Contains(sale.TaxAmount.ToString("N2", System.Globalization.CultureInfo.InvariantCulture), text);
         Assert.Contains(sale.GrandTotal.ToString("N2", System.Globalization.CultureInfo.InvariantCulture), text);
         Assert.Contains("مؤسسة النور", text);
+    }
+
+    [Fact]
+    public async Task Signed_sale_invoice_pdf_carries_its_zatca_xml_as_pdfa3()
+    {
+        await using var database = await SeededDatabaseAsync();
+        using var provider = Services(database.ConnectionString);
+        var sale = await PostSaleAsync(provider);
+        await using (var cn = new NpgsqlConnection(database.ConnectionString))
+        {
+            await cn.OpenAsync();
+            await using var sign = new NpgsqlCommand($"UPDATE fwatir_sale SET zatca_xml='<Invoice><ID>{sale.InvoiceNo}</ID></Invoice>' WHERE fs_no={sale.SaleNo}", cn);
+            await sign.ExecuteNonQueryAsync();
+        }
+        var pdf = provider.GetRequiredService<InvoicePdfService>();
+
+        Assert.True(await pdf.GenerateAsync(sale.SaleNo, CancellationToken.None));
+
+        var path = pdf.GetExistingPath(sale.SaleNo)!;
+        using var detach = Process.Start(new ProcessStartInfo("pdfdetach", ["-list", path]) { RedirectStandardOutput = true })!;
+        Assert.Contains($"invoice-{sale.SaleNo}.xml", detach.StandardOutput.ReadToEnd());
+        var raw = System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(path));
+        Assert.Contains("pdfaid:part=\"3\"", raw);
+        Assert.Contains("/GTS_PDFA1", raw);
     }
 
     [Fact]
