@@ -183,6 +183,18 @@ public sealed class DocumentTests : IDisposable
     }
 
     [Fact]
+    public async Task Printer_lists_name_the_server_queues()
+    {
+        // The CUPS queues stubs/printers.sh adds (the README's test command runs it first).
+        using var provider = Services("Host=127.0.0.1");
+
+        var printers = await provider.GetRequiredService<BarcodeLabelPdfService>().GetServerPrintersAsync(CancellationToken.None);
+
+        Assert.Contains("XPrinter_TSPL_Label", printers);
+        Assert.Contains("POS80_Receipt", printers);
+    }
+
+    [Fact]
     public void Excel_export_opens_as_a_workbook_whose_first_sheet_holds_the_rows()
     {
         var export = new TabularExportService(new ConfigurationBuilder().Build());
