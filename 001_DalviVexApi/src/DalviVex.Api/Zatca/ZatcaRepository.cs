@@ -112,6 +112,9 @@ public sealed class ZatcaRepository
     {
         await using var cn=new NpgsqlConnection(_connectionString);await cn.OpenAsync(ct);await EnsureSendingCutoffSchemaAsync(cn,ct);await using var cmd=cn.CreateCommand();cmd.CommandText="UPDATE pritezo.fwatir_sale\n   SET zatca_xml=@xml,zatca_invoice_hash=@hash,zatca_qr_base64=@qr,qrdecode=@qr,\n       zatca_status='SIGNED',zatca_signed_at=now(),\n       zatca_error_code=NULL,zatca_error_message=NULL\n WHERE fs_no=@invoice";cmd.Parameters.AddWithValue("xml",NpgsqlDbType.Text,document.Xml);cmd.Parameters.AddWithValue("hash",NpgsqlDbType.Varchar,document.HashBase64);cmd.Parameters.AddWithValue("qr",NpgsqlDbType.Text,document.QrBase64);cmd.Parameters.AddWithValue("invoice",NpgsqlDbType.Bigint,item.InvoiceNo);await cmd.ExecuteNonQueryAsync(ct);
     }
+    // The update route's channel query (?stable=...): the channel it names, or null when it names none; compared normalized.
+    public static string? TryParse(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+    public static string Normalize(string value) => value.Trim().ToLowerInvariant();
     public async Task HeartbeatAsync(CancellationToken ct)
     {
         await using var cn=new NpgsqlConnection(_connectionString);await cn.OpenAsync(ct);await using var c=cn.CreateCommand();
