@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using DalviVex.Api;
@@ -10,30 +9,8 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace DalviVex.Api.Tests;
 
-// Starts stubs/platform_server.py (the platform stand-in) on a free port for the class; stops it at the end.
-public sealed class PlatformStub : IDisposable
-{
-    private readonly Process process;
-    public string Url { get; } = $"http://127.0.0.1:{PlatformIntegrationServiceTests.FreePort()}";
-
-    public PlatformStub()
-    {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "stubs", "platform_server.py"))) root = Path.GetDirectoryName(root)!;
-        process = Process.Start("python3", [Path.Combine(root, "stubs", "platform_server.py"), new Uri(Url).Port.ToString()]);
-        for (var tries = 0; ; tries++)
-        {
-            try { using var probe = new TcpClient("127.0.0.1", new Uri(Url).Port); return; }
-            catch (SocketException) when (tries < 100) { Thread.Sleep(100); }
-        }
-    }
-
-    public void Dispose()
-    {
-        process.Kill();
-        process.Dispose();
-    }
-}
+// stubs/platform_server.py (the platform stand-in), started for the class.
+public sealed class PlatformStub() : StubServer("platform_server.py");
 
 public sealed class PlatformIntegrationServiceTests(PlatformStub stub) : IClassFixture<PlatformStub>
 {

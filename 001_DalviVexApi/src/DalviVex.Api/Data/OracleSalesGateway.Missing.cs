@@ -163,6 +163,13 @@ UPDATE FWATIR_SALE SET F_DELETE=0 WHERE FS_NO=:F AND TYPE_OP=9
                 await VerifySalesAccountingEntryAsync(cn, tx, no, ct);
             }
             await ValidateZatcaInvoiceBeforeCommitAsync(cn, tx, no, ct);
+            await using (var zatca = cn.CreateCommand())
+            {
+                zatca.Transaction = tx;
+                zatca.CommandText = "SELECT PRITEZO.ENQUEUE_ZATCA_INVOICE(:F)";
+                zatca.Parameters.Add("F", NpgsqlDbType.Numeric).Value = no;
+                await zatca.ExecuteNonQueryAsync(ct);
+            }
             await tx.CommitAsync(ct);
             return new SaleReturnResponse(no, invoiceNo, sale.SaleNo, type, net, tax, total);
         }

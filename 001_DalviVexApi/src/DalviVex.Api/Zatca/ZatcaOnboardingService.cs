@@ -23,13 +23,14 @@ public sealed class ZatcaOnboardingService(IConfiguration configuration, IOption
         var setup = await administration.GetAsync(userNo, ct);
         if (!setup.Checks.Take(9).All(x => x.Passed)) throw new InvalidOperationException("ZATCA_SETUP_INCOMPLETE");
         using var key = ECDsa.Create(ECCurve.CreateFromFriendlyName("secP256k1"));
+        // The builders encode their names last-added first: the subject is C, OU, O, CN and the subject alternative
+        // name SN (EGS serial), UID (VAT number), title (invoice types), registeredAddress, businessCategory.
         var subject = new X500DistinguishedNameBuilder();
-        subject.AddCountryOrRegion(setup.CountryCode); subject.AddOrganizationalUnitName(setup.OrganizationUnitName);
-        subject.AddOrganizationName(setup.OrganizationName); subject.AddCommonName(setup.CommonName);
-        // Subject alternative name: SN = EGS serial, UID = VAT number, title = invoice types, registeredAddress, businessCategory.
+        subject.AddCommonName(setup.CommonName); subject.AddOrganizationName(setup.OrganizationName);
+        subject.AddOrganizationalUnitName(setup.OrganizationUnitName); subject.AddCountryOrRegion(setup.CountryCode);
         var device = new X500DistinguishedNameBuilder();
-        device.Add("2.5.4.4", setup.SerialNumber); device.Add("0.9.2342.19200300.100.1.1", setup.OrganizationIdentifier);
-        device.Add("2.5.4.12", setup.InvoiceTypeFlags); device.Add("2.5.4.26", setup.LocationAddress); device.Add("2.5.4.15", setup.IndustryBusinessCategory);
+        device.Add("2.5.4.15", setup.IndustryBusinessCategory); device.Add("2.5.4.26", setup.LocationAddress); device.Add("2.5.4.12", setup.InvoiceTypeFlags);
+        device.Add("0.9.2342.19200300.100.1.1", setup.OrganizationIdentifier); device.Add("2.5.4.4", setup.SerialNumber);
         var alternativeName = new AsnWriter(AsnEncodingRules.DER);
         using (alternativeName.PushSequence())
         using (alternativeName.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 4, true)))
