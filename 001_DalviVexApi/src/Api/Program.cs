@@ -3,6 +3,7 @@ using System.Text.Json;
 using DalviVex.Api;
 using DalviVex.Api.Contracts;
 using DalviVex.Api.Data;
+using DalviVex.Api.Services;
 using Npgsql;
 
 internal partial class Program

@@ -1,5 +1,7 @@
+using DalviVex.Api;
 using DalviVex.Api.Contracts;
 using DalviVex.Api.Data;
+using DalviVex.Api.Services;
 using DalviVex.Api.Zatca;
 
 internal partial class Program

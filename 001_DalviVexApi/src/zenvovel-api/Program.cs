@@ -1,8 +1,10 @@
 using System.Collections.Concurrent;
+using DalviVex.Api;
 using DalviVex.Api.Contracts;
 using DalviVex.Api.Data;
 using DalviVex.Api.Services;
 using DalviVex.Api.Zatca;
+using Microsoft.AspNetCore.DataProtection;
 
 internal partial class Program
 {
@@ -91,10 +93,13 @@ internal partial class Program
         // Durable Google token protection must survive hosted-worker and host
         // restarts. Unlike antiforgery keys, losing these keys would force the
         // administrator to reconnect Drive and is not an acceptable recovery path.
-        builder.Services.AddDataProtection()
+        var dataProtection = builder.Services.AddDataProtection()
             .SetApplicationName("PRITEZO-ERP-GoogleDrive-Backup")
-            .PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(AppContext.BaseDirectory, "App_Data", "BackupKeys")))
-            .ProtectKeysWithDpapi();
+            .PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(AppContext.BaseDirectory, "App_Data", "BackupKeys")));
+        if (OperatingSystem.IsWindows())
+        {
+            dataProtection.ProtectKeysWithDpapi();
+        }
         builder.Services.AddSingleton<ReportStorageCleanupService>();
         // Keep the background backup and cleanup workers out of LocalPreview.
         // Administrators can still use on-demand registered endpoints there.
@@ -112,7 +117,7 @@ internal partial class Program
         }
         builder.Services.AddHttpClient<IPlatformPaymentClient, PlatformPaymentClient>();
         builder.Services.AddHttpClient<PlatformIntegrationService>()
-            .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
+            .ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler
             {
                 MaxConnectionsPerServer = 4,
                 PooledConnectionLifetime = TimeSpan.FromMinutes(10),
@@ -170,6 +175,9 @@ internal partial class Program
         builder.Services.AddHostedService<SalonNavigationBootstrap>();
         builder.Services.AddHostedService<AutoPartsNavigationBootstrap>();
         builder.Services.AddHostedService<PharmacyNavigationBootstrap>();
+        builder.Services.AddHostedService<WhatsAppCampaignBootstrap>();
+        builder.Services.AddHostedService<ControlNavigationBootstrap>();
+        builder.Services.AddHostedService<PurchaseCostBootstrap>();
         builder.Services.AddProblemDetails();
         builder.Services.ConfigureHttpJsonOptions(options =>
         {
@@ -193,6 +201,7 @@ internal partial class Program
         // no manual SQL is required for an application upgrade.
         await app.Services.GetRequiredService<DatabaseMigrationService>().MigrateAsync();
         var documentSaveLocks = new ConcurrentDictionary<string, SemaphoreSlim>();
+        var handlers = new EndpointHandlers();
 
         app.UseExceptionHandler(error => error.Run(async context =>
         {
@@ -235,20 +244,14 @@ internal partial class Program
         });
         app.UseStaticFiles();
 
-        app.MapPost("/api/auth/recovery/request", (RecoveryClientRequest request, AccountRecoveryService recovery, CancellationToken ct) =>
-            RecoveryEndpoints.RequestAsync(request, recovery, ct));
-        app.MapPost("/api/auth/recovery/status", (RecoveryClientRequest request, AccountRecoveryService recovery, CancellationToken ct) =>
-            RecoveryEndpoints.StatusAsync(request, recovery, ct));
-        app.MapPost("/api/auth/recovery/reset", (RecoveryResetRequest request, AccountRecoveryService recovery, CancellationToken ct) =>
-            RecoveryEndpoints.ResetAsync(request, recovery, ct));
+        app.MapPost("/api/auth/recovery/request", SessionApiRoutes.RecoveryRequest);
+        app.MapPost("/api/auth/recovery/status", SessionApiRoutes.RecoveryStatus);
+        app.MapPost("/api/auth/recovery/reset", SessionApiRoutes.RecoveryReset);
         // First-run is deliberately scoped to the earliest activation window and is
         // unavailable after an administrator exists or after the operator defers it.
-        app.MapGet("/api/auth/first-run/status", (HttpContext context, AccountSessionStore sessions, CancellationToken ct) =>
-            FirstRunEndpoints.StatusAsync(context, sessions, ct));
-        app.MapPost("/api/auth/first-run/setup", (FirstRunSetupRequest request, HttpContext context, AccountSessionStore sessions, CancellationToken ct) =>
-            FirstRunEndpoints.SetupAsync(request, context, sessions, ct));
-        app.MapPost("/api/auth/first-run/skip", (HttpContext context, AccountSessionStore sessions, CancellationToken ct) =>
-            FirstRunEndpoints.SkipAsync(context, sessions, ct));
+        app.MapGet("/api/auth/first-run/status", SessionApiRoutes.FirstRunStatus);
+        app.MapPost("/api/auth/first-run/setup", SessionApiRoutes.ConfigureFirstRun);
+        app.MapPost("/api/auth/first-run/skip", SessionApiRoutes.SkipFirstRun);
         app.Use(async (context, next) =>
         {
             // Browser password fields cannot be reliably masked from a font cipher.
@@ -302,217 +305,69 @@ internal partial class Program
             buffer.Position = 0;
             await buffer.CopyToAsync(originalBody);
         });
-        app.MapGet("/api/auth/session", (HttpContext context) => SessionEndpoints.Status(context));
-        app.MapPost("/api/auth/session/activity", (HttpContext context, AccountSessionStore sessions, CancellationToken ct) =>
-            SessionEndpoints.ActivityAsync(context, sessions, ct));
-        app.MapGet("/api/system/database-migrations/status", (DatabaseMigrationService migrations) =>
-        {
-            var status = migrations.Status;
-            return Results.Ok(new
-            {
-                ready = status.Ready,
-                migrationId = status.MigrationId,
-                message = status.Message,
-                // Exceptions stay in the server log; this endpoint is pre-login.
-                error = (string?)null
-            });
-        });
-        app.MapPost("/api/auth/logout", (HttpContext context, AccountSessionStore sessions) =>
-            SessionEndpoints.LogoutAsync(context, sessions));
-        app.MapPost("/api/auth/download-ticket", (
-            DownloadTicketRequest request,
-            HttpContext context,
-            AccountSecurityHttp security) => security.CreateDownloadTicket(request, context));
+        app.Use(SessionApiRoutes.AuthenticatedHttp);
+        app.MapGet("/api/auth/session", SessionApiRoutes.CurrentSession);
+        app.MapPost("/api/auth/session/activity", SessionApiRoutes.RenewSession);
+        app.MapGet("/api/system/database-migrations/status", SessionApiRoutes.MigrationStatus);
+        app.MapPost("/api/auth/logout", SessionApiRoutes.Logout);
+        app.MapPost("/api/auth/download-ticket", SessionApiRoutes.CreateDownloadTicket);
 
-        app.MapGet("/api/sales/held", (long checkpointNo, HeldSalesService svc, CancellationToken ct) =>
-            svc.ListAsync(checkpointNo, ct));
-        app.MapPut("/api/sales/held/{id:guid}", (Guid id, HoldSaleRequest request, HeldSalesService svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeAccess(platform, request.Access, false, "Cashier.hold", ct, () => svc.HoldAsync(id, request)));
-        app.MapDelete("/api/sales/held/{id:guid}", (Guid id, long userNo, int revision, HeldSalesService svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeAccess(platform, new PlatformRequest(userNo, null, []), false, "Cashier.hold", ct, () => svc.RemoveAsync(id, revision)));
+        app.MapGet("/api/sales/held", HeldOperationalSaleRoutes.ListHelds);
+        app.MapPut("/api/sales/held/{id:guid}", HeldOperationalSaleRoutes.SaveHeld);
+        app.MapDelete("/api/sales/held/{id:guid}", HeldOperationalSaleRoutes.DeleteHeld);
 
-        app.MapGet("/api/restaurant/tables", (long checkpointNo, HeldSalesService svc, CancellationToken ct) =>
-            svc.RestaurantTablesAsync(checkpointNo, ct));
-        app.MapPost("/api/restaurant/tables/{tableNo:int}", (int tableNo, long userNo, HeldSalesService svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeAccess(platform, new PlatformRequest(userNo, null, []), false, $"RestaurantTable.{tableNo}", ct, () => svc.RestaurantSetTableAsync(tableNo, userNo)));
-        app.MapDelete("/api/restaurant/tables/{tableNo:int}/{id:guid}", (int tableNo, Guid id, long userNo, int revision, HeldSalesService svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeAccess(platform, new PlatformRequest(userNo, null, []), false, $"RestaurantTable.{tableNo}", ct, () => svc.RestaurantClearTableAsync(tableNo, id, revision)));
+        app.MapGet("/api/restaurant/tables", HeldOperationalSaleRoutes.ListTables);
+        app.MapPost("/api/restaurant/tables/{tableNo:int}", HeldOperationalSaleRoutes.OpenTable);
+        app.MapDelete("/api/restaurant/tables/{tableNo:int}/{id:guid}", HeldOperationalSaleRoutes.CloseEmptyTable);
         // An occupied table may be edited by its cashier or, with the finite
         // display-management grant, by the branch kitchen/display terminal.
-        app.MapPut("/api/restaurant/tables/{tableNo:int}/{id:guid}", (int tableNo, Guid id, HoldSaleRequest request, HeldSalesService svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeAccess(platform, request.Access, false, $"RestaurantTable.{tableNo}", ct, () => svc.RestaurantUpdateTableAsync(tableNo, id, request)));
-        app.MapPost("/api/restaurant/tables/{tableNo:int}/{id:guid}/cancel", (int tableNo, Guid id, CancelTableOrderRequest request, HeldSalesService svc, CancellationToken ct) =>
-            svc.RestaurantCancelTableAsync(tableNo, id, request));
-        app.MapGet("/api/restaurant/kitchen-settings", (long checkpointNo, string? scope, RestaurantKitchenSettingsService svc, CancellationToken ct) =>
-            svc.GetAsync(checkpointNo, scope, ct));
-        app.MapPut("/api/restaurant/kitchen-settings", (RestaurantKitchenSettingsRequest request, RestaurantKitchenSettingsService svc, CancellationToken ct) =>
-            svc.SaveAsync(request, ct));
+        app.MapPut("/api/restaurant/tables/{tableNo:int}/{id:guid}", HeldOperationalSaleRoutes.SaveTable);
+        app.MapPost("/api/restaurant/tables/{tableNo:int}/{id:guid}/cancel", HeldOperationalSaleRoutes.CancelTableOrder);
+        app.MapGet("/api/restaurant/kitchen-settings", HeldOperationalSaleRoutes.Get);
+        app.MapPut("/api/restaurant/kitchen-settings", HeldOperationalSaleRoutes.Save);
 
-        app.MapGet("/health", () => Results.Ok(new { Status = "Healthy" }));
+        app.MapGet("/health", SystemUpdateRoutes.Health);
 
-        app.MapGet("/api/platform/status", (PlatformIntegrationService svc, CancellationToken ct) => svc.StatusAsync(ct));
+        app.MapGet("/api/platform/status", SystemUpdateRoutes.Status);
         // Manager-only patch service. The endpoint deliberately calls the restart
         // dispatcher only after the user explicitly requests an installation.
-        app.MapGet("/api/system/updates/status", (bool? refresh, string? channel, SystemUpdateDiscoveryService svc, CancellationToken ct) =>
-            svc.GetStatusAsync(refresh == true, channel, ct));
-        app.MapGet("/api/system/updates/install-status", (SystemUpdateInstallerService svc) => svc.GetStatus());
-        app.MapPost("/api/system/updates/install", (HttpContext context, SystemUpdateInstallerService svc) =>
-        {
-            var outcome = context.Request.Query.TryGetValue("stableChannel", out _)
-                ? (context.Request.Query.TryGetValue("stable", out var stableQuery)
-                    ? svc.StartInstallForStableChannel(
-                        ZatcaRepository.TryParse(
-                            string.Concat(stableQuery)) is { } stableCandidate &&
-                        string.Equals(
-                            ZatcaRepository.Normalize(stableCandidate),
-                            ZatcaRepository.Normalize(
-                                BuildInfo.Current.DistributionChannel),
-                            StringComparison.Ordinal))
-                    : SystemUpdateInstallCheckOutcome.StableQueryMalformed)
-                : svc.StartInstall();
-            return outcome switch
-            {
-                SystemUpdateInstallCheckOutcome.Accepted => Results.Accepted(
-                    "/api/system/updates/install-status",
-                    svc.GetStatus()),
-                SystemUpdateInstallCheckOutcome.WrongChannel => Results.Problem(
-                    statusCode: StatusCodes.Status409Conflict,
-                    title: "قناة تحديث غير مطابقة",
-                    detail: "هذا البناء مثبت على قناة التطوير. تصفح قناة التطوير ليتم التحقق من قائمة البناء المثبت نفسه قبل تنزيل أي أثر برتبة أعلى."),
-                SystemUpdateInstallCheckOutcome.StableQueryMalformed => Results.BadRequest(
-                    new { Message = "قناة التحقق غير صالحة", Detail = "أعد تحميل قائمة التحديثات من المنتج المثبت قبل طلب التنزيل." }),
-                SystemUpdateInstallCheckOutcome.Unauthorized => Results.Json(
-                    new { Message = "إجراء غير مسموح", Detail = "طلب التنزيل مرفوض لعدم تحقق المصادقة." },
-                    statusCode: StatusCodes.Status401Unauthorized),
-                SystemUpdateInstallCheckOutcome.PayloadTooLarge => Results.Problem(
-                    statusCode: StatusCodes.Status413PayloadTooLarge,
-                    title: "طلب التنزيل كبير جداً",
-                    detail: "اترك صندوق طلب التنزيل خالياً واستخدم النموذج المعتمد من الإدارة."),
-                // Refuse power-action MIME families before Minimal API form
-                // deserialization; the fixed endpoint does not accept multipart.
-                SystemUpdateInstallCheckOutcome.UnsupportedMediaType => Results.Problem(
-                    statusCode: StatusCodes.Status415UnsupportedMediaType,
-                    title: "نوع الطلب غير مدعوم",
-                    detail: "هذا الإجراء يقبل طلباً فارغاً فقط. لم يتم تنفيذ أي تنزيل."),
-                // Any browser-navigation, cross-site, top-level, or state-less
-                // request is non-actionable; the public prelogin guard repeats
-                // this as a server-authoritative defense for every client.
-                _ => Results.Problem(
-                    statusCode: StatusCodes.Status409Conflict,
-                    title: "إجراء غير صالح",
-                    detail: "اضغط زر التنزيل داخل مركز التحديثات بعد تحميل بيانات التحقق."),
-            };
-        });
-        app.MapPost("/api/platform/activate", (PlatformActivationRequest request, PlatformIntegrationService svc, CancellationToken ct) => svc.ActivateAsync(request, ct));
-        app.MapPost("/api/platform/activation-request", (PlatformActivationRequestCreate request, PlatformIntegrationService svc, CancellationToken ct) => svc.RequestActivationAsync(request, ct));
-        app.MapPost("/api/platform/refresh", (PlatformIntegrationService svc, CancellationToken ct) => svc.RefreshAsync(ct));
-        app.MapGet("/api/platform/subscription", (PlatformIntegrationService svc, CancellationToken ct) => svc.SubscriptionAsync(ct));
-        app.MapGet("/api/platform/subscription/packages", (PlatformIntegrationService svc, CancellationToken ct) => svc.SubscriptionPackagesAsync(ct));
-        app.MapGet("/api/platform/subscription/add-ons", (PlatformIntegrationService svc, CancellationToken ct) => svc.SubscriptionAddOnsAsync(ct));
-        app.MapGet("/api/platform/subscription/requests", (PlatformIntegrationService svc, CancellationToken ct) => svc.SubscriptionRequestsAsync(ct));
-        app.MapPost("/api/platform/subscription/requests", (PlatformSubscriptionRequest request, PlatformIntegrationService svc, CancellationToken ct) => svc.RequestSubscriptionOrUpgradeAsync(request, ct));
-        app.MapPost("/api/platform/support/tickets", (PlatformSupportRequest request, PlatformIntegrationService svc, CancellationToken ct) => svc.CreateSupportTicketAsync(request, ct));
-        app.MapGet("/api/platform/support/conversations", (PlatformIntegrationService svc, CancellationToken ct) => svc.SupportConversationsAsync(ct));
-        app.MapGet("/api/platform/support/conversations/{id:long}/messages", (long id, PlatformIntegrationService svc, CancellationToken ct) => svc.SupportMessagesAsync(id, ct));
-        app.MapPost("/api/platform/support/conversations/{id:long}/messages", (long id, PlatformSupportMessage message, PlatformIntegrationService svc, CancellationToken ct) => svc.SendSupportMessageAsync(id, message, ct));
+        app.MapGet("/api/system/updates/status", SystemUpdateRoutes.Discover);
+        app.MapGet("/api/system/updates/install-status", SystemUpdateRoutes.Current);
+        app.MapPost("/api/system/updates/install", SystemUpdateRoutes.Install);
+        app.MapPost("/api/platform/activate", SystemUpdateRoutes.Activate);
+        app.MapPost("/api/platform/activation-request", SystemUpdateRoutes.RequestActivation);
+        app.MapPost("/api/platform/refresh", SystemUpdateRoutes.Refresh);
+        app.MapGet("/api/platform/subscription", SystemUpdateRoutes.SubscriptionContext);
+        app.MapGet("/api/platform/subscription/packages", SystemUpdateRoutes.Packages);
+        app.MapGet("/api/platform/subscription/add-ons", SystemUpdateRoutes.AddOns);
+        app.MapGet("/api/platform/subscription/requests", SystemUpdateRoutes.SubscriptionRequests);
+        app.MapPost("/api/platform/subscription/requests", SystemUpdateRoutes.CreateSubscriptionRequest);
+        app.MapPost("/api/platform/support/tickets", SystemUpdateRoutes.CreateSupportTicket);
+        app.MapGet("/api/platform/support/conversations", SystemUpdateRoutes.SupportConversations);
+        app.MapGet("/api/platform/support/conversations/{id:long}/messages", SystemUpdateRoutes.SupportMessages);
+        app.MapPost("/api/platform/support/conversations/{id:long}/messages", SystemUpdateRoutes.SendSupportMessage);
         // Unsigned bootstrapper only: it downloads a release whose real executable is Authenticode-verified before launch.
-        app.MapGet("/api/local-print-agent/download", () =>
-        {
-            // The launcher has one exact beta owner in every shape. The real
-            // release-channel decision belongs to the downloaded signed Agent,
-            // whose updater cannot move a development install away from dev.
-            var launcher = LocalPrintAgentDistributionLauncher.FromOwningExecutable(
-                BuildInfo.DevelopmentExecutableName,
-                BuildInfo.DevelopmentProcessName,
-                BuildInfo.DevelopmentPairingPrincipalSid,
-                BuildInfo.DevelopmentPairingArtifactParentDirectory,
-                BuildInfo.DevelopmentStableAuthenticodeSha256,
-                BuildInfo.DevelopmentPairingFileName,
-                BuildInfo.DevelopmentSupportCliExecutableName);
-            return Results.File(
-                Convert.FromBase64String(launcher.Base64),
-                "application/octet-stream",
-                launcher.DownloadedExecutableName);
-        });
+        app.MapGet("/api/local-print-agent/download", SystemUpdateRoutes.PrintAgentDownload);
 
-        app.MapGet("/api/whatsapp-campaign/recipients", (
-            long checkpointNo,
-            string audience,
-            string category,
-            long? partyNo,
-            long? supplierTransferNo,
-            DateTime? fromDate,
-            DateTime? toDate,
-            WhatsAppCampaignService svc,
-            CancellationToken ct) =>
-            svc.RecipientsAsync(checkpointNo, audience, category, partyNo, supplierTransferNo, fromDate, toDate, ct));
-        app.MapGet("/api/whatsapp-campaign/setup", (long checkpointNo, WhatsAppCampaignService svc, CancellationToken ct) =>
-            svc.SetupAsync(checkpointNo, ct));
-        app.MapPost("/api/whatsapp-campaign/attachment", (
-            long checkpointNo,
-            IFormFile? file,
-            WhatsAppCampaignService svc,
-            PlatformIntegrationService platform,
-            CancellationToken ct) =>
-            AuthorizeWhatsAppCampaign(platform, checkpointNo, ct, () => svc.UploadAttachmentAsync(file)))
-            .DisableAntiforgery();
-        app.MapPost("/api/whatsapp-campaign/send", (
-            WhatsAppCampaignRequest request,
-            WhatsAppCampaignService svc,
-            PlatformIntegrationService platform,
-            CancellationToken ct) =>
-            AuthorizeWhatsAppCampaign(platform, request.CheckpointNo, ct, () => svc.SendAsync(request)));
+        app.MapGet("/api/whatsapp-campaign/recipients", LoginRoutes.WhatsAppPreview);
+        app.MapGet("/api/whatsapp-campaign/setup", LoginRoutes.WhatsAppSetup);
+        app.MapPost("/api/whatsapp-campaign/attachment", LoginRoutes.UploadWhatsAppAttachment);
+        app.MapPost("/api/whatsapp-campaign/send", LoginRoutes.SendWhatsAppCampaign);
 
-        app.MapPost("/api/auth/login", async (LoginRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
-        {
-            try
-            {
-                return Results.Ok(await svc.LoginAsync(request, ct));
-            }
-            catch (ArgumentException ex)
-            {
-                // Password-change completion is a safe resumable step; ordinary login
-                // validation stays generic so the exact audit reason cannot be probed.
-                if (ex.Message.StartsWith("تم إنشاء كلمة مرور جديدة"))
-                    return Results.Problem(
-                        statusCode: StatusCodes.Status428PreconditionRequired,
-                        title: "تم تغيير كلمة المرور",
-                        detail: ex.Message);
-                logger.LogWarning("فشل تسجيل الدخول: لم يُطابق اسم المستخدم القيمة المحفوظة أو كلمة المرور المدخلة.");
-                return Results.Json(
-                    new { Message = "بيانات الدخول غير صحيحة", Detail = "لم يتم منحك الوصول." },
-                    statusCode: StatusCodes.Status401Unauthorized);
-            }
-            catch (RestrictedUserBusyException ex)
-            {
-                logger.LogWarning("تأجيل تسجيل الدخول: حساب مسؤول تطوير يمتلك جلسة حيوية ({Message}).", ex.Message);
-                return Results.Problem(
-                    statusCode: StatusCodes.Status409Conflict,
-                    title: ex.Session.Title,
-                    detail: ex.Session.Detail);
-            }
-        });
-        app.MapGet("/api/catalog", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) => svc.GetCatalogAsync(checkpointNo, ct));
-        app.MapGet("/api/pharmacy/items", (long checkpointNo, string? query, PharmacyService svc, CancellationToken ct) =>
-            svc.ItemsAsync(checkpointNo, query, ct));
-        app.MapPost("/api/pharmacy/items", (PharmacyItemSave request, PharmacyService svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePharmacyItems(platform, request.CheckpointNo, true, ct, () => svc.SaveItemAsync(request)));
+        app.MapPost("/api/auth/login", LoginRoutes.Login);
+        app.MapGet("/api/catalog", LoginRoutes.Catalog);
+        app.MapGet("/api/pharmacy/items", LoginRoutes.PharmacyItems);
+        app.MapPost("/api/pharmacy/items", LoginRoutes.PharmacySaveItem);
         // Dispensing lookup is intentionally not an item-administration action:
         // a cashier may scan a medication barcode without becoming able to edit
         // regulatory master data. The handler still exposes only sale fields.
-        app.MapGet("/api/pharmacy/resolve", (long checkpointNo, string code, PharmacyService svc, CancellationToken ct) =>
-            svc.ResolveBarcodeAsync(checkpointNo, code, ct));
-        app.MapGet("/api/pharmacy/packages", (long checkpointNo, string itemBarcode, PharmacyService svc, CancellationToken ct) =>
-            svc.PackagesAsync(checkpointNo, itemBarcode, ct));
-        app.MapPost("/api/pharmacy/packages/receive", (PharmacyPackageReceive request, PharmacyService svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePharmacyItems(platform, request.CheckpointNo, true, ct, () => svc.ReceivePackageAsync(request)));
-        app.MapGet("/api/pharmacy/rsd/outbox", (long checkpointNo, PharmacyService svc, CancellationToken ct) =>
-            svc.RsdOutboxAsync(checkpointNo, ct));
-        app.MapGet("/api/pharmacy/rsd/settings", (long checkpointNo, long channelNo, PharmacyService svc, CancellationToken ct) =>
-            svc.RsdChannelSettingsAsync(checkpointNo, channelNo, ct));
-        app.MapPost("/api/pharmacy/rsd/settings", (PharmacySettingsSave request, PharmacyService svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePharmacyAccess(platform, request.CheckpointNo, true, "Pharmacy.rsdAdmin", ct, () => svc.SaveRsdChannelSettingsAsync(request)));
-        app.MapGet("/api/sales/network-methods", (IOracleSalesGateway svc, CancellationToken ct) => svc.GetNetworkMethodsAsync(ct));
+        app.MapGet("/api/pharmacy/resolve", LoginRoutes.PharmacyResolve);
+        app.MapGet("/api/pharmacy/packages", LoginRoutes.PharmacyPackages);
+        app.MapPost("/api/pharmacy/packages/receive", LoginRoutes.PharmacyReceive);
+        app.MapGet("/api/pharmacy/rsd/outbox", LoginRoutes.PharmacyOutbox);
+        app.MapGet("/api/pharmacy/rsd/settings", LoginRoutes.PharmacySettings);
+        app.MapPost("/api/pharmacy/rsd/settings", LoginRoutes.PharmacySaveSettings);
+        app.MapGet("/api/sales/network-methods", LoginRoutes.NetworkPaymentMethods);
         app.MapGet("/api/navigation", (long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
             platform.AuthorizeEndpointAsync(checkpointNo, false, "AccessMenu", utilityAction: true, endpointCode: "POST /api/erp/navigation/access", ct)
                 .ContinueWith(access => access.Result.IsAllowed ? svc.GetNavigationAsync(checkpointNo, access.Result.Delegation!, ct) : Task.FromResult<IResult>(access.Result.Failure!), ct)
@@ -574,108 +429,50 @@ internal partial class Program
         app.MapGet("/api/erp/party-balances", (long checkpointNo, int kind, string? statuses,
             long? partyNo, long? userNo, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.PartyBalancesAsync(checkpointNo, kind, statuses, partyNo, userNo, ct));
-        app.MapGet("/api/erp/party-balances/export.{format}", (string format, long checkpointNo, int kind, string? statuses,
-            long? partyNo, long? userNo, IOracleSalesGateway svc,
-            TabularExportService export, CancellationToken ct) =>
-            export.PartyBalancesAsync(checkpointNo, kind, statuses, partyNo, userNo, format, ct));
+        app.MapGet("/api/erp/party-balances/export.{format}", handlers.ExportPartyBalancesAsync);
 
-        app.MapGet("/api/erp/master/{formName}", (string formName, long checkpointNo, string? statuses, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.SimpleMasterRowsAsync(formName, checkpointNo, statuses, ct));
-        app.MapPost("/api/erp/master/{formName}", (string formName, SimpleMasterSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, request, formName, true, ct, () => svc.SaveSimpleMasterRowAsync(formName, request)));
-        app.MapDelete("/api/erp/master/{formName}/{no:long}", (string formName, long no, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, new PlatformRequest(checkpointNo, null, []), formName, false, ct, () => svc.DeleteSimpleMasterRowAsync(formName, no)));
-        app.MapGet("/api/erp/system/company", (IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetCompanySettingsAsync(ct));
-        app.MapPost("/api/erp/system/company", (CompanySettingsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, request, "Company", true, ct, () => svc.SaveCompanySettingsAsync(request)));
-        app.MapGet("/api/erp/system/vat-operations", (IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetVatOperationsAsync(ct));
-        app.MapPost("/api/erp/system/vat-operations", (VatOperationsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, request, "VatOperations", true, ct, () => svc.SaveVatOperationsAsync(request)));
-        app.MapGet("/api/erp/system/vat-settings", (IOracleSalesGateway svc, CancellationToken ct) => svc.GetVatSettingsAsync(ct));
-        app.MapPost("/api/erp/system/vat-settings", (VatSettingsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePrivilegedErp(platform, request, "VatSettings", ct, () => svc.SaveVatSettingsAsync(request)));
-        app.MapPost("/api/erp/system/zatca/support/login", (
-            ZatcaSupportLoginRequest request,
-            HttpContext context,
-            ZatcaSupportAccessService support,
-            CancellationToken ct) => support.LoginAsync(request, context, ct));
-        app.MapPost("/api/erp/system/zatca/support/logout", (HttpRequest request, ZatcaSupportAccessService support) =>
-            support.LogoutAsync(request));
-        app.MapPost("/api/erp/system/zatca/support/access-request", (
-            ZatcaPlatformAccessRequest request,
-            PlatformIntegrationService platform,
-            CancellationToken ct) => platform.CreateZatcaSupportRequestAsync(request, ct));
-        app.MapGet("/api/erp/system/zatca/support/access-status", (
-            long checkpointNo,
-            PlatformIntegrationService platform,
-            ZatcaSupportAccessService support,
-            CancellationToken ct) => platform.ActiveZatcaSupportStatusAsync(
-                checkpointNo,
-                () => support.CurrentSession(),
-                DateTime.UtcNow,
-                BuildInfo.Current.InductionPublicKeyBase64,
-                ct));
-        app.MapGet("/api/erp/system/zatca-sending", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetZatcaSendingSettingsAsync(checkpointNo, ct));
-        app.MapPost("/api/erp/system/zatca-sending", (ZatcaSendingSaveRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.SaveZatcaSendingSettingsAsync(request, ct));
-        app.MapGet("/api/erp/system/zatca/setup", (long checkpointNo, HttpRequest request, ZatcaAdministrationService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
-            svc.SetupAsync(checkpointNo, request.AllowsZatcaAdministrationPermission(support), ct));
-        app.MapPut("/api/erp/system/zatca/setup", (ZatcaSetupSaveRequest request, HttpRequest http, ZatcaAdministrationService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
-            svc.SaveSettingsAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
-        app.MapPost("/api/erp/system/zatca/reinitialize", (ZatcaReinitializeRequest request, HttpRequest http, ZatcaAdministrationService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
-            svc.ReinitializeAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
-        app.MapGet("/api/erp/system/zatca/vault", (HttpRequest request, ZatcaDatabaseVault surface, ZatcaSupportAccessService support, CancellationToken ct) =>
-            surface.GetReadinessAsync(request.AllowsZatcaAdministrationPermission(support), ct));
-        app.MapPost("/api/erp/system/zatca/vault/self-test", (HttpRequest request, ZatcaDatabaseVault surface, ZatcaSupportAccessService support, CancellationToken ct) =>
-            surface.SelfTestAsync(request.AllowsZatcaAdministrationPermission(support), ct));
-        app.MapPost("/api/erp/system/zatca/csr", (ZatcaCsrRequest request, HttpRequest http, ZatcaOnboardingService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
-            svc.CreateCsrAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
-        app.MapPost("/api/erp/system/zatca/compliance-csid", (ZatcaComplianceCsidRequest request, HttpRequest http, ZatcaOnboardingService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
-            svc.RequestComplianceCsidAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
-        app.MapPost("/api/erp/system/zatca/production-csid", (ZatcaProductionCsidRequest request, HttpRequest http, ZatcaOnboardingService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
-            svc.RequestProductionCsidAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
-        app.MapGet("/api/erp/system/zatca/compliance-tests", (long checkpointNo, HttpRequest http, ZatcaComplianceTestService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
-            svc.GetRunAsync(checkpointNo, http.AllowsZatcaComplianceReadPermission(support), ct));
-        app.MapPost("/api/erp/system/zatca/compliance-tests/generate", (ZatcaComplianceRunRequest request, HttpRequest http, ZatcaComplianceTestService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
-            svc.GenerateAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
-        app.MapPost("/api/erp/system/zatca/compliance-tests/submit", (ZatcaComplianceSubmitRequest request, HttpRequest http, ZatcaComplianceTestService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
-            svc.SubmitAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
-        app.MapGet("/api/erp/system/zatca/lifecycle", (long checkpointNo, HttpRequest http, ZatcaConnectionLifecycleService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
-            svc.GetAsync(checkpointNo, http.AllowsZatcaAdministrationPermission(support), ct));
-        app.MapPost("/api/erp/system/zatca/lifecycle/pause", (ZatcaLifecycleActionRequest request, HttpRequest http, ZatcaConnectionLifecycleService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
-            svc.AccountSuspensionAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
-        app.MapPost("/api/erp/system/zatca/lifecycle/resume", (ZatcaLifecycleActionRequest request, HttpRequest http, ZatcaConnectionLifecycleService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
-            svc.AccountResumeAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
-        app.MapPost("/api/erp/system/zatca/lifecycle/retire", (ZatcaLifecycleActionRequest request, HttpRequest http, ZatcaConnectionLifecycleService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
-            svc.RetireConnectionAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
-        app.MapPost("/api/erp/system/zatca/lifecycle/transfer", (ZatcaTransferRequest request, HttpRequest http, ZatcaConnectionLifecycleService svc, ZatcaSupportAccessService support, CancellationToken ct) =>
-            svc.TransferConnectionAsync(request, http.AllowsZatcaAdministrationPermission(support), ct));
-        app.MapGet("/api/erp/system/whatsapp-settings", (IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetNotificationSettingsAsync(ct));
-        app.MapPost("/api/erp/system/whatsapp-settings", (WhatsAppSettingsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePrivilegedErp(platform, request, "WhatsAppSettings", ct,
-                () => svc.SaveNotificationSettingsAsync(request)));
-        app.MapGet("/api/erp/system/zatca-invoices", (long checkpointNo, DateTime? fromDate, DateTime? toDate, string? status, long? invoiceNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetZatcaInvoiceMonitorAsync(checkpointNo, fromDate, toDate, status, invoiceNo, ct));
-        app.MapPost("/api/erp/system/zatca-invoices/{invoiceNo:long}/repair", (long invoiceNo, ZatcaInvoiceActionRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.RepairZatcaInvoiceAsync(invoiceNo, request, ct));
-        app.MapPost("/api/erp/system/zatca-invoices/{invoiceNo:long}/retry", (long invoiceNo, ZatcaInvoiceActionRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.RetryZatcaInvoiceAsync(invoiceNo, request, ct));
-        app.MapPost("/api/erp/system/zatca-invoices/{invoiceNo:long}/pause", (long invoiceNo, ZatcaInvoiceActionRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.PauseZatcaInvoiceAsync(invoiceNo, request, ct));
-        app.MapPost("/api/erp/system/zatca-invoices/{invoiceNo:long}/resume", (long invoiceNo, ZatcaInvoiceActionRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.ResumeZatcaInvoiceAsync(invoiceNo, request, ct));
-        app.MapGet("/api/erp/system/zatca-invoices/{invoiceNo:long}/attempts", (long invoiceNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetZatcaInvoiceAttemptsAsync(invoiceNo, checkpointNo, ct));
-        app.MapPost("/api/erp/system/zatca-invoices/batch", (ZatcaInvoiceBatchActionRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.ProcessZatcaInvoicesBatchAsync(request, ct));
-        app.MapGet("/api/erp/system/database-backups", (long checkpointNo, DatabaseBackupService backups, CancellationToken ct) =>
-            backups.ListAsync(checkpointNo, ct));
-        app.MapGet("/api/erp/system/report-storage", (long checkpointNo, DatabaseBackupService backups, ReportStorageCleanupService cleanup, CancellationToken ct) =>
-            backups.GetReportStorageAsync(checkpointNo, cleanup, ct));
+        app.MapGet("/api/erp/master/{formName}", handlers.ListSimpleMasterAsync);
+        app.MapPost("/api/erp/master/{formName}", handlers.SaveSimpleMasterAsync);
+        app.MapDelete("/api/erp/master/{formName}/{no:long}", handlers.DeleteSimpleMasterAsync);
+        app.MapGet("/api/erp/system/company", handlers.GetCompanySettingsAsync);
+        app.MapPost("/api/erp/system/company", handlers.SaveCompanySettingsAsync);
+        app.MapGet("/api/erp/system/vat-operations", handlers.GetVatOperationsAsync);
+        app.MapPost("/api/erp/system/vat-operations", handlers.SaveVatOperationsAsync);
+        app.MapGet("/api/erp/system/vat-settings", handlers.GetVatSettingsAsync);
+        app.MapPost("/api/erp/system/vat-settings", handlers.SaveVatSettingsAsync);
+        app.MapPost("/api/erp/system/zatca/support/login", handlers.ZatcaSupportLoginAsync);
+        app.MapPost("/api/erp/system/zatca/support/logout", handlers.ZatcaSupportLogoutAsync);
+        app.MapPost("/api/erp/system/zatca/support/access-request", handlers.RequestZatcaPlatformAccessAsync);
+        app.MapGet("/api/erp/system/zatca/support/access-status", handlers.GetZatcaPlatformAccessStatusAsync);
+        app.MapGet("/api/erp/system/zatca-sending", handlers.GetZatcaSendingSettingsAsync);
+        app.MapPost("/api/erp/system/zatca-sending", handlers.SaveZatcaSendingSettingsAsync);
+        app.MapGet("/api/erp/system/zatca/setup", handlers.GetZatcaSetupAsync);
+        app.MapPut("/api/erp/system/zatca/setup", handlers.SaveZatcaSetupAsync);
+        app.MapPost("/api/erp/system/zatca/reinitialize", handlers.ReinitializeZatcaAsync);
+        app.MapGet("/api/erp/system/zatca/vault", handlers.GetZatcaVaultStatusAsync);
+        app.MapPost("/api/erp/system/zatca/vault/self-test", handlers.SelfTestZatcaVaultAsync);
+        app.MapPost("/api/erp/system/zatca/csr", handlers.GenerateZatcaCsrAsync);
+        app.MapPost("/api/erp/system/zatca/compliance-csid", handlers.RequestComplianceCsidAsync);
+        app.MapPost("/api/erp/system/zatca/production-csid", handlers.RequestProductionCsidAsync);
+        app.MapGet("/api/erp/system/zatca/compliance-tests", handlers.GetComplianceTestsAsync);
+        app.MapPost("/api/erp/system/zatca/compliance-tests/generate", handlers.GenerateComplianceTestAsync);
+        app.MapPost("/api/erp/system/zatca/compliance-tests/submit", handlers.SubmitComplianceTestAsync);
+        app.MapGet("/api/erp/system/zatca/lifecycle", handlers.GetZatcaLifecycleAsync);
+        app.MapPost("/api/erp/system/zatca/lifecycle/pause", handlers.PauseZatcaConnectionAsync);
+        app.MapPost("/api/erp/system/zatca/lifecycle/resume", handlers.ResumeZatcaConnectionAsync);
+        app.MapPost("/api/erp/system/zatca/lifecycle/retire", handlers.RetireZatcaConnectionAsync);
+        app.MapPost("/api/erp/system/zatca/lifecycle/transfer", handlers.TransferZatcaConnectionAsync);
+        app.MapGet("/api/erp/system/whatsapp-settings", handlers.GetWhatsAppSettingsAsync);
+        app.MapPost("/api/erp/system/whatsapp-settings", handlers.SaveWhatsAppSettingsAsync);
+        app.MapGet("/api/erp/system/zatca-invoices", handlers.GetZatcaInvoiceMonitorAsync);
+        app.MapPost("/api/erp/system/zatca-invoices/{invoiceNo:long}/repair", handlers.RepairZatcaInvoiceAsync);
+        app.MapPost("/api/erp/system/zatca-invoices/{invoiceNo:long}/retry", handlers.RetryZatcaInvoiceAsync);
+        app.MapPost("/api/erp/system/zatca-invoices/{invoiceNo:long}/pause", handlers.PauseZatcaInvoiceAsync);
+        app.MapPost("/api/erp/system/zatca-invoices/{invoiceNo:long}/resume", handlers.ResumeZatcaInvoiceAsync);
+        app.MapGet("/api/erp/system/zatca-invoices/{invoiceNo:long}/attempts", handlers.GetZatcaInvoiceAttemptsAsync);
+        app.MapPost("/api/erp/system/zatca-invoices/batch", handlers.RunZatcaInvoiceBatchAsync);
+        app.MapGet("/api/erp/system/database-backups", handlers.ListBackupsAsync);
+        app.MapGet("/api/erp/system/report-storage", handlers.GetReportStorageStatusAsync);
         app.MapPost("/api/erp/system/report-storage/cleanup", async (long checkpointNo, DatabaseBackupService backups, ReportStorageCleanupService cleanup, CancellationToken ct) =>
         {
             await backups.EnsureOwnerAsync(checkpointNo, ct);
@@ -989,72 +786,36 @@ internal partial class Program
             AuthorizeItemAsync(platform, new PlatformRequest(checkpointNo, null, []), false, ct, () => svc.DeleteItemAsync(itemNo)));
         app.MapGet("/api/erp/inventory/{formName}", (string formName, long checkpointNo, string? statuses, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.InventoryReferenceRowsAsync(formName, checkpointNo, statuses, ct));
-        app.MapPost("/api/erp/inventory/{formName}", (string formName, InventoryReferenceSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, request, formName, true, ct, () => svc.SaveInventoryReferenceAsync(formName, request)));
-        app.MapDelete("/api/erp/inventory/{formName}/{no:long}", (string formName, long no, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, new PlatformRequest(checkpointNo, null, []), formName, false, ct, () => svc.DeleteInventoryReferenceAsync(formName, no)));
+        app.MapPost("/api/erp/inventory/{formName}", SaveInventoryReference);
+        app.MapDelete("/api/erp/inventory/{formName}/{no:long}", DeleteInventoryReference);
 
-        app.MapGet("/api/erp/inventory-inquiries/{formName}/setup", (string formName, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.InventoryInquirySetupAsync(formName, checkpointNo, ct));
-        app.MapGet("/api/erp/inventory-inquiries/{formName}", (string formName, long checkpointNo, long? itemNo, long? itemGroupNo, long? warehouseNo,
-            string? supplier, DateTime? fromDate, DateTime? toDate, string? search, int? status, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.InventoryInquiryAsync(formName, checkpointNo, ValueOrDefault(itemNo), itemGroupNo, warehouseNo, ValueOrDefault(supplier), fromDate, toDate, ValueOrDefault(search), status ?? 0, ct));
-        app.MapGet("/api/erp/item-movements", (long checkpointNo, long itemNo, long warehouseNo, DateTime fromDate, DateTime toDate, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.ItemMovementAsync(checkpointNo, itemNo, warehouseNo, fromDate, toDate, ct));
-        app.MapGet("/api/erp/warehouse-flow/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.WarehouseFlowSetupAsync(checkpointNo, ct));
-        app.MapGet("/api/erp/warehouse-flow", (long checkpointNo, long warehouseNo, DateTime fromDate, DateTime toDate,
-            string? types, string? direction, string? search, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.WarehouseFlowAsync(checkpointNo, warehouseNo, fromDate, toDate, ValueOrDefault(direction), ValueOrDefault(types), ValueOrDefault(search), ct));
+        app.MapGet("/api/erp/inventory-inquiries/{formName}/setup", GetInventoryInquirySetup);
+        app.MapGet("/api/erp/inventory-inquiries/{formName}", GetInventoryInquiry);
+        app.MapGet("/api/erp/item-movements", GetItemMovements);
+        app.MapGet("/api/erp/warehouse-flow/setup", GetWarehouseFlowSetup);
+        app.MapGet("/api/erp/warehouse-flow", GetWarehouseFlow);
 
-        app.MapGet("/api/erp/warehouse-flow/export.{format}", (string format, long checkpointNo, long warehouseNo,
-            DateTime fromDate, DateTime toDate, string? types, string? direction, string? search, string? language,
-            IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
-            export.WarehouseFlowAsync(checkpointNo, warehouseNo, fromDate, toDate, ValueOrDefault(direction), ValueOrDefault(types), ValueOrDefault(search), format, ValueOrDefault(language), svc, ct));
-        app.MapGet("/api/erp/items/export.{format}", (string format, long checkpointNo, string? language,
-            IOracleSalesGateway svc, CatalogTransferDatabase transfers, TabularExportService export, CancellationToken ct) =>
-            export.ItemCatalogAsync(checkpointNo, format, ValueOrDefault(language), transfers, svc, ct));
-        app.MapGet("/api/erp/inventory-inquiries/{formName}/export.{format}", (string formName, string format, long checkpointNo, long? itemNo, long? itemGroupNo, long? warehouseNo,
-            string? supplier, DateTime? fromDate, DateTime? toDate, string? search, int? status, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
-            export.InventoryInquiryAsync(formName, checkpointNo, ValueOrDefault(itemNo), itemGroupNo, warehouseNo, ValueOrDefault(supplier), fromDate, toDate, ValueOrDefault(search), status ?? 0, format, svc, ct));
-        app.MapGet("/api/erp/item-movements/export.{format}", (string format, long checkpointNo, long itemNo, long warehouseNo, DateTime fromDate, DateTime toDate, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
-            export.ItemMovementAsync(checkpointNo, itemNo, warehouseNo, fromDate, toDate, format, svc, ct));
-        app.MapGet("/api/sales/items/{itemNo:long}/warehouse-stock", (long itemNo, string language, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetItemWarehouseStockAsync(itemNo, ValueOrDefault(language), checkpointNo, ct));
-        app.MapPost("/api/erp/stock-orders/{kind}", (string kind, StockOrderRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.SaveStockOrderAsync(kind, request, ct));
-        app.MapGet("/api/erp/stock-orders/{kind}/search", (string kind, long checkpointNo, string? q, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetStockOrdersAsync(kind, checkpointNo, q, ct));
-        app.MapGet("/api/erp/stock-orders/{kind}/{documentNo:long}", (string kind, long documentNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetStockOrderAsync(kind, documentNo, checkpointNo, ct));
-        app.MapPost("/api/erp/warehouse-transfers", (WarehouseTransferRequest request, IOracleSalesGateway svc, ReservationPdfService documents, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeWarehouseTransferAsync(platform, request, ct, () => svc.CreateWarehouseTransferAsync(request, documents)));
-        app.MapGet("/api/erp/warehouse-transfers/search", (long checkpointNo, string? q, DateTime? fromDate, DateTime? toDate, long? sourceWarehouseNo, long? destinationWarehouseNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetWarehouseTransfersAsync(checkpointNo, q, fromDate, toDate, sourceWarehouseNo, destinationWarehouseNo, ct));
-        app.MapGet("/api/erp/warehouse-transfers/{documentNo:long}", (long documentNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetWarehouseTransferDetailAsync(documentNo, checkpointNo, ct));
-        app.MapGet("/api/erp/warehouse-transfers/{documentNo:long}/document.pdf", (long documentNo, ReservationPdfService documents) =>
-            documents.DownloadStockOrderAsync("warehouse-transfer", documentNo));
-        app.MapPost("/api/erp/warehouse-transfers/{documentNo:long}/generate-pdf", (long documentNo, long checkpointNo, ReservationPdfService documents, IOracleSalesGateway svc, CancellationToken ct) =>
-            EnsureDocumentCheckpointAsync<ReservationPdfResult>(documents, svc, checkpointNo, "warehouse-transfer", documentNo, () =>
-                documents.GenerateStockOrderAsync("erp/system/company", "warehouse-transfer", documentNo, ct)));
-        app.MapPost("/api/erp/warehouse-transfers/{documentNo:long}/whatsapp", (long documentNo, long checkpointNo, ReservationPdfService documents, IOracleSalesGateway svc, CancellationToken ct) =>
-            EnsureDocumentCheckpointAsync<ReservationWhatsAppResult>(documents, svc, checkpointNo, "warehouse-transfer", documentNo, () =>
-                documents.SendStockOrderWhatsAppAsync("erp/system/company", "warehouse-transfer", documentNo, ct)));
-        app.MapPost("/api/erp/stock-counts", (StockCountRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, request, "StockCount", true, ct, () => svc.RecordStockCountAsync(request)));
-        app.MapPut("/api/erp/stock-counts/{countNo:long}", (long countNo, StockCountRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, request, "StockCount", true, ct, () => svc.UpdateStockCountAsync(countNo, request)));
-        app.MapGet("/api/erp/stock-counts/search", (long checkpointNo, long? itemNo, string? statuses, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.SearchStockCountsAsync(checkpointNo, itemNo, statuses, ct));
-        app.MapGet("/api/erp/stock-counts/{countNo:long}", (long countNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetStockCountAsync(countNo, checkpointNo, ct));
-        app.MapGet("/api/erp/stock-counts/pending", (long checkpointNo, long supervisorNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetPendingStockCountsAsync(checkpointNo, supervisorNo, ct));
-        app.MapPost("/api/erp/stock-counts/approve", (ApproveStockBalanceRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePrivilegedErp(platform, request, "StockCount", ct, () => svc.ApproveStockCountsAsync(request)));
-        app.MapGet("/api/erp/stock-counts/{countNo:long}/export.{format}", (long countNo, string format, long checkpointNo, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
-            export.StockCountAsync(checkpointNo, countNo, format, svc, ct));
+        app.MapGet("/api/erp/warehouse-flow/export.{format}", ExportWarehouseFlow);
+        app.MapGet("/api/erp/items/export.{format}", ExportMultiUnitItems);
+        app.MapGet("/api/erp/inventory-inquiries/{formName}/export.{format}", ExportInventoryInquiry);
+        app.MapGet("/api/erp/item-movements/export.{format}", ExportItemMovements);
+        app.MapGet("/api/sales/items/{itemNo:long}/warehouse-stock", GetItemWarehouseStocks);
+        app.MapPost("/api/erp/stock-orders/{kind}", PostStockOrder);
+        app.MapGet("/api/erp/stock-orders/{kind}/search", SearchStockOrders);
+        app.MapGet("/api/erp/stock-orders/{kind}/{documentNo:long}", GetStockOrder);
+        app.MapPost("/api/erp/warehouse-transfers", PostWarehouseTransfer);
+        app.MapGet("/api/erp/warehouse-transfers/search", SearchWarehouseTransfers);
+        app.MapGet("/api/erp/warehouse-transfers/{documentNo:long}", GetWarehouseTransfer);
+        app.MapGet("/api/erp/warehouse-transfers/{documentNo:long}/document.pdf", GetWarehouseTransferDocument);
+        app.MapPost("/api/erp/warehouse-transfers/{documentNo:long}/generate-pdf", GenerateWarehouseTransferDocument);
+        app.MapPost("/api/erp/warehouse-transfers/{documentNo:long}/whatsapp", QueueWarehouseTransferWhatsApp);
+        app.MapPost("/api/erp/stock-counts", PostStockCount);
+        app.MapPut("/api/erp/stock-counts/{countNo:long}", UpdateStockCount);
+        app.MapGet("/api/erp/stock-counts/search", SearchStockCounts);
+        app.MapGet("/api/erp/stock-counts/{countNo:long}", GetStockCountReport);
+        app.MapGet("/api/erp/stock-counts/pending", GetPendingStockCount);
+        app.MapPost("/api/erp/stock-counts/approve", ApproveStockBalance);
+        app.MapGet("/api/erp/stock-counts/{countNo:long}/export.{format}", ExportStockCountReport);
         app.MapGet("/api/erp/stock-counts/pending/export.{format}", (string format, long checkpointNo, long supervisorNo, string language, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
             export.PendingStockCountsAsync(checkpointNo, supervisorNo, format, language, svc, ct));
         app.MapPost("/api/erp/opening-inventory", (OpeningInventoryRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
