@@ -419,11 +419,11 @@ internal partial class Program
             svc.PartiesSetupAsync(checkpointNo, ct));
         app.MapGet("/api/erp/parties", (long checkpointNo, int kind, string? statuses, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.PartiesAsync(checkpointNo, kind, statuses, ct));
-        app.MapPost("/api/erp/parties", (PartySaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, request, request.Kind == 1 ? "Suppliers" : "Customers", true, ct, () => svc.SavePartyAsync(request)));
-        app.MapDelete("/api/erp/parties/{partyNo:long}", (long partyNo, long checkpointNo, int kind, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, new PlatformRequest(checkpointNo, null, []), kind == 1 ? "Suppliers" : "Customers",
-                false, ct, () => svc.DeletePartyAsync(partyNo, kind)));
+        app.MapPost("/api/erp/parties", (HttpContext context, PartySaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, context, request.UserNo, request.Kind == 1 ? "Suppliers" : "Customers", true, ct, () => svc.SavePartyAsync(request, ct)));
+        app.MapDelete("/api/erp/parties/{partyNo:long}", (HttpContext context, long partyNo, long userNo, int kind, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, context, userNo, kind == 1 ? "Suppliers" : "Customers",
+                false, ct, () => svc.DeletePartyAsync(userNo, partyNo, kind, ct)));
         app.MapGet("/api/erp/party-balances/setup", (long checkpointNo, int kind, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.PartyBalancesSetupAsync(checkpointNo, kind, ct));
         app.MapGet("/api/erp/party-balances", (long checkpointNo, int kind, string? statuses,
@@ -608,9 +608,9 @@ internal partial class Program
         app.MapPost("/api/erp/jewelry-sale/invoice-layout", (JewelryInvoiceLayoutSaveRequest request, JewelryInvoiceLayoutService svc, CancellationToken ct) =>
             svc.SaveAsync(request, ct));
         app.MapGet("/api/erp/system/invoice-report/options", (IOracleSalesGateway svc, CancellationToken ct) => svc.GetInvoiceReportOptionsAsync(ct));
-        app.MapPost("/api/erp/system/invoice-report", (InvoiceReportSettingsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, request, "InvoiceReport", true, ct,
-                () => svc.SaveInvoiceReportSettingsAsync(request)));
+        app.MapPost("/api/erp/system/invoice-report", (HttpContext context, InvoiceReportSettingsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, context, request.UserNo, "InvoiceReport", true, ct,
+                () => svc.SaveInvoiceReportSettingsAsync(request, ct)));
         app.MapGet("/api/erp/system/zatca-errors", (string? language, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.GetZatcaErrorCatalogAsync(language, ct));
         app.MapGet("/api/erp/system/company/logo", (IOracleSalesGateway svc, CancellationToken ct) => svc.GetCompanyLogoAsync(ct));
@@ -628,96 +628,23 @@ internal partial class Program
         // cashier-register administration permissions first.
         app.MapGet("/api/erp/users/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.UserAdministrationSetupAsync(checkpointNo, ct));
-        app.MapPost("/api/erp/users", (UserAdminSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePrivilegedErp(platform, request, "Users", ct, () => svc.SaveUserAsync(request)));
+        app.MapPost("/api/erp/users", (HttpContext context, UserAdminSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePrivilegedErp(platform, context, request.UserNo, "Users", ct, () => svc.SaveUserAsync(request, ct)));
         app.MapPost("/api/erp/users/change-password", (PasswordChangeRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.ChangePasswordAsync(request, ct));
         app.MapGet("/api/erp/users/{userNo:long}/permissions", (long userNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.GetUserPermissionsAsync(userNo, checkpointNo, ct));
-        app.MapPost("/api/erp/users/{userNo:long}/permissions", (long userNo, UserPermissionsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePrivilegedErp(platform, request, "UserPermissions", ct, () => svc.SaveUserPermissionsAsync(userNo, request)));
+        app.MapPost("/api/erp/users/{userNo:long}/permissions", (HttpContext context, long userNo, UserPermissionsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePrivilegedErp(platform, context, request.UserNo, "UserPermissions", ct, () => svc.SaveUserPermissionsAsync(userNo, request)));
         app.MapGet("/api/erp/sales-rep-groups", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) => svc.GetSalesRepGroupsAsync(checkpointNo, ct));
-        app.MapPost("/api/erp/sales-rep-groups", (SalesRepGroupsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePrivilegedErp(platform, request, "SalesRepGroups", ct, () => svc.SaveSalesRepGroupsAsync(request)));
+        app.MapPost("/api/erp/sales-rep-groups", (HttpContext context, SalesRepGroupsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePrivilegedErp(platform, context, request.UserNo, "SalesRepGroups", ct, () => svc.SaveSalesRepGroupsAsync(request, ct)));
 
-        app.MapGet("/api/shisha/tobacco-sales", (long checkpointNo, DateTime fromDate, DateTime toDate, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetTobaccoSalesAsync(checkpointNo, fromDate, toDate, ct));
-        app.MapGet("/api/shisha/tobacco-sales/export.{format}", (string format, long checkpointNo, DateTime fromDate, DateTime toDate, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
-            export.TobaccoSalesAsync(checkpointNo, fromDate, toDate, format, svc, ct));
+        ReportEndpoints.MapReports(app);
 
-        app.MapGet("/api/erp/invoice-register/{direction}", (
-            string direction,
-            long checkpointNo,
-            string? documentType,
-            DateTime? fromDate,
-            DateTime? toDate,
-            int? status,
-            long? userNo,
-            long? accountNo,
-            long? productNo,
-            IOracleSalesGateway svc,
-            CancellationToken ct) =>
-            svc.GetInvoiceRegistersAsync(checkpointNo, direction, documentType, fromDate, toDate, status, userNo, accountNo, productNo, ct));
-        app.MapGet("/api/erp/invoice-register/{direction}/setup", (string direction, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetInvoiceRegisterSetupAsync(checkpointNo, direction, ct));
-        app.MapGet("/api/erp/invoice-register/{direction}/details", (
-            string direction,
-            long checkpointNo,
-            string? documentType,
-            DateTime? fromDate,
-            DateTime? toDate,
-            int? status,
-            long? userNo,
-            long? accountNo,
-            long? productNo,
-            IOracleSalesGateway svc,
-            CancellationToken ct) =>
-            svc.GetInvoiceRegisterDetailsAsync(checkpointNo, direction, documentType, fromDate, toDate, status, userNo, accountNo, productNo, ct));
-        app.MapGet("/api/erp/invoice-register/{direction}/export.{format}", (
-            string direction,
-            string format,
-            string section,
-            string filterMode,
-            long checkpointNo,
-            string? documentType,
-            DateTime? fromDate,
-            DateTime? toDate,
-            int? status,
-            long? userNo,
-            long? accountNo,
-            long? productNo,
-            IOracleSalesGateway svc,
-            TabularExportService export,
-            CancellationToken ct) =>
-            export.InvoiceRegisterAsync(checkpointNo, direction, documentType, fromDate, toDate, status,
-                userNo, accountNo, productNo, format, section ?? string.Empty, filterMode ?? string.Empty, svc, ct));
+        RegisterEndpoints.MapRegisters(app);
 
-        app.MapPost("/api/purchases", (PurchaseRequest request, IOracleSalesGateway svc, InvoicePdfService pdf, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePurchaseMutationAsync(platform, request, false, ct, () => svc.CreatePurchaseAsync(request)));
-        app.MapPut("/api/purchases/{purchaseNo:long}/status", (long purchaseNo, PurchaseStatusRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePurchaseMutationAuthorizationAsync(platform, request.Authorization, ct,
-                () => svc.UpdatePurchaseStatusAsync(purchaseNo, request.Status, request.ExpectedUpdatedAt)));
-        app.MapGet("/api/purchases/{purchaseNo:long}", (long purchaseNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetPurchaseDetailAsync(purchaseNo, checkpointNo, ct));
-        app.MapPut("/api/purchases/{purchaseNo:long}", (long purchaseNo, PurchaseRequest request, IOracleSalesGateway svc, InvoicePdfService pdf, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePurchaseMutationAsync(platform, request, true, ct, () => svc.UpdatePurchaseAsync(purchaseNo, request)));
-        app.MapDelete("/api/purchases/{purchaseNo:long}", (long purchaseNo, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePurchaseAccessAsync(platform, checkpointNo, true, ct, () => svc.DeletePurchaseAsync(purchaseNo)));
-        app.MapGet("/api/purchases/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) => svc.GetPurchaseSetupAsync(checkpointNo, ct));
-        app.MapGet("/api/tax-expenses/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetDirectTaxExpenseSetupAsync(checkpointNo, ct));
-        app.MapPost("/api/tax-expenses", (TaxExpenseRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePurchaseMutationAsync(platform, request, false, ct, () => svc.CreateDirectTaxExpenseAsync(request)));
-        app.MapGet("/api/tax-expenses/{documentNo:long}", (long documentNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetDirectTaxExpenseDetailAsync(documentNo, checkpointNo, ct));
-        app.MapPut("/api/tax-expenses/{documentNo:long}", (long documentNo, TaxExpenseRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePurchaseMutationAsync(platform, request, true, ct, () => svc.UpdateDirectTaxExpenseAsync(documentNo, request)));
-        app.MapDelete("/api/tax-expenses/{documentNo:long}", (long documentNo, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePurchaseAccessAsync(platform, checkpointNo, true, ct, () => svc.DeleteDirectTaxExpenseAsync(documentNo)));
-        app.MapGet("/api/tax-expenses/search", (long checkpointNo, DateTime? fromDate, DateTime? toDate, long? userNo, long? supplierNo, int? status, string? search, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetDirectTaxExpensesAsync(checkpointNo, fromDate, toDate, userNo, supplierNo, status, search, ct));
-        app.MapGet("/api/tax-expenses/search/export.{format}", (string format, string language, long checkpointNo, DateTime? fromDate, DateTime? toDate, long? userNo, long? supplierNo, int? status, string? search, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
-            export.DirectTaxExpensesAsync(checkpointNo, fromDate, toDate, userNo, supplierNo, status, search, format, language, svc, ct));
+        PurchaseEndpoints.MapPurchases(app);
         app.MapGet("/api/tax-expenses/{documentNo:long}/export.{format}", (long documentNo, string format, long checkpointNo, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
             export.DirectTaxExpenseDocumentAsync(checkpointNo, documentNo, format, svc, ct));
         app.MapGet("/api/purchases/search", (long checkpointNo, long? userNo, DateTime? fromDate, DateTime? toDate, string? q, int? status, int? payment, IOracleSalesGateway svc, CancellationToken ct) =>
@@ -752,15 +679,15 @@ internal partial class Program
         app.MapGet("/api/erp/items/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) => svc.GetInventoryFormSetupAsync(checkpointNo, 6, ct));
         app.MapGet("/api/auto-parts/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.AutoPartsSetupAsync(checkpointNo, ct));
-        app.MapPost("/api/auto-parts/lookups", (AutoPartsLookupSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, request, "AutoParts", true, ct, () => svc.SaveAutoPartsLookupAsync(request)));
-        app.MapDelete("/api/auto-parts/lookups/{kind}/{no:long}", (string kind, long no, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, new PlatformRequest(checkpointNo, null, []), "AutoParts", false, ct,
-                () => svc.DeleteAutoPartsLookupAsync(kind, no)));
+        app.MapPost("/api/auto-parts/lookups", (HttpContext context, AutoPartsLookupSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, context, request.UserNo, "AutoParts", true, ct, () => svc.SaveAutoPartsLookupAsync(request, ct)));
+        app.MapDelete("/api/auto-parts/lookups/{kind}/{no:long}", (HttpContext context, string kind, long no, long userNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, context, userNo, "AutoParts", false, ct,
+                () => svc.DeleteAutoPartsLookupAsync(userNo, kind, no, ct)));
         app.MapGet("/api/auto-parts/items/{itemNo:long}", (long itemNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.GetAutoPartsItemDetailAsync(checkpointNo, itemNo, ct));
-        app.MapPost("/api/auto-parts/items", (AutoPartsItemSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, request, "AutoParts", true, ct, () => svc.SaveAutoPartItemAsync(request)));
+        app.MapPost("/api/auto-parts/items", (HttpContext context, AutoPartsItemSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, context, request.UserNo, "AutoParts", true, ct, () => svc.SaveAutoPartItemAsync(request)));
         app.MapGet("/api/auto-parts/catalog", (long checkpointNo, string? query, long? brandNo, long? vehicleType,
             long? modelNo, long? year, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.GetAutoPartsCatalogAsync(checkpointNo, query, brandNo, vehicleType, modelNo, year, ct));
@@ -818,8 +745,8 @@ internal partial class Program
         app.MapGet("/api/erp/stock-counts/{countNo:long}/export.{format}", ExportStockCountReport);
         app.MapGet("/api/erp/stock-counts/pending/export.{format}", (string format, long checkpointNo, long supervisorNo, string language, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
             export.PendingStockCountsAsync(checkpointNo, supervisorNo, format, language, svc, ct));
-        app.MapPost("/api/erp/opening-inventory", (OpeningInventoryRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePrivilegedErp(platform, request, "OpeningInventory", ct, () => svc.SaveOpeningInventoryAsync(request)));
+        app.MapPost("/api/erp/opening-inventory", (HttpContext context, OpeningInventoryRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePrivilegedErp(platform, context, request.UserNo, "OpeningInventory", ct, () => svc.SaveOpeningInventoryAsync(request)));
         app.MapPost("/api/erp/barcode-labels", (BarcodeLabelRequest request, BarcodeLabelPdfService labels, CancellationToken ct) =>
             labels.CreateAsync(request, ct));
         app.MapGet("/api/erp/barcode-labels/printers", (BarcodeLabelPdfService labels, CancellationToken ct) =>
@@ -971,15 +898,15 @@ internal partial class Program
         app.MapPost("/api/accounting/vouchers/{voucherNo:long}/whatsapp",
             (long voucherNo, long checkpointNo, IOracleSalesGateway svc, ReceiptPdfService documents, AccountStatementWhatsAppService whatsApp, CancellationToken ct) =>
             whatsApp.SendVoucherPdfAsync(checkpointNo, svc, documents, voucherNo, ct));
-        app.MapPost("/api/accounting/vouchers", (AccountingVoucherRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, request, request.VoucherNo > 0 ? "AccountingVouchers" : "IncomingPayment",
+        app.MapPost("/api/accounting/vouchers", (HttpContext context, AccountingVoucherRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, context, request.UserNo, request.VoucherNo > 0 ? "AccountingVouchers" : "IncomingPayment",
                 true, ct, () => svc.SaveAccountingVoucherAsync(request)));
-        app.MapPut("/api/accounting/vouchers/{voucherNo:long}", (long voucherNo, AccountingVoucherRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, request, request.VoucherNo > 0 ? "AccountingVouchers" : "IncomingPayment",
+        app.MapPut("/api/accounting/vouchers/{voucherNo:long}", (HttpContext context, long voucherNo, AccountingVoucherRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, context, request.UserNo, request.VoucherNo > 0 ? "AccountingVouchers" : "IncomingPayment",
                 true, ct, () => svc.UpdateAccountingVoucherAsync(voucherNo, request)));
-        app.MapDelete("/api/accounting/vouchers/{voucherNo:long}", (long voucherNo, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, new PlatformRequest(checkpointNo, null, []), "IncomingPayment",
-                false, ct, () => svc.DeleteAccountingVoucherAsync(voucherNo)));
+        app.MapDelete("/api/accounting/vouchers/{voucherNo:long}", (HttpContext context, long voucherNo, long userNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, context, userNo, "IncomingPayment",
+                false, ct, () => svc.DeleteAccountingVoucherAsync(userNo, voucherNo, ct)));
         app.MapGet("/api/reports/vouchers", (long checkpointNo, DateTime fromDate, DateTime toDate, int? kind, long? userNo, long? bankAccountNo, long? partyNo, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.GetReceiptAccountingReportAsync(checkpointNo, fromDate, toDate, kind, userNo, bankAccountNo, partyNo, ct));
         app.MapGet("/api/reports/tax-declaration", (long checkpointNo, DateTime fromDate, DateTime toDate, long? accountNo, IOracleSalesGateway svc, CancellationToken ct) =>
@@ -1002,24 +929,24 @@ internal partial class Program
             svc.GetJournalEntryAsync(entryNo, checkpointNo, ct));
         app.MapGet("/api/accounting/invoices/{invoiceNo:long}/journals", (long invoiceNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.GetInvoiceJournalEntriesAsync(invoiceNo, checkpointNo, ct));
-        app.MapPost("/api/accounting/journals", (JournalEntrySaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, request, "JournalVouchers", true, ct, () => svc.SaveJournalEntryAsync(request)));
-        app.MapPut("/api/accounting/journals/{entryNo:long}", (long entryNo, JournalEntrySaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, request, "JournalVouchers", true, ct, () => svc.UpdateJournalEntryAsync(entryNo, request)));
-        app.MapDelete("/api/accounting/journals/{entryNo:long}", (long entryNo, long checkpointNo, long? userNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+        app.MapPost("/api/accounting/journals", (HttpContext context, JournalEntrySaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, context, request.UserNo, "JournalVouchers", true, ct, () => svc.SaveJournalEntryAsync(request)));
+        app.MapPut("/api/accounting/journals/{entryNo:long}", (HttpContext context, long entryNo, JournalEntrySaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, context, request.UserNo, "JournalVouchers", true, ct, () => svc.UpdateJournalEntryAsync(entryNo, request)));
+        app.MapDelete("/api/accounting/journals/{entryNo:long}", (HttpContext context, long entryNo, long checkpointNo, long? userNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
             AuthorizeErp(platform, new PlatformRequest(checkpointNo, userNo, []), "JournalVouchers", false, ct,
                 () => svc.DeleteJournalEntryAsync(entryNo, userNo)));
         app.MapGet("/api/accounting/journals/{entryNo:long}/print.pdf", (long entryNo, long checkpointNo, IOracleSalesGateway svc, TabularExportService documents, CancellationToken ct) =>
             documents.DownloadJournalEntryAsync(checkpointNo, entryNo, svc, ct));
         app.MapGet("/api/accounting/account-tree", (long checkpointNo, string scope, long? parentNo, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.AccountTreeAsync(checkpointNo, scope, parentNo, ct));
-        app.MapPost("/api/accounting/account-tree", (AccountTreeSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, request, request.ParentNo is null ? "AccountTree" : "Accounts", request.AccountNo is null, ct,
+        app.MapPost("/api/accounting/account-tree", (HttpContext context, AccountTreeSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, context, request.UserNo, request.ParentNo is null ? "AccountTree" : "Accounts", request.AccountNo is null, ct,
                 () => svc.SaveAccountTreeNodeAsync(request)));
-        app.MapPut("/api/accounting/account-tree/{accountNo:long}", (long accountNo, AccountTreeSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, request, "Accounts", true, ct, () => svc.SaveAccountTreeNodeAsync(request with { AccountNo = accountNo })));
-        app.MapDelete("/api/accounting/account-tree/{accountNo:long}", (long accountNo, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, new PlatformRequest(checkpointNo, null, []), "Accounts", false, ct,
+        app.MapPut("/api/accounting/account-tree/{accountNo:long}", (HttpContext context, long accountNo, AccountTreeSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, context, request.UserNo, "Accounts", true, ct, () => svc.SaveAccountTreeNodeAsync(request with { AccountNo = accountNo })));
+        app.MapDelete("/api/accounting/account-tree/{accountNo:long}", (HttpContext context, long accountNo, long userNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, context, userNo, "Accounts", false, ct,
                 () => svc.DeleteAccountTreeNodeAsync(accountNo)));
         app.MapGet("/api/accounting/account-tree/print.pdf", (long checkpointNo, IOracleSalesGateway svc, TabularExportService documents, CancellationToken ct) =>
             documents.AccountTreeAsync(checkpointNo, svc, ct));
@@ -1082,8 +1009,8 @@ internal partial class Program
         app.MapGet("/api/sales/barcode/resolve", (long checkpointNo, string barcode, bool sold, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.ResolveRegisteredBarcodeAsync(checkpointNo, barcode, sold, ct));
         app.MapGet("/api/erp/system/scale-barcode", (IOracleSalesGateway svc, CancellationToken ct) => svc.GetScaleBarcodeSettingsAsync(ct));
-        app.MapPost("/api/erp/system/scale-barcode", (ScaleBarcodeSettingsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, request, "ScaleBarcode", true, ct, () => svc.SaveScaleBarcodeSettingsAsync(request)));
+        app.MapPost("/api/erp/system/scale-barcode", (HttpContext context, ScaleBarcodeSettingsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, context, request.UserNo, "ScaleBarcode", true, ct, () => svc.SaveScaleBarcodeSettingsAsync(request)));
         app.MapGet("/api/sales/insights/customer/{customerNo:long}", (long customerNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.GetCustomerPurchaseInsightAsync(customerNo, checkpointNo, ct));
         app.MapGet("/api/sales/{saleNo:long}/invoice.pdf", (long saleNo, InvoicePdfService pdf, CancellationToken ct) => pdf.DownloadAsync(saleNo, ct));

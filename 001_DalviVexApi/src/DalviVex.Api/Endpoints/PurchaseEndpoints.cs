@@ -18,7 +18,7 @@ internal static class PurchaseEndpoints
     .WithName("CreatePurchase")
     .WithTags("Commerce");
 
-    app.MapPost("/api/purchases/{purchaseNo:long}/status", async (long purchaseNo, PurchaseStatusRequest request, IOracleSalesGateway gateway, PlatformIntegrationService platform, CancellationToken ct) =>
+    app.MapPut("/api/purchases/{purchaseNo:long}/status", async (long purchaseNo, PurchaseStatusRequest request, IOracleSalesGateway gateway, PlatformIntegrationService platform, CancellationToken ct) =>
     {
         await platform.EnsureCanCreateAsync(ct, "purchases.invoice");
         await gateway.SetPurchaseStatusAsync(purchaseNo, request, ct);
@@ -27,7 +27,7 @@ internal static class PurchaseEndpoints
     .WithName("SetPurchaseStatus")
     .WithTags("Commerce");
 
-    app.MapGet("/api/purchases/document", async (
+    app.MapGet("/api/purchases/{purchaseNo:long}", async (
         long purchaseNo,
         long userNo,
         IOracleSalesGateway gateway,
@@ -83,7 +83,7 @@ internal static class PurchaseEndpoints
     .WithName("CreateTaxExpense")
     .WithTags("Commerce");
 
-    app.MapGet("/api/tax-expenses/document", async (
+    app.MapGet("/api/tax-expenses/{documentNo:long}", async (
         long documentNo,
         long userNo,
         IOracleSalesGateway gateway,
@@ -130,7 +130,7 @@ internal static class PurchaseEndpoints
     .WithName("SearchTaxExpenses")
     .WithTags("Commerce");
 
-    app.MapGet("/api/tax-expenses/export", async (
+    app.MapGet("/api/tax-expenses/search/export.{format}", async (
         string format,
         string reportMode,
         long userNo,

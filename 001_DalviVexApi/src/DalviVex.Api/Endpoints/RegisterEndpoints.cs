@@ -6,7 +6,7 @@ internal static class RegisterEndpoints
 {
     internal static void MapRegisters(WebApplication app)
     {
-        app.MapGet("/api/reports/invoice-register", async (
+        app.MapGet("/api/erp/invoice-register/{direction}", async (
             string direction,
             long userNo,
             string query,
@@ -25,7 +25,7 @@ internal static class RegisterEndpoints
         .WithName("GetInvoiceRegisterReport")
         .WithTags("Reports");
 
-        app.MapGet("/api/reports/invoice-register-setup", async (
+        app.MapGet("/api/erp/invoice-register/{direction}/setup", async (
             string direction,
             long userNo,
             IOracleSalesGateway gateway,
@@ -37,7 +37,7 @@ internal static class RegisterEndpoints
         .WithName("GetInvoiceRegisterSetup")
         .WithTags("Reports");
 
-        app.MapGet("/api/reports/invoice-register-details", async (
+        app.MapGet("/api/erp/invoice-register/{direction}/details", async (
             string direction,
             long userNo,
             string query,
@@ -56,7 +56,7 @@ internal static class RegisterEndpoints
         .WithName("GetInvoiceRegisterDetails")
         .WithTags("Reports");
 
-        app.MapGet("/api/reports/invoice-register/export", async (
+        app.MapGet("/api/erp/invoice-register/{direction}/export.{format}", async (
             string direction, string format, string reportMode, string groupFilters,
             long userNo, string query, DateTime? from, DateTime? to, int? operationType,
             long? partyNo, long? selectedUserNo, long? activityNo,

@@ -6,7 +6,7 @@ internal static class ReportEndpoints
 {
     internal static void MapReports(WebApplication app)
     {
-        app.MapGet("/api/reports/tobacco-sales", async (
+        app.MapGet("/api/shisha/tobacco-sales", async (
             long userNo,
             DateTime from,
             DateTime to,
@@ -39,7 +39,7 @@ internal static class ReportEndpoints
         .WithName("GetTobaccoSalesReport")
         .WithTags("Reports");
 
-        app.MapGet("/api/reports/tobacco-sales/export", async (
+        app.MapGet("/api/shisha/tobacco-sales/export.{format}", async (
             string format,
             long userNo,
             DateTime from,
