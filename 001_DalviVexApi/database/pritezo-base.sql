@@ -85,7 +85,7 @@ CREATE TABLE fwatir_sale (
   zatca_uuid uuid, zatca_status text, zatca_document_type text, zatca_profile text, zatca_environment text,
   zatca_issue_at timestamptz, zatca_frozen_at timestamptz, zatca_submitted_at timestamptz, zatca_accepted_at timestamptz,
   zatca_signed_at timestamptz, zatca_xml text, zatca_invoice_hash text, zatca_qr_base64 text,
-  zatca_error_code text, zatca_error_message text
+  zatca_error_code text, zatca_error_message text, restaurant_order_no bigint, restaurant_order_type varchar(20)
 );
 CREATE TABLE tafasil_sale (
   fs_no bigint, m integer, it_no bigint, it_name text, barcode text, act_no bigint,
