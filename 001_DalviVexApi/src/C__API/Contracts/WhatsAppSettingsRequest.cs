@@ -38,7 +38,8 @@ public sealed record WhatsAppSettingsSaveRequest(
     bool NotifyManagement = false,
     bool NotifyActor = true,
     long? ConfigId = null,
-    IReadOnlyDictionary<string, string> ManagementRules = null);
+    IReadOnlyDictionary<string, string> ManagementRules = null,
+    string? BaseUrl = null);
 
 /// <summary>
 /// Request body for sending a customer account statement over WhatsApp.

@@ -41,4 +41,48 @@ public sealed class AccountStatementWhatsAppService(Microsoft.Extensions.Configu
             await management.ExecuteNonQueryAsync(ct);
         }
     }
+    public async Task<IResult> SendVoucherPdfAsync(long userNo,IOracleSalesGateway gateway,ReceiptPdfService pdf,long voucherNo,CancellationToken ct)
+    {
+        var voucher=await gateway.GetAccountingVoucherForActionAsync(userNo,voucherNo,ct);
+        if(voucher is null) return Results.NotFound();
+        var settings=await gateway.GetWhatsAppSettingsAsync(ct);
+        if(!settings.Enabled) return Results.Problem("إرسال واتساب غير مفعّل في إعدادات النظام.",statusCode:StatusCodes.Status409Conflict);
+        if(!settings.PasswordConfigured) return Results.Problem("إعداد ربط واتساب غير مكتمل.",statusCode:StatusCodes.Status409Conflict);
+        var counterpartyAccount=voucher.VoucherType==1?voucher.CreditAccountNo:voucher.DebitAccountNo;
+        var recipient=await ResolveAsync(counterpartyAccount,settings.DefaultRecipientPhone,ct);
+        if(string.IsNullOrWhiteSpace(recipient.Phone)) return Results.Problem("لا يوجد رقم صالح للعميل أو المورد ولا رقم افتراضي للمؤسسة.",statusCode:StatusCodes.Status400BadRequest);
+        var generated=await pdf.GenerateAsync(voucherNo,ct);
+        var pdfPath=generated?pdf.GetExistingPath(voucherNo):null;
+        if(pdfPath is null) return Results.Problem("تعذر إنشاء ملف PDF؛ لم يُرسل السند.",statusCode:StatusCodes.Status500InternalServerError);
+        var kind=voucher.VoucherType==1?"سند قبض":"سند صرف";
+        await QueueAsync(recipient.Phone,pdfPath,$"{kind} رقم {voucher.SerialNo} — {voucher.Amount:0.00} ر.س",ct,managementEventType:voucher.VoucherType==1?"RECEIPT":"PAYMENT");
+        return Results.Ok(new{sent=true,phone=recipient.Phone,usedInstitution=recipient.UsedInstitutionFallback,pdfPath=$"/api/accounting/vouchers/{voucherNo}/document.pdf?checkpointNo={userNo}"});
+    }
+    // The statement as a PDF to request.Phone, or to the account's own number (the institution's default when it has none).
+    public async Task<IResult> SendAsync(IOracleSalesGateway gateway,TabularExportService export,Microsoft.Extensions.Configuration.IConfiguration configuration,AccountStatementWhatsAppRequest request,CancellationToken ct)
+    {
+        var s=await gateway.GetAccountStatementAsync(request.UserNo,request.AccountNo,request.From,request.To,request.ActivityNo,ct);
+        var phone=string.IsNullOrWhiteSpace(request.Phone)?(await ResolveAsync(request.AccountNo,(await gateway.GetWhatsAppSettingsAsync(ct)).DefaultRecipientPhone,ct)).Phone:request.Phone;
+        var period=$"{request.From.ToString("yyyy/MM/dd",CultureInfo.InvariantCulture)} - {request.To.ToString("yyyy/MM/dd",CultureInfo.InvariantCulture)}";
+        var rows=s.Rows.Select(x=>(IReadOnlyList<object?>)new object?[]{x.Date.ToString("yyyy/MM/dd",CultureInfo.InvariantCulture),x.SourceTitle,x.Notes,x.Debit,x.Credit,x.Balance})
+            .Prepend(["","رصيد سابق","",s.OpeningDebit,s.OpeningCredit,s.OpeningBalance]).Append(["","الإجمالي","",s.TotalDebit,s.TotalCredit,s.ClosingBalance]).ToList();
+        var pdf=await export.PdfAsync($"كشف حساب {s.AccountName} ({s.AccountNo}) {period}",["التاريخ","المستند","البيان","مدين","دائن","الرصيد"],rows,ct);
+        var path=await SaveAsync(configuration,"account-statements",$"{request.AccountNo}-{Guid.NewGuid():N}.pdf",pdf,ct);
+        await QueueAsync(phone,path,$"كشف حساب {s.AccountName} للفترة {period} — الرصيد {s.ClosingBalance:0.00} ر.س",ct,request.UserNo,"ACCOUNT_STATEMENT",$"{request.AccountNo}:{period}");
+        return Results.Ok(new{sent=true,phone=WhatsAppPhoneNumberFormatter.NormalizeRecipient(phone)});
+    }
+    public async Task<IResult> SendCashMovementAsync(IOracleSalesGateway gateway,CashMovementPdfService documents,Microsoft.Extensions.Configuration.IConfiguration configuration,CashMovementWhatsAppRequest request,CancellationToken ct)
+    {
+        var report=await gateway.GetCashMovementAsync(request.UserNo,request.From,request.To,request.WarehouseNo,request.SelectedUserNo,ct);
+        var pdf=await documents.GenerateAsync(report,(await gateway.GetCompanySettingsAsync(ct))!,request.From,request.To,request.WarehouseName??"",request.UserName??"",request.PaperSize??"",ct);
+        var phone=string.IsNullOrWhiteSpace(request.Phone)?(await gateway.GetWhatsAppSettingsAsync(ct)).DefaultRecipientPhone:request.Phone;
+        var path=await SaveAsync(configuration,"cash-movement",$"{request.UserNo}-{Guid.NewGuid():N}.pdf",pdf,ct);
+        await QueueAsync(phone,path,$"حركة الصندوق {request.From.ToString("yyyy/MM/dd",CultureInfo.InvariantCulture)} - {request.To.ToString("yyyy/MM/dd",CultureInfo.InvariantCulture)}",ct);
+        return Results.Ok(new{sent=true,phone=WhatsAppPhoneNumberFormatter.NormalizeRecipient(phone)});
+    }
+    private static async Task<string> SaveAsync(Microsoft.Extensions.Configuration.IConfiguration configuration,string folder,string name,byte[] pdf,CancellationToken ct)
+    {
+        var path=Path.Combine(Path.GetFullPath(configuration["Reports:OutputDirectory"]??"reports"),folder,name);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!); await File.WriteAllBytesAsync(path,pdf,ct); return path;
+    }
 }

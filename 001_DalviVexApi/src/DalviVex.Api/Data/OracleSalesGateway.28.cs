@@ -38,7 +38,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             )
             UPDATE WA_GATEWAY_CFG C SET
                 COMPANY_CODE=:COMPANY_CODE,SENDER_MSISDN=:SENDER,USERNAME=:USERNAME,
-                PASSWORD_HASH=CASE WHEN :PASSWORD='' THEN C.PASSWORD_HASH ELSE :PASSWORD END,
+                PASSWORD_HASH=CASE WHEN :PASSWORD='' THEN C.PASSWORD_HASH ELSE :PASSWORD END,BASE_URL=COALESCE(:BASE_URL,C.BASE_URL),
                 IS_ACTIVE=:ACTIVE,MANAGEMENT_MSISDN=:MANAGEMENT,
                 DEFAULT_RECIPIENT_MSISDN=:DEFAULT_RECIPIENT,
                 NOTIFY_MANAGEMENT=:NOTIFY_MANAGEMENT,NOTIFY_ACTOR=:NOTIFY_ACTOR
@@ -51,6 +51,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             update.Parameters.Add("SENDER", NpgsqlTypes.NpgsqlDbType.Varchar).Value = number;
             update.Parameters.Add("USERNAME", NpgsqlTypes.NpgsqlDbType.Varchar).Value = name;
             update.Parameters.Add("PASSWORD", NpgsqlTypes.NpgsqlDbType.Varchar).Value = password;
+            update.Parameters.Add("BASE_URL", NpgsqlTypes.NpgsqlDbType.Varchar).Value = (object?)request.BaseUrl?.Trim() ?? DBNull.Value;
             update.Parameters.Add("ACTIVE", NpgsqlTypes.NpgsqlDbType.Integer).Value = request.Enabled == false ? 0 : 1;
             update.Parameters.Add("MANAGEMENT", NpgsqlTypes.NpgsqlDbType.Varchar).Value = request.ManagementPhone?.Trim() ?? "";
             update.Parameters.Add("DEFAULT_RECIPIENT", NpgsqlTypes.NpgsqlDbType.Varchar).Value = request.DefaultRecipientPhone?.Trim() ?? "";
@@ -71,7 +72,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
                 CFG_ID,COMPANY_CODE,SENDER_MSISDN,USERNAME,PASSWORD_HASH,BASE_URL,
                 IS_ACTIVE,MANAGEMENT_MSISDN,NOTIFY_MANAGEMENT,NOTIFY_ACTOR,DEFAULT_RECIPIENT_MSISDN)
             VALUES((SELECT COALESCE(MAX(CFG_ID),0)+1 FROM WA_GATEWAY_CFG),
-                :COMPANY_CODE,:SENDER,:USERNAME,:PASSWORD,'',:ACTIVE,:MANAGEMENT,
+                :COMPANY_CODE,:SENDER,:USERNAME,:PASSWORD,COALESCE(:BASE_URL,''),:ACTIVE,:MANAGEMENT,
                 :NOTIFY_MANAGEMENT,:NOTIFY_ACTOR,:DEFAULT_RECIPIENT)
             RETURNING CFG_ID
             """;
@@ -79,6 +80,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             insert.Parameters.Add("SENDER", NpgsqlTypes.NpgsqlDbType.Varchar).Value = number;
             insert.Parameters.Add("USERNAME", NpgsqlTypes.NpgsqlDbType.Varchar).Value = name;
             insert.Parameters.Add("PASSWORD", NpgsqlTypes.NpgsqlDbType.Varchar).Value = password;
+            insert.Parameters.Add("BASE_URL", NpgsqlTypes.NpgsqlDbType.Varchar).Value = (object?)request.BaseUrl?.Trim() ?? DBNull.Value;
             insert.Parameters.Add("ACTIVE", NpgsqlTypes.NpgsqlDbType.Integer).Value = request.Enabled == false ? 0 : 1;
             insert.Parameters.Add("MANAGEMENT", NpgsqlTypes.NpgsqlDbType.Varchar).Value = request.ManagementPhone?.Trim() ?? "";
             insert.Parameters.Add("DEFAULT_RECIPIENT", NpgsqlTypes.NpgsqlDbType.Varchar).Value = request.DefaultRecipientPhone?.Trim() ?? "";
