@@ -11,7 +11,7 @@ public sealed class GatewayTests
 {
     private static readonly CancellationToken None = CancellationToken.None;
 
-    private sealed class Shop : IAsyncDisposable
+    internal sealed class Shop : IAsyncDisposable
     {
         public required TestDatabase Database { get; init; }
         public required IOracleSalesGateway Gateway { get; init; }
@@ -34,7 +34,7 @@ public sealed class GatewayTests
 
     // A fresh install, migrated, with the company saved and one item (23.00 with 15 % VAT, cost 10).
     // With accounts: the chart the postings use, the sale/VAT account setup, user 1's cash box, and warehouse 1 posting entries.
-    private static async Task<Shop> OpenShopAsync(bool accounts = false)
+    internal static async Task<Shop> OpenShopAsync(bool accounts = false)
     {
         var database = await TestDatabase.CreateAsync();
         var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
@@ -79,10 +79,10 @@ public sealed class GatewayTests
         return shop;
     }
 
-    private static PartySaveRequest Party(int type, string name, long? group = null) => new(1, null, type, name, "", "0500000000", "", "", "", 1, group,
+    internal static PartySaveRequest Party(int type, string name, long? group = null) => new(1, null, type, name, "", "0500000000", "", "", "", 1, group,
         0m, 10000m, type == 3 ? 1 : null, "", "", "", "", "", "", "", "", null);
 
-    private static SaleDraftRequest CashSale(long itemNo, decimal quantity, decimal cash) => new(Guid.NewGuid().ToString(), "test", 1, null, SaleMode.Retail,
+    internal static SaleDraftRequest CashSale(long itemNo, decimal quantity, decimal cash) => new(Guid.NewGuid().ToString(), "test", 1, null, SaleMode.Retail,
         SalePaymentType.Cash, cash, null, null, [new SaleLineRequest(itemNo, Shop.Barcode, quantity, null, 0m)], CashReceivedAmount: cash);
 
     [Fact]

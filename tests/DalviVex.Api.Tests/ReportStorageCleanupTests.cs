@@ -9,7 +9,7 @@ namespace DalviVex.Api.Tests;
 
 public sealed class ReportStorageCleanupTests
 {
-    private sealed class Host(string root) : IWebHostEnvironment
+    internal sealed class Host(string root) : IWebHostEnvironment
     {
         public string ContentRootPath { get; set; } = root;
         public IFileProvider ContentRootFileProvider { get; set; } = new NullFileProvider();
