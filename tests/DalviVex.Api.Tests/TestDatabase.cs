@@ -36,7 +36,9 @@ public sealed class TestDatabase : IAsyncDisposable
         foreach (var setting in settings)
         {
             var parts = setting.Split('=', 2);
-            await using var set = new NpgsqlCommand($"ALTER DATABASE {name} SET {parts[0]} = {parts[1]}", cn);
+            await using var set = new NpgsqlCommand($"SELECT set_config(@name, @value, false); ALTER DATABASE {name} SET {parts[0]} FROM CURRENT", cn);
+            set.Parameters.AddWithValue("name", parts[0]);
+            set.Parameters.AddWithValue("value", parts[1]);
             await set.ExecuteNonQueryAsync();
         }
         return database;
