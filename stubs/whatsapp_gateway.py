@@ -10,7 +10,7 @@ in memory and answers {"status": true, "id": N, "message": "sent"}.
 GET /messages lists the accepted messages (a document's name, size and SHA-256 in place of its bytes).
 
 Start: python3 stubs/whatsapp_gateway.py [PORT] [SENDER:TOKEN ...]
-       (or WHATSAPP_STUB_PORT and WHATSAPP_STUB_ACCOUNTS, space-separated; defaults 8093 and 966500000001:pritezo-token)
+       (or WHATSAPP_STUB_PORT and WHATSAPP_STUB_ACCOUNTS, space-separated; defaults 8094 and 966500000001:pritezo-token)
 """
 import hashlib, json, os, re, sys
 from email.parser import BytesParser
@@ -66,7 +66,7 @@ class Gateway(BaseHTTPRequestHandler):
 
 
 if __name__ == "__main__":
-    port = int(sys.argv[1] if len(sys.argv) > 1 else os.environ.get("WHATSAPP_STUB_PORT", "8093"))
+    port = int(sys.argv[1] if len(sys.argv) > 1 else os.environ.get("WHATSAPP_STUB_PORT", "8094"))
     pairs = sys.argv[2:] or os.environ.get("WHATSAPP_STUB_ACCOUNTS", "966500000001:pritezo-token").split()
     accounts.update(pair.split(":", 1) for pair in pairs)
     ThreadingHTTPServer(("127.0.0.1", port), Gateway).serve_forever()

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -12,27 +11,17 @@ using Microsoft.Extensions.Hosting;
 
 namespace DalviVex.Api.Tests;
 
-// Starts stubs/whatsapp_gateway.py (the WhatsApp gateway stand-in) on a free port, with one sender and its token.
-public sealed class WhatsAppGatewayStub : IDisposable
+// Starts stubs/whatsapp_gateway.py (the WhatsApp gateway stand-in) on a free port; its one account is its default sender and token.
+public sealed class WhatsAppGatewayStub() : StubServer("whatsapp_gateway.py")
 {
     public const string Sender = "966500000001", Token = "pritezo-token";
-    private readonly Process process;
-    public string Url { get; } = $"http://127.0.0.1:{PlatformIntegrationServiceTests.FreePort()}/send";
-
-    public WhatsAppGatewayStub() => process = StubProcess.Start("whatsapp_gateway.py", new Uri(Url).Port, $"{Sender}:{Token}");
 
     // The messages it accepted for one recipient.
     public async Task<JsonElement[]> MessagesAsync(string recipient)
     {
         using var http = new HttpClient();
-        var list = await http.GetFromJsonAsync<JsonElement>(new Uri(new Uri(Url), "/messages"));
+        var list = await http.GetFromJsonAsync<JsonElement>(Url + "/messages");
         return list.GetProperty("messages").EnumerateArray().Where(x => x.GetProperty("recipient").GetString() == recipient).ToArray();
-    }
-
-    public void Dispose()
-    {
-        process.Kill();
-        process.Dispose();
     }
 }
 
