@@ -211,6 +211,8 @@ CREATE TABLE tailoring_people (
   created_by bigint, updated_by bigint,
   CONSTRAINT tailoring_person_unit_check CHECK (measurement_unit IN ('cm','inch'))
 );
+-- sale_print_copies: the cashier copies asked for a sale (InvoicePdfService.RecordPrintCopyAttemptAsync)
+CREATE TABLE sale_print_copies (sale_no bigint NOT NULL, attempted_at timestamptz NOT NULL DEFAULT now());
 -- ZATCA invoice status (latest outbox row per sale)
 CREATE VIEW zatca_invoice_status_v AS
 SELECT f.fs_no AS invoice_no, f.serialsale, f.p_no AS invoice_reference, f.fs_date, f.type_op, f.cust_name,

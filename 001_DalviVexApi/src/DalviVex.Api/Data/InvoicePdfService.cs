@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Globalization;
 using System.Net;
 using System.Text;
@@ -20,9 +21,16 @@ public sealed record CashierInvoiceData(
     string InvoiceNote, string BusinessActivity, string QrBase64, IReadOnlyList<CashierInvoiceLine> Lines,
     bool IsTailoring, DateTime? TailoringDeliveryDate, decimal TailoringDeposit, IReadOnlyList<object> TailoringLines);
 
+// A printer the cashier document goes to, and who the print is for (Binding).
+public sealed record InvoicePrintBinding(long UserNo, string? TriggeredBy);
+public sealed record InvoicePrintCandidate(long Id, string PrinterName, InvoicePrintBinding Binding);
+
+// The cashier receipt model of a sale (null when there is no such sale).
+public sealed record CashierTransaction(object? Payload);
+
 /// <summary>
 /// Sale invoices (A4 and cashier), purchase, purchase-return and purchase-custody documents: HTML printed to PDF by the browser
-/// into Reports:OutputDirectory.
+/// into Reports:OutputDirectory; printed silently by Reports:SilentPdfPrinterExecutable (SumatraPDF's arguments).
 /// </summary>
 public sealed class InvoicePdfService(
     IConfiguration configuration,
@@ -36,6 +44,7 @@ public sealed class InvoicePdfService(
                                                 throw new InvalidOperationException("PostgreSQL connection string is missing.");
     private readonly string _outputDirectory = Path.GetFullPath(configuration["Reports:OutputDirectory"] ?? "reports", environment.ContentRootPath);
     private readonly string _riyalCss = ReportFontAssets.SaudiRiyalCss(environment.ContentRootPath);
+    private readonly string _silentPrinterPath = Path.GetFullPath(configuration["Reports:SilentPdfPrinterExecutable"] ?? Path.Combine("Tools", "SumatraPDF.exe"), environment.ContentRootPath);
 
     // print: the copy that is printed or sent is the same A4 file.
     public string? GetExistingPath(long saleNo, bool print = false, string layout = "a4") => Existing(SalePath(saleNo, layout));
@@ -64,6 +73,52 @@ public sealed class InvoicePdfService(
         await GenerateCashierAsync(saleNo, ct, replacement: replacement)
             ? Results.File(CashierPath(saleNo), "application/pdf", $"cashier-{saleNo}.pdf")
             : Results.NotFound(new { message = "SALE_NOT_FOUND" });
+
+    // The A4 invoice, printed to the request's printer.
+    public async Task<IResult> PrintAsync(long saleNo, CashierPrintRequest? request, CancellationToken ct)
+    {
+        if (!await GenerateAsync(saleNo, ct, print: true)) return Results.NotFound(new { message = "SALE_NOT_FOUND" });
+        var copies = request?.Copies ?? 1;
+        var printed = request is { DirectPrint: true } && await PrintFileAsync(GetExistingPath(saleNo, true)!, request.PrinterName, copies, ct);
+        return Results.Ok(new CashierPrintResponse($"/api/sales/{saleNo}/invoice.pdf", printed, request?.PrinterName ?? string.Empty, copies));
+    }
+
+    // The cashier receipt, printed once to each printer the caller allows for the sale; a refusal of the caller is returned as is.
+    public async Task<IResult> PrintCashierAsync(long saleNo, bool replacement, CancellationToken ct,
+        Func<long, Task<(IResult? Failure, IReadOnlyList<InvoicePrintCandidate> Candidates)>> candidates)
+    {
+        var (failure, printers) = await candidates(saleNo);
+        if (failure is not null) return failure;
+        if (!await GenerateCashierAsync(saleNo, ct, replacement: replacement)) return Results.NotFound(new { message = "SALE_NOT_FOUND" });
+        var printed = printers.Count > 0;
+        foreach (var printer in printers) printed &= await PrintFileAsync(CashierPath(saleNo), printer.PrinterName, 1, ct);
+        return Results.Ok(new CashierPrintResponse($"/api/sales/{saleNo}/cashier.pdf", printed, string.Join(", ", printers.Select(x => x.PrinterName)), printers.Count));
+    }
+
+    // A further copy of the cashier receipt: once a copy was asked for (RecordPrintCopyAttemptAsync), only with the user's reprint confirmation.
+    public async Task<IResult> DownloadCashierPrintCopyAsync(long saleNo, bool confirmed, CancellationToken ct)
+    {
+        var attempts = Convert.ToInt32(await ScalarAsync(_connectionString, "SELECT COUNT(*) FROM SALE_PRINT_COPIES WHERE SALE_NO=:V", saleNo, ct));
+        if (attempts > 0 && !confirmed) return Results.Conflict(new { message = "INVOICE_REPRINT_CONFIRMATION_REQUIRED", Attempts = attempts });
+        return await DownloadCashierAsync(saleNo, false, ct);
+    }
+
+    public async Task<IResult> RecordPrintCopyAttemptAsync(long saleNo, CancellationToken ct)
+    {
+        if (Existing(CashierPath(saleNo)) is null && await LoadCashierDataAsync(saleNo, ct) is null) return Results.NotFound(new { message = "SALE_NOT_FOUND" });
+        var attempts = Convert.ToInt32(await ScalarAsync(_connectionString,
+            "WITH I AS (INSERT INTO SALE_PRINT_COPIES(SALE_NO) VALUES(:V)) SELECT COUNT(*)+1 FROM SALE_PRINT_COPIES WHERE SALE_NO=:V", saleNo, ct));
+        return Results.Ok(new { SaleNo = saleNo, Attempts = attempts });
+    }
+
+    // The receipt model the local print agent prints; replacement makes the cashier document anew first.
+    public async Task<CashierTransaction> GetCashierTransactionAsync(long saleNo, bool replacement, CancellationToken ct)
+    {
+        if (replacement && !await GenerateCashierAsync(saleNo, ct, replacement: true)) return new CashierTransaction(null);
+        using var scope = scopes.CreateScope();
+        return new CashierTransaction(await Program.BuildCashierPrintModelAsync(saleNo, this,
+            scope.ServiceProvider.GetRequiredService<PlatformIntegrationService>(), scope.ServiceProvider.GetRequiredService<IOracleSalesGateway>(), true, ct));
+    }
 
     public Task<IResult> DownloadAsync(long saleNo, CancellationToken ct) =>
         Task.FromResult(GetExistingPath(saleNo) is { } path ? Results.File(path, "application/pdf", $"invoice-{saleNo}.pdf") : Results.NotFound());
@@ -217,6 +272,20 @@ public sealed class InvoicePdfService(
 
     private Task<IResult> Download(string folder, long no, string name) =>
         Task.FromResult(Existing(DocumentPath(folder, no)) is { } path ? Results.File(path, "application/pdf", $"{name}-{no}.pdf") : Results.NotFound());
+
+    private async Task<bool> PrintFileAsync(string path, string printerName, int copies, CancellationToken ct)
+    {
+        if (!File.Exists(_silentPrinterPath)) throw new InvalidOperationException("SILENT_PRINT_ENGINE_NOT_FOUND");
+        for (var i = 0; i < copies; i++)
+        {
+            var psi = new ProcessStartInfo { FileName = _silentPrinterPath, UseShellExecute = false, CreateNoWindow = true };
+            foreach (var argument in new[] { "-print-to", printerName.Trim(), "-print-settings", "noscale,portrait", "-silent", path }) psi.ArgumentList.Add(argument);
+            using var process = Process.Start(psi) ?? throw new InvalidOperationException("PRINT_PROCESS_NOT_STARTED");
+            await process.WaitForExitAsync(ct);
+            if (process.ExitCode != 0) return false;
+        }
+        return true;
+    }
 
     private async Task WriteAsync(string path, string html, CancellationToken ct)
     {
