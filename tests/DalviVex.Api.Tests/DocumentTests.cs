@@ -22,7 +22,7 @@ public sealed class DocumentTests : IDisposable
 
     public void Dispose() => Directory.Delete(output, true);
 
-    private ServiceProvider Services(string connectionString, string browser = "/usr/bin/chromium")
+    private ServiceProvider Services(string connectionString, string browser = "/usr/bin/chromium", string? printer = null)
     {
         var services = new ServiceCollection();
         services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
@@ -31,6 +31,7 @@ public sealed class DocumentTests : IDisposable
             ["Reports:BrowserExecutable"] = browser,
             ["Reports:OutputDirectory"] = output,
             ["Reports:SrgbIccProfile"] = "/usr/share/color/icc/colord/sRGB.icc",
+            ["Reports:SilentPdfPrinterExecutable"] = printer,
         }).Build());
         services.AddSingleton<Microsoft.Extensions.Hosting.IHostEnvironment>(new HostingEnvironment { ContentRootPath = output });
         services.AddLogging();
@@ -180,6 +181,58 @@ public sealed class DocumentTests : IDisposable
         Assert.Equal(2, text.Split("6281000000501").Length - 1);
         Assert.Contains("قهوة عربية", text);
         Assert.Contains("14.38", text);
+    }
+
+    [Fact]
+    public async Task Account_statement_export_is_a_letter_with_the_folios_the_rows_and_the_notice()
+    {
+        await using var database = await SeededDatabaseAsync();
+        await using (var cn = new NpgsqlConnection(database.ConnectionString))
+        {
+            await cn.OpenAsync();
+            await using var seed = new NpgsqlCommand($"""
+                INSERT INTO acc_tree(acc_no,acc_name,level_no) VALUES(10300100007,'عميل الكشف',4);
+                INSERT INTO parent_kaid(k_no,k_no_year,dt,notes,act_no) VALUES(9001,1,'{DateTime.Today:yyyy-MM-dd}','فاتورة آجلة',1);
+                INSERT INTO child_kaid(k_no,ser_no,hisab_no,madin,dain,notes) VALUES(9001,1,10300100007,230,0,'فاتورة آجلة');
+                """, cn);
+            await seed.ExecuteNonQueryAsync();
+        }
+        using var provider = Services(database.ConnectionString);
+        var export = provider.GetRequiredService<TabularExportService>();
+        var gateway = provider.CreateScope().ServiceProvider.GetRequiredService<IOracleSalesGateway>();
+
+        var result = await export.AccountingReportAsync(1, "account-statement", "pdf", DateTime.Today.AddDays(-1), DateTime.Today, null, null, null, null, null,
+            10300100007, null, null, "W-17", "S-42", gateway, new CashMovementPdfService(export), CancellationToken.None);
+
+        var text = PdfText(Assert.IsType<FileContentHttpResult>(result).FileContents.ToArray(), output);
+        Assert.Contains("عميل الكشف", text);
+        Assert.Contains("W-17", text);
+        Assert.Contains("S-42", text);
+        Assert.Contains("230", text);
+        Assert.Contains("عشرة", text);
+        Assert.Contains("مؤسسة النور", text);
+    }
+
+    [Fact]
+    public async Task Cashier_print_reaches_the_printers_queue()
+    {
+        // SumatraPDF's stand-in hands the receipt to CUPS; POS80_Receipt (stubs/printers.sh) saves its raw jobs.
+        var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
+        await using var database = await SeededDatabaseAsync();
+        using var provider = Services(database.ConnectionString, printer: Path.Combine(stubs, "SumatraPDF.exe"));
+        var sale = await PostSaleAsync(provider);
+        var jobs = Path.Combine(Environment.GetEnvironmentVariable("PRITEZO_PRINT_OUT") ?? "/tmp/pritezo-print");
+        var before = Directory.GetFiles(jobs, "POS80_Receipt-*.prn").ToHashSet();
+
+        var result = await provider.GetRequiredService<InvoicePdfService>().PrintCashierAsync(sale.SaleNo, false, CancellationToken.None,
+            _ => Task.FromResult<(IResult?, IReadOnlyList<InvoicePrintCandidate>)>((null, [new InvoicePrintCandidate(1, "POS80_Receipt", new InvoicePrintBinding(1, "test"))])));
+
+        Assert.True(Assert.IsType<Ok<CashierPrintResponse>>(result).Value!.Printed);
+        string? job = null;
+        for (var i = 0; i < 100 && job is null; i++, await Task.Delay(100))
+            job = Directory.GetFiles(jobs, "POS80_Receipt-*.prn").FirstOrDefault(x => !before.Contains(x));
+        Assert.NotNull(job);
+        Assert.Contains(sale.InvoiceNo, PdfText(job));
     }
 
     [Fact]
