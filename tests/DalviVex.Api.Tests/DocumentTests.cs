@@ -2,6 +2,7 @@ using System.Diagnostics;
 using DalviVex.Api.Contracts;
 using DalviVex.Api.Data;
 using DalviVex.Api.Services;
+using DalviVex.Api.Zatca;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.AspNetCore.Http;
@@ -140,7 +141,7 @@ public sealed class DocumentTests : IDisposable
         using var provider = Services(database.ConnectionString);
         var sale = await PostSaleAsync(provider);
 
-        var result = await provider.GetRequiredService<InvoicePdfService>().DownloadCashierAsync(sale.SaleNo, false, CancellationToken.None);
+        var result = await provider.GetRequiredService<InvoicePdfService>().DownloadCashierAsync(sale.SaleNo, false, CancellationToken.None, new ZatcaWakeSignal());
 
         var text = PdfText(Assert.IsType<PhysicalFileHttpResult>(result).FileName);
         Assert.Contains(sale.InvoiceNo, text);
@@ -224,15 +225,16 @@ public sealed class DocumentTests : IDisposable
         var jobs = Path.Combine(Environment.GetEnvironmentVariable("PRITEZO_PRINT_OUT") ?? "/tmp/pritezo-print");
         var before = Directory.GetFiles(jobs, "POS80_Receipt-*.prn").ToHashSet();
 
-        var result = await provider.GetRequiredService<InvoicePdfService>().PrintCashierAsync(sale.SaleNo, false, CancellationToken.None,
+        var result = await provider.GetRequiredService<InvoicePdfService>().PrintCashierAsync(sale.SaleNo, false, CancellationToken.None, new ZatcaWakeSignal(),
             _ => Task.FromResult<(IResult?, IReadOnlyList<InvoicePrintCandidate>)>((null, [new InvoicePrintCandidate(1, "POS80_Receipt", new InvoicePrintBinding(1, "test"))])));
 
         Assert.True(Assert.IsType<Ok<CashierPrintResponse>>(result).Value!.Printed);
+        // Other tests print to the same queue: the job is the new one that holds this sale's receipt.
         string? job = null;
-        for (var i = 0; i < 100 && job is null; i++, await Task.Delay(100))
-            job = Directory.GetFiles(jobs, "POS80_Receipt-*.prn").FirstOrDefault(x => !before.Contains(x));
+        for (var i = 0; i < 150 && job is null; i++, await Task.Delay(100))
+            job = Directory.GetFiles(jobs, "POS80_Receipt-*.prn").Where(x => !before.Contains(x))
+                .FirstOrDefault(x => File.ReadAllBytes(x).AsSpan().StartsWith("%PDF"u8) && PdfText(x).Contains(sale.InvoiceNo));
         Assert.NotNull(job);
-        Assert.Contains(sale.InvoiceNo, PdfText(job));
     }
 
     [Fact]

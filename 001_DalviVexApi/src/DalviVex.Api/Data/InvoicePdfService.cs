@@ -4,6 +4,7 @@ using System.Net;
 using System.Text;
 using DalviVex.Api.Contracts;
 using DalviVex.Api.Services;
+using DalviVex.Api.Zatca;
 using Npgsql;
 using NpgsqlTypes;
 using QRCoder;
@@ -69,10 +70,14 @@ public sealed class InvoicePdfService(
         return true;
     }
 
-    public async Task<IResult> DownloadCashierAsync(long saleNo, bool replacement, CancellationToken ct) =>
-        await GenerateCashierAsync(saleNo, ct, replacement: replacement)
+    // wake: the ZATCA worker is woken to report the sale whose receipt is asked for.
+    public async Task<IResult> DownloadCashierAsync(long saleNo, bool replacement, CancellationToken ct, ZatcaWakeSignal wake)
+    {
+        wake.Pulse();
+        return await GenerateCashierAsync(saleNo, ct, replacement: replacement)
             ? Results.File(CashierPath(saleNo), "application/pdf", $"cashier-{saleNo}.pdf")
             : Results.NotFound(new { message = "SALE_NOT_FOUND" });
+    }
 
     // The A4 invoice, printed to the request's printer.
     public async Task<IResult> PrintAsync(long saleNo, CashierPrintRequest? request, CancellationToken ct)
@@ -84,9 +89,10 @@ public sealed class InvoicePdfService(
     }
 
     // The cashier receipt, printed once to each printer the caller allows for the sale; a refusal of the caller is returned as is.
-    public async Task<IResult> PrintCashierAsync(long saleNo, bool replacement, CancellationToken ct,
+    public async Task<IResult> PrintCashierAsync(long saleNo, bool replacement, CancellationToken ct, ZatcaWakeSignal wake,
         Func<long, Task<(IResult? Failure, IReadOnlyList<InvoicePrintCandidate> Candidates)>> candidates)
     {
+        wake.Pulse();
         var (failure, printers) = await candidates(saleNo);
         if (failure is not null) return failure;
         if (!await GenerateCashierAsync(saleNo, ct, replacement: replacement)) return Results.NotFound(new { message = "SALE_NOT_FOUND" });
@@ -100,7 +106,9 @@ public sealed class InvoicePdfService(
     {
         var attempts = Convert.ToInt32(await ScalarAsync(_connectionString, "SELECT COUNT(*) FROM SALE_PRINT_COPIES WHERE SALE_NO=:V", saleNo, ct));
         if (attempts > 0 && !confirmed) return Results.Conflict(new { message = "INVOICE_REPRINT_CONFIRMATION_REQUIRED", Attempts = attempts });
-        return await DownloadCashierAsync(saleNo, false, ct);
+        return await GenerateCashierAsync(saleNo, ct)
+            ? Results.File(CashierPath(saleNo), "application/pdf", $"cashier-{saleNo}.pdf")
+            : Results.NotFound(new { message = "SALE_NOT_FOUND" });
     }
 
     public async Task<IResult> RecordPrintCopyAttemptAsync(long saleNo, CancellationToken ct)
@@ -112,8 +120,9 @@ public sealed class InvoicePdfService(
     }
 
     // The receipt model the local print agent prints; replacement makes the cashier document anew first.
-    public async Task<CashierTransaction> GetCashierTransactionAsync(long saleNo, bool replacement, CancellationToken ct)
+    public async Task<CashierTransaction> GetCashierTransactionAsync(long saleNo, bool replacement, CancellationToken ct, ZatcaWakeSignal wake)
     {
+        wake.Pulse();
         if (replacement && !await GenerateCashierAsync(saleNo, ct, replacement: true)) return new CashierTransaction(null);
         using var scope = scopes.CreateScope();
         return new CashierTransaction(await Program.BuildCashierPrintModelAsync(saleNo, this,
