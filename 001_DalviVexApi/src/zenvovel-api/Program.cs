@@ -273,7 +273,7 @@ internal partial class Program
 
             try
             {
-                var gateway = context.RequestServices.GetRequiredService<IOracleSalesGateway>();
+                var migrations = context.RequestServices.GetRequiredService<DatabaseMigrationService>();
                 // Background schema repair shares enterprise command gates with
                 // first-run reads. Keep bootstrapping admission command-scoped so a
                 // recovery of a failed sequence cannot time out the login status path.
@@ -281,8 +281,7 @@ internal partial class Program
                     context.RequestAborted,
                     async operationCancellation =>
                     {
-                        await gateway.EnsureNotificationsSchemaAsync(operationCancellation);
-                        await gateway.EnsureAccessControlSchemaAsync(operationCancellation);
+                        await migrations.MigrateAsync(operationCancellation);
                     });
             }
             catch
@@ -368,35 +367,34 @@ internal partial class Program
         app.MapGet("/api/pharmacy/rsd/settings", LoginRoutes.PharmacySettings);
         app.MapPost("/api/pharmacy/rsd/settings", LoginRoutes.PharmacySaveSettings);
         app.MapGet("/api/sales/network-methods", LoginRoutes.NetworkPaymentMethods);
-        app.MapGet("/api/navigation", (long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            platform.AuthorizeEndpointAsync(checkpointNo, false, "AccessMenu", utilityAction: true, endpointCode: "POST /api/erp/navigation/access", ct)
-                .ContinueWith(access => access.Result.IsAllowed ? svc.GetNavigationAsync(checkpointNo, access.Result.Delegation!, ct) : Task.FromResult<IResult>(access.Result.Failure!), ct)
+        app.MapGet("/api/navigation", (long userNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            platform.AuthorizeEndpointAsync(userNo, false, "AccessMenu", utilityAction: true, endpointCode: "POST /api/erp/navigation/access", ct)
+                .ContinueWith(access => access.Result.IsAllowed ? svc.GetNavigationAsync(userNo, ct).ContinueWith(rows => Results.Ok(rows.Result)) : Task.FromResult<IResult>(access.Result.Failure!), ct)
                 .Unwrap());
 
-        app.MapGet("/api/salon/technicians", (long checkpointNo, bool? activeOnly, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.SalonTechniciansAsync(checkpointNo, activeOnly, ct));
+        app.MapGet("/api/salon/technicians", (long userNo, bool? activeOnly, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetSalonTechniciansAsync(userNo, activeOnly == true, ct));
         app.MapPost("/api/salon/technicians", (SalonTechnicianSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeSalon(platform, request.CheckpointNo, true, ct, () => svc.SaveSalonTechnicianAsync(request)));
-        app.MapDelete("/api/salon/technicians/{id:long}", (long id, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeSalon(platform, checkpointNo, true, ct, () => svc.DeleteSalonTechnicianAsync(id)));
-        app.MapGet("/api/salon/tasks", (long checkpointNo, long? technicianNo, string? status, DateTime? fromDate, DateTime? toDate, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.SalonTasksAsync(checkpointNo, technicianNo, status, fromDate, toDate, ct));
+            AuthorizeSalon(platform, request.UserNo, true, ct, () => svc.SaveSalonTechnicianAsync(request, ct)));
+        app.MapDelete("/api/salon/technicians/{id:long}", (long id, long userNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeSalon(platform, userNo, true, ct, () => svc.DeleteSalonTechnicianAsync(userNo, id, ct)));
+        app.MapGet("/api/salon/tasks", (long userNo, long? technicianNo, string? status, DateTime? fromDate, DateTime? toDate, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetSalonTasksAsync(userNo, technicianNo, status, fromDate, toDate, ct));
         app.MapPost("/api/salon/tasks/{id:long}/status", (long id, SalonTaskStatusRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeSalon(platform, request.CheckpointNo, false, ct, () =>
-                svc.UpdateSalonTaskStatusAsync(id, request.Status, request.TimerMinutes, request.ExpectedUpdatedAt,
-                request.Date, request.ExpectedUpdatedAt is not null, request.CheckpointNo)));
-        app.MapGet("/api/salon/reports/technicians", (long checkpointNo, DateTime fromDate, DateTime toDate, long? technicianNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.SalonTechnicianReportAsync(checkpointNo, fromDate, toDate, technicianNo, ct));
-        app.MapGet("/api/salon/reports/technicians/export.{format}", (string format, long checkpointNo, DateTime fromDate, DateTime toDate, long? technicianNo, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
-            export.SalonTechnicianParticipationAsync(checkpointNo, fromDate, toDate, technicianNo, format, ct));
-        app.MapGet("/api/salon/sales/{saleNo:long}/technicians/{technicianNo:long}/ticket.pdf", (long saleNo, long technicianNo, long checkpointNo, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
-            export.SalonSaleTicketAsync(checkpointNo, saleNo, technicianNo, ct));
+            AuthorizeSalon(platform, request.UserNo, false, ct, () =>
+                svc.UpdateSalonTaskStatusAsync(request.UserNo, id, request.Status, ct)));
+        app.MapGet("/api/salon/reports/technicians", (long userNo, DateTime fromDate, DateTime toDate, long? technicianNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetSalonTechnicianReportAsync(userNo, fromDate, toDate, technicianNo, ct));
+        app.MapGet("/api/salon/reports/technicians/export.{format}", async (string format, long userNo, DateTime fromDate, DateTime toDate, long? technicianNo, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
+            await ExportRowsAsync(format, "مشاركة الفنيين", await svc.GetSalonTechnicianReportAsync(userNo, fromDate, toDate, technicianNo, ct), "salon-technicians", export, ct));
+        app.MapGet("/api/salon/sales/{saleNo:long}/technicians/{technicianNo:long}/ticket.pdf", async (long saleNo, long technicianNo, long userNo, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
+            await ExportRowsAsync("pdf", "تذكرة الفني", (await svc.GetSalonTasksAsync(userNo, technicianNo, null, null, null, ct)).Where(task => task.SaleNo == saleNo), $"salon-ticket-{saleNo}-{technicianNo}", export, ct));
 
-        app.MapGet("/api/dashboard", (long checkpointNo, DateTime fromDate, DateTime toDate, long? userNo, long? customerNo, DashboardService svc, CancellationToken ct) =>
-            svc.GetAsync(checkpointNo, fromDate, toDate, userNo, customerNo, ct));
+        app.MapGet("/api/dashboard", (long userNo, DateTime fromDate, DateTime toDate, long? selectedUserNo, long? activityNo, DashboardService svc, CancellationToken ct) =>
+            svc.LoadAsync(userNo, fromDate, toDate, selectedUserNo, activityNo, ct));
 
-        app.MapGet("/api/documents/navigation", (long checkpointNo, string kind, long? referenceNo, string direction, DocumentNavigationService svc, CancellationToken ct) =>
-            svc.GetAsync(checkpointNo, kind, referenceNo, direction, ct));
+        app.MapGet("/api/documents/navigation", (long userNo, string kind, long? referenceNo, string direction, DocumentNavigationService svc, CancellationToken ct) =>
+            svc.GetAsync(userNo, kind, referenceNo, direction, ct));
 
         app.MapPost("/api/dashboard/monthly-target", (
             MonthlyTargetRequest request,
@@ -405,30 +403,33 @@ internal partial class Program
             CancellationToken ct) =>
             AuthorizeDashboardTargetAsync(
                 platform,
-                request.CheckpointNo,
+                request.ActorUserNo,
                 ct,
-                () => svc.SaveMonthlyTargetAsync(request)));
+                () => svc.SaveTargetAsync(request, ct)));
 
-        app.MapGet("/api/control/{formName}", (string formName, long checkpointNo, DateTime fromDate, DateTime toDate, long? userNo, long? customerNo, long? accountNo, string? documentKind, ControlCenterService svc, CancellationToken ct) =>
-            svc.GetRowsAsync(formName, checkpointNo, fromDate, toDate, userNo, customerNo, accountNo, documentKind, ct));
-        app.MapGet("/api/control/setup", (long checkpointNo, ControlCenterService svc, CancellationToken ct) => svc.SetupAsync(checkpointNo, ct));
-        app.MapGet("/api/control/{formName}/export.{format}", (string formName, string format, long checkpointNo, DateTime fromDate, DateTime toDate, long? userNo, long? customerNo, long? accountNo, string? documentKind, ControlCenterService control, TabularExportService export, CancellationToken ct) =>
-            export.ControlAsync(formName, checkpointNo, fromDate, toDate, userNo, customerNo, accountNo, documentKind, format, control, ct));
+        app.MapGet("/api/control/{formName}", (string formName, long userNo, DateTime fromDate, DateTime toDate, long? warehouseNo, long? selectedUserNo, long? regionNo, string? query, ControlCenterService svc, CancellationToken ct) =>
+            svc.LoadAsync(formName, userNo, fromDate, toDate, warehouseNo, selectedUserNo, regionNo, query, ct));
+        app.MapGet("/api/control/setup", (long userNo, ControlCenterService svc, CancellationToken ct) => svc.SetupAsync(userNo, ct));
+        app.MapGet("/api/control/{formName}/export.{format}", async (string formName, string format, long userNo, DateTime fromDate, DateTime toDate, long? warehouseNo, long? selectedUserNo, long? regionNo, string? query, ControlCenterService control, TabularExportService export, CancellationToken ct) =>
+        {
+            var report = await control.LoadAsync(formName, userNo, fromDate, toDate, warehouseNo, selectedUserNo, regionNo, query, ct);
+            return await DalviVex.Api.Program.DownloadTableAsync(format, formName, report.Columns, report.Rows, formName, export, ct);
+        });
 
-        app.MapGet("/api/erp/parties/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.PartiesSetupAsync(checkpointNo, ct));
-        app.MapGet("/api/erp/parties", (long checkpointNo, int kind, string? statuses, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.PartiesAsync(checkpointNo, kind, statuses, ct));
+        app.MapGet("/api/erp/parties/setup", (long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetPartySetupAsync(userNo, ct));
+        app.MapGet("/api/erp/parties", (long userNo, int kind, string? query, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SearchPartiesAsync(userNo, kind, query, ct));
         app.MapPost("/api/erp/parties", (HttpContext context, PartySaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, context, request.UserNo, request.Kind == 1 ? "Suppliers" : "Customers", true, ct, () => svc.SavePartyAsync(request, ct)));
+            AuthorizeErp(platform, context, request.UserNo, request.PartyType == 1 ? "Suppliers" : "Customers", true, ct, () => svc.SavePartyAsync(request, ct)));
         app.MapDelete("/api/erp/parties/{partyNo:long}", (HttpContext context, long partyNo, long userNo, int kind, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
             AuthorizeErp(platform, context, userNo, kind == 1 ? "Suppliers" : "Customers",
                 false, ct, () => svc.DeletePartyAsync(userNo, partyNo, kind, ct)));
-        app.MapGet("/api/erp/party-balances/setup", (long checkpointNo, int kind, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.PartyBalancesSetupAsync(checkpointNo, kind, ct));
-        app.MapGet("/api/erp/party-balances", (long checkpointNo, int kind, string? statuses,
-            long? partyNo, long? userNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.PartyBalancesAsync(checkpointNo, kind, statuses, partyNo, userNo, ct));
+        app.MapGet("/api/erp/party-balances/setup", (long userNo, int kind, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetPartyBalanceSetupAsync(userNo, kind, ct));
+        app.MapGet("/api/erp/party-balances", (long userNo, int kind, string? query,
+            long? representativeNo, long? regionNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetPartyBalancesAsync(userNo, kind, query, representativeNo, regionNo, ct));
         app.MapGet("/api/erp/party-balances/export.{format}", handlers.ExportPartyBalancesAsync);
 
         app.MapGet("/api/erp/master/{formName}", handlers.ListSimpleMasterAsync);
@@ -473,25 +474,25 @@ internal partial class Program
         app.MapPost("/api/erp/system/zatca-invoices/batch", handlers.RunZatcaInvoiceBatchAsync);
         app.MapGet("/api/erp/system/database-backups", handlers.ListBackupsAsync);
         app.MapGet("/api/erp/system/report-storage", handlers.GetReportStorageStatusAsync);
-        app.MapPost("/api/erp/system/report-storage/cleanup", async (long checkpointNo, DatabaseBackupService backups, ReportStorageCleanupService cleanup, CancellationToken ct) =>
+        app.MapPost("/api/erp/system/report-storage/cleanup", async (long userNo, DatabaseBackupService backups, ReportStorageCleanupService cleanup, CancellationToken ct) =>
         {
-            await backups.EnsureOwnerAsync(checkpointNo, ct);
+            await backups.EnsureOwnerAsync(userNo, ct);
             return await cleanup.CleanupAsync(ct);
         });
-        app.MapGet("/api/erp/system/database-backups/settings", async (long checkpointNo, DatabaseBackupService backups, CancellationToken ct) =>
+        app.MapGet("/api/erp/system/database-backups/settings", async (long userNo, DatabaseBackupService backups, CancellationToken ct) =>
         {
-            await backups.EnsureOwnerAsync(checkpointNo, ct);
+            await backups.EnsureOwnerAsync(userNo, ct);
             return backups.LoadSettings();
         });
         app.MapPut("/api/erp/system/database-backups/settings", (DatabaseBackupSettings request, DatabaseBackupService backups, CancellationToken ct) =>
             backups.SaveSettingsAsync(request, ct));
         app.MapGet("/api/erp/system/database-backups/google-drive", (
             HttpContext context,
-            long checkpointNo,
+            long userNo,
             DatabaseBackupService backups,
             GoogleDriveBackupService drive,
-            CancellationToken ct) => AuthorizeBackupRestoreAsync(backups, context, checkpointNo, ct,
-                () => drive.GetSettingsAsync(checkpointNo, ct)));
+            CancellationToken ct) => AuthorizeBackupRestoreAsync(backups, context, userNo, ct,
+                () => drive.GetSettingsAsync(userNo, ct)));
         app.MapPost("/api/erp/system/database-backups/google-drive/connect", (
             HttpContext context,
             GoogleDriveConnectRequest request,
@@ -512,11 +513,11 @@ internal partial class Program
                 () => drive.UploadAsync(request, context, ct)));
         app.MapGet("/api/erp/system/database-backups/google-drive/files", (
             HttpContext context,
-            long checkpointNo,
+            long userNo,
             DatabaseBackupService backups,
             GoogleDriveBackupService drive,
-            CancellationToken ct) => AuthorizeBackupRestoreAsync(backups, context, checkpointNo, ct,
-                () => drive.ListRemoteFilesAsync(checkpointNo, context, ct)));
+            CancellationToken ct) => AuthorizeBackupRestoreAsync(backups, context, userNo, ct,
+                () => drive.ListRemoteFilesAsync(userNo, context, ct)));
         app.MapPost("/api/erp/system/database-backups/google-drive/recover", (
             HttpContext context,
             GoogleDriveRecoverRequest request,
@@ -595,48 +596,48 @@ internal partial class Program
             PostgreSqlRescueDirectoryRequest request,
             DatabaseBackupService backups,
             CancellationToken ct) => backups.CreateRescueBackupAsync(request.UserNo, request.Directory, request.Fingerprint ?? string.Empty, ct));
-        app.MapGet("/api/erp/system/database-backups/{fileName}", async (string fileName, long checkpointNo, DatabaseBackupService backups, CancellationToken ct) =>
+        app.MapGet("/api/erp/system/database-backups/{fileName}", async (string fileName, long userNo, DatabaseBackupService backups, CancellationToken ct) =>
         {
-            await backups.EnsureOwnerAsync(checkpointNo, ct);
+            await backups.EnsureOwnerAsync(userNo, ct);
             return Results.File(backups.ResolveDownload(fileName), "application/octet-stream", fileName);
         });
         app.MapGet("/api/erp/system/invoice-report", (IOracleSalesGateway svc, CancellationToken ct) => svc.GetInvoiceReportSettingsAsync(ct));
-        app.MapGet("/api/erp/jewelry-sale/options", (JewelrySaleOptionsService svc, CancellationToken ct) => svc.GetAsync(ct));
+        app.MapGet("/api/erp/jewelry-sale/options", (JewelrySaleOptionsService svc, CancellationToken ct) => svc.ReadAsync(ct));
         app.MapPost("/api/erp/jewelry-sale/options", (JewelrySaleOptionsSaveRequest request, JewelrySaleOptionsService svc, CancellationToken ct) =>
             svc.SaveAsync(request, ct));
-        app.MapGet("/api/erp/jewelry-sale/invoice-layout", (JewelryInvoiceLayoutService svc, CancellationToken ct) => svc.GetAsync(ct));
+        app.MapGet("/api/erp/jewelry-sale/invoice-layout", (JewelryInvoiceLayoutService svc, CancellationToken ct) => svc.ReadAsync(ct));
         app.MapPost("/api/erp/jewelry-sale/invoice-layout", (JewelryInvoiceLayoutSaveRequest request, JewelryInvoiceLayoutService svc, CancellationToken ct) =>
             svc.SaveAsync(request, ct));
         app.MapGet("/api/erp/system/invoice-report/options", (IOracleSalesGateway svc, CancellationToken ct) => svc.GetInvoiceReportOptionsAsync(ct));
         app.MapPost("/api/erp/system/invoice-report", (HttpContext context, InvoiceReportSettingsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
             AuthorizeErp(platform, context, request.UserNo, "InvoiceReport", true, ct,
                 () => svc.SaveInvoiceReportSettingsAsync(request, ct)));
-        app.MapGet("/api/erp/system/zatca-errors", (string? language, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetZatcaErrorCatalogAsync(language, ct));
+        app.MapGet("/api/erp/system/zatca-errors", (string? query, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetZatcaErrorsAsync(query, ct));
         app.MapGet("/api/erp/system/company/logo", (IOracleSalesGateway svc, CancellationToken ct) => svc.GetCompanyLogoAsync(ct));
-        app.MapPost("/api/erp/system/company/logo", (HttpRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.SaveCompanyLogoAsync(request, ct));
+        app.MapPost("/api/erp/system/company/logo", async (HttpRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
+            await svc.SaveCompanyLogoAsync((await ReadUploadAsync(request, ct)).Bytes, ct));
         app.MapGet("/api/erp/system/invoice-watermark", (IOracleSalesGateway svc, CancellationToken ct) => svc.GetInvoiceWatermarkAsync(ct));
-        app.MapPost("/api/erp/system/invoice-watermark", (HttpRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.SaveInvoiceWatermarkAsync(request, ct)).DisableAntiforgery();
+        app.MapPost("/api/erp/system/invoice-watermark", async (HttpRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
+            await svc.SaveInvoiceWatermarkAsync((await ReadUploadAsync(request, ct)).Bytes, ct)).DisableAntiforgery();
         app.MapDelete("/api/erp/system/invoice-watermark", (IOracleSalesGateway svc, CancellationToken ct) => svc.DeleteInvoiceWatermarkAsync(ct));
 
-        app.MapGet("/api/erp/users", (long checkpointNo, string? statuses, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.UsersAsync(checkpointNo, statuses, ct));
+        app.MapGet("/api/erp/users", (long userNo, string? query, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetUsersAsync(userNo, query, ct));
         // Expose only the user form's small filter catalog. Opening the user
         // editor must not require the administrator to have broad branch or
         // cashier-register administration permissions first.
-        app.MapGet("/api/erp/users/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.UserAdministrationSetupAsync(checkpointNo, ct));
+        app.MapGet("/api/erp/users/setup", (long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetUserAdminSetupAsync(userNo, ct));
         app.MapPost("/api/erp/users", (HttpContext context, UserAdminSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePrivilegedErp(platform, context, request.UserNo, "Users", ct, () => svc.SaveUserAsync(request, ct)));
+            AuthorizePrivilegedErp(platform, context, request.ActorUserNo, "Users", ct, () => svc.SaveUserAsync(request, ct)));
         app.MapPost("/api/erp/users/change-password", (PasswordChangeRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.ChangePasswordAsync(request, ct));
-        app.MapGet("/api/erp/users/{userNo:long}/permissions", (long userNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetUserPermissionsAsync(userNo, checkpointNo, ct));
+        app.MapGet("/api/erp/users/{userNo:long}/permissions", (long userNo, long actorUserNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetUserPermissionsAsync(actorUserNo, userNo, ct));
         app.MapPost("/api/erp/users/{userNo:long}/permissions", (HttpContext context, long userNo, UserPermissionsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePrivilegedErp(platform, context, request.UserNo, "UserPermissions", ct, () => svc.SaveUserPermissionsAsync(userNo, request)));
-        app.MapGet("/api/erp/sales-rep-groups", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) => svc.GetSalesRepGroupsAsync(checkpointNo, ct));
+            AuthorizePrivilegedErp(platform, context, request.ActorUserNo, "UserPermissions", ct, () => svc.SaveUserPermissionsAsync(request with { UserNo = userNo }, ct)));
+        app.MapGet("/api/erp/sales-rep-groups", (long userNo, IOracleSalesGateway svc, CancellationToken ct) => svc.GetSalesRepGroupsAsync(userNo, ct));
         app.MapPost("/api/erp/sales-rep-groups", (HttpContext context, SalesRepGroupsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
             AuthorizePrivilegedErp(platform, context, request.UserNo, "SalesRepGroups", ct, () => svc.SaveSalesRepGroupsAsync(request, ct)));
 
@@ -645,74 +646,81 @@ internal partial class Program
         RegisterEndpoints.MapRegisters(app);
 
         PurchaseEndpoints.MapPurchases(app);
-        app.MapGet("/api/tax-expenses/{documentNo:long}/export.{format}", (long documentNo, string format, long checkpointNo, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
-            export.DirectTaxExpenseDocumentAsync(checkpointNo, documentNo, format, svc, ct));
-        app.MapGet("/api/purchases/search", (long checkpointNo, long? userNo, DateTime? fromDate, DateTime? toDate, string? q, int? status, int? payment, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetPurchasesAsync(checkpointNo, userNo, fromDate, toDate, q, status, payment, ct));
-        app.MapGet("/api/purchases/search/export.{format}", (string format, long checkpointNo, long? userNo, DateTime? fromDate, DateTime? toDate, string? q, int? status, int? payment, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
-            export.PurchasesAsync(checkpointNo, userNo, fromDate, toDate, q, status, payment, format, svc, ct));
+        app.MapGet("/api/tax-expenses/{documentNo:long}/export.{format}", (long documentNo, string format, long userNo, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
+            export.DirectTaxExpenseDocumentAsync(userNo, documentNo, format, svc, ct));
+        app.MapGet("/api/purchases/search", (long userNo, long? supplierNo, DateTime? fromDate, DateTime? toDate, string? q, int? status, int? payment, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SearchPurchasesAsync(userNo, supplierNo, fromDate, toDate, q, payment, status, ct));
+        app.MapGet("/api/purchases/search/export.{format}", async (string format, long userNo, long? supplierNo, DateTime? fromDate, DateTime? toDate, string? q, int? status, int? payment, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
+            await ExportRowsAsync(format, "المشتريات", await svc.SearchPurchasesAsync(userNo, supplierNo, fromDate, toDate, q, payment, status, ct), "purchases", export, ct));
         app.MapPost("/api/purchases/{purchaseNo:long}/generate-pdf", (long purchaseNo, bool? includeItemBarcode, InvoicePdfService pdf, IOracleSalesGateway svc, CancellationToken ct) =>
             pdf.GeneratePurchaseAsync(purchaseNo, includeItemBarcode, svc, ct));
         app.MapGet("/api/purchases/{purchaseNo:long}/invoice.pdf", (long purchaseNo, InvoicePdfService pdf, CancellationToken ct) =>
             pdf.DownloadPurchaseAsync(purchaseNo, ct));
-        app.MapGet("/api/purchases/source/{purchaseNo:long}", (long purchaseNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetPurchaseReturnSourceAsync(purchaseNo, checkpointNo, ct));
-        app.MapGet("/api/purchases/returns/item", (long checkpointNo, long supplierNo, long referenceNo, long warehouseNo, string? barcode, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetPurchaseReturnItemAsync(checkpointNo, supplierNo, referenceNo, warehouseNo, barcode, ct));
+        app.MapGet("/api/purchases/source/{purchaseNo:long}", (long purchaseNo, long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetReturnablePurchaseAsync(userNo, purchaseNo, ct));
+        app.MapGet("/api/purchases/returns/item", (long userNo, long supplierNo, long itemNo, long warehouseNo, string? barcode, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetPurchaseReturnItemQuoteAsync(userNo, supplierNo, warehouseNo, itemNo, barcode, ct));
         app.MapPost("/api/purchases/returns", (PurchaseReturnRequest request, IOracleSalesGateway svc, InvoicePdfService pdf, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePurchaseMutationAsync(platform, request, false, ct, () => svc.CreatePurchaseReturnAsync(request)));
-        app.MapGet("/api/purchases/returns/search", (long checkpointNo, long? userNo, DateTime? fromDate, DateTime? toDate, string? q, int? status, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetPurchaseReturnsAsync(checkpointNo, userNo, fromDate, toDate, q, status, ct));
-        app.MapGet("/api/purchases/returns/{returnNo:long}", (long returnNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetPurchaseReturnDetailAsync(returnNo, checkpointNo, ct));
+            AuthorizePurchaseMutationAsync(platform, request, false, ct, () => svc.PostPurchaseReturnAsync(request, ct)));
+        app.MapGet("/api/purchases/returns/search", (long userNo, long? supplierNo, DateTime? fromDate, DateTime? toDate, string? q, int? status, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SearchPurchaseReturnsAsync(userNo, supplierNo, fromDate, toDate, q, status, ct));
+        app.MapGet("/api/purchases/returns/{returnNo:long}", (long returnNo, long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetPurchaseReturnAsync(returnNo, userNo, ct));
         app.MapPut("/api/purchases/returns/{returnNo:long}", (long returnNo, PurchaseReturnRequest request, IOracleSalesGateway svc, InvoicePdfService pdf, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePurchaseMutationAsync(platform, request, true, ct, () => svc.UpdatePurchaseReturnAsync(returnNo, request)));
+            AuthorizePurchaseMutationAsync(platform, request, true, ct, () => svc.UpdatePurchaseReturnAsync(returnNo, request, ct)));
         app.MapPut("/api/purchases/returns/{returnNo:long}/status", (long returnNo, PurchaseStatusRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePurchaseMutationAuthorizationAsync(platform, request.Authorization, ct,
-                () => svc.UpdatePurchaseReturnStatusAsync(returnNo, request.Status, request.ExpectedUpdatedAt)));
-        app.MapDelete("/api/purchases/returns/{returnNo:long}", (long returnNo, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePurchaseAccessAsync(platform, checkpointNo, true, ct, () => svc.DeletePurchaseReturnAsync(returnNo)));
+            AuthorizePurchaseAccessAsync(platform, request.UserNo, true, ct,
+                () => svc.SetPurchaseReturnStatusAsync(returnNo, request, ct)));
+        app.MapDelete("/api/purchases/returns/{returnNo:long}", (long returnNo, long userNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizePurchaseAccessAsync(platform, userNo, true, ct, () => svc.DeletePurchaseReturnAsync(returnNo, userNo, ct)));
         app.MapPost("/api/purchases/returns/{returnNo:long}/generate-pdf", (long returnNo, InvoicePdfService pdf, CancellationToken ct) =>
             pdf.GeneratePurchaseReturnAsync(returnNo, ct));
         app.MapGet("/api/purchases/returns/{returnNo:long}/invoice.pdf", (long returnNo, InvoicePdfService pdf, CancellationToken ct) =>
             pdf.DownloadPurchaseReturnAsync(returnNo, ct));
-        app.MapGet("/api/erp/items/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) => svc.GetInventoryFormSetupAsync(checkpointNo, 6, ct));
-        app.MapGet("/api/auto-parts/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.AutoPartsSetupAsync(checkpointNo, ct));
+        app.MapGet("/api/erp/items/setup", (long userNo, IOracleSalesGateway svc, CancellationToken ct) => svc.GetItemAdminSetupAsync(userNo, ct));
+        app.MapGet("/api/auto-parts/setup", (long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetAutoPartsSetupAsync(userNo, ct));
         app.MapPost("/api/auto-parts/lookups", (HttpContext context, AutoPartsLookupSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
             AuthorizeErp(platform, context, request.UserNo, "AutoParts", true, ct, () => svc.SaveAutoPartsLookupAsync(request, ct)));
         app.MapDelete("/api/auto-parts/lookups/{kind}/{no:long}", (HttpContext context, string kind, long no, long userNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
             AuthorizeErp(platform, context, userNo, "AutoParts", false, ct,
                 () => svc.DeleteAutoPartsLookupAsync(userNo, kind, no, ct)));
-        app.MapGet("/api/auto-parts/items/{itemNo:long}", (long itemNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetAutoPartsItemDetailAsync(checkpointNo, itemNo, ct));
+        app.MapGet("/api/auto-parts/items/{itemNo:long}", (long itemNo, long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetAutoPartsItemAsync(userNo, itemNo, ct));
         app.MapPost("/api/auto-parts/items", (HttpContext context, AutoPartsItemSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, context, request.UserNo, "AutoParts", true, ct, () => svc.SaveAutoPartItemAsync(request)));
-        app.MapGet("/api/auto-parts/catalog", (long checkpointNo, string? query, long? brandNo, long? vehicleType,
-            long? modelNo, long? year, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetAutoPartsCatalogAsync(checkpointNo, query, brandNo, vehicleType, modelNo, year, ct));
-        app.MapGet("/api/erp/items", (long checkpointNo, string? statuses, IOracleSalesGateway svc, CancellationToken ct) => svc.GetInventoryFormRowsAsync(checkpointNo, 6, statuses, ct));
+            AuthorizeErp(platform, context, request.UserNo, "AutoParts", true, ct, () => svc.SaveAutoPartsItemAsync(request, ct)));
+        app.MapGet("/api/auto-parts/catalog", (long userNo, string? query, long? brandNo, long? modelNo,
+            long? originNo, long? qualityNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SearchAutoPartsAsync(userNo, query, brandNo, modelNo, originNo, qualityNo, ct));
+        app.MapGet("/api/erp/items", (long userNo, string? query, IOracleSalesGateway svc, CancellationToken ct) => svc.SearchAdminItemsAsync(userNo, query, ct));
         app.MapPost("/api/erp/items", (ItemAdminSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeItemAsync(platform, request, true, ct, () => svc.SaveItemAsync(request)));
-        app.MapGet("/api/erp/items/{itemNo:long}/image", (long itemNo, IOracleSalesGateway svc, HttpResponse response, CancellationToken ct) =>
-            svc.DownloadItemImageAsync(itemNo, response, ct));
-        app.MapPost("/api/erp/items/{itemNo:long}/image", (long itemNo, long checkpointNo, HttpRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.SaveItemImageAsync(itemNo, checkpointNo, request, ct)).DisableAntiforgery();
-        app.MapDelete("/api/erp/items/{itemNo:long}/image", (long itemNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.DeleteItemImageAsync(itemNo, checkpointNo, ct));
+            AuthorizeItemAsync(platform, new PlatformRequest(request.UserNo, request.UserNo, []), true, ct, () => svc.SaveAdminItemAsync(request, ct)));
+        app.MapGet("/api/erp/items/{itemNo:long}/image", async (long itemNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            await svc.GetItemImageAsync(itemNo, ct) is { } image ? Results.File(image.Bytes, image.ContentType ?? "image/png") : Results.NotFound());
+        app.MapPost("/api/erp/items/{itemNo:long}/image", async (long itemNo, long userNo, HttpRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
+        {
+            var upload = await ReadUploadAsync(request, ct);
+            await svc.SaveItemImageAsync(userNo, itemNo, upload.Bytes, upload.ContentType, ct);
+        }).DisableAntiforgery();
+        app.MapDelete("/api/erp/items/{itemNo:long}/image", (long itemNo, long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.DeleteItemImageAsync(userNo, itemNo, ct));
         app.MapGet("/api/erp/items/import/template.xlsx", (string? language, TabularExportService export) =>
             export.ItemImportTemplateAsync(language));
-        app.MapPost("/api/erp/items/import", (HttpRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeItemImportAsync(platform, request, ct, () => svc.ImportItemsExcelAsync(request)))
+        app.MapPost("/api/erp/items/import", (HttpRequest request, long userNo, bool? commit, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeItemAsync(platform, new PlatformRequest(userNo, userNo, []), true, ct, async () =>
+            {
+                var upload = await ReadUploadAsync(request, ct);
+                return await svc.ImportAdminItemsAsync(new ItemImportRequest(userNo, ItemImportFileParser.Parse(upload.FileName, upload.Bytes)), commit == true, ct);
+            }))
             .DisableAntiforgery();
         // Bulk price updates enter through a strict endpoint; this CRUD update
         // command deliberately has no free-form sale-price or item-balance write.
         app.MapPut("/api/erp/items/{itemNo:long}/sale-prices", (long itemNo, ItemSalePriceUpdateRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeItemSalePriceUpdateAsync(platform, request, ct, () => svc.UpdateItemSalePricesAsync(itemNo, request)));
-        app.MapDelete("/api/erp/items/{itemNo:long}", (long itemNo, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeItemAsync(platform, new PlatformRequest(checkpointNo, null, []), false, ct, () => svc.DeleteItemAsync(itemNo)));
-        app.MapGet("/api/erp/inventory/{formName}", (string formName, long checkpointNo, string? statuses, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.InventoryReferenceRowsAsync(formName, checkpointNo, statuses, ct));
+            AuthorizeItemAsync(platform, new PlatformRequest(request.UserNo, request.UserNo, []), false, ct, () => svc.UpdateItemSalePricesAsync(request with { ItemNo = itemNo }, ct)));
+        app.MapDelete("/api/erp/items/{itemNo:long}", (long itemNo, long userNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeItemAsync(platform, new PlatformRequest(userNo, null, []), false, ct, () => svc.DeleteAdminItemAsync(userNo, itemNo, ct)));
+        app.MapGet("/api/erp/inventory/{formName}", (string formName, long userNo, string? query, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetInventoryReferencesAsync(userNo, formName, query, ct));
         app.MapPost("/api/erp/inventory/{formName}", SaveInventoryReference);
         app.MapDelete("/api/erp/inventory/{formName}/{no:long}", DeleteInventoryReference);
 
@@ -743,20 +751,20 @@ internal partial class Program
         app.MapGet("/api/erp/stock-counts/pending", GetPendingStockCount);
         app.MapPost("/api/erp/stock-counts/approve", ApproveStockBalance);
         app.MapGet("/api/erp/stock-counts/{countNo:long}/export.{format}", ExportStockCountReport);
-        app.MapGet("/api/erp/stock-counts/pending/export.{format}", (string format, long checkpointNo, long supervisorNo, string language, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
-            export.PendingStockCountsAsync(checkpointNo, supervisorNo, format, language, svc, ct));
+        app.MapGet("/api/erp/stock-counts/pending/export.{format}", async (string format, long userNo, long warehouseNo, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
+            await ExportRowsAsync(format, "الجرد المعلق", (await svc.GetPendingStockCountAsync(userNo, warehouseNo, ct)).Lines, "pending-stock-count", export, ct));
         app.MapPost("/api/erp/opening-inventory", (HttpContext context, OpeningInventoryRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePrivilegedErp(platform, context, request.UserNo, "OpeningInventory", ct, () => svc.SaveOpeningInventoryAsync(request)));
+            AuthorizePrivilegedErp(platform, context, request.UserNo, "OpeningInventory", ct, () => svc.PostOpeningInventoryAsync(request, ct)));
         app.MapPost("/api/erp/barcode-labels", (BarcodeLabelRequest request, BarcodeLabelPdfService labels, CancellationToken ct) =>
             labels.CreateAsync(request, ct));
         app.MapGet("/api/erp/barcode-labels/printers", (BarcodeLabelPdfService labels, CancellationToken ct) =>
             labels.GetPrintersAsync(ct));
         app.MapGet("/api/erp/barcode-labels/{fileName}", (string fileName, BarcodeLabelPdfService labels) => labels.Download(fileName));
         app.MapPost("/api/sales/device-service", (DeviceServiceRequest request, DeviceServiceLabelService labels, CancellationToken ct) =>
-            labels.CreateAsync(request, ct));
-        app.MapGet("/api/sales/device-service/labels/{fileName}", (string fileName, DeviceServiceLabelService labels) => labels.Download(fileName));
-        app.MapGet("/api/customers/{customerNo:long}/balance", (long customerNo, long checkpointNo, decimal totalPayment, decimal paidAmount, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetCustomerBalanceAsync(customerNo, checkpointNo, totalPayment, paidAmount, ct));
+            labels.ExecuteAsync(request, ct));
+        app.MapGet("/api/sales/device-service/labels/{fileName}", (string fileName, DeviceServiceLabelService labels) => labels.GetPath(fileName) is { } path ? Results.File(path, "application/pdf", fileName) : Results.NotFound());
+        app.MapGet("/api/customers/{customerNo:long}/balance", (long customerNo, long userNo, decimal totalPayment, decimal paidAmount, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetCustomerBalanceAsync(userNo, customerNo, totalPayment, paidAmount, ct));
         app.MapPost("/api/sales", async (
             SaleDraftRequest request,
             IOracleSalesGateway svc,
@@ -769,320 +777,283 @@ internal partial class Program
             CancellationToken ct) =>
         {
             var platformAccess = await platform.AuthorizeOperationMutationAsync(new PlatformDocumentRequest(
-                request.CheckpointNo,
                 request.UserNo,
-                request.Access,
+                request.UserNo,
+                [],
                 new PlatformFinancialIntent(
-                    request.SeedRequested == true
-                        || request.Items.Any(item => item.BatchNo is not null && item.ExpiryDate is null)
-                        || request.CustomerNo is not > 0
-                        || Math.Abs(request.PaidAmount) > 0),
-                SaleMutationEndpointCode(request)), ct);
+                    request.CustomerNo is not > 0
+                        || Math.Abs(request.ReceiptAmount) > 0),
+                "POST /api/sales"), ct);
             if (!platformAccess.IsAllowed) return platformAccess.Failure!;
-            ApprovalReferences.ValidateQuote(request.SourceQuoteNo, request.QuoteNo);
-            JewelryMetalAccounting.Validate(request.JewelryMetalLines ?? []);
-            if ((request.SeedRequested == true || request.Items.Any(item => item.BatchNo is not null && item.ExpiryDate is null) || request.CustomerNo is not > 0 || Math.Abs(request.PaidAmount) > 0) && (request.Approval is null || request.Authorization is null))
-                return Results.Problem(statusCode: StatusCodes.Status409Conflict, title: "Sales authorization required", detail: "Backdated/back-seeded sales, an expiring stock allocation, a non-cash sale and generic cash-register sale payments require concrete current approval and mutation scope.");
-            var offerResult = ShoppingOfferRules.Validate(request.Offers ?? [], request.Items);
-            if (offerResult is not null)
-                return Results.Json(new { Message = "Invalid shopping offer legs", Detail = offerResult.Error }, statusCode: StatusCodes.Status400BadRequest);
-            // ZATCA is an outbound compliance enhancement, never a POS write
-            // prerequisite. Resolve the invoice status first so missing/partial
-            // ZATCA data remains visible without invalidating cash or card sales.
-            var document = await zatcaDocuments.ResolveSaleAsync(request.CheckpointNo, null, false, ct);
-            var zatcaStatus = document.Outcome == ZatcaDocumentOutcome.ZatcaPending ? "Pending" : "Skipped";
-
-            // Prepare local network metadata outside the update transaction; this
-            // adapter performs only outbound HTTPS when something is staged. The
-            // fiscal path is selected before the POS transaction begins, exactly once.
-            var productionSubmission = await zatcaProduction.PrepareAsync(document, ct);
-            if (productionSubmission.Outcome == ZatcaOutboundOutcome.RetryableFailure)
-            {
-                return Results.Json(new
-                {
-                    Message = "Fiscal transmission is temporarily unavailable",
-                    Detail = productionSubmission.Detail
-                }, statusCode: StatusCodes.Status503ServiceUnavailable);
-            }
-
-            // The checkout bridge is deliberately independent of chart posting:
-            // an opening-only fiscal organization still receives exact settings.
-            var internalCredential = await zatcaRepository
-                .ReadActiveInternalEndpointCredentialAsync(request.CheckpointNo, ct);
-
-            var response = await svc.SaveSaleAsync(request with
-            {
-                ZatcaStatus = zatcaStatus,
-                ZatcaProductionPackage = productionSubmission.Outcome == ZatcaOutboundOutcome.Staged
-                    ? productionSubmission.SerializedPackage : null,
-                ZatcaProductionMaxAttempts = productionSubmission.Outcome == ZatcaOutboundOutcome.Staged
-                    ? productionSubmission.MaxAttempts : null,
-                InternalPosCredential = internalCredential,
-                // PlatformIntegrationService owns final activation/grace. Suppress
-                // the legacy gateway's raw trial guard and fail closed on a missing
-                // activation, invalid period or exhausted expiration grace.
-                TrialEndsAt = null,
-                PlatformDecisionRequired = true,
-                ValidationContext = SaleInventoryValidationContext.VerifiedSeed }, ct);
-            if (response is SaleSaveResponse { Success: true })
-            {
-                whatsAppWake.NotifyNaturalOperations("Sale", "Insert");
-                zatcaWakeSignal.Signal();
-            }
+            var response = await svc.PostSaleAsync(request, ct);
+            await whatsAppWake.EnqueueAsync("Sale", response.SaleNo, request.UserNo, request.CustomerNo is > 0, ct);
+            zatcaWakeSignal.Pulse();
             return Results.Ok(response);
         });
-        app.MapGet("/api/sales/{saleNo:long}/details", (long saleNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetSaleDetailsAsync(saleNo, checkpointNo, ct));
-        app.MapGet("/api/tailoring/customers/{customerNo:long}/people", (long customerNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.TailoringPeopleAsync(customerNo, checkpointNo, ct));
+        app.MapGet("/api/sales/{saleNo:long}/details", (long saleNo, long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetSavedSaleAsync(userNo, saleNo, ct));
+        app.MapGet("/api/tailoring/customers/{customerNo:long}/people", (long customerNo, long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetTailoringPeopleAsync(userNo, customerNo, ct));
         app.MapPost("/api/tailoring/people", (TailoringPersonSaveRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.SaveTailoringPersonAsync(request, ct));
-        app.MapGet("/api/tailoring/fields", (long checkpointNo, bool? activeOnly, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.TailoringFieldsAsync(checkpointNo, activeOnly, ct));
+        app.MapGet("/api/tailoring/fields", (long userNo, bool? activeOnly, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetTailoringFieldsAsync(userNo, activeOnly != true, ct));
         app.MapPost("/api/tailoring/fields", (TailoringFieldSaveRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.SaveTailoringFieldAsync(request, ct));
-        app.MapGet("/api/returns/source/{saleNo:long}", (long saleNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetReturnSourceAsync(saleNo, checkpointNo, ct));
+        app.MapGet("/api/returns/source/{saleNo:long}", (long saleNo, long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetReturnableSaleAsync(userNo, saleNo, ct));
         app.MapPost("/api/returns", (SaleReturnRequest request, IOracleSalesGateway svc, ZatcaWakeSignal wakeSignal, WhatsAppOperationNotifier whatsAppNotifier, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeOperationMutationAsync(platform, request.Access, null, SaleReturnMutationEndpointCode(),
-                ct, () => svc.SaveSaleReturnAsync(request),
-                response => whatsAppNotifier.NotifyNaturalOperations("Sale return", "Insert")));
+            AuthorizeOperationMutationAsync(platform, request.UserNo, new PlatformFinancialIntent(true), "POST /api/returns",
+                ct, () => svc.PostSaleReturnAsync(request, ct),
+                response => { wakeSignal.Pulse(); return whatsAppNotifier.EnqueueAsync("Sale return", response.ReturnNo, request.UserNo, false, ct); }));
         app.MapPost("/api/reservations", (ReservationDraftRequest request, IOracleSalesGateway svc, ReservationPdfService documents, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeOperationMutationAsync(platform, request.Access, request.FinancialIntent,
-                request.ReservationNo is > 0 ? "PUT /api/reservations/{reservationNo}" : "POST /api/reservations",
-                ct, () => svc.SaveReservationAsync(request, documents)));
-        app.MapGet("/api/reservations/search", (long checkpointNo, string? q, string? statuses, DateTime? fromDate, DateTime? toDate, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetReservationsAsync(checkpointNo, q, statuses, fromDate, toDate, ct));
-        app.MapDelete("/api/reservations/{reservationNo:long}", (long reservationNo, long checkpointNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeOperationDeleteAsync(platform, new PlatformDocumentRequest(checkpointNo, null, []),
-                $"DELETE /api/reservations/{reservationNo}", ct, () => svc.DeleteReservationAsync(reservationNo)));
-        app.MapGet("/api/reservations/{reservationNo:long}", (long reservationNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetReservationDetailAsync(reservationNo, checkpointNo, ct));
+            AuthorizeOperationMutationAsync(platform, request.UserNo, null,
+                "POST /api/reservations",
+                ct, () => svc.PostReservationAsync(request, ct)));
+        app.MapGet("/api/reservations/search", (long userNo, string? q, string? userName, DateTime? fromDate, DateTime? toDate, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SearchReservationsAsync(userNo, q, userName, fromDate, toDate, ct));
+        app.MapDelete("/api/reservations/{reservationNo:long}", (long reservationNo, long userNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeOperationDeleteAsync(platform, new PlatformDocumentRequest(userNo, null, []),
+                $"DELETE /api/reservations/{reservationNo}", ct, () => svc.DeleteReservationAsync(userNo, reservationNo, ct)));
+        app.MapGet("/api/reservations/{reservationNo:long}", (long reservationNo, long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetReservationAsync(userNo, reservationNo, ct));
         app.MapPut("/api/reservations/{reservationNo:long}", (long reservationNo, ReservationDraftRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeOperationMutationAsync(platform, request.Access, request.FinancialIntent,
-                $"PUT /api/reservations/{reservationNo}", ct, () => svc.UpdateReservationAsync(reservationNo, request)));
+            AuthorizeOperationMutationAsync(platform, request.UserNo, null,
+                $"PUT /api/reservations/{reservationNo}", ct, () => svc.UpdateReservationAsync(reservationNo, request, ct)));
         app.MapGet("/api/reservations/{reservationNo:long}/document.pdf", (long reservationNo, ReservationPdfService documents) =>
             documents.DownloadAsync(reservationNo));
-        app.MapPost("/api/reservations/{reservationNo:long}/generate-pdf", (long reservationNo, long? checkpointNo, ReservationPdfService documents, IOracleSalesGateway svc, CancellationToken ct) =>
-            EnsureDocumentCheckpointAsync(documents, svc, checkpointNo, "reservation", reservationNo, () =>
+        app.MapPost("/api/reservations/{reservationNo:long}/generate-pdf", (long reservationNo, long? userNo, ReservationPdfService documents, IOracleSalesGateway svc, CancellationToken ct) =>
+            EnsureDocumentCheckpointAsync(documents, svc, userNo, "reservation", reservationNo, ct, () =>
                 documents.GenerateAsync("erp/system/company", reservationNo, ct)));
-        app.MapPost("/api/reservations/{reservationNo:long}/whatsapp", (long reservationNo, long? checkpointNo, ReservationPdfService documents, IOracleSalesGateway svc, CancellationToken ct) =>
-            EnsureDocumentCheckpointAsync(documents, svc, checkpointNo, "reservation", reservationNo, () =>
+        app.MapPost("/api/reservations/{reservationNo:long}/whatsapp", (long reservationNo, long? userNo, ReservationPdfService documents, IOracleSalesGateway svc, CancellationToken ct) =>
+            EnsureDocumentCheckpointAsync(documents, svc, userNo, "reservation", reservationNo, ct, () =>
                 documents.SendWhatsAppAsync("erp/system/company", reservationNo, ct)));
-        app.MapGet("/api/receipts/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetReceiptSetupAsync(checkpointNo, ct));
+        app.MapGet("/api/receipts/setup", (long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetReceiptSetupAsync(userNo, ct));
         app.MapPost("/api/receipts", (ReceiptRequest request, IOracleSalesGateway svc, ReceiptPdfService documents, WhatsAppOperationNotifier whatsAppNotifier, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeOperationMutationAsync(platform, request.Access, null, "POST /api/receipts",
-                ct, () => svc.SaveReceiptAsync(request, documents),
-                response => whatsAppNotifier.NotifyNaturalOperations("Receipt voucher", "Insert")));
-        app.MapGet("/api/receipts/{receiptNo:long}/document.pdf", (long receiptNo, ReceiptPdfService documents) => documents.Download(receiptNo));
+            AuthorizeOperationMutationAsync(platform, request.UserNo, new PlatformFinancialIntent(true), "POST /api/receipts",
+                ct, () => svc.PostReceiptAsync(request, ct),
+                response => whatsAppNotifier.EnqueueAsync("Receipt voucher", response.ReceiptNo, request.UserNo, false, ct)));
+        app.MapGet("/api/receipts/{receiptNo:long}/document.pdf", (long receiptNo, ReceiptPdfService documents) => documents.GetExistingPath(receiptNo) is { } path ? Results.File(path, "application/pdf", $"receipt-{receiptNo}.pdf") : Results.NotFound());
         app.MapPost("/api/receipts/{receiptNo:long}/generate-pdf", (long receiptNo, ReceiptPdfService documents, CancellationToken ct) => documents.GenerateAsync(receiptNo, ct));
-        app.MapGet("/api/accounting/vouchers/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetVoucherSetupAsync(checkpointNo, ct));
-        app.MapGet("/api/accounting/accounts", (long checkpointNo, string? q, int kind, bool activeOnly, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.AccountsAsync(checkpointNo, q, kind, activeOnly, ct));
-        app.MapGet("/api/accounting/vouchers/account-roots", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetVoucherAccountRootsAsync(checkpointNo, ct));
-        app.MapGet("/api/accounting/vouchers/account-root-options", (long checkpointNo, string scope, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetVoucherAccountRootOptionsAsync(checkpointNo, scope, ct));
+        app.MapGet("/api/accounting/vouchers/setup", (long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetAccountingVoucherSetupAsync(userNo, ct));
+        app.MapGet("/api/accounting/accounts", (long userNo, string? q, int kind, bool debitSide, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SearchAccountingAccountsAsync(userNo, q ?? string.Empty, kind, debitSide, ct));
+        app.MapGet("/api/accounting/vouchers/account-roots", (long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetVoucherAccountRootsAsync(userNo, ct));
+        app.MapGet("/api/accounting/vouchers/account-root-options", (long userNo, string scope, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SearchVoucherAccountRootOptionsAsync(userNo, scope, ct));
         app.MapPut("/api/accounting/vouchers/account-roots", (VoucherAccountRootRequest request, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.SaveVoucherAccountRootsAsync(request, ct));
-        app.MapGet("/api/accounting/vouchers", (long checkpointNo, string? q, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetAccountingVouchersAsync(checkpointNo, q, ct));
+        app.MapGet("/api/accounting/vouchers", (long userNo, string? q, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SearchAccountingVouchersAsync(userNo, q, ct));
         app.MapGet("/api/accounting/vouchers/{voucherNo:long}/document.pdf",
-            (long voucherNo, long checkpointNo, IOracleSalesGateway svc, ReceiptPdfService documents, CancellationToken ct) =>
-            documents.DownloadAccountingVoucherAsync("erp/system/company", voucherNo, checkpointNo, svc, ct));
+            async (long voucherNo, long userNo, IOracleSalesGateway svc, ReceiptPdfService documents, CancellationToken ct) =>
+            await svc.GetAccountingVoucherForActionAsync(userNo, voucherNo, ct) is not null && documents.GetExistingPath(voucherNo) is { } path
+                ? Results.File(path, "application/pdf", $"voucher-{voucherNo}.pdf") : Results.NotFound());
         app.MapPost("/api/accounting/vouchers/{voucherNo:long}/prepare-pdf",
-            (long voucherNo, long checkpointNo, IOracleSalesGateway svc, ReceiptPdfService documents, CancellationToken ct) =>
-            documents.PrepareAccountingVoucherPdfAsync(voucherNo, checkpointNo, svc, ct));
+            async (long voucherNo, long userNo, IOracleSalesGateway svc, ReceiptPdfService documents, CancellationToken ct) =>
+            await svc.GetAccountingVoucherForActionAsync(userNo, voucherNo, ct) is not null && await documents.GenerateAsync(voucherNo, ct)
+                ? Results.Ok(new { success = true }) : Results.NotFound());
         app.MapPost("/api/accounting/vouchers/{voucherNo:long}/whatsapp",
-            (long voucherNo, long checkpointNo, IOracleSalesGateway svc, ReceiptPdfService documents, AccountStatementWhatsAppService whatsApp, CancellationToken ct) =>
-            whatsApp.SendVoucherPdfAsync(checkpointNo, svc, documents, voucherNo, ct));
+            async (long voucherNo, long userNo, IOracleSalesGateway svc, ReceiptPdfService documents, AccountStatementWhatsAppService whatsApp, CancellationToken ct) =>
+        {
+            if (await svc.GetAccountingVoucherForActionAsync(userNo, voucherNo, ct) is not { } voucher || !await documents.GenerateAsync(voucherNo, ct))
+                return Results.NotFound();
+            var recipient = await whatsApp.ResolveAsync(voucher.DebitAccountNo, string.Empty, ct);
+            await whatsApp.QueueAsync(recipient.Phone, documents.GetExistingPath(voucherNo)!, $"سند رقم {voucherNo}", ct, userNo);
+            return Results.Ok(recipient);
+        });
         app.MapPost("/api/accounting/vouchers", (HttpContext context, AccountingVoucherRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, context, request.UserNo, request.VoucherNo > 0 ? "AccountingVouchers" : "IncomingPayment",
-                true, ct, () => svc.SaveAccountingVoucherAsync(request)));
+            AuthorizeErp(platform, context, request.UserNo, request.VoucherType > 0 ? "AccountingVouchers" : "IncomingPayment",
+                true, ct, () => svc.PostAccountingVoucherAsync(request, ct)));
         app.MapPut("/api/accounting/vouchers/{voucherNo:long}", (HttpContext context, long voucherNo, AccountingVoucherRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, context, request.UserNo, request.VoucherNo > 0 ? "AccountingVouchers" : "IncomingPayment",
-                true, ct, () => svc.UpdateAccountingVoucherAsync(voucherNo, request)));
+            AuthorizeErp(platform, context, request.UserNo, request.VoucherType > 0 ? "AccountingVouchers" : "IncomingPayment",
+                true, ct, () => svc.UpdateAccountingVoucherAsync(voucherNo, request, ct)));
         app.MapDelete("/api/accounting/vouchers/{voucherNo:long}", (HttpContext context, long voucherNo, long userNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
             AuthorizeErp(platform, context, userNo, "IncomingPayment",
                 false, ct, () => svc.DeleteAccountingVoucherAsync(userNo, voucherNo, ct)));
-        app.MapGet("/api/reports/vouchers", (long checkpointNo, DateTime fromDate, DateTime toDate, int? kind, long? userNo, long? bankAccountNo, long? partyNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetReceiptAccountingReportAsync(checkpointNo, fromDate, toDate, kind, userNo, bankAccountNo, partyNo, ct));
-        app.MapGet("/api/reports/tax-declaration", (long checkpointNo, DateTime fromDate, DateTime toDate, long? accountNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetTaxDeclarationAsync(checkpointNo, fromDate, toDate, accountNo, ct));
-        app.MapGet("/api/reports/unbalanced-journals", (long checkpointNo, DateTime? fromDate, DateTime? toDate, long? userNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetUnbalancedJournalReportAsync(checkpointNo, fromDate, toDate, userNo, ct));
-        app.MapGet("/api/reports/agent-movement", (long checkpointNo, DateTime fromDate, DateTime toDate, long? jobNo, long? partyNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetAgentMovementAsync(checkpointNo, fromDate, toDate, jobNo, partyNo, ct));
-        app.MapGet("/api/reports/agent-period", (long checkpointNo, DateTime fromDate, DateTime toDate, long? agentNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetAgentPeriodStatementAsync(checkpointNo, fromDate, toDate, agentNo, ct));
-        app.MapGet("/api/reports/operations/{kind}/export.{format}", (string kind, string format, long checkpointNo, DateTime fromDate, DateTime toDate, int? jobKind, long? agentNo, long? jobNo, long? partyNo, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
-            export.OperationalReportAsync(checkpointNo, kind, format, fromDate, toDate, jobKind, agentNo, jobNo, partyNo, svc, ct));
-        app.MapGet("/api/accounting/journals", (long checkpointNo, long? journalRefNo, long? referenceNo, long? entryNo, DateTime? fromDate, DateTime? toDate, string? search, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetJournalEntriesAsync(checkpointNo, journalRefNo, referenceNo, entryNo, fromDate, toDate, search, ct));
-        app.MapGet("/api/accounting/journals/setup", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetAccountingVoucherSetupAsync(checkpointNo, ct));
-        app.MapGet("/api/accounting/journals/accounts", (long checkpointNo, string? q, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.JournalAccountsAsync(checkpointNo, q, ct));
-        app.MapGet("/api/accounting/journals/{entryNo:long}", (long entryNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetJournalEntryAsync(entryNo, checkpointNo, ct));
-        app.MapGet("/api/accounting/invoices/{invoiceNo:long}/journals", (long invoiceNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetInvoiceJournalEntriesAsync(invoiceNo, checkpointNo, ct));
+        app.MapGet("/api/reports/vouchers", (long userNo, DateTime fromDate, DateTime toDate, int? kind, long? selectedUserNo, long? bankAccountNo, long? activityNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetVoucherReportAsync(userNo, fromDate, toDate, kind, bankAccountNo, selectedUserNo, activityNo, ct));
+        app.MapGet("/api/reports/tax-declaration", (long userNo, DateTime fromDate, DateTime toDate, long? accountNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetTaxDeclarationAsync(userNo, fromDate, toDate, accountNo, ct));
+        app.MapGet("/api/reports/unbalanced-journals", (long userNo, DateTime? fromDate, DateTime? toDate, long? activityNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetUnbalancedJournalsAsync(userNo, fromDate, toDate, activityNo, ct));
+        app.MapGet("/api/reports/agent-movement", (long userNo, DateTime fromDate, DateTime toDate, long? jobNo, long? partyNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetAgentMovementAsync(userNo, fromDate, toDate, jobNo, partyNo, ct));
+        app.MapGet("/api/reports/agent-period", (long userNo, DateTime fromDate, DateTime toDate, long? agentNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetAgentClosingsPeriodAsync(userNo, fromDate, toDate, agentNo, ct));
+        app.MapGet("/api/reports/operations/{kind}/export.{format}", async (string kind, string format, long userNo, DateTime fromDate, DateTime toDate, int? jobKind, long? agentNo, long? jobNo, long? partyNo, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
+            kind == "agent-period"
+                ? await ExportRowsAsync(format, kind, await svc.GetAgentClosingsPeriodAsync(userNo, fromDate, toDate, agentNo, ct), kind, export, ct)
+                : await ExportRowsAsync(format, kind, await svc.GetAgentMovementAsync(userNo, fromDate, toDate, jobNo, partyNo, ct), kind, export, ct));
+        app.MapGet("/api/accounting/journals", (long userNo, long? yearNo, long? accountNo, long? entryNo, DateTime? fromDate, DateTime? toDate, string? search, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SearchJournalEntriesAsync(userNo, entryNo, yearNo, accountNo, fromDate, toDate, search, ct));
+        app.MapGet("/api/accounting/journals/setup", (long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetJournalEntrySetupAsync(userNo, ct));
+        app.MapGet("/api/accounting/journals/accounts", (long userNo, string? q, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SearchJournalAccountsAsync(userNo, q ?? string.Empty, ct));
+        app.MapGet("/api/accounting/journals/{entryNo:long}", (long entryNo, long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetJournalEntryAsync(userNo, entryNo, ct));
+        app.MapGet("/api/accounting/invoices/{invoiceNo:long}/journals", (long invoiceNo, long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetInvoiceJournalEntryNumbersAsync(userNo, invoiceNo, ct));
         app.MapPost("/api/accounting/journals", (HttpContext context, JournalEntrySaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, context, request.UserNo, "JournalVouchers", true, ct, () => svc.SaveJournalEntryAsync(request)));
+            AuthorizeErp(platform, context, request.UserNo, "JournalVouchers", true, ct, () => svc.SaveJournalEntryAsync(request, ct)));
         app.MapPut("/api/accounting/journals/{entryNo:long}", (HttpContext context, long entryNo, JournalEntrySaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, context, request.UserNo, "JournalVouchers", true, ct, () => svc.UpdateJournalEntryAsync(entryNo, request)));
-        app.MapDelete("/api/accounting/journals/{entryNo:long}", (HttpContext context, long entryNo, long checkpointNo, long? userNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, new PlatformRequest(checkpointNo, userNo, []), "JournalVouchers", false, ct,
-                () => svc.DeleteJournalEntryAsync(entryNo, userNo)));
-        app.MapGet("/api/accounting/journals/{entryNo:long}/print.pdf", (long entryNo, long checkpointNo, IOracleSalesGateway svc, TabularExportService documents, CancellationToken ct) =>
-            documents.DownloadJournalEntryAsync(checkpointNo, entryNo, svc, ct));
-        app.MapGet("/api/accounting/account-tree", (long checkpointNo, string scope, long? parentNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.AccountTreeAsync(checkpointNo, scope, parentNo, ct));
+            AuthorizeErp(platform, context, request.UserNo, "JournalVouchers", true, ct, () => svc.SaveJournalEntryAsync(request with { EntryNo = entryNo }, ct)));
+        app.MapDelete("/api/accounting/journals/{entryNo:long}", (HttpContext context, long entryNo, long userNo, long? serialNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, context, userNo, "JournalVouchers", false, ct,
+                () => svc.DeleteJournalEntryAsync(userNo, entryNo, serialNo, ct)));
+        app.MapGet("/api/accounting/journals/{entryNo:long}/print.pdf", (long entryNo, long userNo, IOracleSalesGateway svc, TabularExportService documents, CancellationToken ct) =>
+            documents.DownloadJournalEntryAsync(userNo, entryNo, svc, ct));
+        app.MapGet("/api/accounting/account-tree", (long userNo, string scope, long? parentNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            parentNo is { } parent ? svc.GetAccountTreeAsync(userNo, scope, parent, ct) : svc.GetAccountTreeAsync(userNo, scope, ct));
         app.MapPost("/api/accounting/account-tree", (HttpContext context, AccountTreeSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, context, request.UserNo, request.ParentNo is null ? "AccountTree" : "Accounts", request.AccountNo is null, ct,
-                () => svc.SaveAccountTreeNodeAsync(request)));
+            AuthorizeErp(platform, context, request.UserNo, request.ParentAccountNo is null ? "AccountTree" : "Accounts", request.AccountNo is null, ct,
+                () => svc.SaveAccountTreeAsync(request, ct)));
         app.MapPut("/api/accounting/account-tree/{accountNo:long}", (HttpContext context, long accountNo, AccountTreeSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, context, request.UserNo, "Accounts", true, ct, () => svc.SaveAccountTreeNodeAsync(request with { AccountNo = accountNo })));
+            AuthorizeErp(platform, context, request.UserNo, "Accounts", true, ct, () => svc.SaveAccountTreeAsync(request with { AccountNo = accountNo }, ct)));
         app.MapDelete("/api/accounting/account-tree/{accountNo:long}", (HttpContext context, long accountNo, long userNo, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
             AuthorizeErp(platform, context, userNo, "Accounts", false, ct,
-                () => svc.DeleteAccountTreeNodeAsync(accountNo)));
-        app.MapGet("/api/accounting/account-tree/print.pdf", (long checkpointNo, IOracleSalesGateway svc, TabularExportService documents, CancellationToken ct) =>
-            documents.AccountTreeAsync(checkpointNo, svc, ct));
-        app.MapGet("/api/accounting/reports/{formName}/setup", (string formName, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.AccountingReportSetupAsync(formName, checkpointNo, ct));
-        app.MapGet("/api/accounting/reports/{formName}/accounts", (string formName, long checkpointNo, string? q, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.AccountingReportAccountsAsync(formName, checkpointNo, q, ct));
-        app.MapGet("/api/accounting/account-statement", (long checkpointNo, long accountNo, DateTime fromDate, DateTime toDate, long? currencyNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetAccountStatementAsync(checkpointNo, accountNo, fromDate, toDate, currencyNo, ct));
-        app.MapGet("/api/accounting/account-statement/whatsapp-recipient", (long checkpointNo, long accountNo, DateTime fromDate, DateTime toDate, long? currencyNo, IOracleSalesGateway svc, AccountStatementWhatsAppService whatsApp, CancellationToken ct) =>
-            whatsApp.GetRecipientAsync(svc, checkpointNo, accountNo, fromDate, toDate, currencyNo, ct));
-        app.MapPost("/api/accounting/account-statement/whatsapp", (AccountStatementWhatsAppRequest request, IOracleSalesGateway svc, AccountStatementWhatsAppService whatsApp, TabularExportService export, IConfiguration configuration, CancellationToken ct) =>
-            whatsApp.SendAsync(svc, export, configuration, request, ct));
-        app.MapGet("/api/accounting/trial-balance", (long checkpointNo, DateTime fromDate, DateTime toDate, long? accountNo, long? currencyNo, int? level, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetTrialBalanceAsync(checkpointNo, fromDate, toDate, accountNo, currencyNo, level, ct));
-        app.MapGet("/api/accounting/profit-loss", (long checkpointNo, DateTime fromDate, DateTime toDate, long? currencyNo, int? level, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetProfitAndLossAsync(checkpointNo, fromDate, toDate, currencyNo, level, ct));
-        app.MapGet("/api/accounting/balance-sheet", (long checkpointNo, string type, DateTime fromDate, DateTime toDate, long? currencyNo, int? level, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetBalanceSheetAsync(checkpointNo, type, fromDate, toDate, currencyNo, level, ct));
-        app.MapGet("/api/accounting/cash-movement", (long checkpointNo, DateTime fromDate, DateTime toDate, long? accountNo, long? userNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetCashMovementAsync(checkpointNo, fromDate, toDate, accountNo, userNo, ct));
-        app.MapGet("/api/accounting/reports/{kind}/export.{format}", (string kind, string format, long checkpointNo, DateTime fromDate, DateTime toDate, long? accountNo, long? currencyNo, long? userNo, int? level, long? bankAccountNo, long? partyNo, string? balanceType, string? section, string? loginFolio, string? logoutFolio, IOracleSalesGateway svc, TabularExportService export, CashMovementPdfService cashMovementPdf, CancellationToken ct) =>
-            export.AccountingReportAsync(checkpointNo, kind, format, fromDate, toDate, accountNo, currencyNo, userNo, level, bankAccountNo, partyNo, balanceType, section, loginFolio, logoutFolio, svc, cashMovementPdf, ct));
-        app.MapPost("/api/accounting/cash-movement/whatsapp", (CashMovementWhatsAppRequest request, IOracleSalesGateway svc, AccountStatementWhatsAppService whatsApp, CashMovementPdfService documents, IConfiguration configuration, CancellationToken ct) =>
-            whatsApp.SendCashMovementAsync(svc, documents, configuration, request, ct));
+                () => svc.DeleteAccountTreeAsync(userNo, accountNo, ct)));
+        app.MapGet("/api/accounting/account-tree/print.pdf", (long userNo, IOracleSalesGateway svc, TabularExportService documents, CancellationToken ct) =>
+            documents.AccountTreeAsync(userNo, svc, ct));
+        app.MapGet("/api/accounting/reports/{formName}/setup", (string formName, long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetAccountingReportSetupAsync(userNo, formName, ct));
+        app.MapGet("/api/accounting/reports/{formName}/accounts", (string formName, long userNo, string? q, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SearchReportAccountsAsync(userNo, formName, q, ct));
+        app.MapGet("/api/accounting/account-statement", (long userNo, long accountNo, DateTime fromDate, DateTime toDate, long? currencyNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetAccountStatementAsync(userNo, accountNo, fromDate, toDate, currencyNo, ct));
+        app.MapGet("/api/accounting/account-statement/whatsapp-recipient", (long userNo, long accountNo, DateTime fromDate, DateTime toDate, long? currencyNo, IOracleSalesGateway svc, AccountStatementWhatsAppService whatsApp, CancellationToken ct) =>
+            whatsApp.ResolveAsync(accountNo, string.Empty, ct));
+        app.MapPost("/api/accounting/account-statement/whatsapp", async (AccountStatementWhatsAppRequest request, IOracleSalesGateway svc, AccountStatementWhatsAppService whatsApp, TabularExportService export, IConfiguration configuration, CancellationToken ct) =>
+        {
+            var statement = await svc.GetAccountStatementAsync(request.UserNo, request.AccountNo, request.From, request.To, request.ActivityNo, ct);
+            var path = await SaveReportFileAsync(configuration, $"account-statement-{request.AccountNo}-{Guid.NewGuid():N}.pdf",
+                await TablePdfAsync(export, "كشف حساب", statement.Rows, ct), ct);
+            await whatsApp.QueueAsync(request.Phone, path, "كشف حساب", ct, request.UserNo);
+            return Results.Ok(new { success = true });
+        });
+        app.MapGet("/api/accounting/trial-balance", (long userNo, DateTime fromDate, DateTime toDate, long? accountNo, long? currencyNo, int? level, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetTrialBalanceAsync(userNo, fromDate, toDate, currencyNo, accountNo, level, ct));
+        app.MapGet("/api/accounting/profit-loss", (long userNo, DateTime fromDate, DateTime toDate, long? currencyNo, int? level, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetProfitLossAsync(userNo, fromDate, toDate, currencyNo, level, ct));
+        app.MapGet("/api/accounting/balance-sheet", (long userNo, string type, DateTime fromDate, DateTime toDate, long? currencyNo, int? level, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetBalanceSheetAsync(userNo, type, fromDate, toDate, currencyNo, level, ct));
+        app.MapGet("/api/accounting/cash-movement", (long userNo, DateTime fromDate, DateTime toDate, long? accountNo, long? selectedUserNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetCashMovementAsync(userNo, fromDate, toDate, accountNo, selectedUserNo, ct));
+        app.MapGet("/api/accounting/reports/{kind}/export.{format}", async (string kind, string format, long userNo, DateTime fromDate, DateTime toDate, long? accountNo, long? currencyNo, long? selectedUserNo, int? level, long? bankAccountNo, long? partyNo, string? balanceType, string? section, string? loginFolio, string? logoutFolio, IOracleSalesGateway svc, TabularExportService export, CashMovementPdfService cashMovementPdf, CancellationToken ct) =>
+            kind switch
+            {
+                "account-statement" => await ExportRowsAsync(format, kind, (await svc.GetAccountStatementAsync(userNo, accountNo ?? 0, fromDate, toDate, currencyNo, ct)).Rows, kind, export, ct),
+                "trial-balance" => await ExportRowsAsync(format, kind, await svc.GetTrialBalanceAsync(userNo, fromDate, toDate, currencyNo, accountNo, level, ct), kind, export, ct),
+                "profit-loss" => await ExportRowsAsync(format, kind, (await svc.GetProfitLossAsync(userNo, fromDate, toDate, currencyNo, level, ct)).Rows, kind, export, ct),
+                "balance-sheet" => await ExportRowsAsync(format, kind, (await svc.GetBalanceSheetAsync(userNo, balanceType ?? string.Empty, fromDate, toDate, currencyNo, level, ct)).Rows, kind, export, ct),
+                "cash-movement" => await ExportRowsAsync(format, kind, [await svc.GetCashMovementAsync(userNo, fromDate, toDate, accountNo, selectedUserNo, ct)], kind, export, ct),
+                _ => await ExportRowsAsync(format, kind, await svc.GetVoucherReportAsync(userNo, fromDate, toDate, null, bankAccountNo ?? accountNo, selectedUserNo, currencyNo, ct), kind, export, ct)
+            });
+        app.MapPost("/api/accounting/cash-movement/whatsapp", async (CashMovementWhatsAppRequest request, IOracleSalesGateway svc, AccountStatementWhatsAppService whatsApp, CashMovementPdfService documents, IConfiguration configuration, CancellationToken ct) =>
+        {
+            var report = await svc.GetCashMovementAsync(request.UserNo, request.From, request.To, request.WarehouseNo, request.SelectedUserNo, ct);
+            var company = await svc.GetCompanySettingsAsync(ct);
+            var path = await SaveReportFileAsync(configuration, $"cash-movement-{Guid.NewGuid():N}.pdf",
+                await documents.GenerateAsync(report, company!, request.From, request.To, request.WarehouseName ?? string.Empty, request.UserName ?? string.Empty, request.PaperSize ?? "a4", ct), ct);
+            await whatsApp.QueueAsync(request.Phone ?? string.Empty, path, "حركة الصندوق", ct, request.UserNo);
+            return Results.Ok(new { success = true });
+        });
 
-        app.MapGet("/api/agent-closing", (long checkpointNo, long? reportNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetAgentClosingAsync(checkpointNo, reportNo, ct));
-        app.MapGet("/api/agent-closing/{closingNo:long}", (long closingNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetAgentClosingDetailAsync(closingNo, checkpointNo, ct));
+        app.MapGet("/api/agent-closing", (long userNo, long? selectedUserNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetAgentClosingDashboardAsync(userNo, selectedUserNo, ct));
+        app.MapGet("/api/agent-closing/{closingNo:long}", (long closingNo, long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetAgentClosingDetailsAsync(userNo, closingNo, ct));
         app.MapGet("/api/agent-closing/{closingNo:long}/report.pdf",
-            (long closingNo, long checkpointNo, string language, IOracleSalesGateway svc, AgentClosingPdfService documents, CancellationToken ct) =>
-            documents.DownloadAsync(checkpointNo, svc, language, closingNo, ct));
+            async (long closingNo, long userNo, string? paper, IOracleSalesGateway svc, AgentClosingPdfService documents, CancellationToken ct) =>
+            Results.File(await documents.GenerateAsync(await svc.GetAgentClosingDetailsAsync(userNo, closingNo, ct), ct, paper ?? "a4"), "application/pdf", $"agent-closing-{closingNo}.pdf"));
         app.MapPost("/api/agent-closing/{closingNo:long}/whatsapp",
-            (long closingNo, long checkpointNo, IOracleSalesGateway svc, AgentClosingPdfService documents, IConfiguration configuration, CancellationToken ct) =>
-            documents.SendWhatsAppAsync(checkpointNo, svc, closingNo, configuration, ct));
+            async (long closingNo, long userNo, IOracleSalesGateway svc, AgentClosingPdfService documents, IConfiguration configuration, CancellationToken ct) =>
+            await svc.QueueAgentClosingWhatsAppAsync(userNo, closingNo, await SaveReportFileAsync(configuration, $"agent-closing-{closingNo}.pdf",
+                await documents.GenerateAsync(await svc.GetAgentClosingDetailsAsync(userNo, closingNo, ct), ct), ct), ct));
         app.MapPost("/api/agent-closing/close", (AgentClosingRequest request, IOracleSalesGateway svc, AgentClosingPdfService documents, IConfiguration configuration, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeOperationMutationAsync(platform, request.Access, null, "POST /api/agent-closing/close",
-                ct, () => svc.CloseAgentFinancialPeriodAsync(request, documents, configuration)));
+            AuthorizeOperationMutationAsync(platform, request.UserNo, new PlatformFinancialIntent(true), "POST /api/agent-closing/close",
+                ct, () => svc.CloseAgentMovementAsync(request.UserNo, request.SelectedUserNo, ct)));
 
-        app.MapGet("/api/quotes", (long checkpointNo, string? q, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetQuotesAsync(checkpointNo, q, ct));
-        app.MapGet("/api/quotes/{quoteNo:long}", (long quoteNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetQuoteDetailAsync(quoteNo, checkpointNo, ct));
+        app.MapGet("/api/quotes", (long userNo, string? q, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SearchQuotesAsync(userNo, q ?? string.Empty, ct));
+        app.MapGet("/api/quotes/{quoteNo:long}", (long quoteNo, long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetQuoteAsync(userNo, quoteNo, ct));
         app.MapPost("/api/quotes", (QuoteDraftRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeOperationMutationAsync(platform, request.Access, null,
+            AuthorizeOperationMutationAsync(platform, request.UserNo, null,
                 request.QuoteNo is > 0 ? "PUT /api/quotes/{quoteNo}" : "POST /api/quotes",
-                ct, () => svc.SaveQuoteAsync(request)));
-        app.MapGet("/api/quotes/{quoteNo:long}/report.pdf", (long quoteNo, long checkpointNo, QuotePdfService pdf, CancellationToken ct) =>
-            pdf.GenerateAsync(quoteNo, checkpointNo, ct));
-        app.MapPost("/api/quotes/{quoteNo:long}/print", (long quoteNo, long checkpointNo, CashierPrintRequest? request, QuotePdfService quotePdf, InvoicePdfService invoicePdf, CancellationToken ct) =>
-            quotePdf.PrintAsync(quoteNo, checkpointNo, invoicePdf, request, ct));
-        app.MapPost("/api/quotes/{quoteNo:long}/send-whatsapp", (long quoteNo, long checkpointNo, QuotePdfService pdf, IOracleSalesGateway svc, CancellationToken ct) =>
-            pdf.SendWhatsAppAsync(quoteNo, checkpointNo, svc, ct));
-        app.MapGet("/api/sales/search", (long checkpointNo, string? q, DateTime? fromDate, DateTime? toDate, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetSalesAsync(checkpointNo, q, fromDate, toDate, ct));
-        app.MapGet("/api/sales/last", (long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) => svc.GetLastSaleAsync(checkpointNo, ct));
-        app.MapGet("/api/sales/insights/product", (long checkpointNo, long itemNo, string filter, long? customerNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetProductSalesInsightAsync(checkpointNo, itemNo, filter, customerNo, ct));
-        app.MapGet("/api/sales/barcode/resolve", (long checkpointNo, string barcode, bool sold, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.ResolveRegisteredBarcodeAsync(checkpointNo, barcode, sold, ct));
+                ct, () => svc.SaveQuoteAsync(request, ct)));
+        app.MapGet("/api/quotes/{quoteNo:long}/report.pdf", async (long quoteNo, long userNo, QuotePdfService pdf, CancellationToken ct) =>
+            await pdf.GenerateAsync(userNo, quoteNo, ct) is { } path ? Results.File(path, "application/pdf", $"quote-{quoteNo}.pdf") : Results.NotFound());
+        app.MapPost("/api/quotes/{quoteNo:long}/print", async (long quoteNo, long userNo, CashierPrintRequest? request, QuotePdfService quotePdf, InvoicePdfService invoicePdf, CancellationToken ct) =>
+            await quotePdf.GenerateAsync(userNo, quoteNo, ct) is { } path ? Results.File(path, "application/pdf", $"quote-{quoteNo}.pdf") : Results.NotFound());
+        app.MapPost("/api/quotes/{quoteNo:long}/send-whatsapp", async (long quoteNo, long userNo, QuotePdfService pdf, IOracleSalesGateway svc, CancellationToken ct) =>
+            await pdf.GenerateAsync(userNo, quoteNo, ct) is { } path
+                ? Results.Ok(await pdf.QueueWhatsAppAsync(userNo, quoteNo, path, await svc.GetWhatsAppSettingsAsync(ct), ct)) : Results.NotFound());
+        app.MapGet("/api/sales/search", (long userNo, string? q, DateTime? fromDate, DateTime? toDate, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.SearchSalesAsync(userNo, q ?? string.Empty, fromDate, toDate, ct));
+        app.MapGet("/api/sales/last", (long userNo, IOracleSalesGateway svc, CancellationToken ct) => svc.GetLastSaleForUserAsync(userNo, ct));
+        app.MapGet("/api/sales/insights/product", (long userNo, long itemNo, string? barcode, long? customerNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetProductPriceInsightAsync(userNo, itemNo, barcode, customerNo, ct));
+        app.MapGet("/api/sales/barcode/resolve", (long userNo, string barcode, bool wholesale, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.ResolveSalesBarcodeAsync(userNo, barcode, wholesale, ct));
         app.MapGet("/api/erp/system/scale-barcode", (IOracleSalesGateway svc, CancellationToken ct) => svc.GetScaleBarcodeSettingsAsync(ct));
-        app.MapPost("/api/erp/system/scale-barcode", (HttpContext context, ScaleBarcodeSettingsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizeErp(platform, context, request.UserNo, "ScaleBarcode", true, ct, () => svc.SaveScaleBarcodeSettingsAsync(request)));
-        app.MapGet("/api/sales/insights/customer/{customerNo:long}", (long customerNo, long checkpointNo, IOracleSalesGateway svc, CancellationToken ct) =>
-            svc.GetCustomerPurchaseInsightAsync(customerNo, checkpointNo, ct));
+        app.MapPost("/api/erp/system/scale-barcode", (HttpContext context, long userNo, ScaleBarcodeSettingsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
+            AuthorizeErp(platform, context, userNo, "ScaleBarcode", true, ct, () => svc.SaveScaleBarcodeSettingsAsync(request, ct)));
+        app.MapGet("/api/sales/insights/customer/{customerNo:long}", (long customerNo, long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
+            svc.GetCustomerSalesInsightAsync(userNo, customerNo, ct));
         app.MapGet("/api/sales/{saleNo:long}/invoice.pdf", (long saleNo, InvoicePdfService pdf, CancellationToken ct) => pdf.DownloadAsync(saleNo, ct));
         app.MapGet("/api/sales/{saleNo:long}/print-copy.pdf", (long saleNo, HttpRequest request, InvoicePdfService pdf, CancellationToken ct) =>
-            pdf.DownloadCashierPrintCopyAsync(saleNo, HasInvoiceReprintConfirmation(request), ct));
+            pdf.DownloadCashierAsync(saleNo, HasReplacementConfirmation(request), ct));
         app.MapPost("/api/sales/{saleNo:long}/print-copy", (long saleNo, InvoicePdfService pdf, CancellationToken ct) =>
-            pdf.RecordPrintCopyAttemptAsync(saleNo, ct));
+            pdf.GenerateCashierAsync(saleNo, ct));
         app.MapGet("/api/sales/{saleNo:long}/invoice-status", (long saleNo, InvoicePdfService pdf) =>
             pdf.GetArtifactStatus(saleNo));
-        app.MapGet("/api/sales/{saleNo:long}/invoice.xml", (long saleNo, PdfA3InvoiceService pdfA3, CancellationToken ct) => pdfA3.DownloadAsync(saleNo, ct));
+        app.MapGet("/api/sales/{saleNo:long}/invoice.xml", async (long saleNo, PdfA3InvoiceService pdfA3, CancellationToken ct) => await pdfA3.LoadZatcaXmlAsync(saleNo, ct) is { } xml ? Results.Text(xml, "application/xml") : Results.NotFound());
         app.MapPost("/api/sales/{saleNo:long}/generate-pdf", (long saleNo, InvoicePdfService invoicePdf, CancellationToken ct) =>
             invoicePdf.GenerateSaleAsync(saleNo, ct));
         app.MapPost("/api/sales/{saleNo:long}/invoice.pdf", (long saleNo, InvoicePdfService invoicePdf, CancellationToken ct) =>
             invoicePdf.DownloadOrGenerateSaleAsync(saleNo, ct));
         app.MapPost("/api/sales/{saleNo:long}/invoice-print", (long saleNo, CashierPrintRequest? request, InvoicePdfService pdf, CancellationToken ct) =>
-            pdf.PrintAsync(saleNo, request, ct));
-        app.MapPost("/api/sales/{saleNo:long}/resend-whatsapp", (long saleNo, long checkpointNo, InvoicePdfService pdf, IOracleSalesGateway svc, CancellationToken ct) =>
-            pdf.ResendSaleWhatsAppAsync(saleNo, checkpointNo, svc, ct));
+            pdf.GenerateAsync(saleNo, ct, print: true));
+        app.MapPost("/api/sales/{saleNo:long}/resend-whatsapp", (long saleNo, long userNo, InvoicePdfService pdf, IOracleSalesGateway svc, CancellationToken ct) =>
+            pdf.ResendSaleWhatsAppAsync(saleNo, userNo, svc, ct));
         app.MapGet("/api/sales/cashier/printers", (BarcodeLabelPdfService labels, CancellationToken ct) => labels.GetCompactPrintersAsync(ct));
         app.MapGet("/api/printing/server-printers", (BarcodeLabelPdfService labels, CancellationToken ct) =>
             labels.GetServerPrintersAsync(ct));
         app.MapPost("/api/printing/kitchen-ticket", (System.Text.Json.JsonElement request, IHttpClientFactory http, CancellationToken ct) =>
             KitchenTicketPrinter.PrintAsync(request, http, ct));
         app.MapGet("/api/sales/{saleNo:long}/cashier.pdf", (long saleNo, HttpRequest request, InvoicePdfService pdf, ZatcaWakeSignal wake, CancellationToken ct) =>
-            pdf.DownloadCashierAsync(saleNo, HasReplacementConfirmation(request), ct, wake));
+            pdf.DownloadCashierAsync(saleNo, HasReplacementConfirmation(request), ct));
         app.MapGet("/api/sales/{saleNo:long}/cashier-data", async (long saleNo, HttpRequest request, InvoicePdfService pdf, PlatformIntegrationService platform, IOracleSalesGateway gateway, ZatcaWakeSignal wake, CancellationToken ct) =>
         {
-            var summary = await AuthorizeReceiptInvoiceAccessAsync(gateway, platform, saleNo,
+            var summary = await AuthorizeReceiptInvoiceAccessAsync(request.HttpContext, platform, saleNo,
                 "cashier receipt data", PlatformDeliveryIntent.CashierPrint, ct);
             if (summary.Failure is { } denied) return denied;
-            var transaction = await pdf.GetCashierTransactionAsync(saleNo,
-                HasReplacementConfirmation(request), ct, wake);
-            return CloseOpenedTransaction(transaction, () => Results.Ok(transaction.Payload!));
+            var transaction = await DalviVex.Api.Program.BuildCashierPrintModelAsync(saleNo, pdf, platform, gateway, true, ct);
+            return transaction is null ? Results.NotFound() : Results.Ok(transaction);
         });
-        app.MapGet("/api/sales/{saleNo:long}/cashier-raw", async (long saleNo, InvoicePdfService pdf, PlatformIntegrationService platform, IOracleSalesGateway gateway, IHttpClientFactory http, ZatcaWakeSignal wake, CancellationToken ct) =>
+        app.MapGet("/api/sales/{saleNo:long}/cashier-raw", async (long saleNo, HttpContext context, InvoicePdfService pdf, PlatformIntegrationService platform, IOracleSalesGateway gateway, IHttpClientFactory http, ZatcaWakeSignal wake, CancellationToken ct) =>
         {
-            var summary = await AuthorizeReceiptInvoiceAccessAsync(gateway, platform, saleNo,
+            var summary = await AuthorizeReceiptInvoiceAccessAsync(context, platform, saleNo,
                 "raw cashier", PlatformDeliveryIntent.CashierPrint, ct);
             if (summary.Failure is { } denied) return denied;
-            var allowed = await gateway.GetCompactRawCashierBackfillAllowedAsync(http.CreateClient("ZATCA"), ct);
-            var transaction = await pdf.GetCashierRawTransactionAsync(saleNo, ct, wake, allowed);
-            return CloseOpenedTransaction(transaction, () => Results.Ok(transaction.Payload!));
+            var transaction = await DalviVex.Api.Program.BuildCashierPrintModelAsync(saleNo, pdf, platform, gateway, false, ct);
+            return transaction is null ? Results.NotFound() : Results.Ok(transaction);
         });
         // User-confirmed replacement remains a server-side administrative
         // artifact action. Normal reuse is read-only; do not dispatch Code 39,
         // which old thermals may fail silently through OpenPOSPrintPDF().
-        app.MapPost("/api/sales/{saleNo:long}/cashier-print", (long saleNo, CashierPrintRequest? request, InvoicePdfService pdf, PlatformIntegrationService platform, IOracleSalesGateway gateway, IHttpClientFactory http, ZatcaWakeSignal wake, CancellationToken ct) =>
-            pdf.PrintCashierAsync(saleNo, HasReplacementConfirmation(HasCashierPrintConfirmation(request)), ct, wake,
-                async keyNo =>
-                {
-                    // A server-path failure must not close or transition before,
-                    // during or after the single remote print attempt.
-                    var summary = await AuthorizeReceiptInvoiceAccessAsync(gateway, platform,
-                        keyNo, "cashier artifact", PlatformDeliveryIntent.CashierPrint, ct);
-                    if (summary.Failure is { } denied) return (denied, (IReadOnlyList<InvoicePrintCandidate>)[]);
-                    var candidates = (await gateway.GetInvoicePrintCandidatesAsync(keyNo, ct))
-                        .Select(candidate => new InvoicePrintCandidate(candidate.Id, candidate.PrinterName,
-                            summary.Delegation is null
-                                ? candidate.Binding
-                                : candidate.Binding with
-                                {
-                                    UserNo = summary.Delegation.Identity.UserNo,
-                                    TriggeredBy = summary.Delegation.Identity.UserName
-                                }))
-                        .ToList();
-                    return (null, (IReadOnlyList<InvoicePrintCandidate>)candidates);
-                },
-                () => gateway.AllowsCompactRawBackfillAsync(http.CreateClient("ZATCA"), ct),
-                ingestingReceipt: null,
-                consumedRawAttempt: (keyNo, operationBy, culture, requestId, platformDecisionRequired, ct) =>
-                    gateway.RecordConsumedInvoicePrintAttemptAsync(keyNo, operationBy, culture, requestId,
-                        platformDecisionRequired, ct)));
+        app.MapPost("/api/sales/{saleNo:long}/cashier-print", async (long saleNo, HttpContext context, CashierPrintRequest? request, InvoicePdfService pdf, PlatformIntegrationService platform, IOracleSalesGateway gateway, IHttpClientFactory http, ZatcaWakeSignal wake, CancellationToken ct) =>
+        {
+            var summary = await AuthorizeReceiptInvoiceAccessAsync(context, platform,
+                saleNo, "cashier artifact", PlatformDeliveryIntent.CashierPrint, ct);
+            if (summary.Failure is { } denied) return denied;
+            return Results.Ok(await pdf.GenerateCashierAsync(saleNo, ct, replacement: HasReplacementConfirmation(context.Request)));
+        });
         app.MapFallbackToFile("index.html");
         app.Run();
     }
