@@ -769,9 +769,6 @@ internal partial class Program
             SaleDraftRequest request,
             IOracleSalesGateway svc,
             ZatcaWakeSignal zatcaWakeSignal,
-            ZatcaRepository zatcaRepository,
-            ZatcaDocumentBuilder zatcaDocuments,
-            ZatcaProductionSubmissionService zatcaProduction,
             WhatsAppOperationNotifier whatsAppWake,
             PlatformIntegrationService platform,
             CancellationToken ct) =>
