@@ -1,0 +1,88 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+
+namespace DalviVex.Api.Tests;
+
+// The start (src/zenvovel-api/Program.cs) over HTTP: a fresh database migrated at start, the platform stand-in.
+public sealed class ApiStartTests(PlatformStub platform) : IClassFixture<PlatformStub>
+{
+    private sealed class Api(string connectionString, string platformUrl) : WebApplicationFactory<global::Program>
+    {
+        protected override void ConfigureWebHost(IWebHostBuilder builder) =>
+            builder.ConfigureAppConfiguration((_, configuration) => configuration.AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["PostgreSQL:ConnectionString"] = connectionString,
+                ["Platform:BaseUrl"] = platformUrl
+            }));
+    }
+
+    private static async Task<HttpClient> SignInAsync(HttpClient client)
+    {
+        using var login = await client.PostAsJsonAsync("/api/auth/login", new { userName = "1", password = "1357" });
+        Assert.Equal(HttpStatusCode.OK, login.StatusCode);
+        var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("sessionToken").GetString();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return client;
+    }
+
+    [Fact]
+    public async Task Starts_and_migrates_a_fresh_database()
+    {
+        await using var database = await TestDatabase.CreateAsync();
+        await using var api = new Api(database.ConnectionString, platform.Url);
+        var client = await SignInAsync(api.CreateClient());
+
+        var status = await client.GetFromJsonAsync<JsonElement>("/api/system/database-migrations/status");
+
+        Assert.True(status.GetProperty("ready").GetBoolean());
+        Assert.Equal(JsonValueKind.Null, status.GetProperty("error").ValueKind);
+    }
+
+    [Fact]
+    public async Task A_signed_in_token_opens_a_protected_route_and_no_token_is_refused()
+    {
+        await using var database = await TestDatabase.CreateAsync();
+        await using var api = new Api(database.ConnectionString, platform.Url);
+        var anonymous = api.CreateClient();
+        var client = await SignInAsync(api.CreateClient());
+
+        using var open = await client.GetAsync("/api/erp/parties/setup?userNo=1");
+        using var refused = await anonymous.GetAsync("/api/erp/parties/setup?userNo=1");
+
+        Assert.Equal(HttpStatusCode.OK, open.StatusCode);
+        Assert.Equal(1, (await open.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("defaultActivityNo").GetInt64());
+        Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+    }
+
+    [Fact]
+    public async Task A_gated_mutation_is_refused_with_the_platforms_answer()
+    {
+        await using var database = await TestDatabase.CreateAsync();
+        await using var api = new Api(database.ConnectionString, platform.Url);
+        var client = await SignInAsync(api.CreateClient());
+
+        using var receipt = await client.PostAsJsonAsync("/api/receipts", new { requestId = "r1", userNo = 1, customerNo = 1, amount = 5m });
+
+        Assert.Equal(HttpStatusCode.PaymentRequired, receipt.StatusCode);
+        Assert.Equal("لا يوجد اشتراك مدفوع لهذا التثبيت.", (await receipt.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("detail").GetString());
+    }
+
+    [Fact]
+    public async Task A_form_without_the_users_right_is_refused()
+    {
+        await using var database = await TestDatabase.CreateAsync();
+        await using var api = new Api(database.ConnectionString, platform.Url);
+        var client = await SignInAsync(api.CreateClient());
+
+        // A fresh install gives user 1 no right on the Customers window.
+        using var party = await client.PostAsJsonAsync("/api/erp/parties", new { userNo = 1, partyType = 0, name = "Test" });
+
+        Assert.Equal(HttpStatusCode.Forbidden, party.StatusCode);
+        Assert.Equal("ليس لديك صلاحية على هذه الشاشة.", (await party.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("detail").GetString());
+    }
+}
