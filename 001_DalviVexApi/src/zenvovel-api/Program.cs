@@ -1004,9 +1004,9 @@ internal partial class Program
             svc.GetCustomerSalesInsightAsync(userNo, customerNo, ct));
         app.MapGet("/api/sales/{saleNo:long}/invoice.pdf", (long saleNo, InvoicePdfService pdf, CancellationToken ct) => pdf.DownloadAsync(saleNo, ct));
         app.MapGet("/api/sales/{saleNo:long}/print-copy.pdf", (long saleNo, HttpRequest request, InvoicePdfService pdf, CancellationToken ct) =>
-            pdf.DownloadCashierAsync(saleNo, HasReplacementConfirmation(request), ct));
+            pdf.DownloadCashierPrintCopyAsync(saleNo, HasReplacementConfirmation(request), ct));
         app.MapPost("/api/sales/{saleNo:long}/print-copy", (long saleNo, InvoicePdfService pdf, CancellationToken ct) =>
-            pdf.GenerateCashierAsync(saleNo, ct));
+            pdf.RecordPrintCopyAttemptAsync(saleNo, ct));
         app.MapGet("/api/sales/{saleNo:long}/invoice-status", (long saleNo, InvoicePdfService pdf) =>
             pdf.GetArtifactStatus(saleNo));
         app.MapGet("/api/sales/{saleNo:long}/invoice.xml", async (long saleNo, PdfA3InvoiceService pdfA3, CancellationToken ct) => await pdfA3.LoadZatcaXmlAsync(saleNo, ct) is { } xml ? Results.Text(xml, "application/xml") : Results.NotFound());
@@ -1015,7 +1015,7 @@ internal partial class Program
         app.MapPost("/api/sales/{saleNo:long}/invoice.pdf", (long saleNo, InvoicePdfService invoicePdf, CancellationToken ct) =>
             invoicePdf.DownloadOrGenerateSaleAsync(saleNo, ct));
         app.MapPost("/api/sales/{saleNo:long}/invoice-print", (long saleNo, CashierPrintRequest? request, InvoicePdfService pdf, CancellationToken ct) =>
-            pdf.GenerateAsync(saleNo, ct, print: true));
+            pdf.PrintAsync(saleNo, request, ct));
         app.MapPost("/api/sales/{saleNo:long}/resend-whatsapp", (long saleNo, long userNo, InvoicePdfService pdf, IOracleSalesGateway svc, CancellationToken ct) =>
             pdf.ResendSaleWhatsAppAsync(saleNo, userNo, svc, ct));
         app.MapGet("/api/sales/cashier/printers", (BarcodeLabelPdfService labels, CancellationToken ct) => labels.GetCompactPrintersAsync(ct));
@@ -1024,14 +1024,15 @@ internal partial class Program
         app.MapPost("/api/printing/kitchen-ticket", (System.Text.Json.JsonElement request, IHttpClientFactory http, CancellationToken ct) =>
             KitchenTicketPrinter.PrintAsync(request, http, ct));
         app.MapGet("/api/sales/{saleNo:long}/cashier.pdf", (long saleNo, HttpRequest request, InvoicePdfService pdf, ZatcaWakeSignal wake, CancellationToken ct) =>
-            pdf.DownloadCashierAsync(saleNo, HasReplacementConfirmation(request), ct));
+            pdf.DownloadCashierAsync(saleNo, HasReplacementConfirmation(request), ct, wake));
         app.MapGet("/api/sales/{saleNo:long}/cashier-data", async (long saleNo, HttpRequest request, InvoicePdfService pdf, PlatformIntegrationService platform, IOracleSalesGateway gateway, ZatcaWakeSignal wake, CancellationToken ct) =>
         {
             var summary = await AuthorizeReceiptInvoiceAccessAsync(request.HttpContext, platform, saleNo,
                 "cashier receipt data", PlatformDeliveryIntent.CashierPrint, ct);
             if (summary.Failure is { } denied) return denied;
-            var transaction = await DalviVex.Api.Program.BuildCashierPrintModelAsync(saleNo, pdf, platform, gateway, true, ct);
-            return transaction is null ? Results.NotFound() : Results.Ok(transaction);
+            var transaction = await pdf.GetCashierTransactionAsync(saleNo,
+                HasReplacementConfirmation(request), ct, wake);
+            return transaction.Payload is null ? Results.NotFound() : Results.Ok(transaction.Payload);
         });
         app.MapGet("/api/sales/{saleNo:long}/cashier-raw", async (long saleNo, HttpContext context, InvoicePdfService pdf, PlatformIntegrationService platform, IOracleSalesGateway gateway, IHttpClientFactory http, ZatcaWakeSignal wake, CancellationToken ct) =>
         {
@@ -1044,12 +1045,16 @@ internal partial class Program
         // User-confirmed replacement remains a server-side administrative
         // artifact action. Normal reuse is read-only; do not dispatch Code 39,
         // which old thermals may fail silently through OpenPOSPrintPDF().
-        app.MapPost("/api/sales/{saleNo:long}/cashier-print", async (long saleNo, HttpContext context, CashierPrintRequest? request, InvoicePdfService pdf, PlatformIntegrationService platform, IOracleSalesGateway gateway, IHttpClientFactory http, ZatcaWakeSignal wake, CancellationToken ct) =>
+        app.MapPost("/api/sales/{saleNo:long}/cashier-print", async (long saleNo, HttpContext context, CashierPrintRequest? request, InvoicePdfService pdf, BarcodeLabelPdfService labels, PlatformIntegrationService platform, IOracleSalesGateway gateway, IHttpClientFactory http, ZatcaWakeSignal wake, CancellationToken ct) =>
         {
             var summary = await AuthorizeReceiptInvoiceAccessAsync(context, platform,
                 saleNo, "cashier artifact", PlatformDeliveryIntent.CashierPrint, ct);
             if (summary.Failure is { } denied) return denied;
-            return Results.Ok(await pdf.GenerateCashierAsync(saleNo, ct, replacement: HasReplacementConfirmation(context.Request)));
+            return await pdf.PrintCashierAsync(saleNo, HasReplacementConfirmation(context.Request), ct, wake,
+                async keyNo => (null, (await labels.GetCompactPrintersAsync(ct))
+                    .Select((printer, index) => new InvoicePrintCandidate(index + 1, printer,
+                        new InvoicePrintBinding((long)context.Items["AuthenticatedUserNo"]!, null)))
+                    .ToList()));
         });
         app.MapFallbackToFile("index.html");
         app.Run();
