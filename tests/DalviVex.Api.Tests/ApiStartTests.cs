@@ -13,8 +13,10 @@ public sealed class ApiStartTests(PlatformStub platform) : IClassFixture<Platfor
 {
     private sealed class Api(string connectionString, string platformUrl) : WebApplicationFactory<global::Program>
     {
+        // LocalPreview keeps the scheduled workers (backups, Drive, WhatsApp) out: they share this process's App_Data
+        // settings with the backup tests.
         protected override void ConfigureWebHost(IWebHostBuilder builder) =>
-            builder.ConfigureAppConfiguration((_, configuration) => configuration.AddInMemoryCollection(new Dictionary<string, string?>
+            builder.UseSetting("LocalPreview", "true").ConfigureAppConfiguration((_, configuration) => configuration.AddInMemoryCollection(new Dictionary<string, string?>
             {
                 ["PostgreSQL:ConnectionString"] = connectionString,
                 ["Platform:BaseUrl"] = platformUrl
