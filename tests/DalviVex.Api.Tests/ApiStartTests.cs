@@ -75,16 +75,15 @@ public sealed class ApiStartTests(PlatformStub platform) : IClassFixture<Platfor
     }
 
     [Fact]
-    public async Task A_form_without_the_users_right_is_refused()
+    public async Task A_mutation_on_behalf_of_another_user_than_the_signed_in_one_is_refused()
     {
         await using var database = await TestDatabase.CreateAsync();
         await using var api = new Api(database.ConnectionString, platform.Url);
         var client = await SignInAsync(api.CreateClient());
 
-        // A fresh install gives user 1 no right on the Customers window.
-        using var party = await client.PostAsJsonAsync("/api/erp/parties", new { userNo = 1, partyType = 0, name = "Test" });
+        using var party = await client.PostAsJsonAsync("/api/erp/parties", new { userNo = 2, partyType = 3, name = "Test" });
 
         Assert.Equal(HttpStatusCode.Forbidden, party.StatusCode);
-        Assert.Equal("ليس لديك صلاحية على هذه الشاشة.", (await party.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("detail").GetString());
+        Assert.Equal("هوية المستخدم لا تطابق الجلسة.", (await party.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString());
     }
 }

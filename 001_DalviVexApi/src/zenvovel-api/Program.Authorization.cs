@@ -2,7 +2,6 @@ using System.Text.Json;
 using DalviVex.Api;
 using DalviVex.Api.Contracts;
 using DalviVex.Api.Data;
-using Npgsql;
 
 // Helpers the start's parts call by these names; each does its job through the declared code.
 internal partial class Program
@@ -18,33 +17,29 @@ internal partial class Program
     // backend's first-run routes: EvtaRo's IsLoopback does the job.
     internal static bool IsLocalRequest(HttpContext context) => DalviVex.Api.Program.IsLoopback(context);
 
-    // An ERP form's mutation: the signed-in user (AccountSecurityHttp's session) with the form's right, then the platform's check.
+    // An ERP form's mutation: the signed-in user (AccountSecurityHttp's session), then the platform's check on the feature;
+    // the gateway member checks the user's right on its own window (FORM_PERMISSION_DENIED).
     private static Task<IResult> AuthorizeErp<T>(PlatformIntegrationService platform, HttpContext context, long userNo, string formName, bool insert, CancellationToken ct, Func<Task<T>> action) =>
-        AuthorizeFormAsync(platform, context, userNo, formName, insert ? "insert" : "update", ct, action);
+        AuthorizeFormAsync(platform, context, userNo, formName, ct, action);
 
-    // The manager's forms (VAT, users, permissions, ...): the same checks with the form's update right.
+    // The manager's forms (VAT, users, permissions, ...): the same checks.
     private static Task<IResult> AuthorizePrivilegedErp<T>(PlatformIntegrationService platform, HttpContext context, long userNo, string formName, CancellationToken ct, Func<Task<T>> action) =>
-        AuthorizeFormAsync(platform, context, userNo, formName, "update", ct, action);
+        AuthorizeFormAsync(platform, context, userNo, formName, ct, action);
 
     private static Task<IResult> AuthorizePrivilegedErp(PlatformIntegrationService platform, HttpContext context, long userNo, string formName, CancellationToken ct, Func<Task> action) =>
-        AuthorizeFormAsync(platform, context, userNo, formName, "update", ct, async () => { await action(); return new { success = true }; });
+        AuthorizeFormAsync(platform, context, userNo, formName, ct, async () => { await action(); return new { success = true }; });
 
     private static Task<IResult> AuthorizeErp(PlatformIntegrationService platform, HttpContext context, long userNo, string formName, bool insert, CancellationToken ct, Func<Task> action) =>
-        AuthorizeFormAsync(platform, context, userNo, formName, insert ? "insert" : "delete", ct, async () => { await action(); return new { success = true }; });
+        AuthorizeFormAsync(platform, context, userNo, formName, ct, async () => { await action(); return new { success = true }; });
 
-    private static async Task<IResult> AuthorizeFormAsync<T>(PlatformIntegrationService platform, HttpContext context, long userNo, string formName, string permission, CancellationToken ct, Func<Task<T>> action)
+    private static async Task<IResult> AuthorizeFormAsync<T>(PlatformIntegrationService platform, HttpContext context, long userNo, string feature, CancellationToken ct, Func<Task<T>> action)
     {
         if (context.Items["AuthenticatedUserNo"] is not long sessionUserNo || sessionUserNo != userNo)
             return Results.Unauthorized();
-        await using (var cn = new NpgsqlConnection(context.RequestServices.GetRequiredService<IConfiguration>()["PostgreSQL:ConnectionString"]))
-        {
-            await cn.OpenAsync(ct);
-            try { await OracleSalesGateway.RequireFormPermissionAsync(cn, userNo, formName, permission, ct); }
-            catch (UnauthorizedAccessException) { return Results.Problem("ليس لديك صلاحية على هذه الشاشة.", statusCode: StatusCodes.Status403Forbidden); }
-        }
-        var access = await platform.AuthorizeEndpointAsync(userNo, true, formName, false, $"{context.Request.Method} {context.Request.Path}", ct);
+        var access = await platform.AuthorizeEndpointAsync(userNo, true, feature, false, $"{context.Request.Method} {context.Request.Path}", ct);
         if (!access.IsAllowed) return access.Failure!;
-        return Results.Ok(await action());
+        try { return Results.Ok(await action()); }
+        catch (UnauthorizedAccessException) { return Results.Problem("ليس لديك صلاحية على هذه الشاشة.", statusCode: StatusCodes.Status403Forbidden); }
     }
 
     // The platform's check first; when it refuses, the route returns its answer.
