@@ -163,13 +163,7 @@ UPDATE FWATIR_SALE SET F_DELETE=0 WHERE FS_NO=:F AND TYPE_OP=9
                 await VerifySalesAccountingEntryAsync(cn, tx, no, ct);
             }
             await ValidateZatcaInvoiceBeforeCommitAsync(cn, tx, no, ct);
-            await using (var zatca = cn.CreateCommand())
-            {
-                zatca.Transaction = tx;
-                zatca.CommandText = "SELECT PRITEZO.ENQUEUE_ZATCA_INVOICE(:F)";
-                zatca.Parameters.Add("F", NpgsqlDbType.Numeric).Value = no;
-                await zatca.ExecuteNonQueryAsync(ct);
-            }
+            await EnqueueZatcaInvoiceAsync(cn, tx, no, ct);
             await tx.CommitAsync(ct);
             return new SaleReturnResponse(no, invoiceNo, sale.SaleNo, type, net, tax, total);
         }
@@ -334,6 +328,16 @@ UPDATE FWATIR_SALE SET F_DELETE=0 WHERE FS_NO=:F AND TYPE_OP=9
         c.Parameters.Add("F", NpgsqlDbType.Bigint).Value = documentNo;
         await using var r = await c.ExecuteReaderAsync(CommandBehavior.SingleRow, ct);
         if (!await r.ReadAsync(ct) || ReadInt64OrZero(r, 0) == 0 || ToDecimalOrZero(r.GetValue(1)) != 0) throw new InvalidOperationException("SALE_ACCOUNTING_ENTRY_UNBALANCED");
+    }
+
+    // Queues the document for the ZATCA worker in the same transaction (pritezo.enqueue_zatca_invoice decides whether it goes).
+    private static async Task EnqueueZatcaInvoiceAsync(NpgsqlConnection cn, NpgsqlTransaction tx, long invoiceNo, CancellationToken ct)
+    {
+        await using var zatca = cn.CreateCommand();
+        zatca.Transaction = tx;
+        zatca.CommandText = "SELECT PRITEZO.ENQUEUE_ZATCA_INVOICE(:F)";
+        zatca.Parameters.Add("F", NpgsqlDbType.Numeric).Value = invoiceNo;
+        await zatca.ExecuteNonQueryAsync(ct);
     }
 
     private static async Task ValidateZatcaInvoiceBeforeCommitAsync(NpgsqlConnection cn, NpgsqlTransaction tx, long invoiceNo, CancellationToken ct)

@@ -562,13 +562,7 @@ qrConfigured=Convert.ToBoolean(await q.ExecuteScalarAsync(cancellationToken),Cul
                 await order.ExecuteNonQueryAsync(cancellationToken);
             }
             await ValidateZatcaInvoiceBeforeCommitAsync(connection, transaction, saleNo, cancellationToken);
-            await using (var zatca = connection.CreateCommand())
-            {
-                zatca.Transaction = transaction;
-                zatca.CommandText = "SELECT PRITEZO.ENQUEUE_ZATCA_INVOICE(:F)";
-                zatca.Parameters.Add("F", NpgsqlDbType.Numeric).Value = saleNo;
-                await zatca.ExecuteNonQueryAsync(cancellationToken);
-            }
+            await EnqueueZatcaInvoiceAsync(connection, transaction, saleNo, cancellationToken);
             if (pharmacySale) await PharmacyService.CommitSale(connection, transaction, request, pointOfSaleNo, saleNo, cancellationToken);
             if (request.HeldDraftId is { } completedDraftId)
             {
