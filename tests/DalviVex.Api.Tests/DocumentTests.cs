@@ -65,12 +65,7 @@ public sealed class DocumentTests : IDisposable
     private static async Task<TestDatabase> SeededDatabaseAsync()
     {
         var database = await TestDatabase.CreateAsync();
-        var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["PostgreSQL:ConnectionString"] = database.ConnectionString,
-            ["Updates:CurrentVersion"] = "130.231",
-        }).Build();
-        await new DatabaseMigrationService(settings, NullLogger<DatabaseMigrationService>.Instance).MigrateAsync();
+        await database.MigrateAsync();
         await using var cn = new NpgsqlConnection(database.ConnectionString);
         await cn.OpenAsync();
         await using var seed = new NpgsqlCommand("""

@@ -37,12 +37,7 @@ public sealed class GatewayTests
     internal static async Task<Shop> OpenShopAsync(bool accounts = false)
     {
         var database = await TestDatabase.CreateAsync();
-        var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["PostgreSQL:ConnectionString"] = database.ConnectionString,
-            ["Updates:CurrentVersion"] = "130.231",
-        }).Build();
-        await new DatabaseMigrationService(settings, NullLogger<DatabaseMigrationService>.Instance).MigrateAsync();
+        var settings = await database.MigrateAsync();
         var sessions = new AccountSessionStore(settings);
         var shop = new Shop { Database = database, Gateway = new OracleSalesGateway(settings, sessions), Sessions = sessions };
         var gw = shop.Gateway;

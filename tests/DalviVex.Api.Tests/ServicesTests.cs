@@ -17,17 +17,6 @@ public sealed class ServicesTests
 {
     private const string Gtin = "06281000000014";
 
-    private static async Task<IConfiguration> MigrateAsync(TestDatabase database)
-    {
-        var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["PostgreSQL:ConnectionString"] = database.ConnectionString,
-            ["Updates:CurrentVersion"] = "130.231",
-        }).Build();
-        await new DatabaseMigrationService(settings, NullLogger<DatabaseMigrationService>.Instance).MigrateAsync();
-        return settings;
-    }
-
     private static async Task ExecuteAsync(TestDatabase database, string sql)
     {
         await using var cn = new NpgsqlConnection(database.ConnectionString);
@@ -68,7 +57,7 @@ public sealed class ServicesTests
     public async Task Sign_in_creates_a_session_that_validates_and_logout_ends_it()
     {
         await using var database = await TestDatabase.CreateAsync();
-        var settings = await MigrateAsync(database);
+        var settings = await database.MigrateAsync();
         var sessions = new AccountSessionStore(settings);
         var security = new AccountSecurityHttp(sessions);
 
@@ -86,7 +75,7 @@ public sealed class ServicesTests
     public async Task First_run_sets_the_administrators_password_then_reports_configured()
     {
         await using var database = await TestDatabase.CreateAsync();
-        var sessions = new AccountSessionStore(await MigrateAsync(database));
+        var sessions = new AccountSessionStore(await database.MigrateAsync());
         Assert.True((await sessions.GetFirstRunStatusAsync()).Required);
 
         await sessions.ConfigureFirstRunAsync("admin", "مدير المتجر", "s3cret", "retail");
@@ -100,7 +89,7 @@ public sealed class ServicesTests
     public async Task Held_sale_is_saved_listed_updated_refused_when_stale_then_expires()
     {
         await using var database = await TestDatabase.CreateAsync();
-        var settings = await MigrateAsync(database);
+        var settings = await database.MigrateAsync();
         var held = new HeldSalesService(settings);
         var id = Guid.NewGuid();
         var draft = Json(new { lines = new[] { new { barcode = "100", quantity = 1 } } });
@@ -125,7 +114,7 @@ public sealed class ServicesTests
     public async Task Restaurant_table_order_is_cancelled()
     {
         await using var database = await TestDatabase.CreateAsync();
-        var settings = await MigrateAsync(database);
+        var settings = await database.MigrateAsync();
         var held = new HeldSalesService(settings);
         var table = Json(await held.OpenTable(5, 1, default));
         var id = table.GetProperty("id").GetGuid();
@@ -146,7 +135,7 @@ public sealed class ServicesTests
     public async Task Pharmacy_item_is_saved_and_its_package_received()
     {
         await using var database = await TestDatabase.CreateAsync();
-        var settings = await MigrateAsync(database);
+        var settings = await database.MigrateAsync();
         await ExecuteAsync(database, "INSERT INTO items(it_no,it_name,stateadded) VALUES(100,'بنادول',1)");
         await RunAsync(new PharmacyNavigationBootstrap(settings, NullLogger<PharmacyNavigationBootstrap>.Instance));
         var pharmacy = new PharmacyService(settings, new EphemeralDataProtectionProvider());
@@ -167,7 +156,7 @@ public sealed class ServicesTests
     public async Task Dashboard_figures_reflect_a_posted_sale()
     {
         await using var database = await TestDatabase.CreateAsync();
-        var settings = await MigrateAsync(database);
+        var settings = await database.MigrateAsync();
         await ExecuteAsync(database, """
 INSERT INTO ad_report(act_no,re_arabic,vat_no) VALUES(1,'متجر الاختبار','300000000000003');
 INSERT INTO items(it_no,it_name,texpercent,t_cost,stateadded) VALUES(100,'قلم',15,5,1);
@@ -187,7 +176,7 @@ INSERT INTO bar_items(it_no,bar_no,units,total,price_1,serial_no,def_state) VALU
     public async Task Item_cleanup_deletes_the_approved_items_nothing_references_once()
     {
         await using var database = await TestDatabase.CreateAsync();
-        var settings = await MigrateAsync(database);
+        var settings = await database.MigrateAsync();
         await ExecuteAsync(database, """
 INSERT INTO items(it_no,it_name) VALUES(100,'مباع'),(101,'غير مستخدم');
 INSERT INTO bar_items(it_no,bar_no) VALUES(100,'100'),(101,'101');
@@ -208,7 +197,7 @@ INSERT INTO tafasil_sale(fs_no,it_no,total) VALUES(1,100,1);
     public async Task Navigation_bootstraps_do_their_work_on_a_fresh_install()
     {
         await using var database = await TestDatabase.CreateAsync();
-        var settings = await MigrateAsync(database);
+        var settings = await database.MigrateAsync();
         await ExecuteAsync(database, """
 INSERT INTO items(it_no,it_name,t_cost) VALUES(100,'مورد',1);
 INSERT INTO fwatir_sale(fs_no,type_op,f_delete) VALUES(1,5,1);

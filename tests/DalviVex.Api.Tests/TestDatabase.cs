@@ -1,3 +1,6 @@
+using DalviVex.Api.Data;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging.Abstractions;
 using Npgsql;
 
 namespace DalviVex.Api.Tests;
@@ -15,6 +18,18 @@ public sealed class TestDatabase : IAsyncDisposable
     }
 
     public string ConnectionString { get; }
+
+    // Migrates the copy as the API does at start; returns the settings the services read for it.
+    public async Task<IConfiguration> MigrateAsync()
+    {
+        var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["PostgreSQL:ConnectionString"] = ConnectionString,
+            ["Updates:CurrentVersion"] = "130.231",
+        }).Build();
+        await new DatabaseMigrationService(settings, NullLogger<DatabaseMigrationService>.Instance).MigrateAsync();
+        return settings;
+    }
 
     public static async Task<TestDatabase> CreateAsync()
     {

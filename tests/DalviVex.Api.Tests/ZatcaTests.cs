@@ -68,8 +68,7 @@ public sealed partial class ZatcaTests(ZatcaPortalStub portal) : IClassFixture<Z
     private static async Task<TestDatabase> CreateDatabaseAsync()
     {
         var database = await TestDatabase.CreateAsync();
-        var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["PostgreSQL:ConnectionString"] = database.ConnectionString }).Build();
-        await new DatabaseMigrationService(settings, NullLogger<DatabaseMigrationService>.Instance).MigrateAsync();
+        var settings = await database.MigrateAsync();
         var bootstrap = new ZatcaNavigationBootstrap(settings, NullLogger<ZatcaNavigationBootstrap>.Instance);
         await bootstrap.StartAsync(default);
         await bootstrap.ExecuteTask!;
