@@ -124,23 +124,6 @@ internal partial class Program
             rows.Select(row => (IReadOnlyList<object?>)fields.Select(field => field.GetValue(row)).ToList()).ToList(), fileName, export, ct);
     }
 
-    // A report's PDF kept in Reports:OutputDirectory, for the WhatsApp queue to send.
-    private static async Task<string> SaveReportFileAsync(IConfiguration configuration, string fileName, byte[] bytes, CancellationToken ct)
-    {
-        var directory = Path.GetFullPath(configuration["Reports:OutputDirectory"] ?? "reports");
-        Directory.CreateDirectory(directory);
-        var path = Path.Combine(directory, fileName);
-        await File.WriteAllBytesAsync(path, bytes, ct);
-        return path;
-    }
-
-    private static Task<byte[]> TablePdfAsync<T>(TabularExportService export, string title, IEnumerable<T> rows, CancellationToken ct)
-    {
-        var fields = typeof(T).GetProperties();
-        return export.PdfAsync(title, fields.Select(field => field.Name).ToList(),
-            rows.Select(row => (IReadOnlyList<object?>)fields.Select(field => field.GetValue(row)).ToList()).ToList(), ct);
-    }
-
     // An uploaded file's bytes (the form's first file, or the body).
     private static async Task<(byte[] Bytes, string ContentType, string FileName)> ReadUploadAsync(HttpRequest request, CancellationToken ct)
     {

@@ -854,14 +854,8 @@ internal partial class Program
             await svc.GetAccountingVoucherForActionAsync(userNo, voucherNo, ct) is not null && await documents.GenerateAsync(voucherNo, ct)
                 ? Results.Ok(new { success = true }) : Results.NotFound());
         app.MapPost("/api/accounting/vouchers/{voucherNo:long}/whatsapp",
-            async (long voucherNo, long userNo, IOracleSalesGateway svc, ReceiptPdfService documents, AccountStatementWhatsAppService whatsApp, CancellationToken ct) =>
-        {
-            if (await svc.GetAccountingVoucherForActionAsync(userNo, voucherNo, ct) is not { } voucher || !await documents.GenerateAsync(voucherNo, ct))
-                return Results.NotFound();
-            var recipient = await whatsApp.ResolveAsync(voucher.DebitAccountNo, string.Empty, ct);
-            await whatsApp.QueueAsync(recipient.Phone, documents.GetExistingPath(voucherNo)!, $"سند رقم {voucherNo}", ct, userNo);
-            return Results.Ok(recipient);
-        });
+            (long voucherNo, long userNo, IOracleSalesGateway svc, ReceiptPdfService documents, AccountStatementWhatsAppService whatsApp, CancellationToken ct) =>
+            whatsApp.SendVoucherPdfAsync(userNo, svc, documents, voucherNo, ct));
         app.MapPost("/api/accounting/vouchers", (HttpContext context, AccountingVoucherRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
             AuthorizeErp(platform, context, request.UserNo, request.VoucherType > 0 ? "AccountingVouchers" : "IncomingPayment",
                 true, ct, () => svc.PostAccountingVoucherAsync(request, ct)));
@@ -924,14 +918,8 @@ internal partial class Program
             svc.GetAccountStatementAsync(userNo, accountNo, fromDate, toDate, currencyNo, ct));
         app.MapGet("/api/accounting/account-statement/whatsapp-recipient", (long userNo, long accountNo, DateTime fromDate, DateTime toDate, long? currencyNo, IOracleSalesGateway svc, AccountStatementWhatsAppService whatsApp, CancellationToken ct) =>
             whatsApp.ResolveAsync(accountNo, string.Empty, ct));
-        app.MapPost("/api/accounting/account-statement/whatsapp", async (AccountStatementWhatsAppRequest request, IOracleSalesGateway svc, AccountStatementWhatsAppService whatsApp, TabularExportService export, IConfiguration configuration, CancellationToken ct) =>
-        {
-            var statement = await svc.GetAccountStatementAsync(request.UserNo, request.AccountNo, request.From, request.To, request.ActivityNo, ct);
-            var path = await SaveReportFileAsync(configuration, $"account-statement-{request.AccountNo}-{Guid.NewGuid():N}.pdf",
-                await TablePdfAsync(export, "كشف حساب", statement.Rows, ct), ct);
-            await whatsApp.QueueAsync(request.Phone, path, "كشف حساب", ct, request.UserNo);
-            return Results.Ok(new { success = true });
-        });
+        app.MapPost("/api/accounting/account-statement/whatsapp", (AccountStatementWhatsAppRequest request, IOracleSalesGateway svc, AccountStatementWhatsAppService whatsApp, TabularExportService export, IConfiguration configuration, CancellationToken ct) =>
+            whatsApp.SendAsync(svc, export, configuration, request, ct));
         app.MapGet("/api/accounting/trial-balance", (long userNo, DateTime fromDate, DateTime toDate, long? accountNo, long? currencyNo, int? level, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.GetTrialBalanceAsync(userNo, fromDate, toDate, currencyNo, accountNo, level, ct));
         app.MapGet("/api/accounting/profit-loss", (long userNo, DateTime fromDate, DateTime toDate, long? currencyNo, int? level, IOracleSalesGateway svc, CancellationToken ct) =>
@@ -950,15 +938,8 @@ internal partial class Program
                 "cash-movement" => await ExportRowsAsync(format, kind, [await svc.GetCashMovementAsync(userNo, fromDate, toDate, accountNo, selectedUserNo, ct)], kind, export, ct),
                 _ => await ExportRowsAsync(format, kind, await svc.GetVoucherReportAsync(userNo, fromDate, toDate, null, bankAccountNo ?? accountNo, selectedUserNo, currencyNo, ct), kind, export, ct)
             });
-        app.MapPost("/api/accounting/cash-movement/whatsapp", async (CashMovementWhatsAppRequest request, IOracleSalesGateway svc, AccountStatementWhatsAppService whatsApp, CashMovementPdfService documents, IConfiguration configuration, CancellationToken ct) =>
-        {
-            var report = await svc.GetCashMovementAsync(request.UserNo, request.From, request.To, request.WarehouseNo, request.SelectedUserNo, ct);
-            var company = await svc.GetCompanySettingsAsync(ct);
-            var path = await SaveReportFileAsync(configuration, $"cash-movement-{Guid.NewGuid():N}.pdf",
-                await documents.GenerateAsync(report, company!, request.From, request.To, request.WarehouseName ?? string.Empty, request.UserName ?? string.Empty, request.PaperSize ?? "a4", ct), ct);
-            await whatsApp.QueueAsync(request.Phone ?? string.Empty, path, "حركة الصندوق", ct, request.UserNo);
-            return Results.Ok(new { success = true });
-        });
+        app.MapPost("/api/accounting/cash-movement/whatsapp", (CashMovementWhatsAppRequest request, IOracleSalesGateway svc, AccountStatementWhatsAppService whatsApp, CashMovementPdfService documents, IConfiguration configuration, CancellationToken ct) =>
+            whatsApp.SendCashMovementAsync(svc, documents, configuration, request, ct));
 
         app.MapGet("/api/agent-closing", (long userNo, long? selectedUserNo, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.GetAgentClosingDashboardAsync(userNo, selectedUserNo, ct));
@@ -969,7 +950,7 @@ internal partial class Program
             Results.File(await documents.GenerateAsync(await svc.GetAgentClosingDetailsAsync(userNo, closingNo, ct), ct, paper ?? "a4"), "application/pdf", $"agent-closing-{closingNo}.pdf"));
         app.MapPost("/api/agent-closing/{closingNo:long}/whatsapp",
             async (long closingNo, long userNo, IOracleSalesGateway svc, AgentClosingPdfService documents, IConfiguration configuration, CancellationToken ct) =>
-            await svc.QueueAgentClosingWhatsAppAsync(userNo, closingNo, await SaveReportFileAsync(configuration, $"agent-closing-{closingNo}.pdf",
+            await svc.QueueAgentClosingWhatsAppAsync(userNo, closingNo, await AccountStatementWhatsAppService.SaveAsync(configuration, "agent-closings", $"{closingNo}.pdf",
                 await documents.GenerateAsync(await svc.GetAgentClosingDetailsAsync(userNo, closingNo, ct), ct), ct), ct));
         app.MapPost("/api/agent-closing/close", (AgentClosingRequest request, IOracleSalesGateway svc, AgentClosingPdfService documents, IConfiguration configuration, PlatformIntegrationService platform, CancellationToken ct) =>
             AuthorizeOperationMutationAsync(platform, request.UserNo, new PlatformFinancialIntent(true), "POST /api/agent-closing/close",

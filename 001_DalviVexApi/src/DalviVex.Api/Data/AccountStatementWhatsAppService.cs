@@ -81,7 +81,8 @@ public sealed class AccountStatementWhatsAppService(Microsoft.Extensions.Configu
         await QueueAsync(phone,path,$"حركة الصندوق {request.From.ToString("yyyy/MM/dd",CultureInfo.InvariantCulture)} - {request.To.ToString("yyyy/MM/dd",CultureInfo.InvariantCulture)}",ct);
         return Results.Ok(new{sent=true,phone=WhatsAppPhoneNumberFormatter.NormalizeRecipient(phone)});
     }
-    private static async Task<string> SaveAsync(Microsoft.Extensions.Configuration.IConfiguration configuration,string folder,string name,byte[] pdf,CancellationToken ct)
+    // A PDF kept under Reports:OutputDirectory/<folder>, for the WhatsApp queue to send.
+    internal static async Task<string> SaveAsync(Microsoft.Extensions.Configuration.IConfiguration configuration,string folder,string name,byte[] pdf,CancellationToken ct)
     {
         var path=Path.Combine(Path.GetFullPath(configuration["Reports:OutputDirectory"]??"reports"),folder,name);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!); await File.WriteAllBytesAsync(path,pdf,ct); return path;
