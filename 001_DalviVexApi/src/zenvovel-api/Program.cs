@@ -386,9 +386,9 @@ internal partial class Program
         app.MapGet("/api/salon/reports/technicians", (long userNo, DateTime fromDate, DateTime toDate, long? technicianNo, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.GetSalonTechnicianReportAsync(userNo, fromDate, toDate, technicianNo, ct));
         app.MapGet("/api/salon/reports/technicians/export.{format}", async (string format, long userNo, DateTime fromDate, DateTime toDate, long? technicianNo, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
-            await ExportRowsAsync(format, "مشاركة الفنيين", await svc.GetSalonTechnicianReportAsync(userNo, fromDate, toDate, technicianNo, ct), "salon-technicians", export, ct));
+            await export.SalonTechnicianParticipationAsync(userNo, fromDate, toDate, technicianNo, format, ct));
         app.MapGet("/api/salon/sales/{saleNo:long}/technicians/{technicianNo:long}/ticket.pdf", async (long saleNo, long technicianNo, long userNo, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
-            await ExportRowsAsync("pdf", "تذكرة الفني", (await svc.GetSalonTasksAsync(userNo, technicianNo, null, null, null, ct)).Where(task => task.SaleNo == saleNo), $"salon-ticket-{saleNo}-{technicianNo}", export, ct));
+            await export.SalonSaleTicketAsync(userNo, saleNo, technicianNo, ct));
 
         app.MapGet("/api/dashboard", (long userNo, DateTime fromDate, DateTime toDate, long? selectedUserNo, long? activityNo, DashboardService svc, CancellationToken ct) =>
             svc.LoadAsync(userNo, fromDate, toDate, selectedUserNo, activityNo, ct));
@@ -411,10 +411,7 @@ internal partial class Program
             svc.LoadAsync(formName, userNo, fromDate, toDate, warehouseNo, selectedUserNo, regionNo, query, ct));
         app.MapGet("/api/control/setup", (long userNo, ControlCenterService svc, CancellationToken ct) => svc.SetupAsync(userNo, ct));
         app.MapGet("/api/control/{formName}/export.{format}", async (string formName, string format, long userNo, DateTime fromDate, DateTime toDate, long? warehouseNo, long? selectedUserNo, long? regionNo, string? query, ControlCenterService control, TabularExportService export, CancellationToken ct) =>
-        {
-            var report = await control.LoadAsync(formName, userNo, fromDate, toDate, warehouseNo, selectedUserNo, regionNo, query, ct);
-            return await DalviVex.Api.Program.DownloadTableAsync(format, formName, report.Columns, report.Rows, formName, export, ct);
-        });
+            await export.ControlAsync(formName, userNo, fromDate, toDate, selectedUserNo, regionNo, warehouseNo, query, format, control, ct));
 
         app.MapGet("/api/erp/parties/setup", (long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.GetPartySetupAsync(userNo, ct));
@@ -751,8 +748,8 @@ internal partial class Program
         app.MapGet("/api/erp/stock-counts/pending", GetPendingStockCount);
         app.MapPost("/api/erp/stock-counts/approve", ApproveStockBalance);
         app.MapGet("/api/erp/stock-counts/{countNo:long}/export.{format}", ExportStockCountReport);
-        app.MapGet("/api/erp/stock-counts/pending/export.{format}", async (string format, long userNo, long warehouseNo, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
-            await ExportRowsAsync(format, "الجرد المعلق", (await svc.GetPendingStockCountAsync(userNo, warehouseNo, ct)).Lines, "pending-stock-count", export, ct));
+        app.MapGet("/api/erp/stock-counts/pending/export.{format}", (string format, long userNo, long warehouseNo, string language, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
+            export.PendingStockCountsAsync(userNo, warehouseNo, format, language, svc, ct));
         app.MapPost("/api/erp/opening-inventory", (HttpContext context, OpeningInventoryRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
             AuthorizePrivilegedErp(platform, context, request.UserNo, "OpeningInventory", ct, () => svc.PostOpeningInventoryAsync(request, ct)));
         app.MapPost("/api/erp/barcode-labels", (BarcodeLabelRequest request, BarcodeLabelPdfService labels, CancellationToken ct) =>
@@ -876,9 +873,7 @@ internal partial class Program
         app.MapGet("/api/reports/agent-period", (long userNo, DateTime fromDate, DateTime toDate, long? agentNo, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.GetAgentClosingsPeriodAsync(userNo, fromDate, toDate, agentNo, ct));
         app.MapGet("/api/reports/operations/{kind}/export.{format}", async (string kind, string format, long userNo, DateTime fromDate, DateTime toDate, int? jobKind, long? agentNo, long? jobNo, long? partyNo, IOracleSalesGateway svc, TabularExportService export, CancellationToken ct) =>
-            kind == "agent-period"
-                ? await ExportRowsAsync(format, kind, await svc.GetAgentClosingsPeriodAsync(userNo, fromDate, toDate, agentNo, ct), kind, export, ct)
-                : await ExportRowsAsync(format, kind, await svc.GetAgentMovementAsync(userNo, fromDate, toDate, jobNo, partyNo, ct), kind, export, ct));
+            await export.OperationalReportAsync(userNo, kind, format, fromDate, toDate, jobKind, agentNo, jobNo, partyNo, svc, ct));
         app.MapGet("/api/accounting/journals", (long userNo, long? yearNo, long? accountNo, long? entryNo, DateTime? fromDate, DateTime? toDate, string? search, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.SearchJournalEntriesAsync(userNo, entryNo, yearNo, accountNo, fromDate, toDate, search, ct));
         app.MapGet("/api/accounting/journals/setup", (long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
@@ -929,15 +924,7 @@ internal partial class Program
         app.MapGet("/api/accounting/cash-movement", (long userNo, DateTime fromDate, DateTime toDate, long? accountNo, long? selectedUserNo, IOracleSalesGateway svc, CancellationToken ct) =>
             svc.GetCashMovementAsync(userNo, fromDate, toDate, accountNo, selectedUserNo, ct));
         app.MapGet("/api/accounting/reports/{kind}/export.{format}", async (string kind, string format, long userNo, DateTime fromDate, DateTime toDate, long? accountNo, long? currencyNo, long? selectedUserNo, int? level, long? bankAccountNo, long? partyNo, string? balanceType, string? section, string? loginFolio, string? logoutFolio, IOracleSalesGateway svc, TabularExportService export, CashMovementPdfService cashMovementPdf, CancellationToken ct) =>
-            kind switch
-            {
-                "account-statement" => await ExportRowsAsync(format, kind, (await svc.GetAccountStatementAsync(userNo, accountNo ?? 0, fromDate, toDate, currencyNo, ct)).Rows, kind, export, ct),
-                "trial-balance" => await ExportRowsAsync(format, kind, await svc.GetTrialBalanceAsync(userNo, fromDate, toDate, currencyNo, accountNo, level, ct), kind, export, ct),
-                "profit-loss" => await ExportRowsAsync(format, kind, (await svc.GetProfitLossAsync(userNo, fromDate, toDate, currencyNo, level, ct)).Rows, kind, export, ct),
-                "balance-sheet" => await ExportRowsAsync(format, kind, (await svc.GetBalanceSheetAsync(userNo, balanceType ?? string.Empty, fromDate, toDate, currencyNo, level, ct)).Rows, kind, export, ct),
-                "cash-movement" => await ExportRowsAsync(format, kind, [await svc.GetCashMovementAsync(userNo, fromDate, toDate, accountNo, selectedUserNo, ct)], kind, export, ct),
-                _ => await ExportRowsAsync(format, kind, await svc.GetVoucherReportAsync(userNo, fromDate, toDate, null, bankAccountNo ?? accountNo, selectedUserNo, currencyNo, ct), kind, export, ct)
-            });
+            await export.AccountingReportAsync(userNo, kind, format, fromDate, toDate, accountNo, currencyNo, selectedUserNo, level, bankAccountNo, partyNo, balanceType, section, loginFolio, logoutFolio, svc, cashMovementPdf, ct));
         app.MapPost("/api/accounting/cash-movement/whatsapp", (CashMovementWhatsAppRequest request, IOracleSalesGateway svc, AccountStatementWhatsAppService whatsApp, CashMovementPdfService documents, IConfiguration configuration, CancellationToken ct) =>
             whatsApp.SendCashMovementAsync(svc, documents, configuration, request, ct));
 
