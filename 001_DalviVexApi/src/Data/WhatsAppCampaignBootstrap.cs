@@ -17,6 +17,7 @@ public sealed class WhatsAppCampaignBootstrap(IConfiguration cfg, ILogger<WhatsA
             await using var cn = new NpgsqlConnection(config["PostgreSQL:ConnectionString"]);
             await cn.OpenAsync(ct);
             await using var tx = cn.BeginTransaction();
+            await using (var lockMenus = new NpgsqlCommand("LOCK TABLE AD_FORM, APP_WINDOW IN EXCLUSIVE MODE", cn, tx)) await lockMenus.ExecuteNonQueryAsync(ct);
             await using (var cmd = cn.CreateCommand())
             {
                 cmd.Transaction = tx;

@@ -19,6 +19,7 @@ public sealed class AutoPartsNavigationBootstrap(IConfiguration configuration, I
             await using var command = cn.CreateCommand();
             command.Transaction = tx;
             command.CommandText = """
+LOCK TABLE ad_form, app_window IN EXCLUSIVE MODE;
 INSERT INTO ad_form(ad_no,ad_name,ad_name_e)
 SELECT COALESCE(MAX(ad_no),0)+1,'قطع غيار السيارات','Auto Parts' FROM ad_form
 HAVING NOT EXISTS(SELECT 1 FROM ad_form WHERE ad_name_e='Auto Parts');

@@ -28,6 +28,7 @@ public sealed class OptionalSalesScreensBootstrap : BackgroundService
             await using NpgsqlConnection connection = new NpgsqlConnection(_configuration["PostgreSQL:ConnectionString"]);
             await connection.OpenAsync(ct);
             await using NpgsqlTransaction transaction = connection.BeginTransaction();
+            await using (NpgsqlCommand lockMenus = new("LOCK TABLE AD_FORM, APP_WINDOW IN EXCLUSIVE MODE", connection, transaction)) await lockMenus.ExecuteNonQueryAsync(ct);
             await AddScreenAsync(connection, transaction, "تهيئة النظام", "إعدادات ربط واتساب", "whatsapp_settings", 92, ct);
             await AddScreenAsync(connection, transaction, "الحسابات والتقارير", "حركة اليوم", "cash_movement", 95, ct);
             await AddScreenAsync(connection, transaction, "تهيئة النظام", "إدارة تحديثات النظام", "system_updates", 96, ct);

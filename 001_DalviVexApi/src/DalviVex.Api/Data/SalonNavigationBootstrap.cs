@@ -24,6 +24,7 @@ public sealed class SalonNavigationBootstrap : BackgroundService
             await using var connection = new NpgsqlConnection(configuration["PostgreSQL:ConnectionString"]);
             await connection.OpenAsync(ct);
             await using var tx = connection.BeginTransaction();
+            await using (var lockMenus = new NpgsqlCommand("LOCK TABLE AD_FORM, APP_WINDOW IN EXCLUSIVE MODE", connection, tx)) await lockMenus.ExecuteNonQueryAsync(ct);
 
             await using var formLookup = connection.CreateCommand();
             formLookup.Transaction = tx;

@@ -30,6 +30,7 @@ public sealed class PharmacyNavigationBootstrap : BackgroundService
             await using var con = new NpgsqlConnection(_configuration["PostgreSQL:ConnectionString"]!);
             await con.OpenAsync(ct);
             await using var tx = await con.BeginTransactionAsync(ct);
+            await using (var lockMenus = new NpgsqlCommand("LOCK TABLE AD_FORM, APP_WINDOW IN EXCLUSIVE MODE", con, tx)) await lockMenus.ExecuteNonQueryAsync(ct);
 
             long adNo;
             await using (var cmd = con.CreateCommand())

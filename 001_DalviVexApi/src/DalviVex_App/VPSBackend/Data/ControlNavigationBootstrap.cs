@@ -21,6 +21,7 @@ public sealed class ControlNavigationBootstrap(IConfiguration configuration, ILo
         await using NpgsqlConnection cn = new(_connectionString);
         await cn.OpenAsync(ct);
         await using NpgsqlTransaction tx = cn.BeginTransaction();
+        await using (NpgsqlCommand lockMenus = new("LOCK TABLE AD_FORM, APP_WINDOW IN EXCLUSIVE MODE", cn, tx)) await lockMenus.ExecuteNonQueryAsync(ct);
         try
         {
             foreach (Group group in Groups)

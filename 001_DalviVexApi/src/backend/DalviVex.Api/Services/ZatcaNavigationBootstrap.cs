@@ -20,6 +20,7 @@ public sealed class ZatcaNavigationBootstrap(
             await using var c = cn.CreateCommand();
             c.Transaction = tx;
             c.CommandText = """
+LOCK TABLE ad_form, app_window IN EXCLUSIVE MODE;
 ALTER TABLE pritezo.zatca_egs_units DROP CONSTRAINT IF EXISTS ck_zatca_egs_lifecycle_status;
 ALTER TABLE pritezo.zatca_egs_units ADD CONSTRAINT ck_zatca_egs_lifecycle_status
   CHECK (lifecycle_status IN ('DRAFT','READY','ACTIVE','PAUSED','REVOCATION_REQUIRED','RETIRED','TRANSFERRED'));

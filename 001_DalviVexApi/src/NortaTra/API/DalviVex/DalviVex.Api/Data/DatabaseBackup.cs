@@ -21,6 +21,7 @@ public sealed class DatabaseBackupNavigationBootstrap : BackgroundService
     {
         await Task.Yield();
         try { await using var cn = new NpgsqlConnection(_connectionString); await cn.OpenAsync(ct); await using var tx = await cn.BeginTransactionAsync(ct); await using var command = cn.CreateCommand(); command.Transaction = tx; command.CommandText = """
+LOCK TABLE ad_form, app_window IN EXCLUSIVE MODE;
 WITH source AS (
   SELECT ad_no FROM app_window
   WHERE lower(w_namee) IN ('ad_report','checksend')
