@@ -374,8 +374,38 @@ INSERT INTO alwahda(al_no, al_name, totals) VALUES (1, 'حبة', 1);
 INSERT INTO default_vat(def) VALUES (15);
 INSERT INTO type_report(tname, cnt, askme, pay_menu, business_activity) VALUES ('فاتورة ضريبية مبسطة', 1, 0, 0, 'retail');
 -- User 1 with the temporary login the first-run screen shows (1 / 1357); login compares us_pass1 until a password is set
-INSERT INTO users(us_no, us_name, u_name, us_pass1, act_no, f_pox, inv_type, us_lock, us_delete, manager, state_jard, allowchangeprice, allow_all_customers)
-VALUES (1, '1', 'مدير النظام', '1357', 1, 1, 1, 0, 0, 1, 1, 1, 1);
+INSERT INTO users(us_no, us_name, u_name, us_pass1, act_no, f_pox, hisab_no, inv_type, us_lock, us_delete, manager, state_jard, allowchangeprice, allow_all_customers)
+VALUES (1, '1', 'مدير النظام', '1357', 1, 1, 10200100001, 1, 0, 0, 1, 1, 1, 1);
+-- The chart of accounts (levels of 1, 3, 6 and 11 digits, as SaveAccountTreeAsync numbers them; type_acc 1 parent, 2 leaf;
+-- type_madin_dain 1 debit, 2 credit): the code names 102001 (cash boxes), 102003 (banks), 10200200003 (stock) and
+-- 40300100001 (cost of goods sold); expense accounts start with 3 (GetTaxExpenseSetupAsync).
+INSERT INTO acc_tree(acc_no, acc_name, parent_acc, level_no, type_acc, type_madin_dain) VALUES
+  (1, 'الاصول', NULL, 1, 1, 1), (102, 'الأصول المتداولة', 1, 3, 1, 1),
+  (102001, 'الصناديق', 102, 6, 1, 1), (10200100001, 'صندوق الكاشير', 102001, 11, 2, 1),
+  (102002, 'المخزون', 102, 6, 1, 1), (10200200003, 'مخزون البضاعة', 102002, 11, 2, 1),
+  (102003, 'البنوك', 102, 6, 1, 1), (102004, 'العملاء', 102, 6, 1, 1),
+  (2, 'الخصوم وحقوق الملكية', NULL, 1, 1, 2), (201, 'الخصوم المتداولة', 2, 3, 1, 2), (201001, 'الموردون', 201, 6, 1, 2),
+  (201002, 'ضريبة القيمة المضافة', 201, 6, 1, 2), (20100200001, 'ضريبة المخرجات', 201002, 11, 2, 2),
+  (20100200002, 'ضريبة المدخلات', 201002, 11, 2, 1), (202, 'حقوق الملكية', 2, 3, 1, 2),
+  (202001, 'رأس المال', 202, 6, 1, 2), (20200100001, 'رأس المال', 202001, 11, 2, 2),
+  (3, 'المصروفات', NULL, 1, 1, 1), (301, 'المصروفات العمومية والإدارية', 3, 3, 1, 1),
+  (301001, 'المصروفات العمومية', 301, 6, 1, 1), (30100100001, 'مصروفات عمومية', 301001, 11, 2, 1),
+  (4, 'الإيرادات', NULL, 1, 1, 2), (401, 'المبيعات', 4, 3, 1, 2), (401001, 'المبيعات', 401, 6, 1, 2),
+  (40100100001, 'المبيعات', 401001, 11, 2, 2), (40100100002, 'مردودات المبيعات', 401001, 11, 2, 1),
+  (403, 'تكلفة المبيعات', 4, 3, 1, 1), (403001, 'تكلفة البضاعة المباعة', 403, 6, 1, 1),
+  (40300100001, 'تكلفة البضاعة المباعة', 403001, 11, 2, 1);
+-- The parents of customers (1) and suppliers (2); the sale (1) and sale-return (2) accounts, cash (1) and credit (2);
+-- opening inventory (3): stock against capital.
+INSERT INTO init_type_account(i_no, parent_acc) VALUES (1, 102004), (2, 201001);
+INSERT INTO init_fwatir_sale_buy(f_no, madin, dain, cash_state) VALUES
+  (1, NULL, 40100100001, 1), (1, NULL, 40100100001, 2), (2, 40100100002, NULL, 1), (2, 40100100002, NULL, 2),
+  (3, 10200200003, 20200100001, NULL);
+-- The VAT operations the postings read: cash and credit sales (1, 2), cash and credit purchases (5, 6), purchase returns (7).
+INSERT INTO init_tex(id_no, id_name, acc_no, state) VALUES
+  (1, 'المبيعات النقدية', 20100200001, 1), (2, 'المبيعات الآجلة', 20100200001, 1), (5, 'المشتريات النقدية', 20100200002, 1),
+  (6, 'المشتريات الآجلة', 20100200002, 1), (7, 'مرتجع المشتريات', 20100200002, 1);
+-- The network (card) payment methods the cashier offers
+INSERT INTO init_network(in_no, in_name) VALUES (1, 'مدى'), (2, 'فيزا'), (3, 'ماستركارد');
 
 INSERT INTO ad_form(ad_no, ad_name, ad_name_e) VALUES
   (1, 'المبيعات', 'Sales'), (2, 'المشتريات', 'Purchases'), (3, 'المخازن', 'Inventory'),
@@ -420,6 +450,10 @@ INSERT INTO app_window(win_no, ad_no, w_no, w_namea, w_namee) VALUES
   (37, 5, 3, 'تغيير كلمة المرور', 'change_password'),
   (38, 5, 4, 'الأنشطة', 'activities'),
   (39, 5, 5, 'مجموعات العملاء', 'customer_group'),
-  (40, 5, 6, 'إرسال الفواتير إلى الزكاة', 'checksend');
+  (40, 5, 6, 'إرسال الفواتير إلى الزكاة', 'checksend'),
+  (41, 3, 14, 'استعلام المخزون', 'gard'),
+  (42, 3, 15, 'الأصناف النافدة', 'item_no_quantity'),
+  (43, 3, 16, 'أصناف حد الطلب', 'had_order'),
+  (44, 3, 17, 'البحث عن الأصناف', 'search_items');
 INSERT INTO pr_users(us_no, ad_no, win_no, w_view, w_query, w_insert, w_update, w_delete)
 SELECT 1, ad_no, win_no, 1, 1, 1, 1, 1 FROM app_window;

@@ -279,14 +279,6 @@ public sealed class DocumentTests : IDisposable
     public async Task Account_tree_pdf_lists_the_accounts()
     {
         await using var database = await SeededDatabaseAsync();
-        await using (var cn = new NpgsqlConnection(database.ConnectionString))
-        {
-            await cn.OpenAsync();
-            await using var seed = new NpgsqlCommand("""
-                INSERT INTO acc_tree(acc_no,acc_name,parent_acc,level_no,type_acc,type_madin_dain,act_no) VALUES(1,'الموجودات',NULL,1,1,1,1),(101,'النقدية في الصندوق',1,3,1,1,1);
-                """, cn);
-            await seed.ExecuteNonQueryAsync();
-        }
         using var provider = Services(database.ConnectionString);
 
         var result = await provider.GetRequiredService<TabularExportService>().AccountTreeAsync(1,
@@ -294,8 +286,8 @@ public sealed class DocumentTests : IDisposable
 
         var text = PdfText(Assert.IsType<FileContentHttpResult>(result).FileContents.ToArray(), output);
         Assert.Contains("دليل الحسابات", text);
-        Assert.Contains("النقدية في الصندوق", text);
-        Assert.Contains("101", text);
+        Assert.Contains("صندوق الكاشير", text);
+        Assert.Contains("10200100001", text);
     }
 
     [Fact]

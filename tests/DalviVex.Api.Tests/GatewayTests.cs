@@ -33,7 +33,7 @@ public sealed class GatewayTests
     }
 
     // A fresh install, migrated, with the company saved and one item (23.00 with 15 % VAT, cost 10).
-    // With accounts: the chart the postings use, the sale/VAT account setup, user 1's cash box, and warehouse 1 posting entries.
+    // With accounts: warehouse 1 posts entries, on the base's chart, sale/VAT account setup and user 1's cash box.
     internal static async Task<Shop> OpenShopAsync(bool accounts = false)
     {
         var database = await TestDatabase.CreateAsync();
@@ -47,29 +47,6 @@ public sealed class GatewayTests
         shop.ItemNo = (await gw.SaveAdminItemAsync(new ItemAdminSaveRequest(1, null, "قهوة", "Coffee", "C-1", 1, category.No, 1, 10m, 23m, 20m, 15m, true, false,
             [new ItemUnitSaveRequest(Shop.Barcode, 1, 1, 20m, 20m, true)]), None)).ItemNo;
         if (!accounts) return shop;
-        await using (var cn = new NpgsqlConnection(database.ConnectionString))
-        {
-            await cn.OpenAsync();
-            await using var c = new NpgsqlCommand("""
-                INSERT INTO acc_tree(acc_no, acc_name, parent_acc, level_no, type_acc, type_madin_dain) VALUES
-                  (1, 'الأصول', NULL, 1, 1, 1), (102, 'الأصول المتداولة', 1, 3, 1, 1), (102001, 'الصناديق', 102, 6, 1, 1),
-                  (10200100001, 'صندوق الكاشير', 102001, 11, 2, 1), (102002, 'المخزون', 102, 6, 1, 1),
-                  (10200200003, 'مخزون البضاعة', 102002, 11, 2, 1), (102004, 'العملاء', 102, 6, 1, 1),
-                  (2, 'الخصوم', NULL, 1, 1, 2), (201, 'الخصوم المتداولة', 2, 3, 1, 2), (201001, 'الموردون', 201, 6, 1, 2),
-                  (201002, 'الضريبة', 201, 6, 1, 2), (20100200001, 'ضريبة المخرجات', 201002, 11, 2, 2), (20100200002, 'ضريبة المدخلات', 201002, 11, 2, 1),
-                  (3, 'الإيرادات', NULL, 1, 1, 2), (301, 'إيرادات النشاط', 3, 3, 1, 2), (301001, 'المبيعات', 301, 6, 1, 2),
-                  (30100100001, 'المبيعات', 301001, 11, 2, 2), (30100100002, 'مردودات المبيعات', 301001, 11, 2, 1),
-                  (4, 'المصروفات', NULL, 1, 1, 1), (403, 'تكلفة المبيعات', 4, 3, 1, 1), (403001, 'تكلفة البضاعة', 403, 6, 1, 1),
-                  (40300100001, 'تكلفة البضاعة المباعة', 403001, 11, 2, 1);
-                INSERT INTO init_type_account(i_no, parent_acc) VALUES (1, 102004), (2, 201001);
-                INSERT INTO init_fwatir_sale_buy(f_no, madin, dain, cash_state) VALUES
-                  (1, NULL, 30100100001, 1), (1, NULL, 30100100001, 2), (2, 30100100002, NULL, 1), (2, 30100100002, NULL, 2);
-                INSERT INTO init_tex(id_no, id_name, acc_no, state) VALUES
-                  (1, 'مبيعات نقدية', 20100200001, 1), (2, 'مبيعات آجلة', 20100200001, 1), (5, 'مشتريات', 20100200002, 1), (7, 'مرتجع مشتريات', 20100200002, 1);
-                UPDATE users SET hisab_no = 10200100001 WHERE us_no = 1;
-                """, cn);
-            await c.ExecuteNonQueryAsync();
-        }
         await gw.SaveInventoryReferenceAsync("pox", new InventoryReferenceSaveRequest(1, 1, "المستودع الرئيسي", "", 1, 0, true, true, true, 1), None);
         return shop;
     }
@@ -136,7 +113,7 @@ public sealed class GatewayTests
         Assert.Equal(46m, entry.TotalDebit);
         Assert.Equal(46m, entry.TotalCredit);
         Assert.Equal(46m, entry.Lines.Single(x => x.AccountNo == 10200100001).Debit);
-        Assert.Equal(40m, entry.Lines.Single(x => x.AccountNo == 30100100001).Credit);
+        Assert.Equal(40m, entry.Lines.Single(x => x.AccountNo == 40100100001).Credit);
         Assert.Equal(6m, entry.Lines.Single(x => x.AccountNo == 20100200001).Credit);
         Assert.Equal(3, entry.Lines.Count);
     }
@@ -216,7 +193,7 @@ public sealed class GatewayTests
         var customer = await shop.Gateway.SavePartyAsync(Party(3, "عميل آجل", region.No), None);
 
         var entry = await shop.Gateway.SaveJournalEntryAsync(new JournalEntrySaveRequest(Guid.NewGuid().ToString(), 1, null, DateTime.Today, 1, "رصيد افتتاحي",
-            [new JournalEntryLineRequest(null, customer.No, 150m, 0m, "رصيد العميل", 1), new JournalEntryLineRequest(null, 30100100001, 0m, 150m, "رصيد العميل", 1)]), None);
+            [new JournalEntryLineRequest(null, customer.No, 150m, 0m, "رصيد العميل", 1), new JournalEntryLineRequest(null, 40100100001, 0m, 150m, "رصيد العميل", 1)]), None);
         Assert.Equal(150m, entry.TotalDebit);
         Assert.Equal(150m, entry.TotalCredit);
         var receipt = await shop.Gateway.PostReceiptAsync(new ReceiptRequest(Guid.NewGuid().ToString(), 1, customer.No, 100m, null), None);
@@ -232,7 +209,7 @@ public sealed class GatewayTests
         Assert.Equal(100m, (await shop.Gateway.GetAccountStatementAsync(1, 10200100001, DateTime.Today, DateTime.Today, null, None)).ClosingBalance);
 
         var unbalanced = await Assert.ThrowsAsync<InvalidOperationException>(() => shop.Gateway.SaveJournalEntryAsync(new JournalEntrySaveRequest(Guid.NewGuid().ToString(), 1, null,
-            DateTime.Today, 1, "", [new JournalEntryLineRequest(null, customer.No, 10m, 0m, "", 1), new JournalEntryLineRequest(null, 30100100001, 0m, 9m, "", 1)]), None));
+            DateTime.Today, 1, "", [new JournalEntryLineRequest(null, customer.No, 10m, 0m, "", 1), new JournalEntryLineRequest(null, 40100100001, 0m, 9m, "", 1)]), None));
         Assert.Equal("JOURNAL_NOT_BALANCED", unbalanced.Message);
     }
 
@@ -295,8 +272,8 @@ public sealed class GatewayTests
         var refused = await Assert.ThrowsAsync<UnauthorizedAccessException>(() => shop.Gateway.GetReservationAsync(1, reservation.ReservationNo, None));
         Assert.Equal("FORM_PERMISSION_DENIED", refused.Message);
         await shop.ScalarAsync("""
-            INSERT INTO app_window(win_no, ad_no, w_no, w_namea, w_namee) VALUES (41, 1, 7, 'إدارة الحجوزات', 'reservation_management');
-            INSERT INTO pr_users(us_no, ad_no, win_no, w_view, w_query, w_insert, w_update, w_delete) VALUES (1, 1, 41, 1, 1, 1, 1, 1);
+            INSERT INTO app_window(win_no, ad_no, w_no, w_namea, w_namee) VALUES (1041, 1, 7, 'إدارة الحجوزات', 'reservation_management');
+            INSERT INTO pr_users(us_no, ad_no, win_no, w_view, w_query, w_insert, w_update, w_delete) VALUES (1, 1, 1041, 1, 1, 1, 1, 1);
             """);
         var document = await shop.Gateway.GetReservationAsync(1, reservation.ReservationNo, None);
         Assert.Equal(2m, Assert.Single(document.Lines).Quantity);
