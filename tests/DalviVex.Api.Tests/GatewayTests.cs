@@ -237,6 +237,23 @@ public sealed class GatewayTests
     }
 
     [Fact]
+    public async Task Receipt_and_payment_vouchers_post_change_and_delete_their_entries()
+    {
+        await using var shop = await OpenShopAsync(accounts: true);
+        await shop.Gateway.SaveVoucherAccountRootsAsync(new VoucherAccountRootRequest(1, [102001], [102001]), None);
+        AccountingVoucherRequest Voucher(int type, long debit, long credit, decimal amount) => new(Guid.NewGuid().ToString(), 1, type, DateTime.Today, 0, debit, credit, amount, null, null);
+        async Task<decimal> CashBox() => (await shop.Gateway.GetAccountStatementAsync(1, 10200100001, DateTime.Today, DateTime.Today, null, None)).ClosingBalance;
+
+        var receipt = await shop.Gateway.PostAccountingVoucherAsync(Voucher(1, 10200100001, 30100100001, 100m), None);
+        var payment = await shop.Gateway.PostAccountingVoucherAsync(Voucher(2, 40300100001, 10200100001, 30m), None);
+        Assert.Equal(70m, await CashBox());
+
+        await shop.Gateway.UpdateAccountingVoucherAsync(receipt.VoucherNo, Voucher(1, 10200100001, 30100100001, 120m), None);
+        await shop.Gateway.DeleteAccountingVoucherAsync(1, payment.VoucherNo, None);
+        Assert.Equal(120m, await CashBox());
+    }
+
+    [Fact]
     public async Task A_warehouse_transfer_moves_the_quantity_and_a_warehouse_without_stock_refuses_one()
     {
         await using var shop = await OpenShopAsync();

@@ -147,23 +147,7 @@ VALUES(:S,:DT,:C,:D,:M,:N,:U,1,:T,:SN,1,:A,:CH)
                 }
                 await Rows(x.CreditAccountNo, 0, Math.Round(x.Amount, 2), 1);
                 await Rows(x.DebitAccountNo, Math.Round(x.Amount, 2), 0, 2);
-                async Task Rows(long accountNo, decimal debit, decimal credit, long no)
-                {
-                    await using var c = cn.CreateCommand();
-                    c.Transaction = tx;
-                    c.CommandText = """
-INSERT INTO KAID_ACC(K_NO,KAID_NO,ACC_NO,DEPT,CREDIT,DEPT_AL,CREDIT_AL,ACT_NO,STAUS,KEY_EMPTY,DEPT_CURR,CREDIT_CURR,DEPT_TAKALIF,CREDIT_TAKALIF)
-VALUES(:K,:R,:A,:D,:C,:DL,:CL,1,1,NULL,:D,:C,:D,:C)
-""";
-                    c.Parameters.Add("K", NpgsqlDbType.Numeric).Value = no;
-                    c.Parameters.Add("R", NpgsqlDbType.Numeric).Value = entryNo.Value;
-                    c.Parameters.Add("A", NpgsqlDbType.Numeric).Value = accountNo;
-                    c.Parameters.Add("D", NpgsqlDbType.Double).Value = debit;
-                    c.Parameters.Add("C", NpgsqlDbType.Double).Value = credit;
-                    c.Parameters.Add("DL", NpgsqlDbType.Double).Value = Convert.ToDecimal(debit * 3.75m);
-                    c.Parameters.Add("CL", NpgsqlDbType.Double).Value = Convert.ToDecimal(credit * 3.75m);
-                    await c.ExecuteNonQueryAsync(ct);
-                }
+                Task Rows(long accountNo, decimal debit, decimal credit, int no) => WriteJournalLineAsync(cn, tx, entryNo.Value, accountNo, debit, credit, no, ct);
             }
             await CompleteIdempotentOperationAsync(
                 cn,
