@@ -57,7 +57,7 @@ public sealed class AccountStatementWhatsAppService(Microsoft.Extensions.Configu
         if(pdfPath is null) return Results.Problem("تعذر إنشاء ملف PDF؛ لم يُرسل السند.",statusCode:StatusCodes.Status500InternalServerError);
         var kind=voucher.VoucherType==1?"سند قبض":"سند صرف";
         await QueueAsync(recipient.Phone,pdfPath,$"{kind} رقم {voucher.SerialNo} — {voucher.Amount:0.00} ر.س",ct,managementEventType:voucher.VoucherType==1?"RECEIPT":"PAYMENT");
-        return Results.Ok(new{sent=true,phone=recipient.Phone,usedInstitution=recipient.UsedInstitutionFallback,pdfPath=$"/api/accounting/vouchers/{voucherNo}/document.pdf?checkpointNo={userNo}"});
+        return Results.Ok(new{sent=true,phone=recipient.Phone,usedInstitution=recipient.UsedInstitutionFallback,pdfPath=$"/api/accounting/vouchers/{voucherNo}/document.pdf?userNo={userNo}"});
     }
     // The statement as a PDF to request.Phone, or to the account's own number (the institution's default when it has none).
     public async Task<IResult> SendAsync(IOracleSalesGateway gateway,TabularExportService export,Microsoft.Extensions.Configuration.IConfiguration configuration,AccountStatementWhatsAppRequest request,CancellationToken ct)
