@@ -254,6 +254,20 @@ public sealed class GatewayTests
     }
 
     [Fact]
+    public async Task An_agent_closing_made_today_is_dated_today_and_counts_the_months_sales()
+    {
+        await using var shop = await OpenShopAsync(accounts: true);
+        await shop.Gateway.PostSaleAsync(CashSale(shop.ItemNo, 2, 46m), None);
+
+        var closing = await shop.Gateway.CloseAgentMovementAsync(1, null, None);
+        var details = await shop.Gateway.GetAgentClosingDetailsAsync(1, closing.ClosingNo, None);
+        Assert.NotNull(details);
+        Assert.Equal(await shop.ScalarAsync("SELECT CURRENT_DATE"), DateOnly.FromDateTime(details.Date));
+        Assert.Equal(46m, details.MonthlyAchieved);
+        Assert.Equal(details.Date, Assert.Single((await shop.Gateway.GetAgentClosingDashboardAsync(1, null, None)).History).Date);
+    }
+
+    [Fact]
     public async Task A_warehouse_transfer_moves_the_quantity_and_a_warehouse_without_stock_refuses_one()
     {
         await using var shop = await OpenShopAsync();
