@@ -214,6 +214,37 @@ public sealed class GatewayTests
     }
 
     [Fact]
+    public async Task Receipt_and_payment_vouchers_post_change_and_delete_their_entries()
+    {
+        await using var shop = await OpenShopAsync(accounts: true);
+        await shop.Gateway.SaveVoucherAccountRootsAsync(new VoucherAccountRootRequest(1, [102001], [102001]), None);
+        AccountingVoucherRequest Voucher(int type, long debit, long credit, decimal amount) => new(Guid.NewGuid().ToString(), 1, type, DateTime.Today, 0, debit, credit, amount, null, null);
+        async Task<decimal> CashBox() => (await shop.Gateway.GetAccountStatementAsync(1, 10200100001, DateTime.Today, DateTime.Today, null, None)).ClosingBalance;
+
+        var receipt = await shop.Gateway.PostAccountingVoucherAsync(Voucher(1, 10200100001, 30100100001, 100m), None);
+        var payment = await shop.Gateway.PostAccountingVoucherAsync(Voucher(2, 40300100001, 10200100001, 30m), None);
+        Assert.Equal(70m, await CashBox());
+
+        await shop.Gateway.UpdateAccountingVoucherAsync(receipt.VoucherNo, Voucher(1, 10200100001, 30100100001, 120m), None);
+        await shop.Gateway.DeleteAccountingVoucherAsync(1, payment.VoucherNo, None);
+        Assert.Equal(120m, await CashBox());
+    }
+
+    [Fact]
+    public async Task An_agent_closing_made_today_is_dated_today_and_counts_the_months_sales()
+    {
+        await using var shop = await OpenShopAsync(accounts: true);
+        await shop.Gateway.PostSaleAsync(CashSale(shop.ItemNo, 2, 46m), None);
+
+        var closing = await shop.Gateway.CloseAgentMovementAsync(1, null, None);
+        var details = await shop.Gateway.GetAgentClosingDetailsAsync(1, closing.ClosingNo, None);
+        Assert.NotNull(details);
+        Assert.Equal(await shop.ScalarAsync("SELECT CURRENT_DATE"), DateOnly.FromDateTime(details.Date));
+        Assert.Equal(46m, details.MonthlyAchieved);
+        Assert.Equal(details.Date, Assert.Single((await shop.Gateway.GetAgentClosingDashboardAsync(1, null, None)).History).Date);
+    }
+
+    [Fact]
     public async Task A_warehouse_transfer_moves_the_quantity_and_a_warehouse_without_stock_refuses_one()
     {
         await using var shop = await OpenShopAsync();
