@@ -221,11 +221,11 @@ public sealed class GatewayTests
         AccountingVoucherRequest Voucher(int type, long debit, long credit, decimal amount) => new(Guid.NewGuid().ToString(), 1, type, DateTime.Today, 0, debit, credit, amount, null, null);
         async Task<decimal> CashBox() => (await shop.Gateway.GetAccountStatementAsync(1, 10200100001, DateTime.Today, DateTime.Today, null, None)).ClosingBalance;
 
-        var receipt = await shop.Gateway.PostAccountingVoucherAsync(Voucher(1, 10200100001, 30100100001, 100m), None);
-        var payment = await shop.Gateway.PostAccountingVoucherAsync(Voucher(2, 40300100001, 10200100001, 30m), None);
+        var receipt = await shop.Gateway.PostAccountingVoucherAsync(Voucher(1, 10200100001, 40100100001, 100m), None);
+        var payment = await shop.Gateway.PostAccountingVoucherAsync(Voucher(2, 30100100001, 10200100001, 30m), None);
         Assert.Equal(70m, await CashBox());
 
-        await shop.Gateway.UpdateAccountingVoucherAsync(receipt.VoucherNo, Voucher(1, 10200100001, 30100100001, 120m), None);
+        await shop.Gateway.UpdateAccountingVoucherAsync(receipt.VoucherNo, Voucher(1, 10200100001, 40100100001, 120m), None);
         await shop.Gateway.DeleteAccountingVoucherAsync(1, payment.VoucherNo, None);
         Assert.Equal(120m, await CashBox());
     }
