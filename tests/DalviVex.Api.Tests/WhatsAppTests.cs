@@ -94,6 +94,32 @@ public sealed class WhatsAppTests(WhatsAppGatewayStub gateway) : IClassFixture<W
     }
 
     [Fact]
+    public async Task A_sale_returns_and_a_receipts_events_queue_the_document_of_their_own_kind_and_number()
+    {
+        await using var shop = await GatewayTests.OpenShopAsync(accounts: true);
+        await using var provider = await OpenAsync(shop);
+        var region = await shop.Gateway.SaveSimpleMasterAsync("customer_group", new SimpleMasterSaveRequest(1, null, "الرياض"), default);
+        var customer = await shop.Gateway.SavePartyAsync(GatewayTests.Party(3, "عميل السند", region.No) with { Mobile = "0551000006" }, default);
+        var sale = await shop.Gateway.PostSaleAsync(GatewayTests.CashSale(shop.ItemNo, 2, 46m) with { MobileNo = "0551000007" }, default);
+        var back = await shop.Gateway.PostSaleReturnAsync(new SaleReturnRequest(Guid.NewGuid().ToString(), "test", 1, sale.SaleNo,
+            [new SaleReturnLineRequest(shop.ItemNo, GatewayTests.Shop.Barcode, 1)]), default);
+        var receipt = await shop.Gateway.PostReceiptAsync(new ReceiptRequest(Guid.NewGuid().ToString(), 1, customer.No, 40m, null), default);
+
+        Assert.Equal(sale.SaleNo, receipt.ReceiptNo);
+
+        // What the return and receipt routes queue once they are posted.
+        var notifier = provider.GetRequiredService<WhatsAppOperationNotifier>();
+        await notifier.EnqueueAsync("SALE_RETURN", back.ReturnNo, 1, false, default);
+        await notifier.EnqueueAsync("RECEIPT", receipt.ReceiptNo, 1, false, default);
+        Assert.Equal(2L, await RunUntilAsync(shop, "SELECT count(*) FROM wa_outbox", 2L, ActivatorUtilities.CreateInstance<WhatsAppOperationWorker>(provider)));
+
+        Assert.Equal($"966551000006|{provider.GetRequiredService<ReceiptPdfService>().GetExistingPath(receipt.ReceiptNo)}",
+            await shop.ScalarAsync($"SELECT concat_ws('|', phone_e164, media_url) FROM wa_outbox WHERE source_type = 'RECEIPT' AND source_id = {receipt.ReceiptNo}"));
+        Assert.Contains($"سند قبض رقم {receipt.ReceiptSerial}", (string)(await shop.ScalarAsync("SELECT media_caption FROM wa_outbox WHERE source_type = 'RECEIPT'"))!);
+        Assert.Contains("مرتجع مبيعات رقم", (string)(await shop.ScalarAsync($"SELECT media_caption FROM wa_outbox WHERE source_type = 'SALE_RETURN' AND source_id = {back.ReturnNo}"))!);
+    }
+
+    [Fact]
     public async Task A_message_the_gateway_refuses_is_retried_with_backoff_and_then_marked_failed()
     {
         await using var shop = await GatewayTests.OpenShopAsync();

@@ -780,7 +780,7 @@ internal partial class Program
                 "POST /api/sales"), ct);
             if (!platformAccess.IsAllowed) return platformAccess.Failure!;
             var response = await svc.PostSaleAsync(request, ct);
-            await whatsAppWake.EnqueueAsync("Sale", response.SaleNo, request.UserNo, request.CustomerNo is > 0, ct);
+            await whatsAppWake.EnqueueAsync("SALE", response.SaleNo, request.UserNo, request.CustomerNo is > 0, ct);
             zatcaWakeSignal.Pulse();
             return Results.Ok(response);
         });
@@ -799,7 +799,7 @@ internal partial class Program
         app.MapPost("/api/returns", (SaleReturnRequest request, IOracleSalesGateway svc, ZatcaWakeSignal wakeSignal, WhatsAppOperationNotifier whatsAppNotifier, PlatformIntegrationService platform, CancellationToken ct) =>
             AuthorizeOperationMutationAsync(platform, request.UserNo, new PlatformFinancialIntent(true), "POST /api/returns",
                 ct, () => svc.PostSaleReturnAsync(request, ct),
-                response => { wakeSignal.Pulse(); return whatsAppNotifier.EnqueueAsync("Sale return", response.ReturnNo, request.UserNo, false, ct); }));
+                response => { wakeSignal.Pulse(); return whatsAppNotifier.EnqueueAsync("SALE_RETURN", response.ReturnNo, request.UserNo, false, ct); }));
         app.MapPost("/api/reservations", (ReservationDraftRequest request, IOracleSalesGateway svc, ReservationPdfService documents, PlatformIntegrationService platform, CancellationToken ct) =>
             AuthorizeOperationMutationAsync(platform, request.UserNo, null,
                 "POST /api/reservations",
@@ -827,7 +827,7 @@ internal partial class Program
         app.MapPost("/api/receipts", (ReceiptRequest request, IOracleSalesGateway svc, ReceiptPdfService documents, WhatsAppOperationNotifier whatsAppNotifier, PlatformIntegrationService platform, CancellationToken ct) =>
             AuthorizeOperationMutationAsync(platform, request.UserNo, new PlatformFinancialIntent(true), "POST /api/receipts",
                 ct, () => svc.PostReceiptAsync(request, ct),
-                response => whatsAppNotifier.EnqueueAsync("Receipt voucher", response.ReceiptNo, request.UserNo, false, ct)));
+                response => whatsAppNotifier.EnqueueAsync("RECEIPT", response.ReceiptNo, request.UserNo, false, ct)));
         app.MapGet("/api/receipts/{receiptNo:long}/document.pdf", (long receiptNo, ReceiptPdfService documents) => documents.GetExistingPath(receiptNo) is { } path ? Results.File(path, "application/pdf", $"receipt-{receiptNo}.pdf") : Results.NotFound());
         app.MapPost("/api/receipts/{receiptNo:long}/generate-pdf", (long receiptNo, ReceiptPdfService documents, CancellationToken ct) => documents.GenerateAsync(receiptNo, ct));
         app.MapGet("/api/accounting/vouchers/setup", (long userNo, IOracleSalesGateway svc, CancellationToken ct) =>
