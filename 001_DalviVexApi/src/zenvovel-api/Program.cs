@@ -350,7 +350,7 @@ internal partial class Program
 
         app.MapGet("/api/whatsapp-campaign/recipients", LoginRoutes.WhatsAppPreview);
         app.MapGet("/api/whatsapp-campaign/setup", LoginRoutes.WhatsAppSetup);
-        app.MapPost("/api/whatsapp-campaign/attachment", LoginRoutes.UploadWhatsAppAttachment);
+        app.MapPost("/api/whatsapp-campaign/attachment", LoginRoutes.UploadWhatsAppAttachment).DisableAntiforgery();
         app.MapPost("/api/whatsapp-campaign/send", LoginRoutes.SendWhatsAppCampaign);
 
         app.MapPost("/api/auth/login", LoginRoutes.Login);
