@@ -11,7 +11,7 @@ namespace DalviVex.Api.Tests;
 // The start (src/zenvovel-api/Program.cs) over HTTP: a fresh database migrated at start, the platform stand-in.
 public sealed class ApiStartTests(PlatformStub platform) : IClassFixture<PlatformStub>
 {
-    private sealed class Api(string connectionString, string platformUrl) : WebApplicationFactory<global::Program>
+    internal sealed class Api(string connectionString, string platformUrl, IConfiguration? settings = null) : WebApplicationFactory<global::Program>
     {
         // LocalPreview keeps the scheduled workers (backups, Drive, WhatsApp) out: they share this process's App_Data
         // settings with the backup tests.
@@ -20,10 +20,10 @@ public sealed class ApiStartTests(PlatformStub platform) : IClassFixture<Platfor
             {
                 ["PostgreSQL:ConnectionString"] = connectionString,
                 ["Platform:BaseUrl"] = platformUrl
-            }));
+            }).AddInMemoryCollection(settings?.AsEnumerable()));
     }
 
-    private static async Task<HttpClient> SignInAsync(HttpClient client)
+    internal static async Task<HttpClient> SignInAsync(HttpClient client)
     {
         using var login = await client.PostAsJsonAsync("/api/auth/login", new { userName = "1", password = "1357" });
         Assert.Equal(HttpStatusCode.OK, login.StatusCode);

@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
 using DalviVex.Api.Data;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Http;
@@ -158,6 +160,23 @@ public sealed class DatabaseBackupTests(PlatformStub platform, GoogleDriveStub d
         Assert.Single(await cloud.ListRemoteFilesAsync(1, context, default));
 
         Assert.False((await cloud.DisconnectAsync(new DatabaseBackupRequest(1), context, default)).Connected);
+    }
+
+    [Fact]
+    public async Task Drive_connects_through_googles_redirect_whose_callback_carries_no_session()
+    {
+        await using var database = await TestDatabase.CreateAsync();
+        await using var api = new ApiStartTests.Api(database.ConnectionString, platform.Url, Settings(database));
+        var client = await ApiStartTests.SignInAsync(api.CreateClient());
+        using var connect = await client.PostAsJsonAsync("/api/erp/system/database-backups/google-drive/connect", new { userNo = 1, recoveryPassphrase = "عبارة الاسترداد" });
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        using var signIn = await browser.GetAsync((await connect.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("authorizationUrl").GetString());
+
+        // The browser comes back from Google without the bearer token.
+        var page = await api.CreateClient().GetStringAsync(signIn.Headers.Location!.PathAndQuery);
+
+        Assert.Contains("تم ربط Google Drive", page);
+        Assert.True((await client.GetFromJsonAsync<JsonElement>("/api/erp/system/database-backups/google-drive?userNo=1")).GetProperty("connected").GetBoolean());
     }
 
     public void Dispose()

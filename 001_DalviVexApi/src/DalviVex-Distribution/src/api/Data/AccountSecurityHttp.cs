@@ -2,7 +2,7 @@ using System.Collections.Concurrent; using System.Security.Cryptography; using S
 namespace DalviVex.Api.Data;
 public sealed class AccountSecurityHttp {
     public static string Bearer(HttpContext context) { var h=context.Request.Headers.Authorization.ToString(); return h.StartsWith("Bearer ",StringComparison.Ordinal)?h[7..]:""; }
-    static readonly HashSet<string> Anonymous=new(StringComparer.OrdinalIgnoreCase){"/api/auth/login","/api/auth/recovery/request","/api/auth/recovery/status","/api/auth/recovery/reset","/api/auth/first-run/status","/api/auth/first-run/setup","/api/auth/first-run/skip","/api/system/updates/status"};
+    static readonly HashSet<string> Anonymous=new(StringComparer.OrdinalIgnoreCase){"/api/auth/login","/api/auth/recovery/request","/api/auth/recovery/status","/api/auth/recovery/reset","/api/auth/first-run/status","/api/auth/first-run/setup","/api/auth/first-run/skip","/api/system/updates/status","/api/erp/system/database-backups/google-drive/callback"};
     AccountSessionStore sessions; readonly ConcurrentDictionary<string,Download> downloads=new(); readonly Dictionary<string,(DateTime Start,int Count)> attempts=new();
     public AccountSecurityHttp(AccountSessionStore sessions){this.sessions=sessions;}
     public string DownloadUrl(string path,string token){
