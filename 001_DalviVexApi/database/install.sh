@@ -7,6 +7,7 @@ DB="${1:-pritezo}"; ROLE="${2:-pritezo}"; PASSWORD="${3:-pritezo}"
 HERE="$(cd "$(dirname "$0")" && pwd)"
 su postgres -c "psql -v ON_ERROR_STOP=1 -q" <<SQL
 DO \$\$ BEGIN IF NOT EXISTS (SELECT FROM pg_roles WHERE rolname = '$ROLE') THEN CREATE ROLE $ROLE LOGIN PASSWORD '$PASSWORD'; END IF; END \$\$;
+GRANT pg_read_all_settings TO $ROLE;
 CREATE DATABASE $DB OWNER $ROLE;
 \c $DB
 CREATE EXTENSION orafce;
