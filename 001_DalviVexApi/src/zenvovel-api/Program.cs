@@ -636,7 +636,7 @@ internal partial class Program
             AuthorizePrivilegedErp(platform, context, request.ActorUserNo, "UserPermissions", ct, () => svc.SaveUserPermissionsAsync(request with { UserNo = userNo }, ct)));
         app.MapGet("/api/erp/sales-rep-groups", (long userNo, IOracleSalesGateway svc, CancellationToken ct) => svc.GetSalesRepGroupsAsync(userNo, ct));
         app.MapPost("/api/erp/sales-rep-groups", (HttpContext context, SalesRepGroupsSaveRequest request, IOracleSalesGateway svc, PlatformIntegrationService platform, CancellationToken ct) =>
-            AuthorizePrivilegedErp(platform, context, request.UserNo, "SalesRepGroups", ct, () => svc.SaveSalesRepGroupsAsync(request, ct)));
+            AuthorizePrivilegedErp(platform, context, request.ActorUserNo, "SalesRepGroups", ct, () => svc.SaveSalesRepGroupsAsync(request, ct)));
 
         ReportEndpoints.MapReports(app);
 
