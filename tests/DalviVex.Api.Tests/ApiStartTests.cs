@@ -5,6 +5,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
+using Npgsql;
 
 namespace DalviVex.Api.Tests;
 
@@ -85,5 +86,25 @@ public sealed class ApiStartTests(PlatformStub platform) : IClassFixture<Platfor
 
         Assert.Equal(HttpStatusCode.Forbidden, party.StatusCode);
         Assert.Equal("هوية المستخدم لا تطابق الجلسة.", (await party.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString());
+    }
+
+    [Fact]
+    public async Task A_retail_shops_session_is_refused_on_a_salon_route_and_a_salon_shops_is_not()
+    {
+        await using var database = await TestDatabase.CreateAsync();
+        await using var api = new Api(database.ConnectionString, platform.Url);
+        var client = await SignInAsync(api.CreateClient());
+
+        using var retail = await client.GetAsync("/api/salon/technicians?userNo=1");
+        await using (var cn = new NpgsqlConnection(database.ConnectionString))
+        {
+            await cn.OpenAsync();
+            await using var update = new NpgsqlCommand("UPDATE type_report SET business_activity = 'salon'", cn);
+            await update.ExecuteNonQueryAsync();
+        }
+        using var salon = await client.GetAsync("/api/salon/technicians?userNo=1");
+
+        Assert.Equal(HttpStatusCode.Forbidden, retail.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, salon.StatusCode);
     }
 }

@@ -305,6 +305,7 @@ internal partial class Program
             await buffer.CopyToAsync(originalBody);
         });
         app.Use(SessionApiRoutes.AuthenticatedHttp);
+        app.Use(SessionApiRoutes.EnforceSubscriptionActivity);
         app.MapGet("/api/auth/session", SessionApiRoutes.CurrentSession);
         app.MapPost("/api/auth/session/activity", SessionApiRoutes.RenewSession);
         app.MapGet("/api/system/database-migrations/status", SessionApiRoutes.MigrationStatus);
