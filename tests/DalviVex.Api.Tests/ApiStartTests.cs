@@ -5,13 +5,14 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
+using Npgsql;
 
 namespace DalviVex.Api.Tests;
 
 // The start (src/zenvovel-api/Program.cs) over HTTP: a fresh database migrated at start, the platform stand-in.
 public sealed class ApiStartTests(PlatformStub platform) : IClassFixture<PlatformStub>
 {
-    private sealed class Api(string connectionString, string platformUrl) : WebApplicationFactory<global::Program>
+    internal sealed class Api(string connectionString, string platformUrl, IConfiguration? settings = null) : WebApplicationFactory<global::Program>
     {
         // LocalPreview keeps the scheduled workers (backups, Drive, WhatsApp) out: they share this process's App_Data
         // settings with the backup tests.
@@ -20,10 +21,10 @@ public sealed class ApiStartTests(PlatformStub platform) : IClassFixture<Platfor
             {
                 ["PostgreSQL:ConnectionString"] = connectionString,
                 ["Platform:BaseUrl"] = platformUrl
-            }));
+            }).AddInMemoryCollection(settings?.AsEnumerable()));
     }
 
-    private static async Task<HttpClient> SignInAsync(HttpClient client)
+    internal static async Task<HttpClient> SignInAsync(HttpClient client)
     {
         using var login = await client.PostAsJsonAsync("/api/auth/login", new { userName = "1", password = "1357" });
         Assert.Equal(HttpStatusCode.OK, login.StatusCode);
@@ -85,5 +86,25 @@ public sealed class ApiStartTests(PlatformStub platform) : IClassFixture<Platfor
 
         Assert.Equal(HttpStatusCode.Forbidden, party.StatusCode);
         Assert.Equal("هوية المستخدم لا تطابق الجلسة.", (await party.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString());
+    }
+
+    [Fact]
+    public async Task A_retail_shops_session_is_refused_on_a_salon_route_and_a_salon_shops_is_not()
+    {
+        await using var database = await TestDatabase.CreateAsync();
+        await using var api = new Api(database.ConnectionString, platform.Url);
+        var client = await SignInAsync(api.CreateClient());
+
+        using var retail = await client.GetAsync("/api/salon/technicians?userNo=1");
+        await using (var cn = new NpgsqlConnection(database.ConnectionString))
+        {
+            await cn.OpenAsync();
+            await using var update = new NpgsqlCommand("UPDATE type_report SET business_activity = 'salon'", cn);
+            await update.ExecuteNonQueryAsync();
+        }
+        using var salon = await client.GetAsync("/api/salon/technicians?userNo=1");
+
+        Assert.Equal(HttpStatusCode.Forbidden, retail.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, salon.StatusCode);
     }
 }
