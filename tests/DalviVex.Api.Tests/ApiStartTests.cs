@@ -8,7 +8,7 @@ using Microsoft.Extensions.Configuration;
 
 namespace DalviVex.Api.Tests;
 
-// The start (src/zenvovel-api/Program.cs) over HTTP: a fresh database migrated at start, the platform stand-in.
+// The start (src/zenvovel-api/Program.cs) over HTTP: a fresh database migrated at start, the platform stand-in, the stand-in printers.
 public sealed class ApiStartTests(PlatformStub platform) : IClassFixture<PlatformStub>
 {
     private sealed class Api(string connectionString, string platformUrl) : WebApplicationFactory<global::Program>
@@ -19,8 +19,26 @@ public sealed class ApiStartTests(PlatformStub platform) : IClassFixture<Platfor
             builder.UseSetting("LocalPreview", "true").ConfigureAppConfiguration((_, configuration) => configuration.AddInMemoryCollection(new Dictionary<string, string?>
             {
                 ["PostgreSQL:ConnectionString"] = connectionString,
-                ["Platform:BaseUrl"] = platformUrl
+                ["Platform:BaseUrl"] = platformUrl,
+                ["Reports:OutputDirectory"] = Reports
             }));
+
+        public string Reports { get; } = Directory.CreateTempSubdirectory("pritezo-api-").FullName;
+
+        public override async ValueTask DisposeAsync()
+        {
+            await base.DisposeAsync();
+            Directory.Delete(Reports, true);
+        }
+    }
+
+    // Whether a job of the stand-in queue (stubs/printers.sh) holds these bytes; other tests print to the same queues.
+    private static async Task<bool> QueuedAsync(string queue, byte[] document)
+    {
+        var jobs = Environment.GetEnvironmentVariable("PRITEZO_PRINT_OUT") ?? "/tmp/pritezo-print";
+        for (var i = 0; i < 150; i++, await Task.Delay(100))
+            if (Directory.GetFiles(jobs, queue + "-*.prn").Any(x => new FileInfo(x).Length == document.Length && File.ReadAllBytes(x).SequenceEqual(document))) return true;
+        return false;
     }
 
     private static async Task<HttpClient> SignInAsync(HttpClient client)
@@ -85,5 +103,20 @@ public sealed class ApiStartTests(PlatformStub platform) : IClassFixture<Platfor
 
         Assert.Equal(HttpStatusCode.Forbidden, party.StatusCode);
         Assert.Equal("هوية المستخدم لا تطابق الجلسة.", (await party.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString());
+    }
+
+    [Fact]
+    public async Task A_barcode_label_prints_to_the_named_queue()
+    {
+        await using var shop = await GatewayTests.OpenShopAsync();
+        await using var api = new Api(shop.Database.ConnectionString, platform.Url);
+        var client = await SignInAsync(api.CreateClient());
+
+        using var response = await client.PostAsJsonAsync("/api/erp/barcode-labels?userNo=1", new { userNo = 1, itemNo = shop.ItemNo, barcode = GatewayTests.Shop.Barcode,
+            count = 1, labelWidthMm = 40, labelHeightMm = 25, codeType = "CODE128", showItemName = true, directPrint = true, printerName = "Zebra_ZPL_Label" });
+
+        var label = await response.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(label.GetProperty("printed").GetBoolean());
+        Assert.True(await QueuedAsync("Zebra_ZPL_Label", await client.GetByteArrayAsync(label.GetProperty("pdfUrl").GetString())));
     }
 }

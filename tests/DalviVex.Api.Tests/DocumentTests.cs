@@ -170,7 +170,8 @@ public sealed class DocumentTests : IDisposable
         using var provider = Services(database.ConnectionString);
         var labels = provider.GetRequiredService<BarcodeLabelPdfService>();
 
-        var label = await labels.CreateAsync(new BarcodeLabelRequest(1, 501, "6281000000501", 2, 14.38m, null, null, 40, 25, null, null, null, 1,
+        // On a 40x25 mm label full with the dates, the name keeps its line.
+        var label = await labels.CreateAsync(new BarcodeLabelRequest(1, 501, "6281000000501", 2, 14.38m, DateTime.Today, DateTime.Today.AddYears(1), 40, 25, null, null, null, 1,
             "CODE128", true, true, true, false, null), CancellationToken.None);
 
         var text = PdfText(Assert.IsType<PhysicalFileHttpResult>(labels.Download(label.FileName)).FileName);

@@ -11,9 +11,9 @@ namespace DalviVex.Api.Data;
 
 /// <summary>
 /// Barcode label sheets (Code 128 or QR, HTML printed to PDF by the browser into Reports:OutputDirectory/labels) and the
-/// server's printer queues (CUPS, read with Reports:PrinterListExecutable).
+/// server's printer queues (CUPS, read with Reports:PrinterListExecutable). A DirectPrint sheet goes to its printer as the invoices do (InvoicePdfService).
 /// </summary>
-public sealed class BarcodeLabelPdfService(IConfiguration configuration, IHostEnvironment environment, TabularExportService export)
+public sealed class BarcodeLabelPdfService(IConfiguration configuration, IHostEnvironment environment, TabularExportService export, InvoicePdfService invoices)
 {
     private static readonly string[] Code128 =
     [
@@ -41,9 +41,11 @@ public sealed class BarcodeLabelPdfService(IConfiguration configuration, IHostEn
         var fileName = $"LABEL-{DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture)}-{Guid.NewGuid():N}.pdf";
         var pdf = await export.HtmlPdfAsync(BuildHtml(request, itemName, companyName), ct);
         Directory.CreateDirectory(_outputDirectory);
-        await File.WriteAllBytesAsync(Path.Combine(_outputDirectory, fileName), pdf, ct);
+        var path = Path.Combine(_outputDirectory, fileName);
+        await File.WriteAllBytesAsync(path, pdf, ct);
         var url = "/api/erp/barcode-labels/" + Uri.EscapeDataString(fileName);
-        return new BarcodeLabelResponse(fileName, url, url, request.Count, false, request.PrinterName ?? string.Empty);
+        var printed = request.DirectPrint && await invoices.PrintFileAsync(path, request.PrinterName, 1, ct);
+        return new BarcodeLabelResponse(fileName, url, url, request.Count, printed, request.PrinterName ?? string.Empty);
     }
 
     public IResult Download(string fileName)
@@ -104,8 +106,8 @@ public sealed class BarcodeLabelPdfService(IConfiguration configuration, IHostEn
             $"@page{{size:{page};margin:0}}*{{box-sizing:border-box}}html,body{{margin:0;padding:0}}body{{font-family:Tahoma,Arial,sans-serif;color:#000}}" +
             $".sheet{{display:grid;grid-template-columns:repeat({columns},{N(width)}mm);column-gap:{N(x.GapMm ?? 0)}mm}}" +
             $".label{{width:{N(width)}mm;height:{N(height)}mm;padding:1mm;overflow:hidden;text-align:center;break-inside:avoid;display:flex;flex-direction:column;justify-content:flex-start}}" +
-            ".company{font-size:7pt;font-weight:700}.name{font-size:7.5pt;font-weight:700;white-space:nowrap;overflow:hidden}" +
-            $".code svg{{width:100%;height:{N(barcodeHeight)}mm}}.digits{{font-size:7pt;direction:ltr;letter-spacing:.5px}}.price{{font-size:9pt;font-weight:900}}.date{{font-size:6pt}}" +
+            ".company{font-size:7pt;font-weight:700}.name{font-size:7.5pt;font-weight:700;white-space:nowrap;overflow:hidden;flex-shrink:0;line-height:1.4}" +
+            $".code{{flex:0 1 {N(barcodeHeight)}mm;min-height:0}}.code svg{{width:100%;height:100%}}.digits{{font-size:7pt;direction:ltr;letter-spacing:.5px}}.price{{font-size:9pt;font-weight:900}}.date{{font-size:6pt}}" +
             "</style></head><body><div class=\"sheet\">" + string.Concat(Enumerable.Repeat(label.ToString(), Math.Max(1, x.Count))) + "</div></body></html>";
     }
 

@@ -282,7 +282,7 @@ public sealed class InvoicePdfService(
     private Task<IResult> Download(string folder, long no, string name) =>
         Task.FromResult(Existing(DocumentPath(folder, no)) is { } path ? Results.File(path, "application/pdf", $"{name}-{no}.pdf") : Results.NotFound());
 
-    private async Task<bool> PrintFileAsync(string path, string printerName, int copies, CancellationToken ct)
+    internal async Task<bool> PrintFileAsync(string path, string printerName, int copies, CancellationToken ct)
     {
         if (!File.Exists(_silentPrinterPath)) throw new InvalidOperationException("SILENT_PRINT_ENGINE_NOT_FOUND");
         for (var i = 0; i < copies; i++)
