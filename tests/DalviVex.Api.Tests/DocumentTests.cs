@@ -211,7 +211,7 @@ public sealed class DocumentTests : IDisposable
     }
 
     [Fact]
-    public async Task Cashier_print_reaches_the_printers_queue()
+    public async Task Cashier_print_sends_each_copy_to_the_printers_queue()
     {
         // SumatraPDF's stand-in hands the receipt to CUPS; POS80_Receipt (stubs/printers.sh) saves its raw jobs.
         var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
@@ -222,15 +222,15 @@ public sealed class DocumentTests : IDisposable
         var before = Directory.GetFiles(jobs, "POS80_Receipt-*.prn").ToHashSet();
 
         var result = await provider.GetRequiredService<InvoicePdfService>().PrintCashierAsync(sale.SaleNo, false, CancellationToken.None, new ZatcaWakeSignal(),
-            _ => Task.FromResult<(IResult?, IReadOnlyList<InvoicePrintCandidate>)>((null, [new InvoicePrintCandidate(1, "POS80_Receipt", new InvoicePrintBinding(1, "test"))])));
+            _ => Task.FromResult<(IResult?, IReadOnlyList<InvoicePrintCandidate>)>((null, [new InvoicePrintCandidate(1, "POS80_Receipt", new InvoicePrintBinding(1, "test"))])), 2);
 
         Assert.True(Assert.IsType<Ok<CashierPrintResponse>>(result).Value!.Printed);
-        // Other tests print to the same queue: the job is the new one that holds this sale's receipt.
-        string? job = null;
-        for (var i = 0; i < 150 && job is null; i++, await Task.Delay(100))
-            job = Directory.GetFiles(jobs, "POS80_Receipt-*.prn").Where(x => !before.Contains(x))
-                .FirstOrDefault(x => File.ReadAllBytes(x).AsSpan().StartsWith("%PDF"u8) && PdfText(x).Contains(sale.InvoiceNo));
-        Assert.NotNull(job);
+        // Other tests print to the same queue: the jobs are the new ones that hold this sale's receipt, one a copy.
+        string[] printed = [];
+        for (var i = 0; i < 150 && printed.Length < 2; i++, await Task.Delay(100))
+            printed = Directory.GetFiles(jobs, "POS80_Receipt-*.prn").Where(x => !before.Contains(x))
+                .Where(x => File.ReadAllBytes(x).AsSpan().StartsWith("%PDF"u8) && PdfText(x).Contains(sale.InvoiceNo)).ToArray();
+        Assert.Equal(2, printed.Length);
     }
 
     [Fact]

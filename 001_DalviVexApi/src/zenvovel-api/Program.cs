@@ -1013,16 +1013,15 @@ internal partial class Program
         // User-confirmed replacement remains a server-side administrative
         // artifact action. Normal reuse is read-only; do not dispatch Code 39,
         // which old thermals may fail silently through OpenPOSPrintPDF().
-        app.MapPost("/api/sales/{saleNo:long}/cashier-print", async (long saleNo, HttpContext context, CashierPrintRequest? request, InvoicePdfService pdf, BarcodeLabelPdfService labels, PlatformIntegrationService platform, IOracleSalesGateway gateway, IHttpClientFactory http, ZatcaWakeSignal wake, CancellationToken ct) =>
+        app.MapPost("/api/sales/{saleNo:long}/cashier-print", async (long saleNo, HttpContext context, CashierPrintRequest? request, InvoicePdfService pdf, PlatformIntegrationService platform, IOracleSalesGateway gateway, IHttpClientFactory http, ZatcaWakeSignal wake, CancellationToken ct) =>
         {
             var summary = await AuthorizeReceiptInvoiceAccessAsync(context, platform,
                 saleNo, "cashier artifact", PlatformDeliveryIntent.CashierPrint, ct);
             if (summary.Failure is { } denied) return denied;
             return await pdf.PrintCashierAsync(saleNo, HasReplacementConfirmation(context.Request), ct, wake,
-                async keyNo => (null, (await labels.GetCompactPrintersAsync(ct))
-                    .Select((printer, index) => new InvoicePrintCandidate(index + 1, printer,
-                        new InvoicePrintBinding((long)context.Items["AuthenticatedUserNo"]!, null)))
-                    .ToList()));
+                keyNo => Task.FromResult<(IResult?, IReadOnlyList<InvoicePrintCandidate>)>((null, request is { DirectPrint: true }
+                    ? [new InvoicePrintCandidate(1, request.PrinterName, new InvoicePrintBinding((long)context.Items["AuthenticatedUserNo"]!, null))] : [])),
+                request?.Copies ?? 1);
         });
         app.MapFallbackToFile("index.html");
         app.Run();

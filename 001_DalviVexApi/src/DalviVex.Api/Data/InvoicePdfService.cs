@@ -88,17 +88,17 @@ public sealed class InvoicePdfService(
         return Results.Ok(new CashierPrintResponse($"/api/sales/{saleNo}/invoice.pdf", printed, request?.PrinterName ?? string.Empty, copies));
     }
 
-    // The cashier receipt, printed once to each printer the caller allows for the sale; a refusal of the caller is returned as is.
+    // The cashier receipt, printed copies times to each printer the caller allows for the sale; a refusal of the caller is returned as is.
     public async Task<IResult> PrintCashierAsync(long saleNo, bool replacement, CancellationToken ct, ZatcaWakeSignal wake,
-        Func<long, Task<(IResult? Failure, IReadOnlyList<InvoicePrintCandidate> Candidates)>> candidates)
+        Func<long, Task<(IResult? Failure, IReadOnlyList<InvoicePrintCandidate> Candidates)>> candidates, int copies = 1)
     {
         wake.Pulse();
         var (failure, printers) = await candidates(saleNo);
         if (failure is not null) return failure;
         if (!await GenerateCashierAsync(saleNo, ct, replacement: replacement)) return Results.NotFound(new { message = "SALE_NOT_FOUND" });
         var printed = printers.Count > 0;
-        foreach (var printer in printers) printed &= await PrintFileAsync(CashierPath(saleNo), printer.PrinterName, 1, ct);
-        return Results.Ok(new CashierPrintResponse($"/api/sales/{saleNo}/cashier.pdf", printed, string.Join(", ", printers.Select(x => x.PrinterName)), printers.Count));
+        foreach (var printer in printers) printed &= await PrintFileAsync(CashierPath(saleNo), printer.PrinterName, copies, ct);
+        return Results.Ok(new CashierPrintResponse($"/api/sales/{saleNo}/cashier.pdf", printed, string.Join(", ", printers.Select(x => x.PrinterName)), printers.Count * copies));
     }
 
     // A further copy of the cashier receipt: once a copy was asked for (RecordPrintCopyAttemptAsync), only with the user's reprint confirmation.
