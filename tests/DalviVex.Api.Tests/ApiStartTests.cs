@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using DalviVex.Api.Contracts;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
@@ -118,5 +119,20 @@ public sealed class ApiStartTests(PlatformStub platform) : IClassFixture<Platfor
         var label = await response.Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(label.GetProperty("printed").GetBoolean());
         Assert.True(await QueuedAsync("Zebra_ZPL_Label", await client.GetByteArrayAsync(label.GetProperty("pdfUrl").GetString())));
+    }
+
+    [Fact]
+    public async Task A_quote_prints_to_the_named_queue()
+    {
+        await using var shop = await GatewayTests.OpenShopAsync();
+        var quote = await shop.Gateway.SaveQuoteAsync(new QuoteDraftRequest(null, 1, null, "عميل عرض", "0551234567", "", SaleMode.Retail, "",
+            [new QuoteLineRequest(shop.ItemNo, GatewayTests.Shop.Barcode, 1, 23m)]), CancellationToken.None);
+        await using var api = new Api(shop.Database.ConnectionString, platform.Url);
+        var client = await SignInAsync(api.CreateClient());
+
+        using var response = await client.PostAsJsonAsync($"/api/quotes/{quote.QuoteNo}/print?userNo=1", new { printerName = "XPrinter_TSPL_Label", copies = 1, directPrint = true });
+
+        Assert.True((await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("printed").GetBoolean());
+        Assert.True(await QueuedAsync("XPrinter_TSPL_Label", await File.ReadAllBytesAsync(Path.Combine(api.Reports, "quotes", $"quote-{quote.QuoteNo}.pdf"))));
     }
 }

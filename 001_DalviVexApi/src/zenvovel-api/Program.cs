@@ -954,7 +954,10 @@ internal partial class Program
         app.MapGet("/api/quotes/{quoteNo:long}/report.pdf", async (long quoteNo, long userNo, QuotePdfService pdf, CancellationToken ct) =>
             await pdf.GenerateAsync(userNo, quoteNo, ct) is { } path ? Results.File(path, "application/pdf", $"quote-{quoteNo}.pdf") : Results.NotFound());
         app.MapPost("/api/quotes/{quoteNo:long}/print", async (long quoteNo, long userNo, CashierPrintRequest? request, QuotePdfService quotePdf, InvoicePdfService invoicePdf, CancellationToken ct) =>
-            await quotePdf.GenerateAsync(userNo, quoteNo, ct) is { } path ? Results.File(path, "application/pdf", $"quote-{quoteNo}.pdf") : Results.NotFound());
+            await quotePdf.GenerateAsync(userNo, quoteNo, ct) is not { } path ? Results.NotFound()
+            : request is { DirectPrint: true } ? Results.Ok(new CashierPrintResponse($"/api/quotes/{quoteNo}/report.pdf?userNo={userNo}",
+                await invoicePdf.PrintFileAsync(path, request.PrinterName, request.Copies, ct), request.PrinterName, request.Copies))
+            : Results.File(path, "application/pdf", $"quote-{quoteNo}.pdf"));
         app.MapPost("/api/quotes/{quoteNo:long}/send-whatsapp", async (long quoteNo, long userNo, QuotePdfService pdf, IOracleSalesGateway svc, CancellationToken ct) =>
             await pdf.GenerateAsync(userNo, quoteNo, ct) is { } path
                 ? Results.Ok(await pdf.QueueWhatsAppAsync(userNo, quoteNo, path, await svc.GetWhatsAppSettingsAsync(ct), ct)) : Results.NotFound());
