@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -134,5 +135,18 @@ public sealed class ApiStartTests(PlatformStub platform) : IClassFixture<Platfor
 
         Assert.True((await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("printed").GetBoolean());
         Assert.True(await QueuedAsync("XPrinter_TSPL_Label", await File.ReadAllBytesAsync(Path.Combine(api.Reports, "quotes", $"quote-{quote.QuoteNo}.pdf"))));
+    }
+
+    [Fact]
+    public async Task The_print_agent_download_is_the_zipped_agent()
+    {
+        await using var database = await TestDatabase.CreateAsync();
+        await using var api = new Api(database.ConnectionString, platform.Url);
+        var client = await SignInAsync(api.CreateClient());
+
+        using var zip = new ZipArchive(await client.GetStreamAsync("/api/local-print-agent/download"));
+
+        Assert.Contains(zip.Entries, x => x.Name == "Pritezo.LocalPrintAgent.dll");
+        Assert.Contains(zip.Entries, x => x.Name == (OperatingSystem.IsWindows() ? "Pritezo.LocalPrintAgent.exe" : "Pritezo.LocalPrintAgent"));
     }
 }

@@ -345,7 +345,7 @@ internal partial class Program
         app.MapGet("/api/platform/support/conversations", SystemUpdateRoutes.SupportConversations);
         app.MapGet("/api/platform/support/conversations/{id:long}/messages", SystemUpdateRoutes.SupportMessages);
         app.MapPost("/api/platform/support/conversations/{id:long}/messages", SystemUpdateRoutes.SendSupportMessage);
-        // Unsigned bootstrapper only: it downloads a release whose real executable is Authenticode-verified before launch.
+        // The print agent's package: 003_LocalPrintAgent's published output, zipped by the API's build into Downloads beside the API.
         app.MapGet("/api/local-print-agent/download", SystemUpdateRoutes.PrintAgentDownload);
 
         app.MapGet("/api/whatsapp-campaign/recipients", LoginRoutes.WhatsAppPreview);
