@@ -1,7 +1,9 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using DalviVex.Api.Contracts;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
@@ -9,7 +11,7 @@ using Npgsql;
 
 namespace DalviVex.Api.Tests;
 
-// The start (src/zenvovel-api/Program.cs) over HTTP: a fresh database migrated at start, the platform stand-in.
+// The start (src/zenvovel-api/Program.cs) over HTTP: a fresh database migrated at start, the platform stand-in, the stand-in printers.
 public sealed class ApiStartTests(PlatformStub platform) : IClassFixture<PlatformStub>
 {
     internal sealed class Api(string connectionString, string platformUrl, IConfiguration? settings = null) : WebApplicationFactory<global::Program>
@@ -20,8 +22,26 @@ public sealed class ApiStartTests(PlatformStub platform) : IClassFixture<Platfor
             builder.UseSetting("LocalPreview", "true").ConfigureAppConfiguration((_, configuration) => configuration.AddInMemoryCollection(new Dictionary<string, string?>
             {
                 ["PostgreSQL:ConnectionString"] = connectionString,
-                ["Platform:BaseUrl"] = platformUrl
+                ["Platform:BaseUrl"] = platformUrl,
+                ["Reports:OutputDirectory"] = Reports
             }).AddInMemoryCollection(settings?.AsEnumerable()));
+
+        public string Reports { get; } = Directory.CreateTempSubdirectory("pritezo-api-").FullName;
+
+        public override async ValueTask DisposeAsync()
+        {
+            await base.DisposeAsync();
+            Directory.Delete(Reports, true);
+        }
+    }
+
+    // Whether a job of the stand-in queue (stubs/printers.sh) holds these bytes; other tests print to the same queues.
+    private static async Task<bool> QueuedAsync(string queue, byte[] document)
+    {
+        var jobs = Environment.GetEnvironmentVariable("PRITEZO_PRINT_OUT") ?? "/tmp/pritezo-print";
+        for (var i = 0; i < 150; i++, await Task.Delay(100))
+            if (Directory.GetFiles(jobs, queue + "-*.prn").Any(x => new FileInfo(x).Length == document.Length && File.ReadAllBytes(x).SequenceEqual(document))) return true;
+        return false;
     }
 
     internal static async Task<HttpClient> SignInAsync(HttpClient client)
@@ -106,5 +126,48 @@ public sealed class ApiStartTests(PlatformStub platform) : IClassFixture<Platfor
 
         Assert.Equal(HttpStatusCode.Forbidden, retail.StatusCode);
         Assert.Equal(HttpStatusCode.OK, salon.StatusCode);
+    }
+
+    [Fact]
+    public async Task A_barcode_label_prints_to_the_named_queue()
+    {
+        await using var shop = await GatewayTests.OpenShopAsync();
+        await using var api = new Api(shop.Database.ConnectionString, platform.Url);
+        var client = await SignInAsync(api.CreateClient());
+
+        using var response = await client.PostAsJsonAsync("/api/erp/barcode-labels?userNo=1", new { userNo = 1, itemNo = shop.ItemNo, barcode = GatewayTests.Shop.Barcode,
+            count = 1, labelWidthMm = 40, labelHeightMm = 25, codeType = "CODE128", showItemName = true, directPrint = true, printerName = "Zebra_ZPL_Label" });
+
+        var label = await response.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(label.GetProperty("printed").GetBoolean());
+        Assert.True(await QueuedAsync("Zebra_ZPL_Label", await client.GetByteArrayAsync(label.GetProperty("pdfUrl").GetString())));
+    }
+
+    [Fact]
+    public async Task A_quote_prints_to_the_named_queue()
+    {
+        await using var shop = await GatewayTests.OpenShopAsync();
+        var quote = await shop.Gateway.SaveQuoteAsync(new QuoteDraftRequest(null, 1, null, "عميل عرض", "0551234567", "", SaleMode.Retail, "",
+            [new QuoteLineRequest(shop.ItemNo, GatewayTests.Shop.Barcode, 1, 23m)]), CancellationToken.None);
+        await using var api = new Api(shop.Database.ConnectionString, platform.Url);
+        var client = await SignInAsync(api.CreateClient());
+
+        using var response = await client.PostAsJsonAsync($"/api/quotes/{quote.QuoteNo}/print?userNo=1", new { printerName = "XPrinter_TSPL_Label", copies = 1, directPrint = true });
+
+        Assert.True((await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("printed").GetBoolean());
+        Assert.True(await QueuedAsync("XPrinter_TSPL_Label", await File.ReadAllBytesAsync(Path.Combine(api.Reports, "quotes", $"quote-{quote.QuoteNo}.pdf"))));
+    }
+
+    [Fact]
+    public async Task The_print_agent_download_is_the_zipped_agent()
+    {
+        await using var database = await TestDatabase.CreateAsync();
+        await using var api = new Api(database.ConnectionString, platform.Url);
+        var client = await SignInAsync(api.CreateClient());
+
+        using var zip = new ZipArchive(await client.GetStreamAsync("/api/local-print-agent/download"));
+
+        Assert.Contains(zip.Entries, x => x.Name == "Pritezo.LocalPrintAgent.dll");
+        Assert.Contains(zip.Entries, x => x.Name == (OperatingSystem.IsWindows() ? "Pritezo.LocalPrintAgent.exe" : "Pritezo.LocalPrintAgent"));
     }
 }

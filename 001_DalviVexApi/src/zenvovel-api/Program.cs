@@ -346,7 +346,7 @@ internal partial class Program
         app.MapGet("/api/platform/support/conversations", SystemUpdateRoutes.SupportConversations);
         app.MapGet("/api/platform/support/conversations/{id:long}/messages", SystemUpdateRoutes.SupportMessages);
         app.MapPost("/api/platform/support/conversations/{id:long}/messages", SystemUpdateRoutes.SendSupportMessage);
-        // Unsigned bootstrapper only: it downloads a release whose real executable is Authenticode-verified before launch.
+        // The print agent's package: 003_LocalPrintAgent's published output, zipped by the API's build into Downloads beside the API.
         app.MapGet("/api/local-print-agent/download", SystemUpdateRoutes.PrintAgentDownload);
 
         app.MapGet("/api/whatsapp-campaign/recipients", LoginRoutes.WhatsAppPreview);
@@ -955,7 +955,10 @@ internal partial class Program
         app.MapGet("/api/quotes/{quoteNo:long}/report.pdf", async (long quoteNo, long userNo, QuotePdfService pdf, CancellationToken ct) =>
             await pdf.GenerateAsync(userNo, quoteNo, ct) is { } path ? Results.File(path, "application/pdf", $"quote-{quoteNo}.pdf") : Results.NotFound());
         app.MapPost("/api/quotes/{quoteNo:long}/print", async (long quoteNo, long userNo, CashierPrintRequest? request, QuotePdfService quotePdf, InvoicePdfService invoicePdf, CancellationToken ct) =>
-            await quotePdf.GenerateAsync(userNo, quoteNo, ct) is { } path ? Results.File(path, "application/pdf", $"quote-{quoteNo}.pdf") : Results.NotFound());
+            await quotePdf.GenerateAsync(userNo, quoteNo, ct) is not { } path ? Results.NotFound()
+            : request is { DirectPrint: true } ? Results.Ok(new CashierPrintResponse($"/api/quotes/{quoteNo}/report.pdf?userNo={userNo}",
+                await invoicePdf.PrintFileAsync(path, request.PrinterName, request.Copies, ct), request.PrinterName, request.Copies))
+            : Results.File(path, "application/pdf", $"quote-{quoteNo}.pdf"));
         app.MapPost("/api/quotes/{quoteNo:long}/send-whatsapp", async (long quoteNo, long userNo, QuotePdfService pdf, IOracleSalesGateway svc, CancellationToken ct) =>
             await pdf.GenerateAsync(userNo, quoteNo, ct) is { } path
                 ? Results.Ok(await pdf.QueueWhatsAppAsync(userNo, quoteNo, path, await svc.GetWhatsAppSettingsAsync(ct), ct)) : Results.NotFound());
@@ -1014,16 +1017,15 @@ internal partial class Program
         // User-confirmed replacement remains a server-side administrative
         // artifact action. Normal reuse is read-only; do not dispatch Code 39,
         // which old thermals may fail silently through OpenPOSPrintPDF().
-        app.MapPost("/api/sales/{saleNo:long}/cashier-print", async (long saleNo, HttpContext context, CashierPrintRequest? request, InvoicePdfService pdf, BarcodeLabelPdfService labels, PlatformIntegrationService platform, IOracleSalesGateway gateway, IHttpClientFactory http, ZatcaWakeSignal wake, CancellationToken ct) =>
+        app.MapPost("/api/sales/{saleNo:long}/cashier-print", async (long saleNo, HttpContext context, CashierPrintRequest? request, InvoicePdfService pdf, PlatformIntegrationService platform, IOracleSalesGateway gateway, IHttpClientFactory http, ZatcaWakeSignal wake, CancellationToken ct) =>
         {
             var summary = await AuthorizeReceiptInvoiceAccessAsync(context, platform,
                 saleNo, "cashier artifact", PlatformDeliveryIntent.CashierPrint, ct);
             if (summary.Failure is { } denied) return denied;
             return await pdf.PrintCashierAsync(saleNo, HasReplacementConfirmation(context.Request), ct, wake,
-                async keyNo => (null, (await labels.GetCompactPrintersAsync(ct))
-                    .Select((printer, index) => new InvoicePrintCandidate(index + 1, printer,
-                        new InvoicePrintBinding((long)context.Items["AuthenticatedUserNo"]!, null)))
-                    .ToList()));
+                keyNo => Task.FromResult<(IResult?, IReadOnlyList<InvoicePrintCandidate>)>((null, request is { DirectPrint: true }
+                    ? [new InvoicePrintCandidate(1, request.PrinterName, new InvoicePrintBinding((long)context.Items["AuthenticatedUserNo"]!, null))] : [])),
+                request?.Copies ?? 1);
         });
         app.MapFallbackToFile("index.html");
         app.Run();
