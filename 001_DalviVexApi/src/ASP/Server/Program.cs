@@ -7,6 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Xml.Linq;
 using System.Threading;
 using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.Cors.Infrastructure;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Extensions.DependencyInjection;
@@ -141,6 +142,13 @@ app.Use(async (context, next) =>
           (context.Request.Path.Value?.Contains("/erp/reports/internal-invoice", StringComparison.OrdinalIgnoreCase) == true ||
            context.Request.Path.Value?.Contains("/erp/sales/invoices/", StringComparison.OrdinalIgnoreCase) == true ||
            context.Request.Path.Value?.Contains("/erp/sales/lookups", StringComparison.OrdinalIgnoreCase) == true)))
+    {
+        await next();
+        return;
+    }
+
+    var corsPolicy = await context.RequestServices.GetRequiredService<ICorsPolicyProvider>().GetPolicyAsync(context, "LocalFrontend");
+    if (!string.IsNullOrWhiteSpace(origin) && corsPolicy?.IsOriginAllowed(origin) != true)
     {
         await next();
         return;
