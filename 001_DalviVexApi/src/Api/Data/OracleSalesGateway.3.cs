@@ -64,8 +64,8 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
                 var note = $"جرد مخزون أول المدة رقم {no}";
                 Task WriteVoucherLineAsync(long account, decimal debit, decimal credit, int order) => WriteJournalLineAsync(cn, tx, key, account, debit, credit, order, ct);
                 await using (var c = cn.CreateCommand()) { c.Transaction = tx; c.CommandText = "INSERT INTO PARENT_KAID(K_NO,DT,NOTES,K_M,STATE_TRANFER,TYPE_KAID,K_NO_YEAR,REF_KAID_NO,REF_NO,ACT_NO) VALUES(:K,:D,:N,1,1,2,(SELECT COALESCE(MAX(K_NO_YEAR),0)+1 FROM PARENT_KAID WHERE ACT_NO=:A AND EXTRACT(YEAR FROM DT)=EXTRACT(YEAR FROM :D)),2,:R,:A)"; c.Parameters.Add("K", NpgsqlDbType.Bigint).Value = key; c.Parameters.Add("D", NpgsqlDbType.Timestamp).Value = date; c.Parameters.Add("N", NpgsqlDbType.Varchar).Value = note; c.Parameters.Add("A", NpgsqlDbType.Bigint).Value = act; c.Parameters.Add("R", NpgsqlDbType.Bigint).Value = fs; await c.ExecuteNonQueryAsync(ct); }
-                await WriteVoucherLineAsync(inventoryAccount, 0m, invoiceTotal, 1);
-                await WriteVoucherLineAsync(capitalAccount, invoiceAmount, 0m, 2);
+                await WriteVoucherLineAsync(inventoryAccount, invoiceAmount, 0m, 1);
+                await WriteVoucherLineAsync(capitalAccount, 0m, invoiceTotal, 2);
                 if (invoiceTax > 0)
                 {
                     await using var tax = cn.CreateCommand(); tax.Transaction = tx; tax.CommandText = "SELECT ACC_NO FROM INIT_TEX WHERE ID_NO=5"; var taxAccount = Convert.ToInt64(await tax.ExecuteScalarAsync(ct)); await WriteVoucherLineAsync(taxAccount, invoiceTax, 0m, 3);
