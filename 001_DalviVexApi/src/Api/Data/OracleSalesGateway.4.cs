@@ -35,7 +35,7 @@ quoteNumber=existingNumberObject!.ToString()!;
 await using var deleteLines=connection.CreateCommand();deleteLines.Transaction=transaction;deleteLines.CommandText="DELETE FROM ITEM_RATE WHERE FS_NO=:F";deleteLines.Parameters.Add("F",NpgsqlDbType.Bigint).Value=quoteNo;await deleteLines.ExecuteNonQueryAsync(cancellationToken);
 }else{
 await using var nextQuote=connection.CreateCommand();nextQuote.Transaction=transaction;nextQuote.CommandText="SELECT COALESCE(MAX(FS_NO),0)+1 FROM RATE";quoteNo=Convert.ToInt64((await nextQuote.ExecuteScalarAsync(cancellationToken))?.ToString());
-await using var nextNumber=connection.CreateCommand();nextNumber.Transaction=transaction;nextNumber.CommandText="SELECT 'R'||(COALESCE(MAX(CASE WHEN REGEXP_LIKE(P_NO,'^R[0-9]+$') THEN TO_NUMBER(SUBSTR(P_NO,2)) END),0)+1) FROM RATE WHERE EXTRACT(YEAR FROM FS_DATE)=EXTRACT(YEAR FROM CURRENT_TIMESTAMP) AND TYPE_OP=1";
+await using var nextNumber=connection.CreateCommand();nextNumber.Transaction=transaction;nextNumber.CommandText="SELECT 'R'||(COALESCE(MAX(CASE WHEN REGEXP_LIKE(P_NO,'^R[0-9]+$') THEN TO_NUMBER(SUBSTR(P_NO,2)) END),0)+1) FROM RATE WHERE EXTRACT(YEAR FROM FS_DATE)=EXTRACT(YEAR FROM CURRENT_TIMESTAMP)";
 quoteNumber=(await nextNumber.ExecuteScalarAsync(cancellationToken))?.ToString()??$"R{quoteNo}";
 }
 var enriched=new List<(QuoteLineRequest Line,string Name,decimal Factor,decimal VatRate,decimal CostBefore)>();
