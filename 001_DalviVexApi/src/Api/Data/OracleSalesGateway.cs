@@ -43,6 +43,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             user.CommandText = "SELECT T_NAME FROM TYPE_ACCOUNT T WHERE T_NO=:T AND TYPE_NO=3 AND COALESCE(ACT_NO,:A)=:A AND (:ALL_CUSTOMERS=1 OR T.USER_NO=:U OR EXISTS(SELECT 1 FROM SALES_REP_GROUP S WHERE S.US_NO=:U AND S.CG_NO=T.CG_NO AND COALESCE(S.ACTIVE_STATE,0)=1 AND S.DATE_TO IS NULL AND COALESCE(S.ACT_NO,:A)=:A))";
             user.Parameters.Clear(); user.Parameters.Add("T",NpgsqlTypes.NpgsqlDbType.Bigint).Value=request.CustomerNo;user.Parameters.Add("A",NpgsqlTypes.NpgsqlDbType.Bigint).Value=activityNo;user.Parameters.Add("ALL_CUSTOMERS",NpgsqlTypes.NpgsqlDbType.Integer).Value=allowAllCustomers?1:0;user.Parameters.Add("U",NpgsqlTypes.NpgsqlDbType.Bigint).Value=request.UserNo;
             object? customerValue=await user.ExecuteScalarAsync(cancellationToken); if(customerValue is null) throw new InvalidOperationException("RECEIPT_CUSTOMER_NOT_FOUND"); string customerName=customerValue.ToString()??string.Empty;
+            user.Parameters.Clear();user.CommandText = "LOCK TABLE SANAD IN SHARE ROW EXCLUSIVE MODE";await user.ExecuteNonQueryAsync(cancellationToken);
             user.CommandText = "SELECT nextval('sanad_s_no'),COALESCE((SELECT MAX(SANAD_NO) FROM SANAD WHERE S_TYPE=1),0)+1 FROM DUAL";user.Parameters.Clear();
             long receiptNo;
             long receiptSerial;

@@ -300,6 +300,6 @@ SELECT (SELECT QTY FROM OPENING)+(SELECT QTY FROM MOVEMENT) FROM DUAL
 """;
         command.Parameters.Add("P", NpgsqlDbType.Bigint).Value = warehouseNo;
         command.Parameters.Add("I", NpgsqlDbType.Bigint).Value = itemNo;
-        return Convert.ToDecimal((await command.ExecuteScalarAsync(cancellationToken))?.ToString(), CultureInfo.InvariantCulture);
+        return Convert.ToDecimal(await command.ExecuteScalarAsync(cancellationToken), CultureInfo.InvariantCulture);
     }
 }
