@@ -94,7 +94,7 @@ DELETE FROM APP_WINDOW WHERE LOWER(COALESCE(W_NAMEE,''))=ANY(:FORMS)
             cmd.Transaction=tx;
             cmd.CommandText = groupName == "الفواتير"
                 ? "SELECT MIN(AD_NO) FROM APP_WINDOW WHERE LOWER(COALESCE(W_NAMEE,''))='fwatir_in'"
-                : "SELECT MIN(AD_NO) FROM AD_FORM WHERE AD_NO=5 OR AD_NAME=:N";
+                : "SELECT MIN(AD_NO) FROM AD_FORM WHERE AD_NAME=:N";
             cmd.Parameters.Add("N",NpgsqlDbType.Text).Value=groupName;
             object? raw=await cmd.ExecuteScalarAsync(ct);
             if(raw is null or DBNull){
