@@ -40,7 +40,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             if (Convert.ToInt64(await same.ExecuteScalarAsync(ct)) > 0) throw new InvalidOperationException("SALE_ALREADY_QUEUED");
 
             await using var count = cn.CreateCommand(); count.Transaction = tx;
-            if (!automatic)
+            if (automatic)
             {
                 count.CommandText = "UPDATE FILE_COUNT SET ID=0 WHERE ID=4132 AND FILE_T='sms' AND F_HALA_BALNET_MOSB3=0 AND COALESCE(BALANCE,0)>0 RETURNING FILE_T";
                 var id = await count.ExecuteScalarAsync(ct);
@@ -94,7 +94,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             await using var rows = cn.CreateCommand(); rows.Transaction = tx;
             rows.CommandText = oper == 10
                 ? "SELECT ORDER_NO,ITEM_NO,COALESCE(QUANTITY,0) FROM ORDER_ADD WHERE MANIFESTO_NO=:M AND KIND_MANFO=:K ORDER BY ORDER_NO"
-                : "SELECT O.ORDER_NO,O.ITEM_NO,COALESCE(O.QUANTITY,0)-COALESCE(O.QUANTITY2,0),I.MID_BALANCE FROM ORDER_ADD O JOIN ITEMS I ON I.ITEM_NO=O.ITEM_NO WHERE O.MANIFESTO_NO=:M AND O.KIND_MANFO=:K ORDER BY O.ORDER_NO";
+                : "SELECT O.ORDER_NO,O.ITEM_NO,COALESCE(O.QUANTITY,0)-COALESCE(O.QUANTITY2,0),COALESCE(I.MID_BALANCE,0) FROM ORDER_ADD O JOIN ITEMS I ON I.ITEM_NO=O.ITEM_NO WHERE O.MANIFESTO_NO=:M AND O.KIND_MANFO=:K ORDER BY O.ORDER_NO";
             rows.Parameters.Add("M", NpgsqlTypes.NpgsqlDbType.Numeric).Value = request.ManifestoNo; rows.Parameters.Add("K", NpgsqlTypes.NpgsqlDbType.Numeric).Value = oper;
             await using var rd = await rows.ExecuteReaderAsync(ct);
             var lines = new List<(long Order, long Item, decimal Qty, decimal Diff)>();
@@ -122,7 +122,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
                 var operation = operationValue is null or DBNull ? 0L : Convert.ToInt64(operationValue);
                 firstOperation = firstOperation == 0L ? operation : firstOperation;
                 await using var audit = cn.CreateCommand(); audit.Transaction = tx;
-                audit.CommandText = "INSERT INTO FILE_COUNT_AUDIT(OPERATION_NO,MANIFESTO_NO,ITEM_NO,ACTION_TYPE,FILE_T,STOCK_NO,INV_NO,ORD_QUANTITY,ORD_PRICE_SALE,ORD_PRICE_COST,ORD_BONUS,US_NO,TYPE_OPER) SELECT :O,ORDER_NO,ITEM_NO,'POST',:F,:S,ORDER_NO,:Q,ORD_PRICE_SALE,ORD_PRICE_COST,ORD_BONUS,:U,:T FROM ORDER_ADD WHERE ORDER_NO=:I";
+                audit.CommandText = "INSERT INTO FILE_COUNT_AUDIT(OPERATION_NO,MANIFESTO_NO,ITEM_NO,ACTION_TYPE,FILE_T,STOCK_NO,INV_NO,ORD_QUANTITY,ORD_PRICE_SALE,ORD_PRICE_COST,ORD_BONUS,US_NO,TYPE_OPER) SELECT :O,MANIFESTO_NO,ITEM_NO,'POST',:F,:S,ORDER_NO,:Q,ORD_PRICE_SALE,ORD_PRICE_COST,ORD_BONUS,:U,:T FROM ORDER_ADD WHERE ORDER_NO=:I";
                 audit.Parameters.Add("O", NpgsqlTypes.NpgsqlDbType.Numeric).Value = operation; audit.Parameters.Add("F", NpgsqlTypes.NpgsqlDbType.Varchar).Value = fileType;
                 audit.Parameters.Add("S", NpgsqlTypes.NpgsqlDbType.Numeric).Value = stockNo; audit.Parameters.Add("Q", NpgsqlTypes.NpgsqlDbType.Numeric).Value = diff; audit.Parameters.Add("U", NpgsqlTypes.NpgsqlDbType.Numeric).Value = userNo; audit.Parameters.Add("T", NpgsqlTypes.NpgsqlDbType.Numeric).Value = transactionType; audit.Parameters.Add("I", NpgsqlTypes.NpgsqlDbType.Numeric).Value = order; await audit.ExecuteNonQueryAsync(ct);
                 posted++; total += unit*Math.Abs(diff);
