@@ -62,7 +62,7 @@ ORDER BY F.FS_DATE DESC,F.FS_NO DESC LIMIT 200";
             cmd.Parameters.Add("UW", NpgsqlTypes.NpgsqlDbType.Bigint).Value = scope.WarehouseNo;
             await using var r = await cmd.ExecuteReaderAsync(CommandBehavior.SingleRow, ct);
             if (!await r.ReadAsync(ct)) throw new InvalidOperationException("WAREHOUSE_TRANSFER_NOT_FOUND");
-            transferNo = Convert.ToInt64(r.GetValue(0).ToString()); date = Convert.ToDateTime(r.GetValue(1));
+            transferNo = r.IsDBNull(0) ? documentNo : Convert.ToInt64(r.GetValue(0).ToString()); date = Convert.ToDateTime(r.GetValue(1));
             fp = Convert.ToInt64(r.GetValue(2).ToString()); fpn = r.GetValue(3).ToString();
             tp = Convert.ToInt64(r.GetValue(4).ToString()); tpn = r.GetValue(5).ToString();
             notes = r.IsDBNull(6) ? null : r.GetValue(6).ToString();
