@@ -135,6 +135,7 @@ WHERE id=@i;", cn, tr) { CommandTimeout = 300 }
                         icmd.Parameters.Add(icmd.CreateParameter()); icmd.Parameters[8].ParameterName = "q";
                         icmd.Parameters.Add(icmd.CreateParameter()); icmd.Parameters[9].ParameterName = "pr";
                         icmd.Parameters.Add(icmd.CreateParameter()); icmd.Parameters[10].ParameterName = "cs";
+                        icmd.Parameters.Add(icmd.CreateParameter()); icmd.Parameters[11].ParameterName = "id";
 
                         var lidS = new NpgsqlCommand("SELECT COALESCE(MAX(id),0) FROM public.stock_cost_balance_line;", cn, tr) { CommandTimeout = 300 };
                         var baseI = Convert.ToInt64(await lidS.ExecuteScalarAsync(ct));
@@ -164,10 +165,11 @@ WHERE id=@i;", cn, tr) { CommandTimeout = 300 }
                             icmd.Parameters[8].Value = pr.Qty;
                             icmd.Parameters[9].Value = pr.Price;
                             icmd.Parameters[10].Value = cost;
+                            icmd.Parameters[11].Value = ix;
                             await icmd.ExecuteNonQueryAsync(ct);
                         }
 
-                        for (var ln0 = (long)nextLn; ln0 <= (long)x.Lines.Count; ln0++)
+                        for (var ln0 = (long)nextLn - prepared.Count; ln0 < (long)nextLn; ln0++)
                             await RecomputeBalanceLineDiscountAsync(cn, tr, x.Id.Value, ln0, ct);
 
                         await FinalizeBalanceHeaderTotalsAsync(cn, tr, x.Id.Value, typ, x.Remark, isNew ? null : 1, ct);
