@@ -40,11 +40,11 @@ ORDER BY BS.DT";
         {
             var state = Convert.ToInt64(reader.GetValue(6).ToString());
             rows.Add(new AgentMovementRow(Convert.ToInt64(reader.GetValue(0).ToString()), Convert.ToInt64(reader.GetValue(9).ToString()), reader.GetDateTime(1),
-                state >= 8 && state < 9 ? "خروج" : "دخول", reader.GetString(6),
-                reader.GetString(8), reader.GetString(8), reader.GetString(10), reader.GetString(11),
+                state >= 8 && state < 9 ? "خروج" : "دخول", reader.GetValue(6).ToString()!,
+                reader.GetValue(7).ToString()!, reader.GetValue(8).ToString()!, reader.GetValue(10).ToString()!, reader.GetValue(11).ToString()!,
                 ReportMoney(reader, 12), ReportMoney(reader, 13), ReportMoney(reader, 14),
-                Convert.ToInt64(reader.GetValue(3).ToString()), reader.GetString(4),
-                Convert.ToInt64(reader.GetValue(5).ToString()), reader.GetString(6)));
+                Convert.ToInt64(reader.GetValue(2).ToString()), reader.GetString(3),
+                Convert.ToInt64(reader.GetValue(4).ToString()), reader.GetString(5)));
         }
         return rows;
     }
