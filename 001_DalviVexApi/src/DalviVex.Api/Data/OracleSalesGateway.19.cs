@@ -35,14 +35,16 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
         if (formName == "expire_items")
         {
             await using var command = connection.CreateCommand();
-            command.CommandText = """
-                SELECT I.IT_NO,COALESCE(I.CODE_NO,TO_CHAR(I.IT_NO)),COALESCE(I.IT_NAME,''),COALESCE(T.TA_NAME,''),SUM(COALESCE(D.TOTAL,0)),COALESCE(I.T_COST,0),SUM(COALESCE(D.TOTAL,0))*COALESCE(I.T_COST,0),COALESCE(I.HAD_ORDER,0),D.EXP_DATE,CASE WHEN D.EXP_DATE<TRUNC(CURRENT_TIMESTAMP) THEN 'منتهي' ELSE 'قريب الانتهاء' END
-                FROM TAFASIL_SALE D JOIN ITEMS I ON I.IT_NO=D.IT_NO LEFT JOIN TASNIF T ON T.TA_NO=I.TA_NO
-                WHERE D.EXP_DATE BETWEEN :D1 AND :D2 AND (:C IS NULL OR I.TA_NO=:C) AND (:Q IS NULL OR UPPER(I.IT_NAME) LIKE :L OR UPPER(COALESCE(I.CODE_NO,'')) LIKE :L)
+            var qty = "SUM(CASE WHEN F.TYPE_OP IN(5,6) AND F.T_POX=:P THEN COALESCE(D.TOTAL,0) WHEN F.TYPE_OP IN(7,8) AND F.F_POX=:P THEN -COALESCE(D.TOTAL,0) WHEN F.TYPE_OP IN(1,2) AND F.F_POX=:P THEN -COALESCE(D.TOTAL,0) WHEN F.TYPE_OP IN(3,4) AND F.T_POX=:P THEN COALESCE(D.TOTAL,0) WHEN F.TYPE_OP IN(9,11) AND F.T_POX=:P THEN COALESCE(D.TOTAL,0) WHEN F.TYPE_OP IN(9,10) AND F.F_POX=:P THEN -COALESCE(D.TOTAL,0) ELSE 0 END)";
+            command.CommandText = $"""
+                SELECT I.IT_NO,COALESCE(I.CODE_NO,TO_CHAR(I.IT_NO)),COALESCE(I.IT_NAME,''),COALESCE(T.TA_NAME,''),{qty},COALESCE(I.T_COST,0),{qty}*COALESCE(I.T_COST,0),COALESCE(I.HAD_ORDER,0),D.EXP_DATE,CASE WHEN D.EXP_DATE<TRUNC(CURRENT_TIMESTAMP) THEN 'منتهي' ELSE 'قريب الانتهاء' END
+                FROM FWATIR_SALE F JOIN TAFASIL_SALE D ON D.FS_NO=F.FS_NO JOIN ITEMS I ON I.IT_NO=D.IT_NO LEFT JOIN TASNIF T ON T.TA_NO=I.TA_NO
+                WHERE COALESCE(F.F_DELETE,1)=1 AND D.EXP_DATE BETWEEN :D1 AND :D2 AND (:C IS NULL OR I.TA_NO=:C) AND (:Q IS NULL OR UPPER(I.IT_NAME) LIKE :L OR UPPER(COALESCE(I.CODE_NO,'')) LIKE :L)
                 GROUP BY I.IT_NO,I.CODE_NO,I.IT_NAME,T.TA_NAME,I.T_COST,I.HAD_ORDER,D.EXP_DATE ORDER BY D.EXP_DATE,I.IT_NAME
                 """;
             command.Parameters.Add("D1",NpgsqlDbType.Timestamp).Value=start;
             command.Parameters.Add("D2",NpgsqlDbType.Timestamp).Value=date;
+            command.Parameters.Add("P",NpgsqlDbType.Bigint).Value=warehouse;
             command.Parameters.Add("M",NpgsqlDbType.Integer).Value=manager?1:0;
             command.Parameters.Add("UA",NpgsqlDbType.Bigint).Value=userActivity;
             command.Parameters.Add("A",NpgsqlDbType.Bigint).Value=activityNo is null?DBNull.Value:activityNo;
