@@ -53,6 +53,8 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
                 if (await reader.ReadAsync(cancellationToken))
                 {
                     var returnedFs = Convert.ToInt64(reader.GetValue(0).ToString());
+                    var returnedTw = Convert.ToInt64(reader.GetValue(1).ToString());
+                    await reader.CloseAsync();
                     await using var setNumberCommand = connection.CreateCommand();
                     {
                         setNumberCommand.Transaction = transaction;
@@ -62,7 +64,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
                         var hasSetting = Convert.ToInt32(countValue?.ToString() ?? "0") > 0;
                         return new ReservationPostResponse(
                             returnedFs,
-                            Convert.ToInt64(reader.GetValue(1).ToString()),
+                            returnedTw,
                             decimal.Zero,
                             decimal.Zero,
                             decimal.Zero,
@@ -135,6 +137,8 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             await using (var sequenceCommand = command)
             {
                 command.Transaction = transaction;
+                command.CommandText = "LOCK TABLE FWATIR_SALE IN SHARE ROW EXCLUSIVE MODE";
+                await command.ExecuteNonQueryAsync(cancellationToken);
                 command.CommandText = "SELECT nextval('fwatir_sale_fs_no'),COALESCE((SELECT MAX(TW_NO) FROM FWATIR_SALE WHERE TYPE_OP=9),0)+1 FROM DUAL";
                 await using var sequenceReader = await command.ExecuteReaderAsync(CommandBehavior.SingleRow, cancellationToken);
                 await sequenceReader.ReadAsync(cancellationToken);
