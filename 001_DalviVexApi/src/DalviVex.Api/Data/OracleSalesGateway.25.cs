@@ -127,7 +127,7 @@ VALUES
         }
 
         var itemCodes = x.Lines.Select(l => l.ItemCode?.Trim()).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct().ToArray();
-        var docTotals = x.Lines.ToDictionary(z => (z.ItemCode ?? "").Trim(), z => z.TotalQty);
+        var docTotals = x.Lines.GroupBy(z => (z.ItemCode ?? "").Trim()).ToDictionary(g => g.Key, g => g.Sum(z => z.TotalQty));
 
         var itemNos = new List<(long POSITION_NO, string BARCODE, string ITEM_NO, decimal COST, decimal SALE, decimal TOT_QTY)>();
         const string pickSql = @"
@@ -149,8 +149,8 @@ WHERE ""BARCODE"" = ANY(@Codes)
             await using var reader = await pickCmd.ExecuteReaderAsync(ct);
             while (await reader.ReadAsync(ct))
             {
-                var barcode = reader.GetString(1);
-                var itemNo = reader.GetString(2);
+                var barcode = reader.IsDBNull(1) ? null : reader.GetString(1);
+                var itemNo = reader.IsDBNull(2) ? null : reader.GetString(2);
                 var cost = reader.GetDecimal(3);
                 var sale = reader.GetDecimal(4);
                 var tot = reader.GetDecimal(5);
@@ -207,7 +207,7 @@ VALUES
             if (it.TOT_QTY == 0)
                 continue;
 
-            var qty = it.TOT_QTY > 0 ? -it.TOT_QTY : Math.Abs(it.TOT_QTY);
+            var qty = it.TOT_QTY;
             var vatAmount = it.SALE * qty * vatPer / (100 + vatPer);
 
             await using (var lineCmd = new NpgsqlCommand(insLineSql, conn, tx))
