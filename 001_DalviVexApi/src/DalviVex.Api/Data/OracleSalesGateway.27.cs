@@ -54,9 +54,10 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
                 : VatChangeMessage);
         await using var e = new NpgsqlCommand("""
             INSERT INTO pritezo.vat_settings(vat_settings_no,label,rate,is_active,default_selected,is_custom,updated_by,effective_from,effective_to,scope,branch_nos)
-            VALUES(COALESCE((SELECT MAX(vat_settings_no) FROM pritezo.vat_settings),0)+1,:L,:R,true,:D,:C,:U,:E,NULL,'ALL','{}')
+            VALUES(:N,:L,:R,true,:D,:C,:U,:E,NULL,'ALL','{}')
             ON CONFLICT(vat_settings_no) DO UPDATE SET label=:L,rate=:R,default_selected=:D,is_custom=:C,updated_by=:U,effective_from=:E,effective_to=NULL,updated_at=now();
             """, c, tx);
+        e.Parameters.Add("N", NpgsqlDbType.Bigint).Value = s.VatSettingsNo;
         e.Parameters.Add("L", NpgsqlDbType.Varchar).Value = s.Label;
         e.Parameters.Add("R", NpgsqlDbType.Numeric).Value = s.Rate;
         e.Parameters.Add("D", NpgsqlDbType.Boolean).Value = s.DefaultSelected;
@@ -64,8 +65,9 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
         e.Parameters.Add("U", NpgsqlDbType.Bigint).Value = s.UpdatedBy;
         e.Parameters.Add("E", NpgsqlDbType.Date).Value = s.EffectiveFrom;
         await e.ExecuteNonQueryAsync(ct);
+        var branchFilter = x.BranchNos is { Length: > 0 } ? $"branch_no IN({PgIdList(x.BranchNos, c)})" : "true";
         await using (var cmd = new NpgsqlCommand(
-            "UPDATE pritezo.branches SET vat_label=:L,vat_rate=:R,updated_at=now() WHERE branch_no<>'5';", c, tx))
+            $"UPDATE pritezo.branches SET vat_label=:L,vat_rate=:R,updated_at=now() WHERE {branchFilter};", c, tx))
         {
             cmd.Parameters.Add("L", NpgsqlDbType.Varchar).Value = s.Label;
             cmd.Parameters.Add("R", NpgsqlDbType.Numeric).Value = s.Rate;
