@@ -110,7 +110,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
    AND length(COALESCE(E.INDUSTRY_BUSINESS_CATEGORY,''))>0 AND length(COALESCE(E.SERIAL_NUMBER,''))>0
    AND EXISTS(SELECT 1 FROM ZATCA_CERTIFICATES C WHERE C.EGS_UNIT_ID=E.ID AND C.IS_ACTIVE
               AND C.CERTIFICATE_KIND='PRODUCTION'
-              AND C.VALID_TO>now() AND C.PRIVATE_KEY_SECRET_ID IS NOT NULL AND C.CSID_SECRET_ID IS NOT NULL)";
+              AND C.REVOKED_AT IS NULL AND C.VALID_TO>now() AND C.PRIVATE_KEY_SECRET_ID IS NOT NULL AND C.CSID_SECRET_ID IS NOT NULL)";
                 count.Parameters.Add("ID",NpgsqlDbType.Bigint).Value=egsId;
                 if(Convert.ToInt32(await count.ExecuteScalarAsync(ct))==0)
                     throw new InvalidOperationException("ZATCA_NOT_READY: يلزم إصدار شهادة تشغيل صالحة لدورة "+environment+" قبل تفعيل إرسال الفواتير.");
