@@ -18,7 +18,7 @@ namespace DalviVex.Api.Data
                 await using var q=cn.CreateCommand();q.Transaction=tx;q.CommandText="SELECT SERIALSALE,COALESCE(POSTED_TO_TAX,0),ZATCA_STATUS FROM FWATIR_SALE WHERE FS_NO=:F AND TYPE_OP IN(1,2,3,4) FOR UPDATE";q.Parameters.Add("F",NpgsqlDbType.Numeric).Value=invoiceNo;
                 await using var r=await q.ExecuteReaderAsync(CommandBehavior.SingleRow,ct);var ok=await r.ReadAsync(ct);
                 if(!ok||r.IsDBNull(0))throw new InvalidOperationException("ZATCA_SERIALSALE_MISSING");
-                var posted=r.GetInt32(1)==1;if(posted||r.GetString(2) is "CLEARED"or"REPORTED"or"WARNING")throw new InvalidOperationException("ZATCA_ACCEPTED_INVOICE_IMMUTABLE");
+                var posted=r.GetInt32(1)==1;if(posted||(r.IsDBNull(2)?null:r.GetString(2)) is "CLEARED"or"REPORTED"or"WARNING")throw new InvalidOperationException("ZATCA_ACCEPTED_INVOICE_IMMUTABLE");
                 var serial=Convert.ToInt64(r.GetValue(0).ToString());await r.DisposeAsync();
                 q.Parameters.Clear();q.CommandText="""
   UPDATE FWATIR_SALE F SET DISCOUNT=COALESCE(F.DISCOUNT,0),CONFIRM=COALESCE(F.CONFIRM,1),POSTED_TO_TAX=COALESCE(F.POSTED_TO_TAX,0),
