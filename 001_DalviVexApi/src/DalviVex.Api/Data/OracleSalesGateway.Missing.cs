@@ -111,7 +111,7 @@ UPDATE FWATIR_SALE SET F_DELETE=0 WHERE FS_NO=:F AND TYPE_OP=9
             foreach (var line in request.Lines)
             {
                 var sold = sale.Lines.FirstOrDefault(x => x.ItemNo == line.ItemNo && x.Barcode == line.Barcode) ?? throw new InvalidOperationException("RETURN_ITEM_NOT_FOUND");
-                if (line.Quantity > sold.ReturnableQuantity) throw new InvalidOperationException("RETURN_QUANTITY_EXCEEDED");
+                if (line.Quantity > sold.ReturnableQuantity || request.Lines.Where(x => x.ItemNo == line.ItemNo && x.Barcode == line.Barcode).Sum(x => x.Quantity) > sale.Lines.Where(x => x.ItemNo == line.ItemNo && x.Barcode == line.Barcode).Sum(x => x.ReturnableQuantity)) throw new InvalidOperationException("RETURN_QUANTITY_EXCEEDED");
                 await using var c = cn.CreateCommand(); c.Transaction = tx;
                 c.CommandText = "SELECT COALESCE(MAX(T_COST),0) FROM TAFASIL_SALE WHERE FS_NO=:F AND IT_NO=:I AND COALESCE(BARCODE,TO_CHAR(IT_NO))=:B";
                 c.Parameters.Add("F", NpgsqlDbType.Bigint).Value = sale.SaleNo; c.Parameters.Add("I", NpgsqlDbType.Bigint).Value = line.ItemNo; c.Parameters.Add("B", NpgsqlDbType.Varchar).Value = line.Barcode;
