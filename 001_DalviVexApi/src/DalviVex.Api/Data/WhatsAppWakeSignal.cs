@@ -12,7 +12,7 @@ public sealed class WhatsAppWakeSignal
     public void Pulse()
     {
         // A full semaphore is sufficient: the worker will observe work on wake.
-        if (_signal.CurrentCount == 0) _signal.Release();
+        if (_signal.CurrentCount == 0) { try { _signal.Release(); } catch (SemaphoreFullException) { } }
     }
 
     public async Task WaitAsync(TimeSpan fallback, CancellationToken ct)
