@@ -357,6 +357,8 @@ app.MapPost("/api/auth/bootstrap/activate", async (DalviVex.Api.Contracts.Bootst
 });
 app.MapPost("/api/auth/initial-admin/create", async (string adminName, string adminLogin, string adminPassword, string activationReference, IOracleSalesGateway gateway, PlatformIntegrationService platform, CancellationToken ct) =>
 {
+    if (await gateway.GetInitialAdminCompletedAsync(ct))
+        return Results.ValidationProblem(new Dictionary<string, string[]> { ["admin"] = ["تم إنشاء مدير النظام مسبقاً."] });
     var obligations = await platform.GetBootstrapSetupObligationsAsync(ct);
     if (!obligations.ReferenceMatches(activationReference))
         return Results.ValidationProblem(new Dictionary<string, string[]> { ["activationReference"] = ["مرجع التفعيل المقدم لمنشأة إعداد مختلفة."] });
@@ -458,7 +460,8 @@ app.MapPost("/api/update/check", async (OtaUpdateInstaller installer, Cancellati
 app.MapPost("/api/update/install", async (HttpContext http, OtaUpdateInstaller installer, AuthSecurity _, CancellationToken ct) =>
 {
     var origin = http.Request.Headers.Origin.ToString();
-    var local = origin.StartsWith("http://localhost", StringComparison.OrdinalIgnoreCase) || origin.StartsWith("http://127.0.0.1", StringComparison.OrdinalIgnoreCase);
+    var local = (origin.StartsWith("http://localhost", StringComparison.OrdinalIgnoreCase) || origin.StartsWith("http://127.0.0.1", StringComparison.OrdinalIgnoreCase))
+        && http.Connection.RemoteIpAddress is { } remoteIp && IPAddress.IsLoopback(remoteIp);
     var firstSetup = http.Request.Headers.TryGetValue("X-First-Setup", out var value) && value.ToString() == "1" && local && !http.Request.Headers.Cookie.Any(c => c?.Contains("sp_auth=", StringComparison.OrdinalIgnoreCase) == true);
     var validated = AdminAccess.RequireAdminForHttp(http);
     if (validated is null && !firstSetup) return Results.Forbid();
@@ -586,10 +589,10 @@ app.MapPut("/api/accounting/vouchers/{voucherNo:long}", async (long voucherNo, A
     var result = await gateway.UpdateAccountingVoucherAsync(voucherNo, request, ct);
     return Results.Ok(result);
 });
-app.MapDelete("/api/accounting/vouchers/{voucherNo:long}", async (long voucherNo, long userNo, IOracleSalesGateway gateway, PlatformIntegrationService platform, CancellationToken ct) =>
+app.MapDelete("/api/accounting/vouchers/{voucherNo:long}", async (long voucherNo, long userNo, HttpContext http, IOracleSalesGateway gateway, PlatformIntegrationService platform, CancellationToken ct) =>
 {
     await platform.EnsureCanCreateAsync(ct, "accounting.receipts");
-    await gateway.DeleteAccountingVoucherAsync(userNo, voucherNo, ct);
+    await gateway.DeleteAccountingVoucherAsync(AppRequest.ResolveUserNoForHttp(http), voucherNo, ct);
     return Results.NoContent();
 });
 app.MapGet("/api/accounting/voucher-report", async (long userNo, DateTime from, DateTime to, int? voucherType, long? accountNo, long? selectedUserNo, long? activityNo, IOracleSalesGateway gateway, CancellationToken ct) =>
