@@ -77,7 +77,8 @@ public sealed class ReceiptPdfService(
             {
                 return false;
             }
-            await process.WaitForExitAsync(cancellationToken);
+            try { await process.WaitForExitAsync(cancellationToken); }
+            catch (OperationCanceledException) { try { process.Kill(true); process.WaitForExit(); } catch { } throw; }
             for (var attempt = 0; attempt < 20 && GetExistingPath(receiptNo) is null; attempt++)
             {
                 await Task.Delay(250, cancellationToken);

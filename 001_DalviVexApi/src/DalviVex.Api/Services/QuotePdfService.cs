@@ -45,7 +45,8 @@ public sealed class QuotePdfService
                 foreach (var argument in new[] { "--headless=old", "--no-sandbox", "--disable-gpu", "--no-pdf-header-footer", "--allow-file-access-from-files", "--user-data-dir=" + Path.Combine(temporary, "profile"), "--print-to-pdf=" + rendered, new Uri(html).AbsoluteUri }) start.ArgumentList.Add(argument);
                 using var process = Process.Start(start); if (process is null) return null;
                 using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct); timeout.CancelAfter(TimeSpan.FromSeconds(90));
-                await process.WaitForExitAsync(timeout.Token);
+                try { await process.WaitForExitAsync(timeout.Token); }
+                catch (OperationCanceledException) { try { process.Kill(true); process.WaitForExit(); } catch { } throw; }
                 for (var attempt = 0; attempt < 20 && (!File.Exists(rendered) || new FileInfo(rendered).Length == 0); attempt++) await Task.Delay(250, ct);
                 if (!File.Exists(rendered) || new FileInfo(rendered).Length == 0) return null;
                 File.Copy(rendered, target, true); return target;

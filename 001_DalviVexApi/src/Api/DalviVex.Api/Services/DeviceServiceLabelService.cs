@@ -162,7 +162,8 @@ public sealed class DeviceServiceLabelService
         using var process = Process.Start(psi) ?? throw new InvalidOperationException("PDF_PROCESS_NOT_STARTED");
         var errorTask = process.StandardError.ReadToEndAsync(ct);
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct); timeout.CancelAfter(TimeSpan.FromSeconds(60));
-        await process.WaitForExitAsync(timeout.Token);
+        try { await process.WaitForExitAsync(timeout.Token); }
+        catch (OperationCanceledException) { try { process.Kill(true); process.WaitForExit(); } catch { } throw; }
         for (var i = 0; i < 80; i++) { await Task.Delay(250, ct); if (File.Exists(output) && new FileInfo(output).Length > 0) return; }
         throw new InvalidOperationException("SERVICE_LABEL_PDF_NOT_CREATED: " + await errorTask);
     }
