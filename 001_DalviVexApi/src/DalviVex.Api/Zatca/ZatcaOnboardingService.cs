@@ -52,7 +52,7 @@ public sealed class ZatcaOnboardingService(IConfiguration configuration, IOption
         await using var c = cn.CreateCommand();
         // The unit's key is replaced, so CSIDs issued for the previous one are no longer usable.
         c.CommandText = """
-UPDATE pritezo.zatca_certificates SET is_active=false WHERE egs_unit_id=@egs AND certificate_kind='COMPLIANCE';
+UPDATE pritezo.zatca_certificates SET is_active=false WHERE egs_unit_id=@egs AND certificate_kind IN ('COMPLIANCE','PRODUCTION');
 INSERT INTO pritezo.zatca_certificates(egs_unit_id,certificate_kind,state,csr_pem,public_key_pem,private_key_secret_id,is_active)
 VALUES(@egs,'COMPLIANCE','CSR_CREATED',@csr,@public,@key,false) RETURNING id
 """;
