@@ -147,7 +147,7 @@ public sealed class ZatcaRepository
     {
         await using var cn=new NpgsqlConnection(_connectionString);await cn.OpenAsync(ct);
         await using var cmd=cn.CreateCommand();
-        cmd.CommandText="SELECT COALESCE(bool_or(e.enabled AND e.auto_send),false)\n  FROM pritezo.fwatir_sale f\n  JOIN pritezo.zatca_egs_units e ON (e.activity_no=f.act_no OR e.activity_no IS NULL OR e.activity_no=0)\n WHERE f.fs_no=@invoice AND COALESCE(e.lifecycle_status,'DRAFT') NOT IN ('RETIRED','TRANSFERRED')";
+        cmd.CommandText="SELECT COALESCE((SELECT e.enabled AND e.auto_send\n  FROM pritezo.fwatir_sale f\n  JOIN LATERAL (\n    SELECT x.* FROM pritezo.zatca_egs_units x\n     WHERE COALESCE(x.lifecycle_status,'DRAFT') NOT IN ('RETIRED','TRANSFERRED')\n       AND (x.activity_no=f.act_no OR x.activity_no IS NULL OR x.activity_no=0)\n     ORDER BY CASE WHEN x.activity_no=f.act_no THEN 0 ELSE 1 END,x.updated_at DESC,x.id DESC\n     LIMIT 1\n  ) e ON true\n WHERE f.fs_no=@invoice),false)";
         cmd.Parameters.AddWithValue("invoice",NpgsqlDbType.Bigint,item.InvoiceNo);
         return Convert.ToBoolean(await cmd.ExecuteScalarAsync(ct));
     }
