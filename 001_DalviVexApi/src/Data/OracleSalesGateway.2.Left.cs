@@ -27,7 +27,7 @@ public sealed partial class OracleSalesGateway(string connectionString) : IOracl
             cmd.CommandText="""
                 SELECT g.gr_99998 AS category,i.no AS item_no,COALESCE(FIRSTNAME,'Item '||i.no::text) AS item_name,
                        COALESCE(s.qty,0)::int AS quantity,COALESCE(ROUND(amount,0),0)::bigint AS sales_amount,
-                       ROUND(amount*14/114,0)::bigint AS vat,COALESCE(ROUND(amount,0)-ROUND(amount*14/114,0),0)::bigint AS net_price,
+                       COALESCE(ROUND(amount*14/114,0),0)::bigint AS vat,COALESCE(ROUND(amount,0)-ROUND(amount*14/114,0),0)::bigint AS net_price,
                        p.sell_date
                 FROM pos_sales_totals p JOIN dalvivex_items s ON s.mybranch_no=p.mybranch_no AND s.pos_no=p.pos_no AND s.sell_no=p.sell_no
                 JOIN item i ON i.no=s.item_no LEFT JOIN gr_main g ON g.gr_99998=i.p3 LEFT JOIN item_desc d ON d.no=i.no
