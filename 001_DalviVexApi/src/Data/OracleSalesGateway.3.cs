@@ -14,6 +14,12 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
 
         var branch = await ScalarAsync(connection, "SELECT COALESCE(NULLIF(BRANCH_OFFER_CODE,0),BRANCH_OFFICE,0)::numeric FROM USERS WHERE USER_NO=:U", P("U", request.UserNo), transaction, cancellationToken);
         var fastCode = request.IsStoreInvoice ? "0" : await ScalarAsync(connection, "SELECT COALESCE(MAX(CASE WHEN LOOK='c' AND CODE1::text<>'0' THEN CODE1::numeric END),0) FROM SOURCE WHERE SOURCE_NO=:S", P("S", request.SourceNo), transaction, cancellationToken);
+        await using (var lockCommand = connection.CreateCommand())
+        {
+            lockCommand.Transaction = transaction;
+            lockCommand.CommandText = "LOCK TABLE FWATIR_SALE IN SHARE ROW EXCLUSIVE MODE";
+            await lockCommand.ExecuteNonQueryAsync(cancellationToken);
+        }
         var nextFs = await ScalarAsync(connection, "SELECT COALESCE(MAX(FS_NO),0)+1 FROM FWATIR_SALE WHERE YEAR_WORK=:Y AND SOURCE_NO=:S AND COMP_CODE=:C AND BRANCH_NO=:B", P("Y", request.Year), P("S", request.SourceNo), P("C", request.CompanyCode), P("B", request.BranchNo), transaction, cancellationToken);
         var serial = FormatFastoura(fastCode, branch, request.UserNo, nextFs);
         var opType = request.IsStoreInvoice ? 8L : 6L;
@@ -39,7 +45,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             var vatStatus = itemReader.IsDBNull(3) ? "P" : itemReader.GetString(3);
             var lineTotal = Round(input.Quantity * unitCost, 4);
             var discount = netCost <= 0 ? 0 : Round(Round(input.Quantity * netCost, 4) * (input.DiscountPercent / 100), 4);
-            var lineVat = netCost <= 0 || vatStatus == "N" ? 0 : Round(input.Quantity * (netCost - discount) * (fastCode == "1" ? .15m : .05m), 4);
+            var lineVat = netCost <= 0 || vatStatus == "N" ? 0 : Round((Round(input.Quantity * netCost, 4) - discount) * (fastCode == "1" ? .15m : .05m), 4);
             subTotal += lineTotal;
             totalDiscount += discount;
             vat += lineVat;
@@ -56,7 +62,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             header.CommandText = @"INSERT INTO FWATIR_SALE(
 FS_DATE,F_DATE,FS_TIME,COMP_CODE,BRANCH_NO,YEAR_WORK,FS_NO,SERIAL,SERIAL_COPY,SS_NO,CU_NO,USER_NO,VENDER,BANK_NO,CHK_NO,PAY_DATE,TIME1,FINY,C_NAME,ADDRESS,MON,
 SOURCE_NO,BOXIN,PAY_QTY,F_TOTAL,DIS_P,DIS_VALUE,TOTAL_COST,TAX_RATE,M_TAX,SO_APDL,CU_TYPE,TYPE_OP,F_DELETE,BKSH_CODE,CREATE_BY,CREATE_DATE,EDIT_BY,EDIT_DATE,IS_TAX)
-SELECT CURRENT_DATE,CURRENT_DATE,SUBSTRING(TO_CHAR(CURRENT_TIME,'HH24:MI'),1,5),C.COMP_CODE,U.BRANCH_OFFICE,:Y,:NEXT,:SERIAL,:SERIAL,:SS,1,:U,NULL,NULL,:PD,NULL,NULL,:BANK,'',NULL,
+SELECT CURRENT_DATE,CURRENT_DATE,SUBSTRING(TO_CHAR(CURRENT_TIME,'HH24:MI'),1,5),C.COMP_CODE,U.BRANCH_OFFICE,:Y,:NEXT,:SERIAL,:SERIAL_COPY,:SS,1,:U,NULL,NULL,:PD,NULL,NULL,:BANK,'',NULL,NULL,
 :S,NULL,0,:TOTAL,:DP,:DV,:TOTAL,1.0,:VAT,'DEF',NULL,:TYPE,0,NULL,:U,NOW(),:U,NOW(),1
 FROM COMPANY C
 JOIN USERS U ON U.USER_NO=:U
@@ -65,15 +71,15 @@ LIMIT 1";
             header.Parameters.Add(P("Y", request.Year));
             header.Parameters.Add(P("NEXT", nextFs));
             header.Parameters.Add(P("SERIAL", serial));
-            header.Parameters.Add(P("SERIAL", serialMinus));
+            header.Parameters.Add(P("SERIAL_COPY", serialMinus));
             header.Parameters.Add(P("SS", fastCode));
             header.Parameters.Add(P("U", request.UserNo));
             header.Parameters.Add(P("PD", request.MaintenanceDate));
             header.Parameters.Add(P("BANK", isRefund || request.BankNumber <= 0 ? 1 : request.BankNumber));
             header.Parameters.Add(P("S", request.SourceNo));
             header.Parameters.Add(P("TOTAL", total));
-            header.Parameters.Add(P("DP", dueValue));
-            header.Parameters.Add(P("DV", request.DepositPercent));
+            header.Parameters.Add(P("DP", request.DepositPercent));
+            header.Parameters.Add(P("DV", dueValue));
             header.Parameters.Add(P("VAT", vat));
             header.Parameters.Add(P("TYPE", opType));
             header.Parameters.Add(P("C", request.CompanyCode));
