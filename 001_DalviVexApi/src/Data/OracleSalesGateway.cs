@@ -40,7 +40,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
                 """
                 SELECT T.TA_NO,COALESCE(T.TA_NAME,''),NULL,T.ACT_NO,COALESCE(A.ACT_NAME,''),COALESCE(T.T_TYPE,0),1,0,0,1
                 FROM TASNIF T LEFT JOIN ACTIVITIES A ON A.ACT_NO=T.ACT_NO
-                WHERE (UPPER(COALESCE(T.TA_NAME,'')) LIKE :Q OR TO_CHAR(T.TA_NO) LIKE :Q)
+                WHERE (UPPER(COALESCE(T.TA_NAME,'')) LIKE :Q OR TO_CHAR(T.TA_NO) LIKE :Q) AND (:M=1 OR T.ACT_NO=:ACT)
                 ORDER BY T.TA_NAME
                 """,
             "pox" =>
