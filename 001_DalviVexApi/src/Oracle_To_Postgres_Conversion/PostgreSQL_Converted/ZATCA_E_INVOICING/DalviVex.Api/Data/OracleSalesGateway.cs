@@ -40,7 +40,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
         while (await r.ReadAsync(ct))
         {
             var flag = Convert.ToInt32(r.GetValue(0).ToString());
-            decimal Val(int o) => Convert.ToDecimal(r.GetValue(o).ToString(), CultureInfo.InvariantCulture);
+            decimal Val(int o) => Convert.ToDecimal(r.GetValue(o), CultureInfo.InvariantCulture);
             var vs = Val(1); var ds = Val(2); var ss = Val(3);
             var vp = Val(4); var dp = Val(5); var sp = Val(6);
             var vr = Val(7); var dr = Val(8); var sr = Val(9);
