@@ -179,7 +179,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
                     var classificationType = Convert.ToInt64((await typeCommand.ExecuteScalarAsync(cancellationToken))?.ToString());
                     if (classificationType != 0) continue;
 
-                    var requestedQuantity = sourceItem.Sum(x => x.Line.Quantity);
+                    var requestedQuantity = sourceItem.Sum(x => Math.Round(x.Line.Quantity * x.UnitFactor, 6, MidpointRounding.AwayFromZero));
                     var movementFactor = await ReadCurrentStockAsync(connection, transaction, sourceItem.Key, pointOfSaleNo, cancellationToken);
                     if (movementFactor < requestedQuantity) throw new InvalidOperationException($"INSUFFICIENT_STOCK:{sourceItem.Key}:{movementFactor}:{requestedQuantity}");
                 }
