@@ -124,9 +124,9 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
                     FROM lots),
                  free AS(SELECT GREATEST((SELECT GIA_ASL+ADD_EXPENSES_COST FROM ITEMS WHERE IT_NO=:I),0) C,
                   GREATEST((SELECT C_MIN FROM ITEMS WHERE IT_NO=:I),0) Q),
-                 drawn AS(SELECT COALESCE(SUM(COST*LEAST(QTY,GREATEST((SELECT Q FROM entry)-(SELECT Q FROM free),0)-COALESCE((SELECT SUM(QTY) FROM ordered O2 WHERE O2.RN<O.RN),0))),0) C,
-                  COALESCE(SUM(LEAST(QTY,GREATEST((SELECT Q FROM entry)-(SELECT Q FROM free),0)-COALESCE((SELECT SUM(QTY) FROM ordered O2 WHERE O2.RN<O.RN),0))),0) Q FROM ordered O)
-                UPDATE ITEMS SET COST_AVR=CASE WHEN (SELECT Q FROM entry)+(SELECT Q FROM free) > 0 THEN
+                 drawn AS(SELECT COALESCE(SUM(COST*GREATEST(LEAST(QTY,GREATEST((SELECT Q FROM entry)-(SELECT Q FROM free),0)-COALESCE((SELECT SUM(QTY) FROM ordered O2 WHERE O2.RN<O.RN),0)),0)),0) C,
+                  COALESCE(SUM(GREATEST(LEAST(QTY,GREATEST((SELECT Q FROM entry)-(SELECT Q FROM free),0)-COALESCE((SELECT SUM(QTY) FROM ordered O2 WHERE O2.RN<O.RN),0)),0)),0) Q FROM ordered O)
+                UPDATE ITEMS SET COST_AVR=CASE WHEN (SELECT Q FROM entry)+(SELECT Q FROM free)-(SELECT Q FROM drawn) > 0 THEN
                  ((SELECT C FROM entry)+(SELECT C FROM free)-(SELECT C FROM drawn))/((SELECT Q FROM entry)+(SELECT Q FROM free)-(SELECT Q FROM drawn)) ELSE 0 END
                  WHERE IT_NO=:I
                 """;
@@ -212,7 +212,10 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             foreach (var xline in x.Lines)
             {
                 var m = source.Lines.FirstOrDefault(v => v.ItemNo == xline.ItemNo && v.Barcode == xline.Barcode) ?? throw new InvalidOperationException("RETURN_ITEM_NOT_FOUND");
-                if (xline.Quantity > m.RemainingQuantity) throw new InvalidOperationException("RETURN_QUANTITY_EXCEEDED");
+                if (xline.Quantity > m.RemainingQuantity
+                    || x.Lines.Where(v => v.ItemNo == xline.ItemNo && v.Barcode == xline.Barcode).Sum(v => v.Quantity)
+                       > source.Lines.Where(v => v.ItemNo == xline.ItemNo && v.Barcode == xline.Barcode).Sum(v => v.RemainingQuantity))
+                    throw new InvalidOperationException("RETURN_QUANTITY_EXCEEDED");
                 selected.Add(new PurchasePriced(new PurchaseLine(m.ItemNo, m.Barcode, xline.Quantity, m.CostBeforeTax, m.TaxPercent, m.ExpiryDate), m.ItemName, m.UnitFactor, 0, 0, Math.Round(xline.Quantity * m.CostBeforeTax, 4), Math.Round(xline.Quantity * m.CostBeforeTax * m.TaxPercent / 100, 4)));
             }
             var net = Math.Round(selected.Sum(v => v.Before), 2);
