@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Text;
+using System.Xml;
 using System.Xml.Linq;
 using DalviVex.Api.Contracts;
 
@@ -70,8 +71,9 @@ public static class ItemImportFileParser
             shared.AddRange(document.Descendants(ns + "si").Select(x => string.Concat(x.Descendants(ns + "t").Select(t => t.Value))));
         }
         var sheet = archive.GetEntry("xl/worksheets/sheet1.xml") ?? throw new InvalidOperationException("IMPORT_SHEET_NOT_FOUND");
-        using var sheetInput = sheet.Open(); var doc = XDocument.Load(sheetInput); XNamespace namespaceValue = "http://schemas.openxmlformats.org/spreadsheetml/2006/main"; var rows = new List<List<string>>();
-        foreach (var rowElement in doc.Descendants(namespaceValue + "row"))
+        using var sheetInput = sheet.Open(); using var reader = XmlReader.Create(sheetInput); XNamespace namespaceValue = "http://schemas.openxmlformats.org/spreadsheetml/2006/main"; var rows = new List<List<string>>();
+        List<int>? headerColumns = null; var dataRows = 0; var blankRow = new List<string>();
+        foreach (var rowElement in ReadRows(reader, namespaceValue))
         {
             var values = new SortedDictionary<int, string>();
             foreach (var cell in rowElement.Elements(namespaceValue + "c"))
@@ -83,9 +85,25 @@ public static class ItemImportFileParser
                 if (type == "s" && int.TryParse(value, out var sharedIndex) && sharedIndex >= 0 && sharedIndex < shared.Count) value = shared[sharedIndex];
                 values[column] = value;
             }
-            if (values.Count > 0) { var row = Enumerable.Repeat("", values.Keys.Max() + 1).ToList(); foreach (var item in values) row[item.Key] = item.Value; rows.Add(row); }
+            if (values.Count > 0)
+            {
+                var row = Enumerable.Repeat("", values.Keys.Max() + 1).ToList(); foreach (var item in values) row[item.Key] = item.Value; rows.Add(row.All(string.IsNullOrWhiteSpace) ? blankRow : row);
+                if (headerColumns is null) { if (row.Any(text => Normalize(text) == "name")) headerColumns = row.Select((text, index) => (key: Normalize(text), index)).Where(x => x.key is not null).GroupBy(x => x.key).Select(g => g.First().index).ToList(); }
+                else if (headerColumns.Any(column => column < row.Count && !string.IsNullOrWhiteSpace(row[column]))) dataRows++;
+                if (dataRows > MaximumDataRows || (headerColumns is null && rows.Count > MaximumDataRows))
+                    throw new InvalidOperationException($"ملف الأصناف يتجاوز الحد الأعلى الآمن وهو {MaximumDataRows:N0} سجل بيانات فعلي. قسّم الملف إلى أكثر من جزء ثم أعد المحاولة.");
+            }
         }
         return rows;
+    }
+    private static IEnumerable<XElement> ReadRows(XmlReader reader, XNamespace ns)
+    {
+        reader.MoveToContent();
+        while (!reader.EOF)
+        {
+            if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "row" && reader.NamespaceURI == ns.NamespaceName) yield return (XElement)XNode.ReadFrom(reader);
+            else reader.Read();
+        }
     }
     private static int ColumnIndex(string reference) { var value = 0; foreach (var c in reference.TakeWhile(char.IsLetter)) value = value * 26 + char.ToUpperInvariant(c) - 64; return Math.Max(0, value - 1); }
     private static IReadOnlyList<ItemImportInputRow> Map(List<List<string>> rows)
