@@ -70,7 +70,7 @@ BEGIN
   UPDATE pritezo.fwatir_sale SET zatca_uuid=v_uuid,
     zatca_document_type=CASE WHEN v_type_op IN(1,2) THEN 'INVOICE' ELSE 'CREDIT_NOTE' END,
     zatca_profile=CASE WHEN length(COALESCE(v_customer_vat,''))=15 THEN 'STANDARD' ELSE 'SIMPLIFIED' END,
-    zatca_status=CASE WHEN zatca_status IN ('CLEARED','REPORTED') THEN zatca_status ELSE 'READY' END,
+    zatca_status=CASE WHEN zatca_status IN ('CLEARED','REPORTED','WARNING') THEN zatca_status ELSE 'READY' END,
     zatca_issue_at=COALESCE(zatca_issue_at,fs_datetime AT TIME ZONE 'Asia/Riyadh'),
     zatca_environment=COALESCE(zatca_environment,'SIMULATION'),zatca_frozen_at=COALESCE(zatca_frozen_at,now())
     WHERE fs_no=p_invoice_no;
@@ -78,8 +78,8 @@ BEGIN
   VALUES(p_invoice_no,v_uuid,CASE WHEN v_type_op IN(1,2) THEN 'INVOICE' ELSE 'CREDIT_NOTE' END,
     CASE WHEN length(COALESCE(v_customer_vat,''))=15 THEN 'CLEARANCE' ELSE 'REPORTING' END,'READY')
   ON CONFLICT(invoice_uuid,document_type) DO UPDATE SET
-    status=CASE WHEN zatca_outbox.status='COMPLETED' THEN zatca_outbox.status ELSE 'READY' END,
-    next_attempt_at=CASE WHEN zatca_outbox.status='COMPLETED' THEN zatca_outbox.next_attempt_at ELSE now() END,
+    status=CASE WHEN zatca_outbox.status IN ('COMPLETED','PROCESSING') THEN zatca_outbox.status ELSE 'READY' END,
+    next_attempt_at=CASE WHEN zatca_outbox.status IN ('COMPLETED','PROCESSING') THEN zatca_outbox.next_attempt_at ELSE now() END,
     updated_at=now() RETURNING id INTO v_id;
   RETURN v_id;
 END $$;
