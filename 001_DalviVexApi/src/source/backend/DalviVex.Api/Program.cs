@@ -112,6 +112,7 @@ foreach (var service in new[]
     typeof(AuthPolicyService), typeof(SaasEntitlementService), typeof(GeminiService),
     typeof(AIWidgetAgentService), typeof(AiAssistantService), typeof(BackupService), typeof(WhatsAppQueueService), typeof(InvoicePdfService),
     typeof(TabularExportService), typeof(OwnerLogoService),
+    typeof(SaasAdminService), typeof(TenantProvisioningService), typeof(SaasOnboardingService), typeof(PlatformIntegrationService),
 })
 {
     builder.Services.TryAddSingleton(service);
@@ -125,7 +126,9 @@ app.UseStaticFiles(new StaticFileOptions
 {
     OnPrepareResponse = context =>
     {
-        context.Context.Response.Headers.CacheControl = "public,max-age=31536000,immutable";
+        var isMutable = context.Context.Request.Path.StartsWithSegments("/logos")
+            || context.File.Name.EndsWith(".html", StringComparison.OrdinalIgnoreCase);
+        context.Context.Response.Headers.CacheControl = isMutable ? "no-cache" : "public,max-age=31536000,immutable";
     }
 });
 if (app.Environment.IsDevelopment())
@@ -186,12 +189,12 @@ api.MapPost("/auth/login", async (LoginRequest r, IOracleSalesGateway g, AuthPol
         policy.RecordSuccess(clientKey);
         return Results.Ok(login);
     }
-    catch (InvalidOperationException) when (await g.IsEmployeeAuthenticationProviderAsync(ct))
-    {
-        return Results.Json(new { error = "ACCOUNT_PENDING_LOCAL_ACTIVATION" }, statusCode: StatusCodes.Status403Forbidden);
-    }
     catch (InvalidOperationException)
     {
+        if (await g.IsEmployeeAuthenticationProviderAsync(ct))
+        {
+            return Results.Json(new { error = "ACCOUNT_PENDING_LOCAL_ACTIVATION" }, statusCode: StatusCodes.Status403Forbidden);
+        }
         var failure = policy.RecordFailure(clientKey);
         return Results.Json(new
         {
