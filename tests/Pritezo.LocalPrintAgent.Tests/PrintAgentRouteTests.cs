@@ -53,7 +53,8 @@ public sealed class PrintAgentRouteTests : IClassFixture<WebApplicationFactory<P
         Assert.StartsWith("SIZE 40 mm,22 mm\r\nGAP 2 mm,0 mm\r\n", job);
         var bitmap = job.IndexOf("BITMAP 0,0,40,176,0,", StringComparison.Ordinal);
         Assert.True(bitmap > 0);
-        Assert.Equal('\xFF', job[bitmap + "BITMAP 0,0,40,176,0,".Length]);
+        // The label image is all black, and TSPL's BITMAP prints a dot for each 0 bit.
+        Assert.Equal('\0', job[bitmap + "BITMAP 0,0,40,176,0,".Length]);
         Assert.EndsWith("\r\nPRINT 2,1\r\n", job);
     }
 

@@ -79,7 +79,7 @@ internal static class LabelPrinter
                 ? $"\r\nQRCODE {tailWidth + Math.Max(4, tagPrintableWidth / 3)},{barcodeTop},L,4,A,0,M2,S7,\"{barcodeValue}\"\r\n"
                 : $"\r\nBARCODE {tailWidth + BarcodeLeft(tagPrintableWidth, barcodeValue, moduleWidth)},{barcodeTop},\"128\",{codeHeight},0,0,{moduleWidth},{moduleWidth},\"{barcodeValue}\"\r\n";
             var footer = Encoding.ASCII.GetBytes(barcodeCommand + $"PRINT {copies},1\r\n");
-            payload = header.Concat(raster.Bytes).Concat(footer).ToArray();
+            payload = header.Concat(raster.Bytes.Select(b => (byte)~b)).Concat(footer).ToArray();
         }
         else
         {
@@ -138,8 +138,8 @@ internal static class LabelPrinter
         if (shelfLabel)
         {
             var scale = dpi / 203f;
-            var company = request.ShowCompanyName ? request.CompanyName.Trim() : string.Empty;
-            var item = request.ShowItemName ? request.ItemName.Trim() : string.Empty;
+            var company = request.ShowCompanyName && !string.IsNullOrWhiteSpace(request.CompanyName) ? request.CompanyName.Trim() : string.Empty;
+            var item = request.ShowItemName && !string.IsNullOrWhiteSpace(request.ItemName) ? request.ItemName.Trim() : string.Empty;
             using var companyFont = new Font("Arial", 15f * scale, FontStyle.Bold, GraphicsUnit.Pixel);
             using var itemFont = new Font("Arial", 27f * scale, FontStyle.Bold, GraphicsUnit.Pixel);
             using var unitFont = new Font("Arial", 18f * scale, FontStyle.Bold, GraphicsUnit.Pixel);
@@ -392,7 +392,7 @@ internal static class LabelPrinter
             $"DIRECTION 1\r\nREFERENCE 0,0\r\nCLS\r\n" +
             $"BITMAP 0,0,{raster.WidthBytes},{bitmap.Height},0,");
         var footer = Encoding.ASCII.GetBytes($"\r\nPRINT {Math.Clamp(request.Copies, 1, 1000)},1\r\n");
-        return header.Concat(raster.Bytes).Concat(footer).ToArray();
+        return header.Concat(raster.Bytes.Select(b => (byte)~b)).Concat(footer).ToArray();
     }
 
     private static byte[] BuildZpl(Bitmap bitmap, LabelPrintRequest request)
