@@ -7,7 +7,7 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Logging.ClearProviders();
 builder.Logging.AddConsole();
 builder.WebHost.UseUrls(Environment.GetEnvironmentVariable("PRITEZO_PRINT_AGENT_URL") ?? "http://127.0.0.1:5094");
-builder.Services.AddCors(o => o.AddDefaultPolicy(p => p.AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod()));
+builder.Services.AddCors(o => o.AddDefaultPolicy(p => p.SetIsOriginAllowed(IsAllowedOrigin).AllowAnyHeader().AllowAnyMethod()));
 var app = builder.Build();
 app.UseCors();
 app.MapGet("/health", () => Results.Ok(new { status = "ok", version = 33, printPdf = true, printLabel = true, labelPrinter = true, printReceipt = true, rawReceipt = true, printKitchenTicket = true, rawKitchenTicket = true, labelProfiles = new[] { "auto", "tspl", "zpl", "windows" }, gdiToleranceFix = true, explicitMm = true, paperAware = true, rawTest = true, contentRaw = true, diagnostics = true, drawerShare = true, acceptedLengthCheck = true, checkedSocketSend = true, directOpenOnly = true, qrPageHeightFix = true, bottomMarginControls = true, strictMemoryRaw = true, faultTimeouts = true, atomicSpooler = true, taggedSpoolerSend = true, nonBlockingTcp = true, tightGdiComposition = true, qrRenderGuard = true, doorBitmaskFix = true, portSelection = true }));
@@ -154,5 +154,12 @@ app.MapPost("/print-agent-closing", (ClosingPrintRequest request) =>
     }
 });
 app.Run();
+
+static bool IsAllowedOrigin(string origin)
+{
+    var allowed = (Environment.GetEnvironmentVariable("PRITEZO_PRINT_AGENT_ORIGINS") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+    if (allowed.Contains(origin.TrimEnd('/'), StringComparer.OrdinalIgnoreCase)) return true;
+    return Uri.TryCreate(origin, UriKind.Absolute, out var uri) && uri.IsLoopback;
+}
 
 record PdfPrintRequest(string PdfUrl, string PrinterName, int Copies = 1, double? PageWidthMm = null, double? PageHeightMm = null);
