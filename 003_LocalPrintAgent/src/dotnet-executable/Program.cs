@@ -129,7 +129,7 @@ static class ReceiptPrinter
     private static Bitmap RenderKitchen(KitchenTicketRequest request)
     {
         var estimatedHeight = 155 + request.Lines.Sum(x => 55 + Math.Max(0, (x.Name?.Length ?? 0) - 24) / 24 * 25);
-        var bitmap = new Bitmap(576, Math.Clamp(estimatedHeight, 260, 8000), PixelFormat.Format24bppRgb);
+        using var bitmap = new Bitmap(576, Math.Clamp(estimatedHeight, 260, 8000), PixelFormat.Format24bppRgb);
         bitmap.SetResolution(203, 203);
         using var g = Graphics.FromImage(bitmap);
         g.Clear(Color.White); g.TextRenderingHint = TextRenderingHint.SingleBitPerPixelGridFit;
@@ -187,7 +187,7 @@ static class ReceiptPrinter
             + Math.Max(0, ((invoice.CompanyBillNote?.Length ?? 0) + 31) / 32);
         var estimatedHeight = Math.Clamp(1800 + estimatedNameLines * 55 + invoice.Lines.Count * 45 + noteLines * 38 +
             (invoice.BusinessActivity == "shisha" ? 55 : 0) + (invoice.IsTailoring ? 220 : 0), 2100, 12000);
-        var bitmap = new Bitmap(576, estimatedHeight, PixelFormat.Format24bppRgb);
+        using var bitmap = new Bitmap(576, estimatedHeight, PixelFormat.Format24bppRgb);
         bitmap.SetResolution(203, 203);
         using var g = Graphics.FromImage(bitmap);
         g.Clear(Color.White);
