@@ -151,6 +151,39 @@ public sealed class GatewayTests
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => shop.Gateway.PostSaleReturnAsync(new SaleReturnRequest(Guid.NewGuid().ToString(), "test", 1, sale.SaleNo,
             [new SaleReturnLineRequest(shop.ItemNo, Shop.Barcode, 3)]), None));
         Assert.Equal("RETURN_QUANTITY_EXCEEDED", refused.Message);
+        var split = await Assert.ThrowsAsync<InvalidOperationException>(() => shop.Gateway.PostSaleReturnAsync(new SaleReturnRequest(Guid.NewGuid().ToString(), "test", 1, sale.SaleNo,
+            [new SaleReturnLineRequest(shop.ItemNo, Shop.Barcode, 2), new SaleReturnLineRequest(shop.ItemNo, Shop.Barcode, 1)]), None));
+        Assert.Equal("RETURN_QUANTITY_EXCEEDED", split.Message);
+    }
+
+    [Fact]
+    public async Task A_package_is_sold_only_while_the_stock_holds_its_units()
+    {
+        await using var shop = await OpenShopAsync(accounts: true);
+        await shop.ScalarAsync($"""
+            UPDATE pox SET sale_no_supply = 0;
+            INSERT INTO bar_items(it_no, bar_no, units, total, price_1, total_price) SELECT it_no, '6281000000028', units, 12, 240, 276 FROM bar_items WHERE bar_no = '{Shop.Barcode}';
+            """);
+        await shop.Gateway.PostOpeningInventoryAsync(new OpeningInventoryRequest(1, 1, 5, null, null, null, [new OpeningInventoryLine(shop.ItemNo, Shop.Barcode, 5, 10m, 15m, null)]), None);
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => shop.Gateway.PostSaleAsync(CashSale(shop.ItemNo, 1, 276m) with
+            { Lines = [new SaleLineRequest(shop.ItemNo, "6281000000028", 1, null, 0m)] }, None));
+        Assert.StartsWith("INSUFFICIENT_STOCK", refused.Message);
+        Assert.Equal(46m, (await shop.Gateway.PostSaleAsync(CashSale(shop.ItemNo, 2, 46m), None)).GrandTotal);
+    }
+
+    [Fact]
+    public async Task Opening_inventory_debits_the_stock_account_and_credits_capital()
+    {
+        await using var shop = await OpenShopAsync(accounts: true);
+
+        var opening = await shop.Gateway.PostOpeningInventoryAsync(new OpeningInventoryRequest(1, 1, 5, null, null, null,
+            [new OpeningInventoryLine(shop.ItemNo, Shop.Barcode, 10, 10m, 15m, null)]), None);
+        Assert.Equal(115m, opening.Total);
+        var balance = $"SELECT sum(c.madin) - sum(c.dain) FROM parent_kaid p JOIN child_kaid c ON c.k_no = p.k_no WHERE p.ref_kaid_no = 2 AND p.ref_no = {opening.DocumentNo}";
+        Assert.Equal(100m, await shop.NumberAsync(balance + " AND c.hisab_no = 10200200003"));
+        Assert.Equal(-115m, await shop.NumberAsync(balance + " AND c.hisab_no = 20200100001"));
+        Assert.Equal(0m, await shop.NumberAsync(balance));
     }
 
     [Fact]
@@ -291,9 +324,10 @@ public sealed class GatewayTests
     {
         await using var shop = await OpenShopAsync(accounts: true);
 
-        var reservation = await shop.Gateway.PostReservationAsync(new ReservationDraftRequest(Guid.NewGuid().ToString(), "test", 1,
-            [new ReservationLineRequest(shop.ItemNo, Shop.Barcode, 2, null)]), None);
+        var draft = new ReservationDraftRequest(Guid.NewGuid().ToString(), "test", 1, [new ReservationLineRequest(shop.ItemNo, Shop.Barcode, 2, null)]);
+        var reservation = await shop.Gateway.PostReservationAsync(draft, None);
         Assert.Equal(46m, reservation.GrandTotal);
+        Assert.Equal(reservation.ReservationNo, (await shop.Gateway.PostReservationAsync(draft, None)).ReservationNo);
         Assert.True(reservation.AccountingPosted);
         Assert.Equal(4, reservation.TargetWarehouseNo);
         Assert.Equal(0m, await shop.NumberAsync($"SELECT sum(c.madin) - sum(c.dain) FROM parent_kaid p JOIN child_kaid c ON c.k_no = p.k_no WHERE p.ref_kaid_no = 2 AND p.ref_no = {reservation.ReservationNo}"));
@@ -330,6 +364,23 @@ public sealed class GatewayTests
         Assert.Equal(92m, details.GrandTotal);
         Assert.Equal(4m, Assert.Single(details.Lines).Quantity);
         Assert.Equal(quote.QuoteNo, Assert.Single(await shop.Gateway.SearchQuotesAsync(1, "عميل", None)).QuoteNo);
+
+        var wholesale = new QuoteDraftRequest(null, 1, null, "عميل جملة", "0551234567", "", SaleMode.Wholesale, "", [new QuoteLineRequest(shop.ItemNo, Shop.Barcode, 1, 23m)]);
+        var references = new[] { quote.QuoteReference, (await shop.Gateway.SaveQuoteAsync(wholesale, None)).QuoteReference, (await shop.Gateway.SaveQuoteAsync(wholesale, None)).QuoteReference };
+        Assert.Equal(3, references.Distinct().Count());
+    }
+
+    [Fact]
+    public async Task A_tailoring_customer_s_person_is_saved_without_specifications_and_listed()
+    {
+        await using var shop = await OpenShopAsync();
+        await shop.ScalarAsync("UPDATE type_report SET business_activity = 'tailoring'");
+        var region = await shop.Gateway.SaveSimpleMasterAsync("customer_group", new SimpleMasterSaveRequest(1, null, "الرياض"), None);
+        var customer = await shop.Gateway.SavePartyAsync(Party(3, "عميل الخياطة", region.No), None);
+
+        var person = await shop.Gateway.SaveTailoringPersonAsync(new TailoringPersonSaveRequest(1, customer.No, 0, "أحمد علي", "", "cm",
+            new Dictionary<string, decimal>()), None);
+        Assert.Equal(person.PersonNo, Assert.Single(await shop.Gateway.GetTailoringPeopleAsync(1, customer.No, None)).PersonNo);
     }
 
     [Fact]
