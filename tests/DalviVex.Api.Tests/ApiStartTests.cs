@@ -11,7 +11,7 @@ using Npgsql;
 
 namespace DalviVex.Api.Tests;
 
-// The start (src/zenvovel-api/Program.cs) over HTTP: a fresh database migrated at start, the platform stand-in, the stand-in printers.
+// The start (src/DalviVex.Api/Program.cs) over HTTP: a fresh database migrated at start, the platform stand-in, the stand-in printers.
 public sealed class ApiStartTests(PlatformStub platform) : IClassFixture<PlatformStub>
 {
     internal sealed class Api(string connectionString, string platformUrl, IConfiguration? settings = null) : WebApplicationFactory<global::Program>

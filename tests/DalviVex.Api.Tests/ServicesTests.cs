@@ -12,7 +12,7 @@ using Npgsql;
 
 namespace DalviVex.Api.Tests;
 
-// The services zenvovel's start registers beside the gateway, on a fresh database migrated as the start migrates it.
+// The services the start registers beside the gateway, on a fresh database migrated as the start migrates it.
 public sealed class ServicesTests
 {
     private const string Gtin = "06281000000014";

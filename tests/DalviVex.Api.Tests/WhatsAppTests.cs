@@ -25,7 +25,7 @@ public sealed class WhatsAppGatewayStub() : StubServer("whatsapp_gateway.py")
     }
 }
 
-// The WhatsApp services as zenvovel's start registers them, on a shop from GatewayTests; the settings save points
+// The WhatsApp services as the start registers them, on a shop from GatewayTests; the settings save points
 // wa_gateway_cfg at the stand-in, and WhatsAppDispatcher runs as the host runs it.
 public sealed class WhatsAppTests(WhatsAppGatewayStub gateway) : IClassFixture<WhatsAppGatewayStub>, IDisposable
 {

@@ -41,7 +41,7 @@ public sealed class AccountStatementWhatsAppService(Microsoft.Extensions.Configu
             await management.ExecuteNonQueryAsync(ct);
         }
     }
-    // The voucher route of src/DalviVex.Api/Program.cs (a start left out of the build), moved here.
+    // The voucher route of src/DalviVex.Api/Program.FirstSetupStart.Left.cs (a start left out of the build), moved here.
     public async Task<IResult> SendVoucherPdfAsync(long userNo,IOracleSalesGateway gateway,ReceiptPdfService pdf,long voucherNo,CancellationToken ct)
     {
         var voucher=await gateway.GetAccountingVoucherForActionAsync(userNo,voucherNo,ct);

@@ -4,7 +4,7 @@ namespace DalviVex.Api;
 
 internal partial class Program
 {
-    // The endpoint maps call this name; EvtaRo's DownloadTableAsync (same part of Program) does the job.
+    // The endpoint maps call this name; DownloadTableAsync (Program.Helpers.cs) does the job.
     internal static Task<IResult> ExportTabularAsync(string format, string title, IReadOnlyList<string> headers, IReadOnlyList<IReadOnlyList<object?>> rows, string fileName, TabularExportService export, CancellationToken ct) =>
         DownloadTableAsync(format, title, headers, rows, fileName, export, ct);
 }

@@ -6,15 +6,15 @@ using DalviVex.Api.Data;
 // Helpers the start's parts call by these names; each does its job through the declared code.
 internal partial class Program
 {
-    // Api/Program.cs's exports: EvtaRo's DownloadTableAsync does the job.
+    // Program.InventoryHandlers.cs's exports: DownloadTableAsync (Program.Helpers.cs) does the job.
     internal static Task<IResult> SendTabularExport(string format, string title, IReadOnlyList<string> headers, IReadOnlyList<IReadOnlyList<object?>> rows, string fileName, TabularExportService export, CancellationToken ct) =>
         DalviVex.Api.Program.DownloadTableAsync(format, title, headers, rows, fileName, export, ct);
 
-    // SmartPosnew's exports: the same job.
+    // Program.EndpointHandlers.cs's exports: the same job.
     internal static Task<IResult> ReturnExportAsync(string format, string title, IReadOnlyList<string> headers, IReadOnlyList<IReadOnlyList<object?>> rows, string fileName, TabularExportService export, CancellationToken ct) =>
         DalviVex.Api.Program.DownloadTableAsync(format, title, headers, rows, fileName, export, ct);
 
-    // backend's first-run routes: EvtaRo's IsLoopback does the job.
+    // The first-run routes of Program.RouteClasses.cs: IsLoopback (Program.Helpers.cs) does the job.
     internal static bool IsLocalRequest(HttpContext context) => DalviVex.Api.Program.IsLoopback(context);
 
     // An ERP form's mutation: the signed-in user (AccountSecurityHttp's session), then the platform's check on the feature;
@@ -116,7 +116,7 @@ internal partial class Program
             ? platform.AuthorizeEndpointAsync(userNo, false, intent.ToString(), true, $"{context.Request.Method} {context.Request.Path} ({purpose})", ct)
             : Task.FromResult(new PlatformAccess(false, Results.Unauthorized()));
 
-    // A table export of a gateway's rows (their fields as the columns), through EvtaRo's DownloadTableAsync.
+    // A table export of a gateway's rows (their fields as the columns), through DownloadTableAsync (Program.Helpers.cs).
     private static Task<IResult> ExportRowsAsync<T>(string format, string title, IEnumerable<T> rows, string fileName, TabularExportService export, CancellationToken ct)
     {
         var fields = typeof(T).GetProperties();
