@@ -11,9 +11,9 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
         var nm = r.GetValue(1).ToString()!;
         var ln = r.GetValue(2).ToString()!; var pw = r.GetValue(3).ToString()!;
         var ad = Convert.ToInt64(r.GetValue(4).ToString()); var sr = Convert.ToInt64(r.GetValue(5).ToString()); var a = Convert.ToInt32(r.GetValue(6).ToString());
-        var w = B(r, 7)
-            ; var v = B(r, 8); var i = B(r, 9); var e = B(r, 10); var d = B(r, 11); var c = B(r, 12);
-        long? al = r.IsDBNull(13) ? null : Convert.ToInt64(r.GetValue(13).ToString()); var ap = B(r, 14); var dc = Convert.ToDecimal(r.GetValue(15).ToString());
+        var w = ReadFlag(r, 7)
+            ; var v = ReadFlag(r, 8); var i = ReadFlag(r, 9); var e = ReadFlag(r, 10); var d = ReadFlag(r, 11); var c = ReadFlag(r, 12);
+        long? al = r.IsDBNull(13) ? null : Convert.ToInt64(r.GetValue(13).ToString()); var ap = ReadFlag(r, 14); var dc = Convert.ToDecimal(r.GetValue(15).ToString());
         DateTime? d1 = r.IsDBNull(16) ? null : r.GetDateTime(16);
         DateTime? d2 = r.IsDBNull(17) ? null : r.GetDateTime(17);
         return new(no, nm, ln, pw, ad, sr, a, w, v, i, e, d, c, al, ap, dc, d1, d2);

@@ -11,7 +11,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
     public OracleSalesGateway(IConfiguration configuration, AccountSessionStore accountSessions)
     {
-        cat = accountSessions;
+        _accountSessions = accountSessions;
         _connectionString = configuration["PostgreSQL:ConnectionString"]
             ?? throw new InvalidOperationException("PostgreSQL connection string is not configured.");
     }

@@ -6,7 +6,7 @@ public sealed partial class OracleSalesGateway:IOracleSalesGateway
 {
  const string VoucherAllowedAccountsSql="WITH RECURSIVE allowed(ACC_NO, path) AS (\n    SELECT C.ACC_NO, ARRAY[P.ACC_NO,C.ACC_NO]\n      FROM INIT_SANAD I JOIN ACC_TREE P ON P.ACC_NO=I.PARENT_ACC\n      JOIN ACC_TREE C ON C.PARENT_ACC=P.ACC_NO WHERE I.F_NO=:T\n    UNION ALL\n    SELECT C.ACC_NO, A.path || C.ACC_NO\n      FROM allowed A JOIN ACC_TREE C ON C.PARENT_ACC=A.ACC_NO\n     WHERE NOT C.ACC_NO=ANY(A.path)\n)";
  static int _protectedRootRepairCompleted;
- AccountSessionStore cat;
+ AccountSessionStore _accountSessions;
  readonly string _connectionString;
  const string WhatsAppSettingsTable="WA_GATEWAY_CFG";
 

@@ -22,7 +22,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             await using var reader = await rightsCommand.ExecuteReaderAsync(System.Data.CommandBehavior.SingleRow, ct);
             if (!await reader.ReadAsync(ct)) throw new InvalidOperationException("USER_NOT_FOUND");
             activity = Convert.ToInt64(reader.GetValue(0).ToString());
-            manager = B(reader, 1);
+            manager = ReadFlag(reader, 1);
         }
         var rows = new List<InvoiceRegisterRow>();
         string typeList;

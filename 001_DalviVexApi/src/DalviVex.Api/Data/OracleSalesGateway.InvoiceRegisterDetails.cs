@@ -12,7 +12,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
         await using var conn = new NpgsqlConnection(_connectionString); await conn.OpenAsync(ct);
         await RequireFormPermissionAsync(conn, userNo, incoming ? "kashf_foatir_buy" : "kashf_foatir", "query", ct);
         long actNo; bool manager;
-        await using (var user = conn.CreateCommand()) { user.CommandText = "SELECT COALESCE(ACT_NO,1),COALESCE(MANAGER,0) FROM USERS WHERE US_NO=:U"; user.Parameters.Add("U", NpgsqlTypes.NpgsqlDbType.Bigint).Value = userNo; await using var r = await user.ExecuteReaderAsync(System.Data.CommandBehavior.SingleRow, ct); if (!await r.ReadAsync(ct)) throw new InvalidOperationException("USER_NOT_FOUND"); actNo = Convert.ToInt64(r.GetValue(0).ToString()); manager = B(r, 1); }
+        await using (var user = conn.CreateCommand()) { user.CommandText = "SELECT COALESCE(ACT_NO,1),COALESCE(MANAGER,0) FROM USERS WHERE US_NO=:U"; user.Parameters.Add("U", NpgsqlTypes.NpgsqlDbType.Bigint).Value = userNo; await using var r = await user.ExecuteReaderAsync(System.Data.CommandBehavior.SingleRow, ct); if (!await r.ReadAsync(ct)) throw new InvalidOperationException("USER_NOT_FOUND"); actNo = Convert.ToInt64(r.GetValue(0).ToString()); manager = ReadFlag(r, 1); }
         var types = incoming ? new[] { 5, 6, 7, 8 } : new[] { 1, 2, 3, 4 };
         if (operationType.HasValue && operationType is not (9 or 10) && !types.Contains(operationType.Value)) throw new InvalidOperationException("INVALID_OPERATION_TYPE");
         var typeText = operationType switch { 9 => incoming ? "5,6" : "1,2", 10 => incoming ? "7,8" : "3,4", { } value => value.ToString(), _ => incoming ? "5,6" : "1,2" };

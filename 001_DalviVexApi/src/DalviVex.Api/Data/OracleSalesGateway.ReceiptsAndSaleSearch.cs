@@ -54,9 +54,9 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             user.CommandText = "INSERT INTO PARENT_KAID(K_NO,DT,NOTES,K_M,STATE_TRANFER,TYPE_KAID,K_NO_YEAR,REF_KAID_NO,REF_NO,ACT_NO) VALUES(:K,TRUNC(CURRENT_TIMESTAMP),:N,1,2,1,:Y,3,:R,:A)";
             user.Parameters.Clear();user.Parameters.Add("K",NpgsqlTypes.NpgsqlDbType.Bigint).Value=accountingEntryNo;user.Parameters.Add("N",NpgsqlTypes.NpgsqlDbType.Varchar).Value=accountingNote;user.Parameters.Add("Y",NpgsqlTypes.NpgsqlDbType.Bigint).Value=accountingEntryId;
             user.Parameters.Add("R",NpgsqlTypes.NpgsqlDbType.Bigint).Value=receiptNo;user.Parameters.Add("A",NpgsqlTypes.NpgsqlDbType.Bigint).Value=activityNo;await user.ExecuteNonQueryAsync(cancellationToken);
-            Task Neg(long account,decimal debit,decimal credit,int order)=>WriteJournalLineAsync(connection,transaction,accountingEntryNo,account,debit,credit,order,cancellationToken);
-            await Neg(request.CustomerNo,0,Math.Round(request.Amount,2),1);
-            await Neg(cashAccountNo,Math.Round(request.Amount,2),0,2);
+            Task WriteVoucherLineAsync(long account,decimal debit,decimal credit,int order)=>WriteJournalLineAsync(connection,transaction,accountingEntryNo,account,debit,credit,order,cancellationToken);
+            await WriteVoucherLineAsync(request.CustomerNo,0,Math.Round(request.Amount,2),1);
+            await WriteVoucherLineAsync(cashAccountNo,Math.Round(request.Amount,2),0,2);
             user.CommandText = "INSERT INTO SANAD(S_NO,S_DATE,COST,DAIN,MADIN,NOTE,USER_NO,PAY_STATE,S_TYPE,SANAD_NO,S_DELETE,ACT_NO) VALUES(:S,TRUNC(CURRENT_TIMESTAMP),:C,:D,:M,:N,:U,1,1,:SN,1,:A)";
             user.Parameters.Clear();user.Parameters.Add("S",NpgsqlTypes.NpgsqlDbType.Bigint).Value=receiptNo;user.Parameters.Add("C",NpgsqlTypes.NpgsqlDbType.Numeric).Value=Math.Round(request.Amount,2);
             user.Parameters.Add("D",NpgsqlTypes.NpgsqlDbType.Bigint).Value=request.CustomerNo;user.Parameters.Add("M",NpgsqlTypes.NpgsqlDbType.Bigint).Value=cashAccountNo;user.Parameters.Add("N",NpgsqlTypes.NpgsqlDbType.Varchar).Value=note;user.Parameters.Add("U",NpgsqlTypes.NpgsqlDbType.Bigint).Value=request.UserNo;user.Parameters.Add("SN",NpgsqlTypes.NpgsqlDbType.Bigint).Value=receiptSerial;user.Parameters.Add("A",NpgsqlTypes.NpgsqlDbType.Bigint).Value=activityNo;await user.ExecuteNonQueryAsync(cancellationToken);

@@ -198,7 +198,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             long? discountManagerNo = null;
             if (requestedDiscount > allowedDiscount)
             {
-                discountManagerNo = await cat.ValidateActiveManagerCredentialsAsync(
+                discountManagerNo = await _accountSessions.ValidateActiveManagerCredentialsAsync(
                     request.DiscountApprovalLogin,
                     request.DiscountApprovalPassword,
                     cancellationToken);

@@ -9,8 +9,8 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
 {
     public async Task<LoginResponse?> AuthenticateAsync(string userName, string password, CancellationToken cancellationToken)
     {
-        await cat.InitializeAsync(cancellationToken);
-        AccountSessionStore.Session? session = await cat.LoginAsync(userName, password, cancellationToken);
+        await _accountSessions.InitializeAsync(cancellationToken);
+        AccountSessionStore.Session? session = await _accountSessions.LoginAsync(userName, password, cancellationToken);
         if (session == null) return null;
         await using Npgsql.NpgsqlConnection connection = new Npgsql.NpgsqlConnection(_connectionString);
         await connection.OpenAsync(cancellationToken);

@@ -25,7 +25,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
 		await cn.OpenAsync(ct);
 		if (x.ActorUserNo != x.UserNo)
 			await RequireFormPermissionAsync(cn, x.ActorUserNo, "change_password", "update", ct);
-		await cat.ChangeForActorAsync(x.UserNo, x.ActorUserNo, x.CurrentPassword, x.NewPassword, ct);
+		await _accountSessions.ChangeForActorAsync(x.UserNo, x.ActorUserNo, x.CurrentPassword, x.NewPassword, ct);
 	}
 
 	public async Task<IReadOnlyList<UserPermissionRow>> GetUserPermissionsAsync(long actor, long userNo, CancellationToken ct)
@@ -50,7 +50,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
 					Convert.ToInt64(r.GetValue(0).ToString()), r.GetValue(1).ToString()!,
 					Convert.ToInt64(r.GetValue(2).ToString()), Convert.ToInt32(r.GetValue(3).ToString()),
 					r.GetValue(4).ToString()!, form,
-					B(r, 6), B(r, 7), B(r, 8), B(r, 9), B(r, 10)));
+					ReadFlag(r, 6), ReadFlag(r, 7), ReadFlag(r, 8), ReadFlag(r, 9), ReadFlag(r, 10)));
 		}
 		return rows;
 	}
@@ -242,5 +242,5 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
 		}
 	}
 
-	private static bool B(NpgsqlDataReader r, int i) => Convert.ToInt32(r.GetValue(i).ToString()) == 1;
+	private static bool ReadFlag(NpgsqlDataReader r, int i) => Convert.ToInt32(r.GetValue(i).ToString()) == 1;
 }
