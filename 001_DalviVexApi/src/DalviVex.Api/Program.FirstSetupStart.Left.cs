@@ -589,10 +589,10 @@ app.MapPut("/api/accounting/vouchers/{voucherNo:long}", async (long voucherNo, A
     var result = await gateway.UpdateAccountingVoucherAsync(voucherNo, request, ct);
     return Results.Ok(result);
 });
-app.MapDelete("/api/accounting/vouchers/{voucherNo:long}", async (long voucherNo, long userNo, HttpContext http, IOracleSalesGateway gateway, PlatformIntegrationService platform, CancellationToken ct) =>
+app.MapDelete("/api/accounting/vouchers/{voucherNo:long}", async (long voucherNo, long userNo, IOracleSalesGateway gateway, PlatformIntegrationService platform, CancellationToken ct) =>
 {
     await platform.EnsureCanCreateAsync(ct, "accounting.receipts");
-    await gateway.DeleteAccountingVoucherAsync(AppRequest.ResolveUserNoForHttp(http), voucherNo, ct);
+    await gateway.DeleteAccountingVoucherAsync(userNo, voucherNo, ct);
     return Results.NoContent();
 });
 app.MapGet("/api/accounting/voucher-report", async (long userNo, DateTime from, DateTime to, int? voucherType, long? accountNo, long? selectedUserNo, long? activityNo, IOracleSalesGateway gateway, CancellationToken ct) =>

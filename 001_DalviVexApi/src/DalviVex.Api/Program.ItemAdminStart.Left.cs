@@ -126,9 +126,7 @@ app.UseStaticFiles(new StaticFileOptions
 {
     OnPrepareResponse = context =>
     {
-        var isMutable = context.Context.Request.Path.StartsWithSegments("/logos")
-            || context.File.Name.EndsWith(".html", StringComparison.OrdinalIgnoreCase);
-        context.Context.Response.Headers.CacheControl = isMutable ? "no-cache" : "public,max-age=31536000,immutable";
+        context.Context.Response.Headers.CacheControl = "public,max-age=31536000,immutable";
     }
 });
 if (app.Environment.IsDevelopment())
