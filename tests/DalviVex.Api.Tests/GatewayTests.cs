@@ -116,6 +116,14 @@ public sealed class GatewayTests
         Assert.Equal(40m, entry.Lines.Single(x => x.AccountNo == 40100100001).Credit);
         Assert.Equal(6m, entry.Lines.Single(x => x.AccountNo == 20100200001).Credit);
         Assert.Equal(3, entry.Lines.Count);
+
+        // An invoice discount comes off what the customer pays, the amounts kept and the entry.
+        var discounted = await shop.Gateway.PostSaleAsync(CashSale(shop.ItemNo, 2, 40m) with { InvoiceDiscount = 6m }, None);
+        Assert.Equal(40m, discounted.GrandTotal);
+        Assert.Equal(40m, await shop.NumberAsync($"SELECT amount + nettax FROM fwatir_sale WHERE fs_no = {discounted.SaleNo}"));
+        Assert.Equal(6m, await shop.NumberAsync($"SELECT discount FROM fwatir_sale WHERE fs_no = {discounted.SaleNo}"));
+        var discountedEntry = await shop.Gateway.GetJournalEntryAsync(1, Assert.Single(await shop.Gateway.GetInvoiceJournalEntryNumbersAsync(1, discounted.SaleNo, None)), None);
+        Assert.Equal(40m, discountedEntry!.Lines.Single(x => x.AccountNo == 10200100001).Debit);
     }
 
     [Fact]
@@ -216,6 +224,24 @@ public sealed class GatewayTests
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => shop.Gateway.PostPurchaseReturnAsync(new PurchaseReturnRequest(Guid.NewGuid().ToString(), 1,
             purchase.DocumentNo, [new PurchaseReturnLine(shop.ItemNo, Shop.Barcode, 7)], ReturnDate: DateTime.Today, ReturnInvoiceNo: "RET-2"), None));
         Assert.Equal("RETURN_QUANTITY_EXCEEDED", refused.Message);
+    }
+
+    [Fact]
+    public async Task Stock_inquiries_keep_to_the_activity_asked_for_and_list_items_about_to_expire()
+    {
+        await using var shop = await OpenShopAsync(accounts: true);
+        await shop.ScalarAsync("INSERT INTO activities(act_no, act_name) VALUES (2, 'فرع')");
+        var tea = (await shop.Gateway.SaveAdminItemAsync(new ItemAdminSaveRequest(1, null, "شاي", "Tea", "T-1", 2, (long)await shop.NumberAsync("SELECT min(ta_no) FROM tasnif"), 1, 4m, 11.5m, 10m, 15m, true, false,
+            [new ItemUnitSaveRequest("6281000000028", 1, 1, 10m, 10m, true)]), None)).ItemNo;
+        var supplier = await shop.Gateway.SavePartyAsync(Party(2, "مورد"), None);
+        await shop.Gateway.PostPurchaseAsync(new PurchaseRequest(Guid.NewGuid().ToString(), 1, supplier.No, 1, 6, DateTime.Today, null, "INV-9", null,
+            [new PurchaseLine(shop.ItemNo, Shop.Barcode, 5, 8m, 15m, DateTime.Today.AddDays(10)), new PurchaseLine(tea, "6281000000028", 3, 4m, 15m, DateTime.Today.AddDays(10))], ActivityNo: 1), None);
+
+        var second = Assert.Single(await shop.Gateway.GetInventoryInquiryAsync(1, "gard", 1, 2, null, null, null, null, null, null, None));
+        Assert.Equal((tea, 3m), (second.ItemNo, second.Quantity));
+        var expiring = await shop.Gateway.GetInventoryInquiryAsync(1, "expire_items", 1, null, null, null, null, null, null, null, None);
+        Assert.Equal(2, expiring.Count);
+        Assert.All(expiring, row => Assert.Equal("قريب الانتهاء", row.Status));
     }
 
     [Fact]

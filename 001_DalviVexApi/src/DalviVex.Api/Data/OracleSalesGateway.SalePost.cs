@@ -227,6 +227,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
                 throw new InvalidOperationException("SALE_DISCOUNT_INVALID");
             var rawAmount = Math.Round(priced.Sum(LineTotal), 2, MidpointRounding.AwayFromZero);
             var amount = Math.Round(priced.Sum(LineNet), 4, MidpointRounding.AwayFromZero);
+            if (requestedDiscount > 0 && rawAmount > 0) { amount = Math.Round(amount * (rawAmount - requestedDiscount) / rawAmount, 4, MidpointRounding.AwayFromZero); rawAmount -= requestedDiscount; }
             var taxAmount = Math.Round(rawAmount - amount, 4, MidpointRounding.AwayFromZero);
             var lineDiscountAmount = Math.Round(priced.Sum(item => item.Line.RequestedDiscount), 4, MidpointRounding.AwayFromZero);
             await using (var invoiceL=connection.CreateCommand()){invoiceL.Transaction=transaction;invoiceL.CommandText="SELECT COALESCE(MAX(MAXSALE),0) FROM TYPE_REPORT";var invoiceLimitValue=await invoiceL.ExecuteScalarAsync(cancellationToken);decimal invoiceLimit=Convert.ToDecimal(invoiceLimitValue?.ToString()??"0");if(invoiceLimit>0 && rawAmount>invoiceLimit)throw new InvalidOperationException($"SALE_EXCEEDS_CONFIGURED_MAX:{invoiceLimit:0.00}:{rawAmount:0.00}");}
@@ -367,7 +368,7 @@ qrConfigured=Convert.ToBoolean(await q.ExecuteScalarAsync(cancellationToken),Cul
                 businessActivityValue.Value = shishaSale ? "shisha" : DBNull.Value;
                 var operationValue = insert.Parameters.Add("TYPE_OP", NpgsqlDbType.Integer);
                 operationValue.Value = paymentKind;
-                insert.Parameters.Add("DISCOUNT", NpgsqlDbType.Numeric).Value = Math.Round(request.Lines.Sum(x => x.RequestedDiscount), 2, MidpointRounding.AwayFromZero);
+                insert.Parameters.Add("DISCOUNT", NpgsqlDbType.Numeric).Value = Math.Round(request.Lines.Sum(x => x.RequestedDiscount) + requestedDiscount, 2, MidpointRounding.AwayFromZero);
                 insert.Parameters.Add("US_NO", NpgsqlDbType.Bigint).Value = request.UserNo;
                 insert.Parameters.Add("CASH", NpgsqlDbType.Numeric).Value = request.PaymentType == SalePaymentType.Cash ? rawAmount : 0m;
                 insert.Parameters.Add("PAYCASH", NpgsqlDbType.Numeric).Value = request.PaymentType == SalePaymentType.Cash ? cashCredit : request.TailoringDeposit;
