@@ -43,6 +43,15 @@ SELECT f.zatca_xml,f.zatca_invoice_hash,f.zatca_qr_base64,a.submission_type,a.re
         for (var i = 0; i < qr.Length; i += 2 + qr[i + 1]) tags.Add(qr[i]);
         Assert.Equal([1, 2, 3, 4, 5, 6, 7, 8, 9], tags);
         Assert.Equal(("REPORTING", 200, "REPORTED", r.GetString(1)), (r.GetString(3), r.GetInt32(4), r.GetString(5), r.GetString(6)));
+        var simplifiedHash = r.GetString(1);
+        await r.CloseAsync();
+
+        // The second invoice carries the first one's hash as its previous-invoice hash (PIH).
+        await using var next = new NpgsqlCommand("SELECT zatca_xml FROM fwatir_sale WHERE fs_no=@s", cn);
+        next.Parameters.AddWithValue("s", standard);
+        var pih = System.Xml.Linq.XDocument.Parse((string)(await next.ExecuteScalarAsync())!).Descendants()
+            .First(x => x.Name.LocalName == "AdditionalDocumentReference" && x.Elements().First().Value == "PIH");
+        Assert.Equal(simplifiedHash, pih.Descendants().First(x => x.Name.LocalName == "EmbeddedDocumentBinaryObject").Value);
     }
 
     [Fact]

@@ -36,7 +36,7 @@ public sealed class ZatcaDocumentBuilder
             E("DocumentCurrencyCode", "SAR"), E("TaxCurrencyCode", "SAR"),
             isCreditNote ? new XElement(Cac + "BillingReference", new XElement(Cac + "InvoiceDocumentReference", E("ID", (invoice.OriginalInvoiceNo ?? invoice.InvoiceNo).ToString(CultureInfo.InvariantCulture)))) : null,
             new XElement(Cac + "AdditionalDocumentReference", E("ID", "ICV"), E("UUID", invoice.InvoiceNo.ToString(CultureInfo.InvariantCulture))),
-            new XElement(Cac + "AdditionalDocumentReference", E("ID", "PIH"), new XElement(Cac + "Attachment", E("EmbeddedDocumentBinaryObject", Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes("PRITEZO-ZATCA-GENESIS"))), new XAttribute("mimeCode", "text/plain")))),
+            new XElement(Cac + "AdditionalDocumentReference", E("ID", "PIH"), new XElement(Cac + "Attachment", E("EmbeddedDocumentBinaryObject", invoice.PreviousInvoiceHash ?? Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes("PRITEZO-ZATCA-GENESIS"))), new XAttribute("mimeCode", "text/plain")))),
             Party("AccountingSupplierParty", invoice.SellerName, invoice.SellerVat, invoice.SellerCommercialRegistration, invoice.SellerStreet, invoice.SellerCity, invoice.SellerDistrict, invoice.SellerPostalCode, invoice.SellerBuilding),
             Party("AccountingCustomerParty", invoice.BuyerName, invoice.BuyerVat, "", invoice.BuyerStreet, invoice.BuyerCity, invoice.BuyerDistrict, invoice.BuyerPostalCode, invoice.BuyerBuilding, !string.IsNullOrWhiteSpace(invoice.BuyerVat)),
             !string.IsNullOrWhiteSpace(invoice.BuyerVat) ? new XElement(Cac + "Delivery", E("ActualDeliveryDate", invoice.IssueAt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))) : null,

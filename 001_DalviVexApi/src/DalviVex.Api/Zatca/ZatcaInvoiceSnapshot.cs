@@ -29,4 +29,5 @@ public sealed record ZatcaInvoiceSnapshot(
     decimal TaxAmount,
     decimal GrossAmount,
     long? OriginalInvoiceNo,
-    IReadOnlyList<ZatcaInvoiceLine> Lines);
+    IReadOnlyList<ZatcaInvoiceLine> Lines,
+    string? PreviousInvoiceHash = null);

@@ -42,6 +42,14 @@ public sealed class ZatcaRepository
         if(!await r.ReadAsync(ct))throw new InvalidOperationException("ZATCA_INVOICE_NOT_FOUND");
         var invoiceNo=Convert.ToInt64(r.GetValue(0),System.Globalization.CultureInfo.InvariantCulture);var p=r.GetString(1);var type=Convert.ToInt32(r.GetValue(2),System.Globalization.CultureInfo.InvariantCulture);var issue=r.GetFieldValue<DateTimeOffset>(3);var seller=r.GetString(4);var vat=r.GetString(5);var crn=r.GetString(6);var sellerStreet=r.GetString(7);var sellerCity=r.GetString(8);var sellerDistrict=r.GetString(9);var sellerPostal=r.GetString(10);var sellerBuilding=r.GetString(11);var buyerName=r.GetString(12);var buyerVat=r.GetString(13);var buildingStreet=r.GetString(14);var city=r.GetString(15);var district=r.GetString(16);var postal=r.GetString(17);var buildingNo=r.GetString(18);var header=r.GetDecimal(19);var net=r.GetDecimal(20);var tax=r.GetDecimal(21);var originalInvoiceNo=r.IsDBNull(22)?(long?)null:Convert.ToInt64(r.GetValue(22),System.Globalization.CultureInfo.InvariantCulture);
         await r.CloseAsync();
+        string? previousHash;
+        await using(var previous=cn.CreateCommand())
+        {
+            // The hash of the invoice signed before this one (ZATCA's PIH); the first invoice has none.
+            previous.CommandText="SELECT zatca_invoice_hash FROM pritezo.fwatir_sale WHERE fs_no<>@invoice AND NULLIF(zatca_invoice_hash,'') IS NOT NULL ORDER BY zatca_signed_at DESC NULLS LAST,fs_no DESC LIMIT 1";
+            previous.Parameters.AddWithValue("invoice",NpgsqlDbType.Bigint,invoiceNo);
+            previousHash=await previous.ExecuteScalarAsync(ct) as string;
+        }
         ValidateHeader(seller,vat,p,net,tax);
         var warning=BuyerWarning(buyerName,buyerVat,buildingStreet,city,district,postal,buildingNo);
         await using(var warn=cn.CreateCommand())
@@ -90,7 +98,7 @@ public sealed class ZatcaRepository
         var anchorTax=anchor.TaxAmount+(tax-lines.Sum(x=>x.TaxAmount));
         var anchorPrice=anchor.Quantity==0?anchor.UnitPriceBeforeTax:(anchorNet+anchor.Discount)/anchor.Quantity;
         lines[anchorIndex]=anchor with{LineNet=anchorNet,TaxAmount=anchorTax,LineGross=anchorNet+anchorTax,UnitPriceBeforeTax=anchorPrice};
-        return new ZatcaInvoiceSnapshot(invoiceNo,p,item.InvoiceUuid,type,issue,seller,vat,crn,sellerStreet,sellerCity,sellerDistrict,sellerPostal,sellerBuilding,buyerName,buyerVat,buildingStreet,city,district,postal,buildingNo,header,net,tax,net+tax,originalInvoiceNo,lines);
+        return new ZatcaInvoiceSnapshot(invoiceNo,p,item.InvoiceUuid,type,issue,seller,vat,crn,sellerStreet,sellerCity,sellerDistrict,sellerPostal,sellerBuilding,buyerName,buyerVat,buildingStreet,city,district,postal,buildingNo,header,net,tax,net+tax,originalInvoiceNo,lines,previousHash);
     }
     public async Task CompleteLiveAsync(ZatcaQueueItem item,ZatcaLiveSubmissionResult result,CancellationToken ct)
     {
