@@ -39,11 +39,12 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             command.CommandText = $"""
                 SELECT I.IT_NO,COALESCE(I.CODE_NO,TO_CHAR(I.IT_NO)),COALESCE(I.IT_NAME,''),COALESCE(T.TA_NAME,''),{qty},COALESCE(I.T_COST,0),{qty}*COALESCE(I.T_COST,0),COALESCE(I.HAD_ORDER,0),D.EXP_DATE,CASE WHEN D.EXP_DATE<TRUNC(CURRENT_TIMESTAMP) THEN 'منتهي' ELSE 'قريب الانتهاء' END
                 FROM FWATIR_SALE F JOIN TAFASIL_SALE D ON D.FS_NO=F.FS_NO JOIN ITEMS I ON I.IT_NO=D.IT_NO LEFT JOIN TASNIF T ON T.TA_NO=I.TA_NO
-                WHERE COALESCE(F.F_DELETE,1)=1 AND D.EXP_DATE BETWEEN :D1 AND :D2 AND (:C IS NULL OR I.TA_NO=:C) AND (:Q IS NULL OR UPPER(I.IT_NAME) LIKE :L OR UPPER(COALESCE(I.CODE_NO,'')) LIKE :L)
+                WHERE COALESCE(F.F_DELETE,1)=1 AND D.EXP_DATE BETWEEN :D1 AND :D2 AND (:C IS NULL OR I.TA_NO=:C) AND (:Q IS NULL OR UPPER(I.IT_NAME) LIKE :L OR UPPER(COALESCE(I.CODE_NO,'')) LIKE :L) AND (:M=1 OR COALESCE(I.ACT_NO,:UA)=:UA) AND (:A IS NULL OR I.ACT_NO=:A)
                 GROUP BY I.IT_NO,I.CODE_NO,I.IT_NAME,T.TA_NAME,I.T_COST,I.HAD_ORDER,D.EXP_DATE ORDER BY D.EXP_DATE,I.IT_NAME
                 """;
             command.Parameters.Add("D1",NpgsqlDbType.Timestamp).Value=start;
-            command.Parameters.Add("D2",NpgsqlDbType.Timestamp).Value=date;
+            // Without an end date the window reaches a month past today, so items about to expire are listed too.
+            command.Parameters.Add("D2",NpgsqlDbType.Timestamp).Value=asOfDate is null?date.AddMonths(1):date;
             command.Parameters.Add("P",NpgsqlDbType.Bigint).Value=warehouse;
             command.Parameters.Add("M",NpgsqlDbType.Integer).Value=manager?1:0;
             command.Parameters.Add("UA",NpgsqlDbType.Bigint).Value=userActivity;
@@ -60,7 +61,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
             command.CommandText = $"""
                 SELECT I.IT_NO,COALESCE(I.CODE_NO,TO_CHAR(I.IT_NO)),COALESCE(I.IT_NAME,''),COALESCE(T.TA_NAME,''),SUM(COALESCE(D.TOTAL,0)),COALESCE(I.T_COST,0),SUM(COALESCE(D.TOTAL,0))*COALESCE(I.T_COST,0),COALESCE(I.HAD_ORDER,0),MAX(F.FS_DATE),'مبيعات الفترة'
                 FROM FWATIR_SALE F JOIN TAFASIL_SALE D ON D.FS_NO=F.FS_NO JOIN ITEMS I ON I.IT_NO=D.IT_NO LEFT JOIN TASNIF T ON T.TA_NO=I.TA_NO
-                WHERE F.TYPE_OP IN(1,2) AND COALESCE(F.F_DELETE,1)=1 AND TRUNC(F.FS_DATE) BETWEEN :D1 AND :D2 AND (:C IS NULL OR I.TA_NO=:C)
+                WHERE F.TYPE_OP IN(1,2) AND COALESCE(F.F_DELETE,1)=1 AND TRUNC(F.FS_DATE) BETWEEN :D1 AND :D2 AND (:C IS NULL OR I.TA_NO=:C) AND (:M=1 OR COALESCE(I.ACT_NO,:UA)=:UA) AND (:A IS NULL OR I.ACT_NO=:A)
                 GROUP BY I.IT_NO,I.CODE_NO,I.IT_NAME,T.TA_NAME,I.T_COST,I.HAD_ORDER ORDER BY SUM(COALESCE(D.TOTAL,0)) {order} LIMIT :N
                 """;
             command.Parameters.Add("D1",NpgsqlDbType.Timestamp).Value=start;
@@ -116,7 +117,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
                   FROM FWATIR_SALE F JOIN TAFASIL_SALE D ON D.FS_NO=F.FS_NO
                   WHERE F.TYPE_OP IN(1,2,3,4) AND COALESCE(F.F_DELETE,1)=1 AND TRUNC(F.FS_DATE) BETWEEN :D1 AND :D2
                     AND ((F.TYPE_OP IN(1,2) AND F.F_POX=:P) OR (F.TYPE_OP IN(3,4) AND F.T_POX=:P)) GROUP BY D.IT_NO) S ON S.IT_NO=I.IT_NO
-                WHERE (:C IS NULL OR I.TA_NO=:C)
+                WHERE (:C IS NULL OR I.TA_NO=:C) AND (:M=1 OR COALESCE(I.ACT_NO,:UA)=:UA) AND (:A IS NULL OR I.ACT_NO=:A)
                   AND (:Q IS NULL OR UPPER(COALESCE(I.IT_NAME,'')) LIKE :L OR UPPER(COALESCE(I.CODE_NO,'')) LIKE :L)
                   AND ({(stagnant ? "S.IT_NO IS NULL" : "S.IT_NO IS NOT NULL")}) ORDER BY {order} LIMIT :N
                 """;
@@ -164,7 +165,7 @@ public sealed partial class OracleSalesGateway : IOracleSalesGateway
                  ORDER BY CASE WHEN COALESCE(B.TOTAL,1)=1 THEN 0 ELSE 1 END,
                           COALESCE(B.TOTAL,1),B.BAR_NO LIMIT 1),I.LOW,0) SALE_VALUE
             FROM ITEMS I LEFT JOIN TASNIF T ON T.TA_NO=I.TA_NO LEFT JOIN OPENING O ON O.IT_NO=I.IT_NO LEFT JOIN MOVEMENT M ON M.IT_NO=I.IT_NO
-            WHERE (:CAT IS NULL OR I.TA_NO=:CAT)
+            WHERE (:CAT IS NULL OR I.TA_NO=:CAT) AND (:MANAGER=1 OR COALESCE(I.ACT_NO,:USERACT)=:USERACT) AND (:ACT IS NULL OR I.ACT_NO=:ACT)
               AND (:Q IS NULL OR UPPER(COALESCE(I.IT_NAME,'')) LIKE :LIKEQ OR UPPER(COALESCE(I.CODE_NO,'')) LIKE :LIKEQ OR TO_CHAR(I.IT_NO) LIKE :LIKEQ)
               AND (:FORM<>'had_order' OR (COALESCE(I.HAD_ORDER,0)>0 AND COALESCE(O.QTY,0)+COALESCE(M.QTY,0)<=COALESCE(I.HAD_ORDER,0)))
               AND (:FORM<>'item_no_quantity' OR COALESCE(O.QTY,0)+COALESCE(M.QTY,0)<=0)
