@@ -44,6 +44,10 @@ public sealed class PrintAgentRouteTests : IClassFixture<WebApplicationFactory<P
         var printed = await NewFiles(Path.Combine(Out, "pdf"), 2,
             () => Post("/print", new { pdfUrl = url + "label.pdf", printerName = Pdf, copies = 2 }));
         Assert.All(printed, file => Assert.StartsWith("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(file), 0, 4)));
+
+        // A PDF on a host that is neither loopback nor a listed origin is not fetched.
+        var other = await client.PostAsJsonAsync("/print", new { pdfUrl = "http://files.example.invalid/label.pdf", printerName = Pdf });
+        Assert.Equal(HttpStatusCode.BadRequest, other.StatusCode);
     }
 
     [Fact]

@@ -15,6 +15,8 @@ app.MapGet("/printers", () => Results.Ok(PrinterSettings.InstalledPrinters.Cast<
 app.MapPost("/print", async (PdfPrintRequest request, IWebHostEnvironment env, CancellationToken ct) =>
 {
     if (string.IsNullOrWhiteSpace(request.PdfUrl) || string.IsNullOrWhiteSpace(request.PrinterName)) return Results.BadRequest();
+    // The PDF is fetched only from the pages' own origins: loopback or one listed in PRITEZO_PRINT_AGENT_ORIGINS.
+    if (!Uri.TryCreate(request.PdfUrl, UriKind.Absolute, out var pdfUri) || pdfUri.Scheme is not ("http" or "https") || !IsAllowedOrigin(pdfUri.GetLeftPart(UriPartial.Authority))) return Results.BadRequest();
     var sumatra = Path.Combine(env.ContentRootPath, "SumatraPDF.exe");
     if (!File.Exists(sumatra)) return Results.Problem("SumatraPDF.exe is missing.");
     var temp = Path.Combine(Path.GetTempPath(), $"pritezo-print-{Guid.NewGuid():N}.pdf");
