@@ -274,6 +274,12 @@ public sealed class DocumentTests : IDisposable
         // The importer finds its name column in the template and stops only because no item row follows.
         var refused = Assert.Throws<InvalidOperationException>(() => ItemImportFileParser.Parse("template.xlsx", template.FileContents.ToArray()));
         Assert.Equal("IMPORT_NO_DATA_ROWS", refused.Message);
+
+        // A price written with a decimal comma is read in the machine's number format, not as a thousands separator.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try { Assert.Equal(12.5m, Assert.Single(ItemImportFileParser.Parse("items.csv", "name,retail\nشاي,\"12,5\"\n"u8.ToArray())).RetailInclusive); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]
