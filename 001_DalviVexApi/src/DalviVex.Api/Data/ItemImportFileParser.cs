@@ -112,7 +112,9 @@ public static class ItemImportFileParser
         if (header < 0) throw new InvalidOperationException("IMPORT_NAME_COLUMN_MISSING");
         var headers = new Dictionary<string, int>(); for (var i = 0; i < rows[header].Count; i++) { var canonical = Normalize(rows[header][i]); if (canonical is not null && !headers.ContainsKey(canonical)) headers[canonical] = i; }
         string Cell(List<string> row, string key) => headers.ContainsKey(key) && headers[key] < row.Count ? row[headers[key]].Trim() : "";
-        decimal? Number(List<string> row, string key) { var text = Cell(row, key).Replace("%", "").Trim(); return string.IsNullOrEmpty(text) ? null : decimal.TryParse(text, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var v) || decimal.TryParse(text, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out v) ? v : -1; }
+        // No thousands separators, so that a decimal comma is not read as one.
+        const System.Globalization.NumberStyles numberStyle = System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands;
+        decimal? Number(List<string> row, string key) { var text = Cell(row, key).Replace("%", "").Trim(); return string.IsNullOrEmpty(text) ? null : decimal.TryParse(text, numberStyle, System.Globalization.CultureInfo.InvariantCulture, out var v) || decimal.TryParse(text, numberStyle, System.Globalization.CultureInfo.CurrentCulture, out v) ? v : -1; }
         var result = new List<ItemImportInputRow>();
         for (var rowIndex = header + 1; rowIndex < rows.Count; rowIndex++)
         {
